@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+
+namespace pfslib {
+    /// <summary>
+    /// Base undo record. m_class encodes the object kind: 1 block, 2 stream, 3 connection, 4
+    /// drawing element, 5 text, 6 group object, 7 drawing group, 0 other.
+    /// </summary>
+    public class HistoryItem : HistoryObj {
+        protected HistorySubcode m_subcode;
+        protected int m_class;
+        protected string m_name;
+        protected BaseObj m_obj;
+
+        public HistoryItem() {
+        }
+
+        public HistoryItem(BaseObj obj) {
+            // Order matters: Stream is tested before Block, and DrawingGroup before
+            // DrawingElement, so a subtype gets its own class instead of its base type's.
+            if (obj is Stream) {
+                m_class = 2;
+            } else if (obj is Block) {
+                m_class = 1;
+            } else if (obj is StrConn) {
+                m_class = 3;
+            } else if (obj is DrawingGroup) {
+                m_class = 7;
+            } else if (obj is DrawingElement) {
+                m_class = 4;
+            } else if (obj is Text) {
+                m_class = 5;
+            } else if (obj is GroupObj) {
+                m_class = 6;
+            } else {
+                m_class = 0;
+            }
+        }
+
+        public HistorySubcode Subcode { 
+            get { return m_subcode; } 
+        }
+
+        public virtual string Description {
+            get { return null; }
+        }
+
+        public virtual void Commit(BaseObj obj, HistorySubcode subcode) {
+            // Stream also goes through the Block cast here, so every stream is treated as a Block.
+            // The name prefers the display name and falls back to the ID.
+            if (m_class == 1 || m_class == 2) { // if this is a Stream or KBBlock 
+                m_obj = obj;
+                Block blk = (Block)obj;
+                if (!string.IsNullOrEmpty(blk.m_DisplayName)) {
+                    m_name = blk.m_DisplayName;
+                } else {
+                    m_name = blk.GetID();
+                }
+            } else if (m_class == 3) { // if this is a Connection 
+                m_obj = obj;
+                StrConn conn = (StrConn)obj;
+                m_name = conn.Stream.GetID();
+                if (conn.m_side == 0) {
+                    m_name += " (In)";
+                } else {
+                    m_name += " (Out)";
+                }
+            } else if (m_class == 4 || m_class == 5 || m_class == 7) { // if this is Symbol, Text or GroupObj
+                m_obj = obj;
+                if (m_class == 4 || m_class == 7) {
+                    m_name = ((DrawingElement)obj).Type;
+                } else {
+                    m_name = "Text";
+                }
+            } else if (m_class == 6) { // if this is a GroupObj
+                m_obj = obj;
+                m_name = ((GroupObj)obj).GetID();
+            }
+        }
+
+        public virtual void Append(BaseObj obj, HistorySubcode subcode, string description) {
+        }
+
+        public virtual void Undo(Flowsheet flowsheet, ref List<string> modified) {
+        }
+
+        public virtual void Redo(Flowsheet flowsheet, ref List<string> modified) {
+        }
+ 
+        /// <summary>
+        /// Exchanges a double and a float. The old double is narrowed to float, so precision can be
+        /// lost.
+        /// </summary>
+        protected void Swap(ref double x, ref float y) {
+            double temp = x;
+            x = y;
+            y = (float) temp;
+       }
+
+        protected void SwapPosition(Block block, ref double x, ref double y) {
+            double temp1, temp2;
+            block.GetPosition(out temp1, out temp2);
+            block.SetPosition(x, y);
+            x = temp1;
+            y = temp2;
+       }
+    }
+}
