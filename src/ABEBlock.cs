@@ -1,6 +1,3 @@
-using AspenTech.AspenPlus;
-using AspenTech.Icarus;
-using ASPENPIPE;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

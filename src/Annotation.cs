@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
 using AspenTech.Adb.Acs;
-using AspenTech.AspenPlus;
 
 namespace pfslib
 {

@@ -1,6 +1,3 @@
-using AspenTech.AspenPlus;
-using AspenTech.Icarus;
-using ASPENPIPE;
 using System;
 using System.Globalization;
 using System.IO;

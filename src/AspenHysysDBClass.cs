@@ -4,9 +4,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
-using AspenDataShareCS;
-using AdbComInterfaces;
-using Fenvira.CAPE.RSI.DataShareManagement.Databridge;
 using System.Linq;
 
 namespace pfslib

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Xml.Serialization;
-using AspenTech.Adb.AcsControl;
 using System.IO;
 using System.Timers;
 using Timer = System.Timers.Timer;

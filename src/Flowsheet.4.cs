@@ -4,14 +4,10 @@ using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Globalization;
-using PfsCtrl;
 using pfsicon;
 using System.Drawing;
 using AspenTech.Adb.Acs;
 using AspenTech.Adb.Interfaces;
-using AspenTech.Framework;
-using AspenTech.Support;
-using AspenTech.Xb.Interfaces;
 
 namespace pfslib
 {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Globalization;
 using System.IO;
 using System.Xml;
-using PFS;
 
 namespace pfslib
 {

@@ -7,11 +7,6 @@ using System.Windows;
 
 namespace pfslib
 {
-    struct compoindex
-    {
-        public int ith;
-        public double percent;
-    }
     /// <summary>
     /// Sorts in descending percent order, so the largest components are listed first.
     /// </summary>

@@ -3,8 +3,6 @@ namespace pfslib
     using System.Collections.Generic;
     using System.Globalization;
     using System.Windows;
-    using HistoryCode = Flowsheet.HistoryCode;
-    using HistorySubcode = Flowsheet.HistorySubcode;
 
     public class PipingSegment : PIDStream
     {
@@ -355,7 +353,7 @@ namespace pfslib
 
         //---------------------------------------------------------------
 
-        public void ConvertFromPFD(pfs.Stream stream, PID pid)
+        public void ConvertFromPFD(pfslib.Stream stream, PID pid)
         {
             _common.ID = stream.GetID();
             _common.Tag = stream.GetID();

@@ -2,13 +2,11 @@ using System;
 
 
 using System.Xml;
-using AspenTech.Aspen.AspenSDK;
 
 using System.Drawing;
 using System.Globalization;
 
 using pfsicon;
-using AspenTech.Adb;
 using AspenTech.Adb.Acs;
 
 namespace pfslib

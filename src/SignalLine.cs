@@ -6,8 +6,6 @@ using System.Drawing;
 using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
-using AspenTech.Aspen.AspenSDK;
-using AspenTech.Adb;
 using AspenTech.Adb.Acs;
 
 

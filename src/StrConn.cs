@@ -1,5 +1,4 @@
 using System;
-using AspenTech;
 using System.Drawing;
 
 namespace pfslib

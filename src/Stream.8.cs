@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
 using System.Drawing;
-using Interop.FlwSht;
 using System;
-using Interop.HistDat;
 
 namespace pfslib
 {

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Xml;
 using System.Globalization;
 using System.IO;
-using AdbComInterfaces;
 
 namespace pfslib
 {

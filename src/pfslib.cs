@@ -760,7 +760,7 @@ namespace pfslib
         private string[] m_line;
         private int m_nSaved;
 
-        public PfsStreamReader(Stream fs)
+        public PfsStreamReader(System.IO.Stream fs)
             : base(fs)
         {
             m_line = new string[3];

@@ -1,0 +1,4 @@
+namespace ISOParser
+{
+    public class Parser { }
+}
