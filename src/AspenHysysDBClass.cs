@@ -33,6 +33,7 @@ namespace pfslib
 
 	class Element : Display
 	{
+		const int DISP_POLYGON = 12, DISP_TEXT = 13, DISP_PIPE = 15;
 		int m_type;
 		int m_mode;		// # of polygon vertices
 		int m_fillmode;
@@ -369,7 +370,7 @@ namespace pfslib
 
 			// Only equipment gets nozzles. Other block kinds turn each connected port into a plain
 			// connection point.
-			if (l == "Equipment")
+			if (_type == "Equipment")
 			{
 				foreach (Port port in block.Ports)
 				{
@@ -453,7 +454,7 @@ namespace pfslib
 
 		public override void GenXml(XmlDocument doc, XmlNode rootNode)
 		{
-			XmlElement node = doc.CreateElement(l);
+			XmlElement node = doc.CreateElement(_type);
 			base.GenXml(doc, node);
 			foreach (Nozzle nozzle in _nozzles)
 			{
@@ -514,11 +515,11 @@ namespace pfslib
 
 		public void SaveISO(XmlDocument doc, XmlNode root)
 		{
-			XmlElement e = AddElement(doc, l, root, false);
+			XmlElement e = AddElement(doc, _type, root, false);
 
 			SaveISOCommon(doc, e);
 
-			if(l == "Equipment")
+			if(_type == "Equipment")
 			{
 				foreach(Nozzle nozzle in _nozzles)
 				{

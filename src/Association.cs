@@ -23,6 +23,10 @@ namespace pfslib
         }
     }
     public abstract class BaseObj {
+        // Object class codes kept in Pfsobj.m_class.
+        public const int OBJCLASS_BLOCK = 1;
+        public const int OBJCLASS_PIPELINE = 8;
+        public const int OBJCLASS_LOOP = 9;
         /// <summary>
         /// When no reference is given, the reference direction follows the angle: 0 gives (1,0),
         /// 180 gives (-1,0), 90 gives (0,-1) and -90 gives (0,1). Any other angle falls back to

@@ -216,7 +216,7 @@ namespace pfslib
 			get { return m_loop; }
 		}
 
-		public void SetLoop(Loop loop, bool triggered)
+		public void SetLoop(Loop loop, bool triggered = false)
 		{
 			if (loop == null)
 				return;
@@ -1096,7 +1096,7 @@ namespace pfslib
 			flowsheet.AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd);
 		}
 
-		internal virtual void LoadHysys2(XmlNode root, Flowsheet sheet, AcsPfsBlock acsblock)
+		internal virtual void LoadHysys2(XmlNode root, Flowsheet sheet, AcsPfsBlock acsblock = null)
 		{
 			bool bADWithType = false;
 			Stream str = null;
@@ -1743,7 +1743,7 @@ namespace pfslib
 			root.AppendChild(node);
 		}
 
-		public virtual void UpdateKBaseXml(string section)
+		public virtual void UpdateKBaseXml(string section = null)
 		{
 			if (this.m_kbaseroot == null)
 				return;
@@ -1806,11 +1806,11 @@ namespace pfslib
 			{
 				// SearchObject may return null. SetPipeline and SetLoop ignore null, so an unknown
 				// id leaves the group unset but keeps the stored id.
-				this.SetPipeline((Pipeline)flowsheet.SearchObject(this.m_pipeline_id, ObjectType.Pipeline), triggered);
+				this.SetPipeline((Pipeline)flowsheet.SearchObject(this.m_pipeline_id, OBJCLASS_PIPELINE), triggered);
 			}
 			if (!String.IsNullOrEmpty(m_loop_id))
 			{
-				this.SetLoop((Loop)flowsheet.SearchObject(m_loop_id, ObjectType.Loop), triggered);
+				this.SetLoop((Loop)flowsheet.SearchObject(m_loop_id, OBJCLASS_LOOP), triggered);
 			}
 		}
 
@@ -2316,7 +2316,7 @@ namespace pfslib
 			}
 		}
 
-		protected string GenXamlConnector(string name, string porttype, int IOtype, int modifier, double x, double y, string tooltip, bool occupied = false)
+		protected string GenXamlConnector(string name, string porttype, int IOtype, int modifier, double x, double y, string tooltip = null, bool occupied = false)
 		{
 			double ang = 0;
 

@@ -520,7 +520,7 @@ namespace pfslib
          }
          if (num == 0 || num == 1) {
            item.ConnectedStream.GetEndVector(num).m_Y = v.m_Y;
-           item.ConnectedStream.UpdateRoute(simple: true);
+           item.ConnectedStream.UpdateRoute(true);
          }
        }
        else if ((v.m_Y - by)*(v2.m_Y - by) < 0.0 && Math.Abs(bx - oldvalue) < 1E-05) {
@@ -534,7 +534,7 @@ namespace pfslib
          }
          if (num2 == 0 || num2 == 1) {
            item.ConnectedStream.GetEndVector(num2).m_X = v.m_X;
-           item.ConnectedStream.UpdateRoute(simple: true);
+           item.ConnectedStream.UpdateRoute(true);
          }
        }
      }
@@ -621,7 +621,7 @@ namespace pfslib
         ConnectToTee(flowsheet, port2, block, inattr, outattr);
         if (j == sortlist.Count - 1) {
           if (RerouteRequired()) {
-            Reroute(flowsheet, -1, simple: true, baseonly: false);
+            Reroute(flowsheet, -1, true, false);
           }
           else {
             RouteToDvc(flowsheet);
@@ -651,7 +651,7 @@ namespace pfslib
           splitStream.Marked = xmlNode2.InnerText;
         }
         if (splitStream.RerouteRequired()) {
-          splitStream.Reroute(flowsheet, -1, simple: true, baseonly: false);
+          splitStream.Reroute(flowsheet, -1, true, false);
         }
         else {
           splitStream.RouteToDvc(flowsheet);
@@ -675,10 +675,10 @@ namespace pfslib
     tee.Connect(strport.ConnectedStream, strport.IconPortName);
     tee.Scale = 1f;
     if (m_pipeline != null) {
-      tee.SetPipeline(m_pipeline, execute: false);
+      tee.SetPipeline(m_pipeline, false);
     }
     else if (m_loop != null) {
-      tee.SetLoop(m_loop, execute: false);
+      tee.SetLoop(m_loop, false);
     }
     Port port = null;
     Port port2 = null;
@@ -720,7 +720,7 @@ namespace pfslib
     // The label offset is reset since the edge is shorter now.
     m_labx[0] = (m_laby[0] = 0f);
     if (last && RerouteRequired()) {
-      Reroute(flowsheet, -1, simple: true, baseonly: false);
+      Reroute(flowsheet, -1, true, false);
     }
     else {
       RouteToDvc(flowsheet);
@@ -944,7 +944,7 @@ namespace pfslib
       stream.Reconnect(num, block, endport);
     }
     if (stream.RerouteRequired()) {
-      stream.Reroute(flowsheet, -1, simple: true, baseonly: false);
+      stream.Reroute(flowsheet, -1, true, false);
     }
     else {
       stream.RouteToDvc(flowsheet);
@@ -976,7 +976,7 @@ namespace pfslib
     }
     flowsheet.OnAdsAdd = true;
     if (stream.RerouteRequired()) {
-      stream.Reroute(flowsheet, -1, simple: true, baseonly: false);
+      stream.Reroute(flowsheet, -1, true, false);
     }
     else {
       stream.RouteToDvc(flowsheet);

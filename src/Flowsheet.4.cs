@@ -18,7 +18,7 @@ namespace pfslib
         /// object also takes its saved layout from the XML; when root is null, each object falls
         /// back to LoadAds. The method then recurses into every block that owns a subflowsheet.
         /// </summary>
-        public void LoadAPlusPfdFromAdb(XmlNode root)
+        public void LoadAPlusPfdFromAdb(XmlNode root = null)
         {
             // From root
             XmlNamespaceManager nsmgr=null;

@@ -492,7 +492,7 @@ namespace pfslib
       return seqkey;
     }
 
-    internal void AddTerminal(Stream stream, XmlNode root, bool bHysys)
+    internal void AddTerminal(Stream stream, XmlNode root = null, bool bHysys = false)
     {
       // m_nTerminal is a bit mask: 1 adds a feed, 2 a product, 3 both.
       for (int i = 1; i <= 2; i++)

@@ -798,7 +798,7 @@ namespace pfslib
 			ZoomView(3);
 		}
 
-		public void AddToHistory(HistoryCode type, HistorySubcode subcode, BaseObj obj, string description = null, bool append = false)
+		public void AddToHistory(HistoryCode type, HistorySubcode subcode, BaseObj obj = null, string description = null, bool append = false)
 		{
 			if (type == HistoryCode.Group && subcode == HistorySubcode.GroupEnd)
 			{

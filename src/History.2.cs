@@ -732,7 +732,7 @@ namespace pfslib
                 String innerxml = node.InnerXml;
                 node.InnerXml = m_innerxml;
                 flowsheet.IconLib.UpdateLibrary(node, null, false);
-                Icon icon = flowsheet.IconLib.SearchIcon(node);
+                pfsicon.Icon icon = flowsheet.IconLib.SearchIcon(node);
                 if (icon != null)
                     icon.LoadXml(node);
                 m_innerxml = innerxml;

@@ -25,7 +25,7 @@ namespace pfslib
         {
             get
             {
-                String sctext = "Add", text = k;
+                String sctext = "Add", text = base.m_description;
                 switch (m_subcode)
                 {
                     case HistorySubcode.Add: sctext = "Add"; break;
@@ -606,7 +606,7 @@ namespace pfslib
             {
                 AddToModified(ref modified, "DB " + supplement.m_terminal.GetID());
             }
-            if (stream.m_nTerminal == (int)Terminal.BIDIRECTION)
+            if (stream.m_nTerminal == (int)StreamTerminal.BOTH)
             {
                 AddToModified(ref modified, "DB " + supplement.m_terminal2.GetID());
             }
@@ -632,7 +632,7 @@ namespace pfslib
             {
                 RestoreObject(flowsheet, ref modified, supplement.m_terminal);
             }
-            if (stream.m_nTerminal == (int)Terminal.BIDIRECTION)
+            if (stream.m_nTerminal == (int)StreamTerminal.BOTH)
             {
                 RestoreObject(flowsheet, ref modified, supplement.m_terminal2);
             }

@@ -52,7 +52,7 @@ namespace pfslib {
                         s = "Branch";
                         break;
                 }
-                return s + " " + m_name;
+                return s + " " + m_description;
             }
         }
 

@@ -3,13 +3,20 @@ using System.Collections.Generic;
 
 namespace pfslib {
     /// <summary>
+    /// The m_class codes of HistoryItem.
+    /// </summary>
+    internal static class HistoryClass {
+        public const int Block = 1, Stream = 2, Connection = 3, DrawingElement = 4, Text = 5, DrawingGroup = 7;
+    }
+
+    /// <summary>
     /// Base undo record. m_class encodes the object kind: 1 block, 2 stream, 3 connection, 4
     /// drawing element, 5 text, 6 group object, 7 drawing group, 0 other.
     /// </summary>
     public class HistoryItem : HistoryObj {
         protected HistorySubcode m_subcode;
         protected int m_class;
-        protected string m_name;
+        protected string m_description;
         protected BaseObj m_obj;
 
         public HistoryItem() {
@@ -52,29 +59,29 @@ namespace pfslib {
                 m_obj = obj;
                 Block blk = (Block)obj;
                 if (!string.IsNullOrEmpty(blk.m_DisplayName)) {
-                    m_name = blk.m_DisplayName;
+                    m_description = blk.m_DisplayName;
                 } else {
-                    m_name = blk.GetID();
+                    m_description = blk.GetID();
                 }
             } else if (m_class == 3) { // if this is a Connection 
                 m_obj = obj;
                 StrConn conn = (StrConn)obj;
-                m_name = conn.Stream.GetID();
+                m_description = conn.Stream.GetID();
                 if (conn.m_side == 0) {
-                    m_name += " (In)";
+                    m_description += " (In)";
                 } else {
-                    m_name += " (Out)";
+                    m_description += " (Out)";
                 }
             } else if (m_class == 4 || m_class == 5 || m_class == 7) { // if this is Symbol, Text or GroupObj
                 m_obj = obj;
                 if (m_class == 4 || m_class == 7) {
-                    m_name = ((DrawingElement)obj).Type;
+                    m_description = ((DrawingElement)obj).Type;
                 } else {
-                    m_name = "Text";
+                    m_description = "Text";
                 }
             } else if (m_class == 6) { // if this is a GroupObj
                 m_obj = obj;
-                m_name = ((GroupObj)obj).GetID();
+                m_description = ((GroupObj)obj).GetID();
             }
         }
 

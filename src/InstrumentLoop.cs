@@ -24,7 +24,7 @@ namespace pfslib
         /// </summary>
         public override void LoadXml(XmlNode root, ShapeCatalog catalog)
         {
-            _nodename = root.Name;
+            _type = root.Name;
 
             // Common
             _common.LoadXml(root);

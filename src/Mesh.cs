@@ -299,7 +299,7 @@ namespace pfslib
 		// if bInclusive, map [x1,x2+delta], [y,y+delta]
 		// else           map [x1,x2], [y,y]
 		public void MapHLine(double y, double x1, double x2,
-							bool bInclusive)
+							bool bInclusive = true)
 		{
 			// exchange x1 <-> x
 			if(x2<x1)
@@ -348,7 +348,7 @@ namespace pfslib
 		// if bInclusive, map [x,x+delta], [y1,y2+delta]
 		// else           map [x,x], [y1,y2]
 		public void MapVLine(double x, double y1, double y2,
-							bool bInclusive)
+							bool bInclusive = true)
 		{
 			// exchange y1 <-> y2
 			if(y2<y1)

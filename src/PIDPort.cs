@@ -3,6 +3,7 @@ using System;
 using System.Xml;
 using System.Windows;
 using System.Windows.Shapes;
+using pfsicon;
 
 namespace pfslib
 {

@@ -251,7 +251,7 @@ namespace pfslib
             m_block = block;
         }
 
-        public void SetOffset(float x, float y, char direction) {
+        public void SetOffset(float x, float y, char direction = ' ') {
             m_bOffset = true;
             m_xoff = x;
             m_yoff = y;

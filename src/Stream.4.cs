@@ -8,7 +8,7 @@ namespace pfslib
 
 	public partial class Stream : Block
 	{
-		public override void UpdateKBaseXml(string section)
+		public override void UpdateKBaseXml(string section = null)
 		{
 			// A stream that has a base stream delegates all knowledge-base updates to it, so only
 			// the base keeps the XML.

@@ -89,7 +89,7 @@ namespace pfslib
 
 		}
 
-		protected virtual bool IsSameGroup(int side, bool forArrow)
+		protected virtual bool IsSameGroup(int side, bool forArrow = false)
 		{
 			// Any missing link in the port, port or block chain means there is no group to
 			// compare, so the result is false.

@@ -399,7 +399,7 @@ Outside:
             {
                 // Fallback with one bend: a horizontal start goes along x to the sink's x, then
                 // along y.
-                vc = new Vector((double)origX2, (double)origY1, 'x');
+                vc = new Vector((float)origX2, (float)origY1, 'x');
                 vc.ToDvc(env);
                 vlist.Insert(nPinPoint, vc);
                 // Adjust beginning point is possible
@@ -415,7 +415,7 @@ Outside:
             }
             else
             {
-                vc = new Vector((double)origX1, (double)origY2, 'y');
+                vc = new Vector((float)origX1, (float)origY2, 'y');
                 vc.ToDvc(env);
                 vlist.Insert(nPinPoint, vc);
                 if ((direction == 'u' && origY2 < origY1) || (direction == 'd' && origY2 > origY1))
@@ -429,11 +429,11 @@ Outside:
         // Two bends: vertical from x1 to pinY, horizontal to x2, then vertical to the end. Both
         // new vertices go right after the start vertex, in order.
         Position:
-            vc = new Vector((double)x1, (double)pinY, 'y');
+            vc = new Vector((float)x1, (float)pinY, 'y');
             vc.ToDvc(env);
             vlist.Insert(nPinPoint, vc);
             
-            vc = new Vector((double)x2, (double)pinY, 'x');
+            vc = new Vector((float)x2, (float)pinY, 'x');
             vc.ToDvc(env);
             nPinPoint++;
             vlist.Insert(nPinPoint, vc);
@@ -443,11 +443,11 @@ Outside:
 
         // Mirror of Position: horizontal to pinX, vertical to y2, then horizontal to the end.
         position1:
-            vc = new Vector((double)pinX, (double)y1, 'x');
+            vc = new Vector((float)pinX, (float)y1, 'x');
             vc.ToDvc(env);
             vlist.Insert(nPinPoint, vc);
             
-            vc = new Vector((double)pinX, (double)y2, 'y');
+            vc = new Vector((float)pinX, (float)y2, 'y');
 
             vc.ToDvc(env);
             nPinPoint++;

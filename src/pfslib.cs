@@ -534,6 +534,11 @@ namespace pfslib
     }
     public abstract class Pfsobj : BaseObj
     {
+        // Object class codes: 0 to 7 are drawn before the annotations (8 and up).
+        public enum CLASS { BLOCK = 1, EDGE = 2, UNIT = 3, ANNOTATION = 8, LOOP = 9, LEGENDBOX = 11 }
+        public const int BLOCK = (int)CLASS.BLOCK;
+        public const int STREAM = (int)CLASS.EDGE;
+
         // Fields
         protected const float TERMINAL_DELTA = 0.05f;
         private PointF m_center;
