@@ -1,7 +1,0 @@
-namespace pfsicon
-{
-    public class PfsIcon { }
-    public class Icon { }
-    public class IOPort { }
-    public class SVGConverter { }
-}
