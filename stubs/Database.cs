@@ -321,7 +321,10 @@ namespace AspenTech.Adb.Interfaces
 								key = item.GetAttribute("key");
 							object value = null;
 							if (item.HasAttribute("ref"))
+							{
 								value = byId[item.GetAttribute("ref")];
+								((AdbRecord)value).m_array = array;
+							}
 							else if (item.HasAttribute("value"))
 								value = double.Parse(item.GetAttribute("value"), CultureInfo.InvariantCulture);
 							array.m_keys.Add(key);

@@ -82,6 +82,8 @@ namespace AspenTech.Adb.Dictionary
 		{
 			m_keys.Add(key);
 			m_values.Add(value);
+			if (value is AdbRecord)
+				((AdbRecord)value).m_array = this;
 			m_owner.m_top.Changed(m_owner, AcsChangeType.ADDED, m_name, m_values.Count - 1, value);
 		}
 
@@ -93,6 +95,8 @@ namespace AspenTech.Adb.Dictionary
 
 		internal void RemoveAt(int i)
 		{
+			if (m_values[i] is AdbRecord && ((AdbRecord)m_values[i]).m_array == this)
+				((AdbRecord)m_values[i]).m_array = null;
 			m_keys.RemoveAt(i);
 			m_values.RemoveAt(i);
 			m_owner.m_top.Changed(m_owner, AcsChangeType.ACS_CT_MODIFY, m_name, i, null);
@@ -105,6 +109,8 @@ namespace AspenTech.Adb.Dictionary
 	{
 		internal AdbDatabase m_top;
 		internal int m_id;
+		// The array holding this record, whose text key follows the record's ID.
+		internal AdbArray m_array;
 		internal readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
 		internal readonly Dictionary<string, AdbArray> m_arrays = new Dictionary<string, AdbArray>();
 
@@ -142,6 +148,12 @@ namespace AspenTech.Adb.Dictionary
 				}
 			}
 			m_values[id] = value;
+			if (id == "ID" && m_array != null)
+			{
+				int location = m_array.IndexOfValue(this);
+				if (m_array.m_keys[location] is string)
+					m_array.m_keys[location] = value;
+			}
 			m_top.Changed(this, AcsChangeType.ACS_CT_MODIFY, id, -1, value);
 		}
 
@@ -325,65 +337,67 @@ namespace AspenTech.Adb.Dictionary
 		static readonly string[] Declared = { "ID c" };
 	}
 
-	// Unit operations of the first simulator kind.
+	// Unit operations of the first simulator kind. Block variables go by short names (a smart
+	// icon's field with adsmap="BLOCK.TEMP" shows TEMP); stream variables by the names
+	// pfslib reads (Temperature, Pressure, MassFlow...).
 	[Guid("2141A029-7D41-4596-BE19-BCEC80E6BEBF")]
 	public class AdbApMixer : AdbBlock
 	{
-		static readonly string[] Declared = { "Pressure r", "Temperature r", "NumberOfPhases i" };
+		static readonly string[] Declared = { "PRES r", "TEMP r", "NPHASE i" };
 	}
 
 	[Guid("27A8EF8A-5053-4987-84EA-333A1CA22675")]
 	public class AdbApFSplit : AdbBlock
 	{
-		static readonly string[] Declared = { "Pressure r", "SplitFraction r", "NumberOfOutlets i" };
+		static readonly string[] Declared = { "PRES r", "FRAC r", "NOUT i" };
 	}
 
 	[Guid("FB82A446-4AC7-4E7F-9CB1-6709C9C46DEF")]
 	public class AdbApFlash2 : AdbBlock
 	{
-		static readonly string[] Declared = { "Temperature r", "Pressure r", "Duty r", "VaporFraction r", "NumberOfPhases i" };
+		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "NPHASE i" };
 	}
 
 	[Guid("C5484C30-896A-4E50-A0B8-571B3EB86FE3")]
 	public class AdbApFlash3 : AdbBlock
 	{
-		static readonly string[] Declared = { "Temperature r", "Pressure r", "Duty r", "VaporFraction r", "KeyComponent c" };
+		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "KEYCOMP c" };
 	}
 
 	[Guid("48F0F206-A98D-476B-982E-14CF0C214EAA")]
 	public class AdbApHeater : AdbBlock
 	{
-		static readonly string[] Declared = { "Temperature r", "Pressure r", "Duty r", "VaporFraction r" };
+		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r" };
 	}
 
 	[Guid("3BD30C1F-3A70-4CCE-B789-2D94BF5A3657")]
 	public class AdbApHeatExchanger : AdbBlock
 	{
-		static readonly string[] Declared = { "Duty r", "Area r", "HotOutletTemperature r", "ColdOutletTemperature r", "FlowDirection c" };
+		static readonly string[] Declared = { "DUTY r", "AREA r", "HOTTEMP r", "COLDTEMP r", "FLOWDIR c" };
 	}
 
 	[Guid("3ED0130E-A022-4729-99BB-09DB9B94709E")]
 	public class AdbApPump : AdbBlock
 	{
-		static readonly string[] Declared = { "Pressure r", "Power r", "Efficiency r" };
+		static readonly string[] Declared = { "PRES r", "POWER r", "EFF r" };
 	}
 
 	[Guid("28E937B3-1499-4A34-8467-B285A92DDCCF")]
 	public class AdbApValve : AdbBlock
 	{
-		static readonly string[] Declared = { "Pressure r", "PressureDrop r", "ValvePosition r" };
+		static readonly string[] Declared = { "PRES r", "PDROP r", "OPENING r" };
 	}
 
 	[Guid("9E99B1CF-612B-4B2B-9918-C0BDA418AD7F")]
 	public class AdbApCompr : AdbBlock
 	{
-		static readonly string[] Declared = { "Pressure r", "Power r", "Efficiency r", "CompressorType c" };
+		static readonly string[] Declared = { "PRES r", "POWER r", "EFF r", "TYPE c" };
 	}
 
 	[Guid("F78D9F78-3F0D-4BF9-84EC-8BA1E99183EE")]
 	public class AdbApRadFrac : AdbBlock
 	{
-		static readonly string[] Declared = { "NumberOfStages i", "RefluxRatio r", "CondenserDuty r", "ReboilerDuty r" };
+		static readonly string[] Declared = { "NSTAGE i", "RR r", "QCOND r", "QREB r" };
 	}
 
 	// A block that holds a subflowsheet.
@@ -396,13 +410,13 @@ namespace AspenTech.Adb.Dictionary
 	[Guid("CCCEB614-402A-4266-89C2-7A2333EF3C33")]
 	public class AdbFlash : AdbBlock
 	{
-		static readonly string[] Declared = { "Temperature r", "Pressure r", "Duty r", "VaporFraction r", "Volume r" };
+		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "VOLUME r" };
 	}
 
 	[Guid("CB7C7472-43E0-453C-B0E1-F6B9AA9E9AC1")]
 	public class AdbTank : AdbBlock
 	{
-		static readonly string[] Declared = { "Volume r", "LiquidLevel r", "Temperature r", "Pressure r" };
+		static readonly string[] Declared = { "VOLUME r", "LEVEL r", "TEMP r", "PRES r" };
 	}
 
 	// Streams of the first simulator kind.
