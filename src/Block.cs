@@ -2028,7 +2028,7 @@ namespace pfslib
 			int cy;
 			env.WcToDvc(m_bx[0], m_by[0], out cx, out cy);
 
-			if (nIndependent != 2)
+			if (nIndependent != 2 && !bSvg)
 			{
 				if (m_bHysysSubflowsheet || m_ModelName == "HIERARCHY")
 				{
