@@ -117,7 +117,7 @@ namespace pfslib
             // only flowsheet and pin g elements have a transform attribute (so they can be dynamically transformed with pan/zoom)
             // Item.svg coordinates are 3 X bigger than drawing area so they can pan/zoom fluidly. Pfsenv.CalcSvgPos accounts for this.
 
-            sw.WriteLine("<g id=\"flowsheet\" transform=\"translate(0 0) scale(1 1)\" onmousewheel=\"zoom()\">");
+            sw.WriteLine("<g id=\"flowsheet\" transform=\"translate(0 0) scale(1 1)\"" + (bStandAlone ? "" : " onmousewheel=\"zoom()\"") + ">");
             sw.WriteLine("<metadata>");
             // InvariantInfo keeps '.' as the decimal separator whatever the current culture is.
             // The script that reads this metadata can then parse the numbers.
@@ -141,10 +141,11 @@ namespace pfslib
             sw.WriteLine("<maxpres>" + m_maxPressure.ToString(NumberFormatInfo.InvariantInfo) + "</maxpres>");
             sw.WriteLine("</metadata>");
 
-            // This transparent rect covers the whole drawing, so a click on empty space reaches
-            // unselected rather than falling through.
+            // This transparent rect covers the whole drawing, so in the interactive output a click
+            // on empty space reaches unselected rather than falling through. The static output
+            // carries no script, so it names no handler.
             sw.Write("<rect x=\"0\" y=\"0\" width=\"" + width.ToString() + "\" height=\"" + height.ToString() + "\" ");
-            sw.WriteLine("fill=\"transparent\" onmousedown=\"unselected(evt)\"/>");    // fewer points hit==easier :-)
+            sw.WriteLine("fill=\"transparent\"" + (bStandAlone ? "" : " onmousedown=\"unselected(evt)\"") + "/>");    // fewer points hit==easier :-)
 
             foreach (Pfsobj item in m_objects)
             {
