@@ -88,9 +88,9 @@ namespace pfslib
 				Block blk = flowsheet.SearchBlock(s, 1);
 				if (blk != null)
 				{
-					strconn.SetPort(blk.SearchPort(p));
-					// The block name is kept even when the port cannot be found yet. This lets the
-					// connection be made again once the port exists.
+					// Only the block name is kept: ConnectPorts joins this end to the block's port
+					// afterwards and registers it with the port (an end given its port here would be
+					// skipped there, and the block would not move the stream).
 					strconn.m_BlockName = s;	// remember the name so that if the port is not defined
 					// at this stage we will reconnect later.
 				}
