@@ -250,8 +250,12 @@ namespace pfslib
             }
             else
             {
-                block.ScaleX = (float)m_scalex;
-                block.ScaleY = (float)m_scaley;
+                // The getters fall back to the uniform scale, so an axis scale is written back
+                // only when it differs; writing the fallback would give the block an axis scale.
+                if (block.ScaleX != (float)m_scalex)
+                    block.ScaleX = (float)m_scalex;
+                if (block.ScaleY != (float)m_scaley)
+                    block.ScaleY = (float)m_scaley;
                 if (m_mode == 4)
                 {
                     block.Cloned = m_cloned;
