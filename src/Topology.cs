@@ -672,6 +672,7 @@ namespace pfslib
 			{
 				byte bits = _mesh[part][index];
 				byte bit = mask[x % 8];
+				_mesh[part][index] = (byte)(bits | bit);
 			}
 		}
 
