@@ -770,6 +770,8 @@ namespace pfslib
 			topology.ReadTopology(this);
 			// regenerate unplaced mstreams and mblocks
 			topology.Translate(this);
+			// The streams are rerouted on a mesh over the extents, so they take the new layout's.
+			CalcSize();
 
 			foreach (Pfsobj obj in m_objects)
 			{
