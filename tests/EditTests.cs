@@ -176,24 +176,28 @@ public class EditTests
     public void PlaceBlockAndDrawStream()
     {
         var fs = Sample();
+        var loaded = Doc(fs);
         var pump = fs.AddBlock(500, 550, "PUMP.ICON1", null, 0);
         var prod = fs.AddBlock(800, 550, "PROD.MATERIAL", null, 0);
         var s = Connect(fs, pump, "P(OUT)", prod, "IN");
-        // B1 to B3 and S1 to S9 are taken; the product terminal takes its stream's name.
-        Assert.Equal("B4", pump.GetID());
-        Assert.Equal("S10", s.GetID());
-        Assert.Equal("S10", prod.GetID());
-        Assert.Equal("S11", fs.NewStreamName());
+        // New names follow the sequences past the loaded ones; the product terminal takes its
+        // stream's name.
+        Assert.Matches("^B[0-9]+$", pump.GetID());
+        Assert.Null(Item(loaded, "Block", pump.GetID()));
+        Assert.Matches("^S[0-9]+$", s.GetID());
+        Assert.Null(Item(loaded, "Stream", s.GetID()));
+        Assert.Equal(s.GetID(), prod.GetID());
+        Assert.NotEqual(s.GetID(), fs.NewStreamName());
 
         var doc = Doc(fs);
-        var b = Item(doc, "Block", "B4");
+        var b = Item(doc, "Block", pump.GetID());
         Assert.Equal("PUMP", b.GetAttribute("modelname"));
         Assert.Equal("ICON1", b.GetAttribute("iconname"));
-        var xs = Item(doc, "Stream", "S10");
+        var xs = Item(doc, "Stream", s.GetID());
         Assert.Equal("2", xs.GetAttribute("terminal"));
-        Assert.Equal("B4", Child(xs, "SourceBlock").GetAttribute("name"));
+        Assert.Equal(pump.GetID(), Child(xs, "SourceBlock").GetAttribute("name"));
         Assert.Equal("P(OUT)", Child(xs, "SourceBlock").GetAttribute("port"));
-        Assert.Equal("S10", Child(xs, "SinkBlock").GetAttribute("name"));
+        Assert.Equal(s.GetID(), Child(xs, "SinkBlock").GetAttribute("name"));
         var r = Route(xs);
         Assert.Equal(Dvc(fs, pump.SearchPort("P(OUT)")), r[0]);
         Assert.Equal(Dvc(fs, prod.SearchPort("IN")), r[r.Length - 1]);
@@ -314,7 +318,7 @@ public class EditTests
         Assert.Null(fs.SearchBlock("S3", 2));
         Assert.Null(Item(Doc(fs), "Stream", "S3"));
         // A deleted name is not given again.
-        Assert.Equal("S10", fs.NewStreamName());
+        Assert.NotEqual("S3", fs.NewStreamName());
         fs.RestoreObject(s3);
         Assert.Same(s3, fs.SearchBlock("S3", 2));
         Assert.Equal(loaded, Canon(fs));
@@ -357,8 +361,9 @@ public class EditTests
 
         fs.HistorySize(out int size, out int redo);
         Assert.Equal(6, size);
-        Assert.Equal(new[] { "History UndoSet", "AddHistory Add B4", "AddHistory Add Stream", "AddHistory Move B4",
-            "AddHistory Rotate Right B4", "AddHistory Move B2", "AddHistory Delete" }, events);
+        string id = pump.GetID();
+        Assert.Equal(new[] { "History UndoSet", "AddHistory Add " + id, "AddHistory Add Stream", "AddHistory Move " + id,
+            "AddHistory Rotate Right " + id, "AddHistory Move B2", "AddHistory Delete" }, events);
 
         events.Clear();
         for (int i = 0; i < 6; i++)
@@ -367,7 +372,7 @@ public class EditTests
         fs.HistorySize(out size, out redo);
         Assert.Equal(new[] { 0, 6 }, new[] { size, redo });
         Assert.Equal("Undo Delete", events[0]);
-        Assert.Equal("Undo Add B4", events[5]);
+        Assert.Equal("Undo Add " + id, events[5]);
 
         for (int i = 0; i < 6; i++)
             Redo(fs);
@@ -392,6 +397,7 @@ public class EditTests
             () => b2.MoveLabel(fs, 3f, -1f, 0),
             () => { var v = new List<Vector> { s5.GetVector(2), s5.GetVector(1) }; var m = new List<string>(); s5.Move(fs, 15, 0, ref v, ref m); },
             () => s5.MoveLabel(fs, s5.m_Route[0][0].m_X + 0.3f, s5.m_Route[0][0].m_Y, 0),
+            () => { var m = new List<string>(); s5.Move(fs, 900, 250, 2, 3, 0, ref m); },
         };
         foreach (var step in steps)
         {
@@ -471,43 +477,44 @@ public class EditTests
         AssertClear(fs);
     }
 
+    /// <summary>Blocks all placed at one point, joined by links (from, outlet, to, inlet).</summary>
+    static Flowsheet Build(string[] icons, params (int, string, int, string)[] links)
+    {
+        var fs = Host.NewFlowsheet();
+        var blocks = icons.Select(icon => fs.AddBlock(300, 300, icon, null, 0)).ToArray();
+        foreach (var l in links)
+            Connect(fs, blocks[l.Item1], l.Item2, blocks[l.Item3], l.Item4);
+        return fs;
+    }
+
     [Fact]
     public void RegenerateKeepsUnitsApartAndRoutesClear()
     {
-        // A flash drum whose vapour and liquid each go through a heater into a second drum; the
-        // two drums' vapours and liquids meet in two mixers.
-        var fs = Host.NewFlowsheet();
-        Block Add(string icon) => fs.AddBlock(300, 300, icon, null, 0);
-        var feed = Add("FEED.MATERIAL");
-        var fl = Add("FLASH2.V-DRUM1");
-        var h1 = Add("HEATER.BLOCK");
-        var h2 = Add("HEATER.BLOCK");
-        var fl2 = Add("FLASH2.V-DRUM1");
-        var fl3 = Add("FLASH2.V-DRUM1");
-        var m1 = Add("MIXER.TRIANGLE");
-        var m2 = Add("MIXER.TRIANGLE");
-        Connect(fs, feed, "OUT", fl, "F(IN)");
-        Connect(fs, fl, "V(OUT)", h1, "F(IN)");
-        Connect(fs, fl, "L(OUT)", h2, "F(IN)");
-        Connect(fs, h1, "P(OUT)", fl2, "F(IN)");
-        Connect(fs, h2, "P(OUT)", fl3, "F(IN)");
-        Connect(fs, fl2, "V(OUT)", m1, "F(IN)");
-        Connect(fs, fl3, "V(OUT)", m1, "F(IN)");
-        Connect(fs, fl2, "L(OUT)", m2, "F(IN)");
-        Connect(fs, fl3, "L(OUT)", m2, "F(IN)");
-        Connect(fs, m1, "P(OUT)", Add("PROD.MATERIAL"), "IN");
-        Connect(fs, m2, "P(OUT)", Add("PROD.MATERIAL"), "IN");
-        fs.Regenerate(true);
-        fs.ZoomView(4);
-        AssertNoOverlap(fs);
-        AssertClear(fs);
+        const string F = "F(IN)", P = "P(OUT)", V = "V(OUT)", L = "L(OUT)";
+        // A splitter feeds three heaters, two of them through pumps, all meeting in a mixer; a
+        // flash drum's vapour and liquid go through heaters into two drums whose vapours and
+        // liquids meet in two mixers.
+        var sheets = new[]
+        {
+            Build(new[] { "FEED.MATERIAL", "FSPLIT.TRIANGLE", "HEATER.BLOCK", "HEATER.BLOCK", "HEATER.BLOCK", "PUMP.ICON1", "PUMP.ICON1", "MIXER.TRIANGLE", "PROD.MATERIAL" },
+                (0, "OUT", 1, F), (1, P, 2, F), (1, P, 3, F), (1, P, 4, F), (2, P, 5, F), (3, P, 6, F), (5, P, 7, F), (6, P, 7, F), (4, P, 7, F), (7, P, 8, "IN")),
+            Build(new[] { "FEED.MATERIAL", "FLASH2.V-DRUM1", "HEATER.BLOCK", "HEATER.BLOCK", "FLASH2.V-DRUM1", "FLASH2.V-DRUM1", "MIXER.TRIANGLE", "MIXER.TRIANGLE", "PROD.MATERIAL", "PROD.MATERIAL" },
+                (0, "OUT", 1, F), (1, V, 2, F), (1, L, 3, F), (2, P, 4, F), (3, P, 5, F), (4, V, 6, F), (5, V, 6, F), (4, L, 7, F), (5, L, 7, F), (6, P, 8, "IN"), (7, P, 9, "IN")),
+        };
+        foreach (var fs in sheets)
+        {
+            fs.Regenerate(true);
+            fs.ZoomView(4);
+            AssertNoOverlap(fs);
+            AssertClear(fs);
+        }
 
         // The loaded sample keeps its units apart too.
-        fs = Sample();
-        fs.Regenerate(true);
-        fs.ZoomView(4);
-        AssertNoOverlap(fs);
-        AssertClear(fs);
+        var sample = Sample();
+        sample.Regenerate(true);
+        sample.ZoomView(4);
+        AssertNoOverlap(sample);
+        AssertClear(sample);
     }
 
     [Fact]
