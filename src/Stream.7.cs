@@ -88,7 +88,7 @@ namespace pfslib
 				Block blk = flowsheet.SearchBlock(s, 1);
 				if (blk != null)
 				{
-					strconn.SetPort(blk.SearchPort(p));
+					if (side == 0) m_sourceport = p; else m_sinkport = p;
 					// The block name is kept even when the port cannot be found yet. This lets the
 					// connection be made again once the port exists.
 					strconn.m_BlockName = s;	// remember the name so that if the port is not defined
