@@ -1021,10 +1021,10 @@ namespace pfslib
 		public void ExtractBlocks(XmlDocument xmldoc, string flowsheetname, bool bAppend = false)
 		{
 			string path;
-			// An empty name selects the first FLOWSHEET node; otherwise the name becomes an XPath
-			// step, so it must be a valid element name.
+			// An empty name selects the main sections (names without a dot) of the first FLOWSHEET
+			// node; otherwise the name becomes an XPath step, so it must be a valid element name.
 			if (flowsheetname == "") {
-				path = "/Root/FLOWSHEET[1]/*/BLOCK | /Root/FLOWSHEET[1]/*/CONNECT";
+				path = "/Root/FLOWSHEET[1]/*[not(contains(name(),'.'))]/BLOCK | /Root/FLOWSHEET[1]/*[not(contains(name(),'.'))]/CONNECT";
 			} else {
 				path = "/Root/FLOWSHEET/" + flowsheetname + "/BLOCK | /Root/FLOWSHEET/" + flowsheetname + "/CONNECT";
 			}
