@@ -18,6 +18,7 @@ class Program
         fs.Resize(1000, 700);
         var xml = new BkpParser().Open(args[0]);
         fs.LoadPFD(new PfsStreamReader(args[0]), xml, "bkp");
+        fs.Draw0();
 
         string output = args[1];
         switch (Path.GetExtension(output).ToLowerInvariant())

@@ -33,6 +33,7 @@ static class Host
         string path = Data(name);
         var xml = new BkpParser().Open(path);
         fs.LoadPFD(new PfsStreamReader(path), xml, "bkp");
+        fs.Draw0();
         return fs;
     }
 }
