@@ -473,7 +473,7 @@ namespace pfslib
                 // Objects that are not visible in this environment are left out.
                 foreach (Pfsobj item in m_objects)
                 {
-                    if ((item is Block) && item.IsVisible(m_Env)) { item.GenXaml(m_Env, sw, bIndependent, true, false, true); }
+                    if ((item is Block) && !(item is Stream) && item.IsVisible(m_Env)) { item.GenXaml(m_Env, sw, bIndependent, true, false, true); }
                 }
                 foreach (Pfsobj item in m_objects)
                 {
