@@ -263,6 +263,7 @@ namespace pfslib
             else
             {
                 header = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"\r\n"
+ + "xmlns:yy=\"clr-namespace:PfsCtrl;assembly=PfsCtrl\"\r\n"
  + "Width=\"" + m_fullwidth.ToString() + "\" Height=\"" + m_Env.m_height.ToString() + "\">";
             }
             sw.WriteLine(header);
