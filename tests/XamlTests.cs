@@ -34,12 +34,18 @@ public class XamlTests
     }
 
     /// <summary>
-    /// Every {StaticResource K} must be defined as x:Key K earlier in the output, in the resources
-    /// of the using element or of one of its ancestors (or in the dictionary it sits in).
+    /// Keys are unique in each resource dictionary, and every {StaticResource K} must be defined as
+    /// x:Key K earlier in the output, in the resources of the using element or of one of its
+    /// ancestors (or in the dictionary it sits in).
     /// </summary>
     static void KeysResolve(XElement root)
     {
         var all = root.DescendantsAndSelf().ToList();
+        foreach (var dict in all.Where(e => e.Name.LocalName.EndsWith(".Resources")))
+        {
+            var keys = dict.Elements().Select(d => (string)d.Attribute(X + "Key")).ToList();
+            Assert.Equal(keys.Count, keys.Distinct().Count());
+        }
         foreach (var e in all)
             foreach (var a in e.Attributes())
                 foreach (Match m in Regex.Matches(a.Value, @"StaticResource (\w+)"))
