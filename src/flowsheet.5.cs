@@ -263,6 +263,7 @@ namespace pfslib
             else
             {
                 header = "<Canvas xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"\r\n"
+ + "xmlns:yy=\"clr-namespace:PfsCtrl;assembly=PfsCtrl\"\r\n"
  + "Width=\"" + m_fullwidth.ToString() + "\" Height=\"" + m_Env.m_height.ToString() + "\">";
             }
             sw.WriteLine(header);
@@ -473,7 +474,7 @@ namespace pfslib
                 // Objects that are not visible in this environment are left out.
                 foreach (Pfsobj item in m_objects)
                 {
-                    if ((item is Block) && item.IsVisible(m_Env)) { item.GenXaml(m_Env, sw, bIndependent, true, false, true); }
+                    if ((item is Block) && !(item is Stream) && item.IsVisible(m_Env)) { item.GenXaml(m_Env, sw, bIndependent, true, false, true); }
                 }
                 foreach (Pfsobj item in m_objects)
                 {
