@@ -133,9 +133,10 @@ namespace pfslib {
                 }
             }
             if (port == null) port = new Port(this, name, 2 - side, null);
-            // The offset is stored relative to the block origin, so the port follows the block
-            // when it moves.
-            port.SetOffset(x - m_bx[0], y - m_by[0], attrib);
+            // The offset is stored relative to the block origin in icon units (the block's scale
+            // taken out, as GetLocation puts it back), so the port follows the block when it moves.
+            GetOffset(ref x, ref y);
+            port.SetOffset(x, y, attrib);
             // The port is appended even when an existing one was reused, so the same Port can
             // appear more than once in m_ports.
             m_ports.Add(port);
