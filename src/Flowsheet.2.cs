@@ -660,13 +660,17 @@ namespace pfslib
                     if (group == null)
                     {
                         // A null icon or KBase.PIP_L_PR creates a Pipeline, any other icon creates
-                        // a Loop. An in-group block is cast to Pipeline here, so a new Loop with
-                        // an in-group block fails the cast.
+                        // a Loop. The in-group block joins the new group.
                         string groudtype = (iconname == "KBase.PIP_L_PR" || iconname == null) ? "Pipeline" : "Loop";
                         group = CreateGroup(groudtype, "", null, false);
                         AddToHistory(HistoryCode.Add, HistorySubcode.Add, group);
                         if (ingroup != null)
-                            ingroup.SetPipeline((Pipeline)group, false);
+                        {
+                            if (group is Pipeline)
+                                ingroup.SetPipeline((Pipeline)group, false);
+                            else
+                                ingroup.SetLoop((Loop)group, false);
+                        }
                     }
                     if (group is Pipeline)
                         stream.SetPipeline((Pipeline)group, false);
