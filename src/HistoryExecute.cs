@@ -241,7 +241,7 @@ namespace pfslib {
                 }
             } else {
                 string[] array = str3.Split(new char[] { ':' });
-                XmlNode node = SearchNode(root, str1, null, nsmgr);
+                XmlNode node = (str1 == "Flowsheet") ? root : SearchNode(root, str1, null, nsmgr);
                 if (node != null) {
                     node = SearchNode(node, str2, null, nsmgr);
                 }
