@@ -234,6 +234,30 @@ public class KBaseTests
     }
 
     [Fact]
+    public void DocumentEditsMoveTheModel()
+    {
+        var fs = LoadSample(out XmlDocument doc);
+        var events = new List<string>();
+        fs.FlowsheetEvent += (o, e) => events.Add(e.Event + " " + e.Value);
+        XmlElement root = doc.DocumentElement;
+
+        // A group object written by another party makes the group; a member's groupID moves it.
+        XmlElement loop = doc.CreateElement("Object");
+        loop.SetAttribute("objID", "5");
+        loop.SetAttribute("type", Xsi, "GroupType");
+        loop.SetAttribute("groupType", "Loop");
+        root.AppendChild(loop);
+        Assert.IsType<Loop>(fs.SearchObject("5", 9));
+        ((XmlElement)Obj(root, "X1").SelectSingleNode("Group")).SetAttribute("groupID", "5");
+        Assert.Equal("5", fs.SearchBlock("X1", 1).GroupID);
+        Assert.Contains("GroupTransfer Loop;4;5:X1;", events);
+
+        // Outside an external command nothing is recorded for undo.
+        fs.HistorySize(out int undo, out _);
+        Assert.Equal(0, undo);
+    }
+
+    [Fact]
     public void InstrumentLineFromUngroupedValveMakesALoop()
     {
         var fs = NewDrawing();
