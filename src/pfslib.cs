@@ -534,8 +534,9 @@ namespace pfslib
     }
     public abstract class Pfsobj : BaseObj
     {
-        // Object class codes: 0 to 7 are drawn before the annotations (8 and up).
-        public enum CLASS { BLOCK = 1, EDGE = 2, UNIT = 3, ANNOTATION = 8, LOOP = 9, LEGENDBOX = 11 }
+        // Object class codes: 0 to 7 are drawn before the annotations (8 and up). UNIT is the
+        // edge code seen as a unit that a group can contain.
+        public enum CLASS { BLOCK = 1, EDGE = 2, UNIT = 2, ANNOTATION = 8, LOOP = 9, LEGENDBOX = 11 }
         public const int BLOCK = (int)CLASS.BLOCK;
         public const int STREAM = (int)CLASS.EDGE;
 

@@ -167,6 +167,8 @@ public class KBaseTests
         var loop = x.Elements(yy + "Group").Single(g => (string)g.Attribute("type") == "Loop");
         Assert.Equal("X1", (string)loop.Element(yy + "Block").Attribute("ID"));
         Assert.Equal(new[] { "P1", "V1" }, x.Elements(yy + "Block").Select(e => (string)e.Attribute("ID")).OrderBy(s => s));
+        // Group members are written only inside their group.
+        Assert.Empty(x.Elements(yy + "Stream"));
 
         var d = System.Xml.Linq.XElement.Parse(DrawingXaml(fs));
         System.Xml.Linq.XNamespace w = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
