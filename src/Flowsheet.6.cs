@@ -772,6 +772,9 @@ namespace pfslib
     {
       CurrentComponent = compo;
       double maxflow = 0;
+      double minflow = 1e+30;
+      Stream maxstream = null;
+      Stream minstream = null;
       double maxtemperature = -1e+30;
       double mintemperature = 1e+30;
       double maxpressure = 0;
@@ -787,7 +790,16 @@ namespace pfslib
             // compo 0 means total flow; component n is read from m_flowrate[n - 1].
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > maxflow)
+            {
               maxflow = flow;
+              maxstream = stream;
+            }
+            // The legend's min line is the smallest flowing stream.
+            if (flow > 0 && flow < minflow)
+            {
+              minflow = flow;
+              minstream = stream;
+            }
           }
 
           // A temperature or pressure of exactly 0 is treated as unset and left out of the ranges.
@@ -812,6 +824,9 @@ namespace pfslib
       if (compo == 0)
       {
         m_maxStreamFlow = maxflow;
+        m_maxStream = maxstream;
+        m_minStreamFlow = minflow;
+        m_minStream = minstream;
         m_maxTemperature = maxtemperature;
         m_minTemperature = mintemperature;
         m_maxPressure = maxpressure;
