@@ -845,8 +845,11 @@ namespace pfslib
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > 0)
               speed = (int)(flow * 20 / maxflow) + 1;
-            if (compo > 0 && stream.m_totalFlow > 0)
-              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / stream.m_totalFlow);
+            // The share is taken of the stream's own component flows: backup results hold mole
+            // flows there while m_totalFlow is the mass flow.
+            double total = System.Linq.Enumerable.Sum(stream.m_flowrate);
+            if (compo > 0 && total > 0)
+              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / total);
           }
           else if (compo == 0)
             speed = 5;
@@ -908,8 +911,11 @@ namespace pfslib
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > 0)
               speed = (int)(flow * 20 / maxflow) + 1;
-            if (compo > 0 && stream.m_totalFlow > 0)
-              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / stream.m_totalFlow);
+            // The share is taken of the stream's own component flows: backup results hold mole
+            // flows there while m_totalFlow is the mass flow.
+            double total = System.Linq.Enumerable.Sum(stream.m_flowrate);
+            if (compo > 0 && total > 0)
+              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / total);
           }
           else if (compo == 0)
             speed = 5;
