@@ -74,9 +74,9 @@ namespace pfslib
                 ExtractInputStreamData(xmldoc);
             if (nodelist.Count > 0)
             {
-                // Components are appended and never cleared, so calling this again on the same
-                // flowsheet duplicates them. IndexOf still finds the first copy, but m_Ncomp then
-                // grows.
+                // The list is refilled, so calling this again on the same flowsheet (the host
+                // does, with the parser XML) does not duplicate the components.
+                m_components.Clear();
                 foreach (XmlNode node0 in xmldoc.DocumentElement.SelectNodes("/Root/COMPONENTS/MAIN/COMPONENTS/Element/DBNAME1"))
                     m_components.Add(node0.InnerText);
                 m_Ncomp = m_components.Count;
