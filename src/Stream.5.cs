@@ -451,7 +451,9 @@ namespace pfslib
 						{
 							write += " (";
 						}
-						val = m_flowrate[compoindex - 1];
+						// The unit is the mass flow's; backup results keep mole flows in
+						// m_flowrate and the mass flows beside them.
+						val = (m_flowrate_mass ?? m_flowrate)[compoindex - 1];
 					}
 
 					string s = LegendFlowFormat(val);
