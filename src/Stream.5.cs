@@ -852,7 +852,12 @@ namespace pfslib
 
 				double w = size;
 				double h = size;
-				psdChart.Create(w, h, env.m_flowsheet.m_psdinterval, m_psd);
+				// ExtractResults reads the intervals into the top flowsheet only, so a
+				// subflowsheet's stream takes them from the sheets above it.
+				Flowsheet sheet = env.m_flowsheet;
+				while (sheet.m_psdinterval == null && sheet.ParentFlowsheet != null)
+					sheet = sheet.ParentFlowsheet;
+				psdChart.Create(w, h, sheet.m_psdinterval, m_psd);
 				if (bSvg)
 				{
 					psdChart.GenSvg(x, y, size, env, writer, bStandAlone);
