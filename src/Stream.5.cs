@@ -691,7 +691,7 @@ namespace pfslib
 				// Globaldata and propertypie charts are grouped by Stream ID.
 
 				// <!> this is to check that detail or composition is turned on
-				if (m_parent.m_Ncomp > 0) // to avoid null reference error (select jig for this case)
+				if (m_parent.Ncomp > 0) // to avoid null reference error (select jig for this case)
 				{
 					if (!bStandAlone || m_parent.ViewGlobalData) // Ver6.9.3.0 standalone
 					{
@@ -700,7 +700,7 @@ namespace pfslib
 				}
 
 				// <!> this is to check that detail or composition is turned on
-				if (m_parent.m_Ncomp > 0) // to avoid null reference error (select jig for this case)
+				if (m_parent.Ncomp > 0) // to avoid null reference error (select jig for this case)
 				{
 					if (!bStandAlone || m_parent.ViewComposition)
 					{
