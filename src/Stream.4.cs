@@ -529,17 +529,17 @@ namespace pfslib
 					case "masscomposition":
 						if (m_flowcomposition_mass == null)
 						{
-							m_flowcomposition_mass = new double[m_parent.m_Ncomp];
+							m_flowcomposition_mass = new double[m_parent.Ncomp];
 						}
 						if (m_flowrate_mass == null)
 						{
-							m_flowrate_mass = new double[m_parent.m_Ncomp];
+							m_flowrate_mass = new double[m_parent.Ncomp];
 						}
 
 						// Missing or empty entries count as fraction 0. Entries beyond m_Ncomp are
 						// ignored, and a double space yields an empty entry that reads as 0.
 						string[] fracs = node.InnerText.Split(' ');
-						for (nport = 0; nport < m_parent.m_Ncomp; nport++)
+						for (nport = 0; nport < m_parent.Ncomp; nport++)
 						{
 							string frac;
 							if (nport < fracs.Length && fracs[nport] != "")
@@ -558,15 +558,15 @@ namespace pfslib
 					case "molecomposition":
 						if (m_flowcomposition == null)
 						{
-							m_flowcomposition = new double[m_parent.m_Ncomp];
+							m_flowcomposition = new double[m_parent.Ncomp];
 						}
 						if (m_flowrate == null)
 						{
-							m_flowrate = new double[m_parent.m_Ncomp];
+							m_flowrate = new double[m_parent.Ncomp];
 						}
 
 						fracs = node.InnerText.Split(' ');
-						for (nport = 0; nport < m_parent.m_Ncomp; nport++)
+						for (nport = 0; nport < m_parent.Ncomp; nport++)
 						{
 							string frac;
 							if (nport < fracs.Length && fracs[nport] != "")
