@@ -305,21 +305,21 @@ namespace pfslib
             XmlAttribute a;
             a = doc.CreateAttribute("version");
             a.Value = "2";
-            doc.DocumentElement.Attributes.Append(a);
+            rootNode.Attributes.Append(a);
 
             // Hysys File?
             if (m_bHysysFlowsheet)
             {
                 a = doc.CreateAttribute("Hysys");
                 a.Value = "true";
-                doc.DocumentElement.Attributes.Append(a);
+                rootNode.Attributes.Append(a);
             }
             // KBase File?
             if (m_kbase)
             {
                 a = doc.CreateAttribute("KBase");
                 a.Value = "true";
-                doc.DocumentElement.Attributes.Append(a);
+                rootNode.Attributes.Append(a);
             }            
 
             // Only a subflowsheet has a parent. Its OwnerBlock records the block that contains it.
