@@ -815,6 +815,9 @@ namespace pfslib
                         if (node.InnerText == "Device")
                             bDeviceCoordinate = true;
                         break;
+                    case "OwnerBlock":
+                        m_ownerblockid = node.InnerText;
+                        break;
                     case "ScaleFactor":
                         Env.m_kbase_scalefactor = double.Parse(node.InnerText, CultureInfo.InvariantCulture.NumberFormat);
                         break;
