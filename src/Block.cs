@@ -1934,9 +1934,9 @@ namespace pfslib
 						break;
 				}
 			}
-			// Runs after all children, so an Icon child handled above has already set ports once
-			// before this call.
-			if (!this.NoModel)
+			// Runs after all children; an Icon child handled above has already set the icon and
+			// its ports.
+			if (!this.NoModel && m_icon == null)
 				SetIcon(sheet.IconLib);
 		}
 
