@@ -915,16 +915,18 @@ Outside:
         }
         private void MoveTerminal(int side, float x, float y)
         {
-            // Element 0 of m_bx and m_by is set for both this stream and the port's block,
-            // whatever side is given.
+            // Element 0 of m_bx and m_by is set for this stream whatever side is given; the port's
+            // block is moved so that its port lands on the point.
             m_bx[0] = x;
             m_by[0] = y;
             // If move endpoint of three change,then the first and second block's port itsef must  be changed
             Block pBlock = m_pPort[side].Port.Block;
             if (pBlock != null)
             {
-                pBlock.m_bx[0] = x;
-                pBlock.m_by[0] = y;
+                float px, py;
+                m_pPort[side].Port.GetLocation(out px, out py, false);
+                pBlock.m_bx[0] += x - px;
+                pBlock.m_by[0] += y - py;
             }
         }
 
