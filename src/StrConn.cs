@@ -404,8 +404,6 @@ namespace pfslib
                 {
                     char portDir = GetDirection(v, vprev, vnext);
                     m_port = block.MatchPort(m_side, fX, fY, this, portDir);
-                    if (m_port != null)
-                        v.SetPortAttrib(m_port.Attrib, 't');
                 }
                 if (m_port != null)
                 {
