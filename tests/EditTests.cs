@@ -16,17 +16,6 @@ public class EditTests
 {
     const string Ns = "http://localhost/pfs";
 
-    /// <summary>
-    /// The sample backup file, redrawn once: GetXml writes stream routes from their device
-    /// coordinates, which ZoomView(4) computes for every object.
-    /// </summary>
-    static Flowsheet Sample()
-    {
-        var fs = Host.OpenBkp("sample.bkp");
-        fs.ZoomView(4);
-        return fs;
-    }
-
     /// <summary>A copy of GetXml, which reuses one document on every call.</summary>
     static XmlDocument Doc(Flowsheet fs)
     {
@@ -175,7 +164,7 @@ public class EditTests
     [Fact]
     public void PlaceBlockAndDrawStream()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var loaded = Doc(fs);
         var pump = fs.AddBlock(500, 550, "PUMP.ICON1", null, 0);
         var prod = fs.AddBlock(800, 550, "PROD.MATERIAL", null, 0);
@@ -215,7 +204,7 @@ public class EditTests
     [Fact]
     public void LoadedStreamsFollowTheirPorts()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var before = Doc(fs);
         fs.SearchBlock("B1", 1).Move(fs, 0, 30, null);
         var after = Doc(fs);
@@ -249,7 +238,7 @@ public class EditTests
         }
 
         // Modify codes: right, left, flip x, flip y, 180 degrees; the streams stay on the ports.
-        fs = Sample();
+        fs = Host.OpenBkp("sample.bkp");
         var b2 = fs.SearchBlock("B2", 1);
         var mods = new List<int>();
         for (int code = 0; code <= 4; code++)
@@ -267,7 +256,7 @@ public class EditTests
     [Fact]
     public void ScaleAndMoveLabelsAndSegments()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var b2 = fs.SearchBlock("B2", 1);
         var s3 = (Stream)fs.SearchBlock("S3", 2);
         b2.SetScale(fs, 1.5);
@@ -310,7 +299,7 @@ public class EditTests
     [Fact]
     public void DeleteAndRestore()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         string loaded = Canon(fs);
         var s3 = (Stream)fs.SearchBlock("S3", 2);
         s3.Delete();
@@ -327,7 +316,7 @@ public class EditTests
     [Fact]
     public void UndoAllBackToTheLoadedStateAndRedoAll()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var events = new List<string>();
         fs.FlowsheetEvent += (o, e) => events.Add(e.Event + " " + e.Value);
         string loaded = Canon(fs);
@@ -386,7 +375,7 @@ public class EditTests
     [Fact]
     public void EachStepUndoesToTheStateBefore()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var b2 = fs.SearchBlock("B2", 1);
         var s5 = (Stream)fs.SearchBlock("S5", 2);
         var steps = new List<Action>
@@ -415,7 +404,7 @@ public class EditTests
     [Fact]
     public void HistoryGroupsAndEvents()
     {
-        var fs = Sample();
+        var fs = Host.OpenBkp("sample.bkp");
         var events = new List<string>();
         fs.FlowsheetEvent += (o, e) => events.Add(e.Event + " " + e.Value);
         // An empty group leaves no step.
@@ -510,7 +499,7 @@ public class EditTests
         }
 
         // The loaded sample keeps its units apart too.
-        var sample = Sample();
+        var sample = Host.OpenBkp("sample.bkp");
         sample.Regenerate(true);
         sample.ZoomView(4);
         AssertNoOverlap(sample);
