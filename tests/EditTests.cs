@@ -493,7 +493,8 @@ public class EditTests
         foreach (var fs in sheets)
         {
             fs.Regenerate(true);
-            fs.ZoomView(4);
+            // The host draws the new layout.
+            fs.Draw0();
             AssertNoOverlap(fs);
             AssertClear(fs);
         }
@@ -501,7 +502,7 @@ public class EditTests
         // The loaded sample keeps its units apart too.
         var sample = Host.OpenBkp("sample.bkp");
         sample.Regenerate(true);
-        sample.ZoomView(4);
+        sample.Draw0();
         AssertNoOverlap(sample);
         AssertClear(sample);
     }
