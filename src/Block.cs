@@ -1346,7 +1346,8 @@ namespace pfslib
 				// computed. If no Width was given m_scalex is still 0, so no shift occurs.
 				m_bx[0] -= m_xl * m_scalex;
 				m_by[0] -= m_yb * m_scaley;
-				if (!((this is Stream) && bADWithType))
+				// A stream saves itself at the end of its own LoadHysys2, after its values are read.
+				if (!(this is Stream))
 				{
 					SaveAds();
 				}
