@@ -502,12 +502,13 @@ namespace pfslib
             {
                 // The block-side connection is made only once, when the store stream has no source
                 // yet. The push and pop calls bracket it so that notifications are held during the
-                // connect and are not echoed back here as a Source change.
+                // connect; the flag makes the stream skip the Source change they bring back.
                 if (m_pPort[0] != null && m_pPort[0].Port != null && m_pPort[0].Port.Block.AcsBlock != null)
                 {
                     Port p = m_pPort[0].Port;
                     AcsBlock block = p.Block.AcsBlock;
                     AspenTech.Adb.Interfaces.IAdbTopNotify top = block.Top as AspenTech.Adb.Interfaces.IAdbTopNotify;
+                    m_bOnAdsDisconnect = true;
                     top.PushHoldNotifies();
                     block.ConnectOutlet(p.IconPortName, m_acsStream);
                     top.PopHoldNotifies();
@@ -526,6 +527,7 @@ namespace pfslib
                     Port p = m_pPort[1].Port;
                     AcsBlock block = p.Block.AcsBlock;
                     AspenTech.Adb.Interfaces.IAdbTopNotify top = block.Top as AspenTech.Adb.Interfaces.IAdbTopNotify;
+                    m_bOnAdsDisconnect = true;
                     top.PushHoldNotifies();
                     block.ConnectInlet(p.IconPortName, m_acsStream);
                     top.PopHoldNotifies();
