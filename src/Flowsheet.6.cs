@@ -772,6 +772,9 @@ namespace pfslib
     {
       CurrentComponent = compo;
       double maxflow = 0;
+      double minflow = 1e+30;
+      Stream maxstream = null;
+      Stream minstream = null;
       double maxtemperature = -1e+30;
       double mintemperature = 1e+30;
       double maxpressure = 0;
@@ -787,7 +790,16 @@ namespace pfslib
             // compo 0 means total flow; component n is read from m_flowrate[n - 1].
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > maxflow)
+            {
               maxflow = flow;
+              maxstream = stream;
+            }
+            // The legend's min line is the smallest flowing stream.
+            if (flow > 0 && flow < minflow)
+            {
+              minflow = flow;
+              minstream = stream;
+            }
           }
 
           // A temperature or pressure of exactly 0 is treated as unset and left out of the ranges.
@@ -812,6 +824,9 @@ namespace pfslib
       if (compo == 0)
       {
         m_maxStreamFlow = maxflow;
+        m_maxStream = maxstream;
+        m_minStreamFlow = minflow;
+        m_minStream = minstream;
         m_maxTemperature = maxtemperature;
         m_minTemperature = mintemperature;
         m_maxPressure = maxpressure;
@@ -830,8 +845,11 @@ namespace pfslib
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > 0)
               speed = (int)(flow * 20 / maxflow) + 1;
-            if (compo > 0 && stream.m_totalFlow > 0)
-              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / stream.m_totalFlow);
+            // The share is taken of the stream's own component flows: backup results hold mole
+            // flows there while m_totalFlow is the mass flow.
+            double total = System.Linq.Enumerable.Sum(stream.m_flowrate);
+            if (compo > 0 && total > 0)
+              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / total);
           }
           else if (compo == 0)
             speed = 5;
@@ -893,8 +911,11 @@ namespace pfslib
             double flow = (compo == 0 ? stream.m_totalFlow : stream.m_flowrate[compo - 1]);
             if (flow > 0)
               speed = (int)(flow * 20 / maxflow) + 1;
-            if (compo > 0 && stream.m_totalFlow > 0)
-              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / stream.m_totalFlow);
+            // The share is taken of the stream's own component flows: backup results hold mole
+            // flows there while m_totalFlow is the mass flow.
+            double total = System.Linq.Enumerable.Sum(stream.m_flowrate);
+            if (compo > 0 && total > 0)
+              concentration = 12 - (int)(stream.m_flowrate[compo - 1] * 10 / total);
           }
           else if (compo == 0)
             speed = 5;
