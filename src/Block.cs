@@ -1346,7 +1346,8 @@ namespace pfslib
 				// computed. If no Width was given m_scalex is still 0, so no shift occurs.
 				m_bx[0] -= m_xl * m_scalex;
 				m_by[0] -= m_yb * m_scaley;
-				if (!((this is Stream) && bADWithType))
+				// A stream saves itself at the end of its own LoadHysys2, after its values are read.
+				if (!(this is Stream))
 				{
 					SaveAds();
 				}
@@ -1934,9 +1935,9 @@ namespace pfslib
 						break;
 				}
 			}
-			// Runs after all children, so an Icon child handled above has already set ports once
-			// before this call.
-			if (!this.NoModel)
+			// Runs after all children; an Icon child handled above has already set the icon and
+			// its ports.
+			if (!this.NoModel && m_icon == null)
 				SetIcon(sheet.IconLib);
 		}
 

@@ -451,7 +451,9 @@ namespace pfslib
 						{
 							write += " (";
 						}
-						val = m_flowrate[compoindex - 1];
+						// The unit is the mass flow's; backup results keep mole flows in
+						// m_flowrate and the mass flows beside them.
+						val = (m_flowrate_mass ?? m_flowrate)[compoindex - 1];
 					}
 
 					string s = LegendFlowFormat(val);
@@ -689,7 +691,7 @@ namespace pfslib
 				// Globaldata and propertypie charts are grouped by Stream ID.
 
 				// <!> this is to check that detail or composition is turned on
-				if (m_parent.m_Ncomp > 0) // to avoid null reference error (select jig for this case)
+				if (m_parent.Ncomp > 0) // to avoid null reference error (select jig for this case)
 				{
 					if (!bStandAlone || m_parent.ViewGlobalData) // Ver6.9.3.0 standalone
 					{
@@ -698,7 +700,7 @@ namespace pfslib
 				}
 
 				// <!> this is to check that detail or composition is turned on
-				if (m_parent.m_Ncomp > 0) // to avoid null reference error (select jig for this case)
+				if (m_parent.Ncomp > 0) // to avoid null reference error (select jig for this case)
 				{
 					if (!bStandAlone || m_parent.ViewComposition)
 					{
@@ -850,7 +852,12 @@ namespace pfslib
 
 				double w = size;
 				double h = size;
-				psdChart.Create(w, h, env.m_flowsheet.m_psdinterval, m_psd);
+				// ExtractResults reads the intervals into the top flowsheet only, so a
+				// subflowsheet's stream takes them from the sheets above it.
+				Flowsheet sheet = env.m_flowsheet;
+				while (sheet.m_psdinterval == null && sheet.ParentFlowsheet != null)
+					sheet = sheet.ParentFlowsheet;
+				psdChart.Create(w, h, sheet.m_psdinterval, m_psd);
 				if (bSvg)
 				{
 					psdChart.GenSvg(x, y, size, env, writer, bStandAlone);
