@@ -15,12 +15,9 @@ public class SvgTests
     static readonly string[] SubBlocks = { "B3", "S7", "S8", "S9" };
     static readonly string[] SubStreams = { "S7", "S8", "S9" };
 
-    /// <summary>Opens the sample as the host does and draws it, which sets the device coordinates.</summary>
     static Flowsheet Sample()
     {
-        var fs = Host.OpenBkp("sample.bkp");
-        fs.Draw0();
-        return fs;
+        return Host.OpenBkp("sample.bkp");
     }
 
     static XmlDocument Svg(Flowsheet fs, bool bStandAlone)
@@ -154,10 +151,15 @@ public class SvgTests
     {
         var fs = Host.NewFlowsheet("pfslib.HysysIcons.xml");
         fs.HysysFlowsheet = true;
+        var xml = new XmlDocument();
+        xml.Load(Host.Data("second-kind.xml"));
+        fs.LoadHysysXml(xml, Host.Data("second-kind.xml"), false);
+        fs.Draw0();
         var doc = Svg(fs, false);
         var ns = Ns(doc);
         AssertSelfContained(doc);
         Assert.Equal("True", doc.SelectSingleNode("//s:hysys", ns).InnerText);
+        Assert.NotNull(doc.SelectSingleNode("//s:g[@id='subflowsheet:TPL1']/s:g[@id='V-100']", ns));
         Assert.NotNull(doc.SelectSingleNode("//s:g[@id='palette:Mixer']", ns));
         Assert.Null(doc.SelectSingleNode("//s:g[@id='palette:MIXER']", ns));
     }
