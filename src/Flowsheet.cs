@@ -810,6 +810,13 @@ namespace pfslib
 			XmlDocument pfdxml = isoparser.GenXml(false);
 			m_PID = new PID(this, noIconChange);
 			m_PID.LoadXml(pfdxml.DocumentElement);
+			// As after opening a saved P&ID (LoadXml): the lines get their routes and world
+			// coordinates, and the view is fitted.
+			m_Env.ZoomFull();
+			m_PID.MapToMesh(null);
+			m_PID.CalcSize(true);
+			m_Env.ZoomFull();
+			RecalcObjects();
 			FireEvent("PIDOpened", "1");
 			FireEvent("IconType", "2");
 			FireEvent("Redraw", "0");
