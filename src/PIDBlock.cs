@@ -635,6 +635,24 @@ namespace pfslib
                 XmlElement element4 = AddElement(doc, "Label", rootNode);
                 label.GenXml(doc, element4);
             }
+            // Stream ends, connection points and association, as LoadXml reads them; equipment
+            // points are rebuilt from its nozzles (SetupPorts), as in SaveISOCommon.
+            foreach (string name in _inlets)
+                AddAttribute(doc, AddElement(doc, "Inlet", rootNode), "name", name);
+            foreach (string name in _outlets)
+                AddAttribute(doc, AddElement(doc, "Outlet", rootNode), "name", name);
+            if (_type != "Equipment" && _connectionpoints.Count > 0)
+            {
+                XmlElement cpnodes = AddElement(doc, "ConnectionPoints", rootNode);
+                foreach (PIDPort cp in _connectionpoints)
+                    cp.GenXml(doc, cpnodes, _x, _y, _scalex, _scaley);
+            }
+            if (_association != null)
+            {
+                XmlElement element5 = AddElement(doc, "Association", rootNode);
+                AddAttribute(doc, element5, "Type", _association.Type);
+                AddAttribute(doc, element5, "Tag", _association.Tag);
+            }
         }
 
         public void ResolveConnections(PID pid)

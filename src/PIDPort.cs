@@ -299,11 +299,15 @@ namespace pfslib
                 return Attrib;
             }
         }
-        public void SaveISO(XmlDocument doc, XmlNode root, PID pid, double bx, double by, double scalex, double scaley)
+        /// <summary>
+        /// The position and angle as written out (SaveISO, GenXml): in the owner's frame, not yet
+        /// scaled or offset.
+        /// </summary>
+        void GetExportPosition(out double x, out double y, out double angle)
         {
-            double x = _x;
-            double y = _y;
-            double angle = _angle;
+            x = _x;
+            y = _y;
+            angle = _angle;
             // Translated ports are still in block-local form, so position and angle go through the
             // owner's transform before export.
             if (_translated && Owner != null) {
@@ -318,6 +322,24 @@ namespace pfslib
                     angle = Owner.ConvertAngle(180.0, Owner, false);
                 }
             }
+        }
+        /// <summary>
+        /// The version="pid" form read back by PIDBlock.LoadConnectionPoints: absolute device
+        /// position, as SaveISO writes it but without the ISO Y flip.
+        /// </summary>
+        public void GenXml(XmlDocument doc, XmlNode root, double bx, double by, double scalex, double scaley)
+        {
+            double x, y, angle;
+            GetExportPosition(out x, out y, out angle);
+            XmlElement node = AddElement(doc, "Node", root);
+            AddAttribute(doc, node, "x", (bx + (x * scalex)).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            AddAttribute(doc, node, "y", (by + (y * scaley)).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            AddAttribute(doc, node, "angle", angle.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+        public void SaveISO(XmlDocument doc, XmlNode root, PID pid, double bx, double by, double scalex, double scaley)
+        {
+            double x, y, angle;
+            GetExportPosition(out x, out y, out angle);
             XmlElement node = AddElement(doc, "Node", root);
             XmlElement loc = AddElement(doc, "Location", node);
             // viewerでzoomされている時を考慮
