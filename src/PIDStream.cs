@@ -77,6 +77,7 @@ namespace pfslib
         }
         public virtual void GenXml(XmlDocument doc, XmlNode rootNode)
         {
+            GenConnectionXml(doc, rootNode);
             foreach (CenterLine line in _centerlines) {
                 line.GenXml(doc, rootNode);
             }
@@ -158,6 +159,15 @@ namespace pfslib
                 line = new CenterLine(_parent, this, Name + ".." + (++_centerlineidcount).ToString());
             }
             return line;
+        }
+        /// <summary>
+        /// The version="pid" form of the stream ends, read back by SetConnection.
+        /// </summary>
+        protected void GenConnectionXml(XmlDocument doc, XmlNode root)
+        {
+            XmlElement node = AddElement(doc, "Connection", root);
+            AddAttribute(doc, node, "fromid", _fromid);
+            AddAttribute(doc, node, "toid", _toid);
         }
         protected void SaveConnectionISO(XmlDocument doc, XmlNode root)
         {

@@ -818,6 +818,7 @@ namespace pfslib
         {
             System.Xml.XmlElement xmlPipingSegment = doc.CreateElement("PipingSegment");
             _common.GenXml(doc, xmlPipingSegment);
+            GenConnectionXml(doc, xmlPipingSegment);
 
             foreach (BaseObj o in _orderedcomponents)
             {
