@@ -654,6 +654,9 @@ namespace pfslib
 
         public void GenXml(XmlDocument doc, XmlNode rootNode)
         {
+            // The object counter, read back by LoadConfig, so new IDs after reopening do not
+            // repeat saved ones.
+            SaveConfig(doc);
             if (_catalog != null)
                 _catalog.GenXml(doc, rootNode);
 
