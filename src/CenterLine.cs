@@ -243,6 +243,12 @@ namespace pfslib
         {
             XmlElement centernode = doc.CreateElement("CenterLine");
             AddAttribute(doc, centernode, "Points", _points);
+            // The label box, read back by LoadXml (SaveLabel writes it to the ISO form).
+            XmlElement label = AddElement(doc, "LabelAt", centernode);
+            AddAttribute(doc, label, "x", _labx.ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(doc, label, "y", _laby.ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(doc, label, "width", _labw.ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(doc, label, "height", _labh.ToString(CultureInfo.InvariantCulture.NumberFormat));
             rootNode.AppendChild(centernode);
         }
 
