@@ -499,8 +499,11 @@ namespace pfslib
                     {
                         pfsicon.Icon icon = Flowsheet.IconLib.SelectIcon(arcname, vartype); // get it from the ADDSstd library
                         iconNode = icon.XmlNode;
-                        if (_catalog != null)
-                            _catalog.AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
+                        // A new P&ID (CreatePID) has no catalog yet; one is made, since the item
+                        // is saved with a reference to its icon there.
+                        if (_catalog == null)
+                            _catalog = new ShapeCatalog();
+                        _catalog.AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
                     }
                     item.ImportIcon(iconNode, iconname);
                     item.SetupAngle(modifier);
