@@ -547,6 +547,11 @@ namespace pfslib
                     item.SetLabelPos();
                     item.GetRegion(Flowsheet.Env);
                     item.UpdateCoordinate(Flowsheet);
+                    // Placed as a converted flowsheet block is (icon into the catalog, icon
+                    // reference, scale, element type), which GenXml and SaveISO write.
+                    if (_catalog == null)
+                        _catalog = new ShapeCatalog();
+                    item.ConvertFromPFD(item, "Equipment", _catalog, Env);
                     return item;
                 }
             }
