@@ -239,7 +239,14 @@ namespace pfslib
                 }
                 else if (m_subcode == HistorySubcode.Delete)
                 {
-                    RestoreStream(flowsheet, ref modified, 0);
+                    if (m_obj is PipingSegment)
+                    {
+                        RestoreSegment(flowsheet, ref modified);
+                    }
+                    else
+                    {
+                        RestoreStream(flowsheet, ref modified, 0);
+                    }
                 }
                 else if (m_subcode == HistorySubcode.Insert)
                 {
@@ -454,7 +461,14 @@ namespace pfslib
                 }
                 else if (m_subcode == HistorySubcode.Delete)
                 {
-                    RemoveStream(flowsheet, ref modified);
+                    if (m_obj is PipingSegment)
+                    {
+                        RemoveSegment(flowsheet, ref modified);
+                    }
+                    else
+                    {
+                        RemoveStream(flowsheet, ref modified);
+                    }
                 }
                 else if (m_subcode == HistorySubcode.Insert)
                 {
