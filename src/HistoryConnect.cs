@@ -265,7 +265,7 @@ namespace pfslib {
                         line = (CenterLine)m_obj3;
                         m_supplement3 = UpdateBackup(flowsheet, line, m_supplement3);
                         UpdateBackup(flowsheet, line2, m_supplement2);
-                        AddToModified(ref modified, "AS " + line2.Name);
+                        RestoreObject(flowsheet, ref modified, line2);
                     } else {
                         RestoreObject(flowsheet, ref modified, hstream.m_terminal);
                         HistoryStream hstream1 = (HistoryStream) m_supplement2;
