@@ -260,10 +260,7 @@ namespace pfslib
         {
             _pfsid = stream.GetID();
             stream.GetLabelLocation(pid.Env, out _labx, out _laby, out _labw, out _labh);
-            // Only the first route of the PFD stream is copied, in device units of the current
-            // view (as the blocks are placed), whether or not the stream was drawn since loading.
-            foreach (Vector v in stream.m_Route[0])
-                v.ToDvc(pid.Env);
+            // Only the first route of the PFD stream is copied.
             ConvertRoute(stream.m_Route[0]);
         }
 
