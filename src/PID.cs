@@ -603,7 +603,10 @@ namespace pfslib
             {
                 PipingSegment seg = (PipingSegment)obj;
                 // Re-adding goes through the segment's own Owner, so the owner must still be set
-                // after RemoveSegment for undo to work.
+                // after RemoveSegment for undo to work. A system the deletion emptied was dropped
+                // from the P&ID (RemoveSegment) and comes back with it.
+                if (!_pipingsystems.Contains(seg.Owner))
+                    _pipingsystems.Add(seg.Owner);
                 seg.Owner.AddSegment(seg);
             }
         }
