@@ -12,21 +12,24 @@ public class PIDTests
     // pid.bkp: feed S1 -> valve V1 -> S2 -> mixer M1 (with feed S3) -> S4 -> heater E1 -> S5 product.
 
     /// <summary>ConvertToPID writes pid_iso.xml into the current folder: run it in a folder of its own.</summary>
-    static string InTempDir(Action action)
+    static void InTempDir(Action<string> action)
     {
         string dir = Path.Combine(Path.GetTempPath(), "pidtest" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         string cwd = Directory.GetCurrentDirectory();
         Directory.SetCurrentDirectory(dir);
-        try { action(); }
-        finally { Directory.SetCurrentDirectory(cwd); }
-        return dir;
+        try { action(dir); }
+        finally
+        {
+            Directory.SetCurrentDirectory(cwd);
+            Directory.Delete(dir, true);
+        }
     }
 
     static Flowsheet Convert(string bkp, bool noIconChange = false)
     {
         Flowsheet fs = Host.OpenBkp(bkp);
-        InTempDir(() => fs.ConvertToPID(noIconChange));
+        InTempDir(dir => fs.ConvertToPID(noIconChange));
         return fs;
     }
 
@@ -155,8 +158,11 @@ public class PIDTests
         float valveScale = fs.SearchBlock("V1", 1).Scale;
         var events = new List<string>();
         fs.FlowsheetEvent += (s, e) => events.Add(e.Event + "=" + e.Value);
-        string dir = InTempDir(() => fs.ConvertToPID(false));
-        Assert.True(File.Exists(Path.Combine(dir, "pid_iso.xml")));
+        InTempDir(dir =>
+        {
+            fs.ConvertToPID(false);
+            Assert.True(File.Exists(Path.Combine(dir, "pid_iso.xml")));
+        });
         Assert.Contains("PIDOpened=1", events);
         Assert.Contains("IconType=2", events);
 
