@@ -16,6 +16,14 @@ namespace pfslib
             Type = GetText(node, "Type");
             Tag = GetText(node, "Tag");
         }
+        /// <summary>
+        /// The version="pid" form, read back by LoadXml.
+        /// </summary>
+        public void GenXml(XmlDocument doc, XmlNode root) {
+            XmlElement asso = AddElement(doc, "Association", root);
+            AddAttribute(doc, asso, "Type", Type);
+            AddAttribute(doc, asso, "Tag", Tag);
+        }
         public void SaveISO(XmlDocument doc, XmlNode root) {
             XmlElement asso = AddElement(doc, "Association", root);
             AddAttribute(doc, asso, "Type", Type);

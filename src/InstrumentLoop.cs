@@ -53,6 +53,19 @@ namespace pfslib
         }
 
         /// <summary>
+        /// The version="pid" form, read back by LoadXml.
+        /// </summary>
+        public override void GenXml(XmlDocument doc, XmlNode rootNode)
+        {
+            XmlElement loop = AddElement(doc, "InstrumentLoop", rootNode);
+            _common.GenXml(doc, loop);
+            foreach (Association asso in _associations)
+                asso.GenXml(doc, loop);
+            foreach (SignalLine signalline in _signallines)
+                signalline.GenXml(doc, loop);
+        }
+
+        /// <summary>
         /// One association is added per loop member, all with the same relation type. Calling this
         /// again appends duplicates.
         /// </summary>

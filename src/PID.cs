@@ -687,6 +687,11 @@ namespace pfslib
             {
                 ss.GenXml(doc, rootNode);
             }
+
+            foreach (InstrumentLoop loop in _instrumentloops)
+            {
+                loop.GenXml(doc, rootNode);
+            }
         }
 
         public void GenXaml(StreamWriter sw, Pfsenv env)

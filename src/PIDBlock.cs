@@ -648,11 +648,7 @@ namespace pfslib
                     cp.GenXml(doc, cpnodes, _x, _y, _scalex, _scaley);
             }
             if (_association != null)
-            {
-                XmlElement element5 = AddElement(doc, "Association", rootNode);
-                AddAttribute(doc, element5, "Type", _association.Type);
-                AddAttribute(doc, element5, "Tag", _association.Tag);
-            }
+                _association.GenXml(doc, rootNode);
         }
 
         public void ResolveConnections(PID pid)

@@ -258,6 +258,22 @@ public class PIDTests
             // The ISO exports agree too (the extent's minimum mixes in world units and is left out).
             AssertSame(Iso(fs), Iso(fs2), p => p.EndsWith("@Date") || p.EndsWith("@Time") || p == "/PlantModel/Extent/Min");
         }
+
+        // A knowledge-base drawing's loop becomes an instrument loop, kept on reopening.
+        Pipeline.Reset();
+        Loop.Reset();
+        Flowsheet kb = Host.NewFlowsheet();
+        var doc = new XmlDocument();
+        doc.Load(Host.Data("kbase.xml"));
+        kb.LoadKBaseXml(doc.DocumentElement);
+        kb.Draw0();
+        InTempDir(dir => kb.ConvertToPID(false));
+        XmlElement xml = Xml(kb);
+        Assert.Equal("X1", xml.SelectSingleNode("InstrumentLoop[@ID='4']/Association/@Tag").Value);
+        Flowsheet kb2 = Host.NewFlowsheet();
+        kb2.LoadXml(xml);
+        AssertSame(xml, Xml(kb2));
+        Assert.Equal("X1", Iso(kb2).SelectSingleNode("InstrumentLoop[@ID='4']/Association/@TagName").Value);
     }
 
     [Fact]
