@@ -555,7 +555,7 @@ namespace pfslib
 				double angle = nozzle.GetConnectAngle();
 
 				cp = new PIDPort(this, nozzle);
-				cp.SetPosition(x, y, angle, false);
+				cp.SetPosition(cpx, -cpy, ConvertAngle(angle, this, true), false);
 				AddConnectionPoint(cp);
 			}
 		}
