@@ -239,6 +239,9 @@ namespace pfslib
             flowsheet.Env.DvcToWc(_x, _y, out x, out y);
             m_bx[0] = (float)x;
             m_by[0] = (float)y;
+            // The base block's field, which rerouting reads (Block.GetField2), is the same box in
+            // world units about the origin; GetIconSize left it in icon units.
+            SetIconSize(Math.Min(_xl, _xr) - x, Math.Max(_xl, _xr) - x, Math.Min(_yt, _yb) - y, Math.Max(_yt, _yb) - y);
         }
 
         public override void UpdateRegion(Flowsheet flowsheet)
@@ -934,6 +937,7 @@ namespace pfslib
                 _icon.SetPosition(_x, _y, _iconref == "" ? 0.0 : _angle);
             // The extents are recomputed because rotation changes which corners are outermost.
             GetIconSize();
+            UpdatePosition(m_parent);
         }
 
         public virtual void RelocateConnections()
