@@ -452,9 +452,24 @@ namespace pfslib
 			_nozzles.Add(port.Nozzle);
 		}
 
+		/// <summary>
+		/// Puts each nozzle at its connection point, where the lines end. Move shifts nozzles, but
+		/// a rotation, a flip or the undo of a move changes only the block and its points, while
+		/// the nozzle positions are what is saved and rebuild the points on loading (SetupPorts).
+		/// </summary>
+		void PlaceNozzles()
+		{
+			foreach (PIDPort cp in _connectionpoints)
+			{
+				if (cp.Nozzle != null)
+					cp.Nozzle.Change(cp.X, cp.Y, ConvertAngle(cp.Angle, this, false), true);
+			}
+		}
+
 		public override void GenXml(XmlDocument doc, XmlNode rootNode)
 		{
 			XmlElement node = doc.CreateElement(_type);
+			PlaceNozzles();
 			base.GenXml(doc, node);
 			foreach (Nozzle nozzle in _nozzles)
 			{
@@ -517,6 +532,7 @@ namespace pfslib
 		{
 			XmlElement e = AddElement(doc, _type, root, false);
 
+			PlaceNozzles();
 			SaveISOCommon(doc, e);
 
 			if(_type == "Equipment")
