@@ -105,14 +105,24 @@ public class PIDTests
         port.GetLocation(null, out x, out y);
     }
 
-    /// <summary>Every center line starts and ends on the connection point it is joined to.</summary>
+    /// <summary>
+    /// Every center line starts and ends on the connection point it is joined to, and runs
+    /// inside the window.
+    /// </summary>
     static void AssertLinesMeetPorts(Flowsheet fs, IEnumerable<string> segments)
     {
+        int width, height;
+        fs.GetSize(out width, out height);
         foreach (string name in segments)
         {
             var seg = (PipingSegment)fs.SearchBlock(name, 2);
             foreach (CenterLine line in seg.CenterLines)
             {
+                foreach (string p in line.Points.Trim().Split(' '))
+                {
+                    double[] xy = p.Split(',').Select(c => double.Parse(c, CultureInfo.InvariantCulture)).ToArray();
+                    Assert.True(xy[0] >= 0 && xy[0] <= width && xy[1] >= 0 && xy[1] <= height, line.GetID() + " runs through " + p);
+                }
                 for (int end = 0; end < 2; end++)
                 {
                     PIDPort port = line.GetPort(end);
@@ -420,5 +430,46 @@ public class PIDTests
         Assert.Single(fs2.PID.SearchPipingSystem("PS1").PipingSegments);
         Undo(fs2);
         AssertSame(apart, Xml(fs2));
+    }
+
+    [Fact]
+    public void MovedAndTurnedEquipmentKeepsItsNozzlesAndLines()
+    {
+        // The heater turned in the flowsheet before converting, then moved, turned back, moved
+        // back by undo in the P&ID: the pipes stay on its two nozzles and leave them outwards.
+        Flowsheet fs = Host.OpenBkp("pid.bkp");
+        fs.SearchBlock("E1", 1).Modify(fs, (int)IconModify.RotateRight);
+        InTempDir(dir => fs.ConvertToPID(false));
+        Block e1 = fs.SearchBlock("E1", 1);
+        string[] pipes = { "S4", "S5" };
+        Func<Flowsheet, int> nozzles = f => Xml(f).SelectNodes("Equipment[@ID='E1']/Nozzle").Count;
+        Assert.Equal(2, nozzles(fs));
+        Assert.Equal(2, nozzles(Reopen(fs)));
+
+        fs.MapToMesh(e1);
+        e1.Move(fs, 0, 30, null);
+        AssertLinesMeetPorts(fs, pipes);
+        foreach (string name in pipes)
+        {
+            // The end at the heater runs up or down into its nozzle.
+            CenterLine line = ((PipingSegment)fs.SearchBlock(name, 2)).GetLine(0);
+            int end = name == "S4" ? 1 : 0;
+            double x0, y0;
+            line.GetEnd(end, out x0, out y0);
+            string[] p = line.Points.Trim().Split(' ');
+            string next = end == 1 ? p[p.Length - 2] : p[1];
+            Assert.Equal(x0, double.Parse(next.Split(',')[0], CultureInfo.InvariantCulture), 0);
+        }
+        Assert.Equal(2, nozzles(Reopen(fs)));
+
+        e1.Modify(fs, (int)IconModify.RotateLeft);
+        AssertLinesMeetPorts(fs, pipes);
+        Assert.Equal(2, nozzles(Reopen(fs)));
+        Undo(fs);
+        Undo(fs);
+        AssertLinesMeetPorts(fs, pipes);
+        Flowsheet fs2 = Reopen(fs);
+        Assert.Equal(2, nozzles(fs2));
+        AssertLinesMeetPorts(fs2, pipes);
     }
 }
