@@ -313,8 +313,11 @@ namespace pfslib
             if (_translated && Owner != null) {
                 float ox, oy;
                 Owner.ConvCoord((float)_x, (float)-_y, out ox, out oy, false);
-                x = ox;
-                y = -oy;
+                // ConvCoord already mirrors a flipped owner, whose scale is negative too: the
+                // callers multiply by that signed scale, so the sign is taken out here (the
+                // readers, LoadConnectionPoints and MatchPort, scale by its size).
+                x = ox * Math.Sign(Owner.ScaleX);
+                y = -oy * Math.Sign(Owner.ScaleY);
                 angle = Owner.ConvertAngle(_angle, Owner, false);
                 // polyreactorのaddpolymerportで、ポートアタッチしない状態だとinletのnozzleの位置がずれるので、
                 // それの対策。
