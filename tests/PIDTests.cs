@@ -435,16 +435,21 @@ public class PIDTests
     [Fact]
     public void MovedAndTurnedEquipmentKeepsItsNozzlesAndLines()
     {
-        // The heater turned in the flowsheet before converting, then moved, turned back, moved
-        // back by undo in the P&ID: the pipes stay on its two nozzles and leave them outwards.
+        // The heater turned and the valve flipped in the flowsheet before converting, then the
+        // heater moved, turned back, moved back by undo in the P&ID: the pipes stay on its two
+        // nozzles and leave them outwards.
         Flowsheet fs = Host.OpenBkp("pid.bkp");
         fs.SearchBlock("E1", 1).Modify(fs, (int)IconModify.RotateRight);
+        fs.SearchBlock("V1", 1).Modify(fs, (int)IconModify.FlipX);
         InTempDir(dir => fs.ConvertToPID(false));
         Block e1 = fs.SearchBlock("E1", 1);
         string[] pipes = { "S4", "S5" };
         Func<Flowsheet, int> nozzles = f => Xml(f).SelectNodes("Equipment[@ID='E1']/Nozzle").Count;
         Assert.Equal(2, nozzles(fs));
         Assert.Equal(2, nozzles(Reopen(fs)));
+        Flowsheet reopened = Reopen(fs);
+        AssertLinesMeetPorts(reopened, new[] { "S1", "S4", "S5" });
+        AssertLinesMeetPorts(Reopen(reopened), new[] { "S1", "S4", "S5" });
 
         fs.MapToMesh(e1);
         e1.Move(fs, 0, 30, null);
