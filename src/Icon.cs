@@ -332,6 +332,12 @@ namespace pfslib
             // Points must be separated by single spaces and each pair must be "x,y". Repeated
             // spaces produce empty entries, and parsing them throws.
             string[] coords = xaml.Attributes["Points"].Value.Trim().Split(' ');
+            // A polygon's outline closes back to its first point, as a rectangle's does.
+            if (xaml.Name == "Polygon")
+            {
+                Array.Resize(ref coords, coords.Length + 1);
+                coords[coords.Length - 1] = coords[0];
+            }
 
             XmlElement line = AddElement(doc, "PolyLine", root, false);
             // The count is taken from the split before parsing, so it equals the number of
