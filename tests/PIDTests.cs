@@ -250,7 +250,10 @@ public class PIDTests
         iso = Host.OpenBkp("pid.bkp").GetPID(false).DocumentElement;
         var valve = iso.SelectSingleNode("ShapeCatalogue/*[@ComponentName='VALVE.VALVE1']");
         Assert.Null(valve.SelectSingleNode("Icon"));
-        Assert.Equal("4", valve.SelectSingleNode("PolyLine/@NumPoints").Value);
+        // The valve's polygon is a closed outline.
+        var corners = valve.SelectNodes("PolyLine/Coordinate").Cast<XmlElement>().Select(c => c.GetAttribute("X") + "," + c.GetAttribute("Y")).ToList();
+        Assert.Equal(5, corners.Count);
+        Assert.Equal(corners[0], corners[4]);
         Assert.NotNull(iso.SelectSingleNode("ShapeCatalogue/*[@ComponentName='HEATER.BLOCK']/PolyLine"));
 
         // SaveISOfile writes the open P&ID.
