@@ -499,8 +499,11 @@ namespace pfslib
                     {
                         pfsicon.Icon icon = Flowsheet.IconLib.SelectIcon(arcname, vartype); // get it from the ADDSstd library
                         iconNode = icon.XmlNode;
-                        if (_catalog != null)
-                            _catalog.AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
+                        // A new P&ID (CreatePID) has no catalog yet; one is made, since the item
+                        // is saved with a reference to its icon there.
+                        if (_catalog == null)
+                            _catalog = new ShapeCatalog();
+                        _catalog.AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
                     }
                     item.ImportIcon(iconNode, iconname);
                     item.SetupAngle(modifier);
@@ -544,6 +547,11 @@ namespace pfslib
                     item.SetLabelPos();
                     item.GetRegion(Flowsheet.Env);
                     item.UpdateCoordinate(Flowsheet);
+                    // Placed as a converted flowsheet block is (icon into the catalog, icon
+                    // reference, scale, element type), which GenXml and SaveISO write.
+                    if (_catalog == null)
+                        _catalog = new ShapeCatalog();
+                    item.ConvertFromPFD(item, "Equipment", _catalog, Env);
                     return item;
                 }
             }
@@ -595,7 +603,10 @@ namespace pfslib
             {
                 PipingSegment seg = (PipingSegment)obj;
                 // Re-adding goes through the segment's own Owner, so the owner must still be set
-                // after RemoveSegment for undo to work.
+                // after RemoveSegment for undo to work. A system the deletion emptied was dropped
+                // from the P&ID (RemoveSegment) and comes back with it.
+                if (!_pipingsystems.Contains(seg.Owner))
+                    _pipingsystems.Add(seg.Owner);
                 seg.Owner.AddSegment(seg);
             }
         }
@@ -654,6 +665,9 @@ namespace pfslib
 
         public void GenXml(XmlDocument doc, XmlNode rootNode)
         {
+            // The object counter, read back by LoadConfig, so new IDs after reopening do not
+            // repeat saved ones.
+            SaveConfig(doc);
             if (_catalog != null)
                 _catalog.GenXml(doc, rootNode);
 
@@ -672,6 +686,11 @@ namespace pfslib
             foreach (SignalLine ss in _signallines)
             {
                 ss.GenXml(doc, rootNode);
+            }
+
+            foreach (InstrumentLoop loop in _instrumentloops)
+            {
+                loop.GenXml(doc, rootNode);
             }
         }
 

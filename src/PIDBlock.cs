@@ -239,6 +239,9 @@ namespace pfslib
             flowsheet.Env.DvcToWc(_x, _y, out x, out y);
             m_bx[0] = (float)x;
             m_by[0] = (float)y;
+            // The base block's field, which rerouting reads (Block.GetField2), is the same box in
+            // world units about the origin; GetIconSize left it in icon units.
+            SetIconSize(Math.Min(_xl, _xr) - x, Math.Max(_xl, _xr) - x, Math.Min(_yt, _yb) - y, Math.Max(_yt, _yb) - y);
         }
 
         public override void UpdateRegion(Flowsheet flowsheet)
@@ -635,6 +638,20 @@ namespace pfslib
                 XmlElement element4 = AddElement(doc, "Label", rootNode);
                 label.GenXml(doc, element4);
             }
+            // Stream ends, connection points and association, as LoadXml reads them; equipment
+            // points are rebuilt from its nozzles (SetupPorts), as in SaveISOCommon.
+            foreach (string name in _inlets)
+                AddAttribute(doc, AddElement(doc, "Inlet", rootNode), "name", name);
+            foreach (string name in _outlets)
+                AddAttribute(doc, AddElement(doc, "Outlet", rootNode), "name", name);
+            if (_type != "Equipment" && _connectionpoints.Count > 0)
+            {
+                XmlElement cpnodes = AddElement(doc, "ConnectionPoints", rootNode);
+                foreach (PIDPort cp in _connectionpoints)
+                    cp.GenXml(doc, cpnodes, _x, _y, _scalex, _scaley);
+            }
+            if (_association != null)
+                _association.GenXml(doc, rootNode);
         }
 
         public void ResolveConnections(PID pid)
@@ -920,6 +937,7 @@ namespace pfslib
                 _icon.SetPosition(_x, _y, _iconref == "" ? 0.0 : _angle);
             // The extents are recomputed because rotation changes which corners are outermost.
             GetIconSize();
+            UpdatePosition(m_parent);
         }
 
         public virtual void RelocateConnections()
