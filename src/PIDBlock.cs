@@ -407,6 +407,8 @@ namespace pfslib
 
         internal void LoadABEXml(XmlNode root, Flowsheet sheet)
         {
+            // Equipment and control elements both become equipment, the kind GenXml writes.
+            _type = "Equipment";
             foreach (XmlNode child in root.ChildNodes)
                 switch (child.Name)
                 {

@@ -219,5 +219,7 @@ public class ImportTests
         Assert.Equal(new[] { "L-1" }, Ids(xaml, "PipingSystem"));
         Assert.Equal(new[] { "V-1" }, Ids(xaml, "InlineComponent"));
         Assert.Equal(2, xaml.Descendants(Yy + "CenterLine").Count());
+        // It is saved as a P&ID, its equipment under the kind it was loaded as.
+        Assert.Equal(2, fs.GetXml().SelectNodes("/Flowsheet/Equipment").Count);
     }
 }
