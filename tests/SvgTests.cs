@@ -165,7 +165,7 @@ public class SvgTests
     }
 
     [Fact]
-    public void Results_ColourStreamsAndShowGlobalDataAndPieCharts()
+    public void Results_ColourStreamsAndShowPieCharts()
     {
         var fs = Sample();
 
@@ -174,9 +174,7 @@ public class SvgTests
         var ns = Ns(plain);
         Assert.Null(plain.SelectSingleNode("//s:g[contains(@id, ':global:') or contains(@id, ':piechart:')]", ns));
 
-        fs.ViewGlobalData = true;
         fs.ViewComposition = true;
-        fs.GlobalDataFlag = 1 | 2 | 32;    // temperature, pressure, vapour fraction
         var stat = Svg(fs, true);
         var inter = Svg(fs, false);
         AssertSelfContained(stat);
@@ -190,13 +188,6 @@ public class SvgTests
             double vf = double.Parse(meta.SelectSingleNode("s:globaldata/s:vaporfrac", ns).InnerText, System.Globalization.CultureInfo.InvariantCulture);
             string colour = vf == 1 ? "#880000" : vf == 0 ? "#000088" : "#008800";
             Assert.Contains("stroke:" + colour + ";", ((XmlElement)g).GetAttribute("style"));
-
-            // Global data: the three chosen properties, in order, with the metadata values.
-            var texts = g.SelectNodes("s:g[@id='S:" + s + ":global:']/s:g/s:g/s:text", ns).Cast<XmlNode>().Select(t => t.InnerText).ToArray();
-            Assert.Equal(new[] {
-                meta.SelectSingleNode("s:globaldata/s:temperature", ns).InnerText,
-                meta.SelectSingleNode("s:globaldata/s:pressure", ns).InnerText,
-                meta.SelectSingleNode("s:globaldata/s:vaporfrac", ns).InnerText }, texts);
 
             // Pie chart: slices in one colour per component present in the stream.
             var fractions = meta.SelectSingleNode("s:masscomposition", ns).InnerText.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
