@@ -15,13 +15,6 @@ public class EditTests
 {
     const string Ns = "http://localhost/pfs";
 
-    /// <summary>A copy of GetXml, which reuses one document on every call.</summary>
-    static XmlDocument Doc(Flowsheet fs)
-    {
-        var doc = new XmlDocument();
-        doc.LoadXml(fs.GetXml().OuterXml);
-        return doc;
-    }
 
     static XmlElement Item(XmlDocument doc, string kind, string name)
     {
@@ -50,7 +43,7 @@ public class EditTests
     /// <summary>GetXml with the top-level blocks and streams in name order: a restored object comes back at the end of the list.</summary>
     static string Canon(Flowsheet fs)
     {
-        var root = Doc(fs).DocumentElement;
+        var root = Host.Copy(fs).DocumentElement;
         var items = root.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "Block" || e.LocalName == "Stream").ToList();
         foreach (var e in items)
             root.RemoveChild(e);
@@ -99,7 +92,7 @@ public class EditTests
     /// <summary>Every top-level route is orthogonal and keeps out of every unit block's inside.</summary>
     static void AssertClear(Flowsheet fs)
     {
-        var doc = Doc(fs);
+        var doc = Host.Copy(fs);
         var units = Units(fs, doc);
         foreach (var s in doc.DocumentElement.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "Stream" && Child(e, "StreamRoute") != null))
         {
@@ -118,7 +111,7 @@ public class EditTests
 
     static void AssertNoOverlap(Flowsheet fs)
     {
-        var units = Units(fs, Doc(fs));
+        var units = Units(fs, Host.Copy(fs));
         foreach (var a in units)
             foreach (var b in units.Where(u => string.CompareOrdinal(u.name, a.name) > 0))
                 Assert.False(a.xl < b.xr && b.xl < a.xr && a.yt < b.yb && b.yt < a.yb, a.name + " overlaps " + b.name);
@@ -164,7 +157,7 @@ public class EditTests
     public void PlaceBlockAndDrawStream()
     {
         var fs = Host.OpenBkp("sample.bkp");
-        var loaded = Doc(fs);
+        var loaded = Host.Copy(fs);
         var pump = fs.AddBlock(500, 550, "PUMP.ICON1", null, 0);
         var prod = fs.AddBlock(800, 550, "PROD.MATERIAL", null, 0);
         var s = Connect(fs, pump, "P(OUT)", prod, "IN");
@@ -177,7 +170,7 @@ public class EditTests
         Assert.Equal(s.GetID(), prod.GetID());
         Assert.NotEqual(s.GetID(), fs.NewStreamName());
 
-        var doc = Doc(fs);
+        var doc = Host.Copy(fs);
         var b = Item(doc, "Block", pump.GetID());
         Assert.Equal("PUMP", b.GetAttribute("modelname"));
         Assert.Equal("ICON1", b.GetAttribute("iconname"));
@@ -196,7 +189,7 @@ public class EditTests
         int[] p0 = Dvc(fs, h1.SearchPort("P(OUT)")), p1 = Dvc(fs, h2.SearchPort("F(IN)"));
         var pts = new[] { new Point(p0[0], p0[1]), new Point(400, p0[1]), new Point(400, p1[1]), new Point(p1[0], p1[1]) };
         var s2 = fs.CreateStream(new[] { h1.SearchPort("P(OUT)"), h2.SearchPort("F(IN)") }, pts, null, null);
-        var r2 = Route(Item(Doc(fs), "Stream", s2.GetID()));
+        var r2 = Route(Item(Host.Copy(fs), "Stream", s2.GetID()));
         Assert.Equal(new[] { p0, new[] { 400, p0[1] }, new[] { 400, p1[1] }, p1 }, r2);
     }
 
@@ -204,9 +197,9 @@ public class EditTests
     public void LoadedStreamsFollowTheirPorts()
     {
         var fs = Host.OpenBkp("sample.bkp");
-        var before = Doc(fs);
+        var before = Host.Copy(fs);
         fs.SearchBlock("B1", 1).Move(fs, 0, 30, null);
-        var after = Doc(fs);
+        var after = Host.Copy(fs);
         // S2 and S1 meet B1's ranged inlet at different heights; S2 keeps its own place on it.
         int[] s2a = Route(Item(before, "Stream", "S2")).Last(), s2b = Route(Item(after, "Stream", "S2")).Last();
         Assert.Equal(s2a[1] + 30, s2b[1]);
@@ -244,7 +237,7 @@ public class EditTests
         {
             b2.Modify(fs, code);
             mods.Add(b2.Modifier);
-            var doc = Doc(fs);
+            var doc = Host.Copy(fs);
             Assert.Equal(Dvc(fs, b2.SearchPort("F(IN)")), Route(Item(doc, "Stream", "S3")).Last());
             Assert.Equal(Dvc(fs, b2.SearchPort("P(OUT)")), Route(Item(doc, "Stream", "S4"))[0]);
             Assert.Equal(b2.Modifier.ToString(), Child(Item(doc, "Block", "B2"), "IconSize").GetAttribute("modifier"));
@@ -259,14 +252,14 @@ public class EditTests
         var b2 = fs.SearchBlock("B2", 1);
         var s3 = (Stream)fs.SearchBlock("S3", 2);
         b2.SetScale(fs, 1.5);
-        var doc = Doc(fs);
+        var doc = Host.Copy(fs);
         Assert.Equal("1.5", Child(Item(doc, "Block", "B2"), "IconSize").GetAttribute("scale"));
         Assert.Equal(Dvc(fs, b2.SearchPort("F(IN)")), Route(Item(doc, "Stream", "S3")).Last());
 
         b2.GetPosition(out double bx, out double by);
         b2.MoveLabel(fs, (float)bx + 0.5f, (float)by - 0.6f, 0);
         fs.Env.WcToDvc((float)bx + 0.5f, (float)by - 0.6f, out int lx, out int ly);
-        var lab = Child(Item(Doc(fs), "Block", "B2"), "LabelAt");
+        var lab = Child(Item(Host.Copy(fs), "Block", "B2"), "LabelAt");
         Assert.Equal(new[] { lx, ly }, new[] { int.Parse(lab.GetAttribute("x")), int.Parse(lab.GetAttribute("y")) });
 
         // A stream's label and attachment go to the point of the stream nearest the one given.
@@ -274,7 +267,7 @@ public class EditTests
         float qx = (v[0].m_X + 3 * v[1].m_X) / 4, qy = v[0].m_Y;
         s3.MoveLabel(fs, qx, qy + 0.05f, 0);
         fs.Env.WcToDvc(qx, qy, out int sx, out int sy);
-        lab = Child(Item(Doc(fs), "Stream", "S3"), "LabelAt");
+        lab = Child(Item(Host.Copy(fs), "Stream", "S3"), "LabelAt");
         Assert.InRange(int.Parse(lab.GetAttribute("x")) - sx, -1, 1);
         Assert.InRange(int.Parse(lab.GetAttribute("y")) - sy, -1, 1);
         s3.MoveAttachment(fs, qx, qy);
@@ -283,11 +276,11 @@ public class EditTests
 
         // S5 runs right, up and right: its vertical middle segment moves sideways only.
         var s5 = (Stream)fs.SearchBlock("S5", 2);
-        var r0 = Route(Item(Doc(fs), "Stream", "S5"));
+        var r0 = Route(Item(Host.Copy(fs), "Stream", "S5"));
         var vectors = new List<Vector> { s5.GetVector(2), s5.GetVector(1) };
         var moved = new List<string>();
         s5.Move(fs, 20, 0, ref vectors, ref moved);
-        var r1 = Route(Item(Doc(fs), "Stream", "S5"));
+        var r1 = Route(Item(Host.Copy(fs), "Stream", "S5"));
         Assert.Equal(new[] { r0[1][0] + 20, r0[1][1] }, r1[1]);
         Assert.Equal(new[] { r0[2][0] + 20, r0[2][1] }, r1[2]);
         Assert.Equal(r0.First(), r1.First());
@@ -304,7 +297,7 @@ public class EditTests
         s3.Delete();
         fs.DeleteObject(s3);
         Assert.Null(fs.SearchBlock("S3", 2));
-        Assert.Null(Item(Doc(fs), "Stream", "S3"));
+        Assert.Null(Item(Host.Copy(fs), "Stream", "S3"));
         // A deleted name is not given again.
         Assert.NotEqual("S3", fs.NewStreamName());
         fs.RestoreObject(s3);
@@ -345,7 +338,7 @@ public class EditTests
         fs.DeleteObject(prod);
         fs.AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd);
         string final = Canon(fs);
-        Assert.Null(Item(Doc(fs), "Stream", "S4"));
+        Assert.Null(Item(Host.Copy(fs), "Stream", "S4"));
 
         fs.HistorySize(out int size, out int redo);
         Assert.Equal(6, size);
@@ -367,7 +360,7 @@ public class EditTests
         Assert.Equal(final, Canon(fs));
         Assert.Equal("Redo Delete", events.Last());
         // S3 still follows B2, which is back where the last move put it.
-        var doc = Doc(fs);
+        var doc = Host.Copy(fs);
         Assert.Equal(Dvc(fs, b2.SearchPort("F(IN)")), Route(Item(doc, "Stream", "S3")).Last());
     }
 
@@ -450,11 +443,11 @@ public class EditTests
         fs.ZoomView(4);
         s.Reroute(fs, -1, true);
         AssertClear(fs);
-        Assert.True(Route(Item(Doc(fs), "Stream", s.GetID())).Length > 2);
+        Assert.True(Route(Item(Host.Copy(fs), "Stream", s.GetID())).Length > 2);
 
         // Moved into the new route's way, the middle block is gone round again, on the mesh
         // Draw0 maps, and by RerouteStreams.
-        var r = Route(Item(Doc(fs), "Stream", s.GetID()));
+        var r = Route(Item(Host.Copy(fs), "Stream", s.GetID()));
         c.GetPosition(out double cx, out double cy);
         fs.Env.WcToDvc((float)cx, (float)cy, out int dcx, out int dcy);
         c.Move(fs, 0, r[2][1] - dcy, null);

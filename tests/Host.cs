@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using pfslib;
 using Xunit;
 
@@ -24,6 +25,31 @@ static class Host
         fs.IconLib.LoadIcons(new StreamReader(typeof(Flowsheet).Assembly.GetManifestResourceStream(icons)));
         fs.Resize(width, height);
         return fs;
+    }
+
+    /// <summary>The layout document as SaveXml writes it to a file.</summary>
+    public static XmlDocument Saved(Flowsheet fs)
+    {
+        string file = Path.GetTempFileName();
+        var doc = new XmlDocument();
+        try
+        {
+            fs.SaveXml(file);
+            doc.Load(file);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+        return doc;
+    }
+
+    /// <summary>A copy of GetXml, which reuses one document on every call.</summary>
+    public static XmlDocument Copy(Flowsheet fs)
+    {
+        var doc = new XmlDocument();
+        doc.LoadXml(fs.GetXml().OuterXml);
+        return doc;
     }
 
     /// <summary>Opens a backup file as the host does.</summary>

@@ -31,16 +31,6 @@ public class KBaseTests
         return Encoding.UTF8.GetString(ms.ToArray());
     }
 
-    /// <summary>The document as SaveXml writes it.</summary>
-    static XmlElement Saved(Flowsheet fs)
-    {
-        string file = Path.GetTempFileName();
-        fs.SaveXml(file);
-        var doc = new XmlDocument();
-        doc.Load(file);
-        File.Delete(file);
-        return doc.DocumentElement;
-    }
 
     static XmlElement Obj(XmlNode root, string id)
     {
@@ -109,7 +99,7 @@ public class KBaseTests
         Block tee = main.Split(fs, branch, out _, out _, out _, true);
         fs.Drawing.AddText(fs.Drawing.TextCounter, 300, 100).ChangeText("Hello");
 
-        XmlElement root = Saved(fs);
+        XmlElement root = Host.Saved(fs).DocumentElement;
         Assert.Equal("Flowsheet", root.Name);
         Assert.Equal("PIDEditorV1", root.SelectSingleNode("View/@implementer").Value);
         Assert.Equal("Node", Obj(root, pump.GetID()).GetAttribute("type", Xsi));
@@ -130,7 +120,7 @@ public class KBaseTests
         var fs2 = Host.NewFlowsheet();
         fs2.LoadKBaseXml(root);
         fs2.Draw0();
-        Assert.Equal(saved, Saved(fs2).OuterXml);
+        Assert.Equal(saved, Host.Saved(fs2).DocumentElement.OuterXml);
         Block tee2 = fs2.SearchBlock(tee.GetID(), 1);
         Assert.IsType<Tee>(tee2);
         Assert.Equal(tee.m_bx[0], tee2.m_bx[0], 3);
@@ -269,7 +259,7 @@ public class KBaseTests
 
         Assert.Equal("Loop", line.GroupType);
         Assert.Equal(line.GroupID, valve.Loop.ID);
-        XmlElement root = Saved(fs);
+        XmlElement root = Host.Saved(fs).DocumentElement;
         Assert.Equal("Loop", Obj(root, line.GroupID).GetAttribute("groupType"));
         Assert.Equal(line.GroupID, Obj(root, valve.GetID()).SelectSingleNode("Group[@groupType='Loop']/@groupID").Value);
     }

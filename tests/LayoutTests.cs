@@ -130,17 +130,7 @@ public class LayoutTests
         b2.MoveLabel(fs, (float)x + 0.5f, (float)y - 1f, 0);
         fs.Draw0();
 
-        string file = Path.GetTempFileName();
-        XmlDocument saved = new XmlDocument();
-        try
-        {
-            fs.SaveXml(file);
-            saved.Load(file);
-        }
-        finally
-        {
-            File.Delete(file);
-        }
+        XmlDocument saved = Host.Saved(fs);
         var ns = Ns(saved);
         Assert.Equal("2", saved.DocumentElement.GetAttribute("version"));
         Assert.Equal("1.5", ((XmlElement)saved.SelectSingleNode("/p:Flowsheet/p:Block[@name='B2']/p:IconSize", ns)).GetAttribute("scale"));

@@ -33,22 +33,11 @@ public class PIDTests
         return fs;
     }
 
-    static XmlElement Xml(Flowsheet fs)
-    {
-        var doc = new XmlDocument();
-        doc.LoadXml(fs.GetXml().OuterXml);
-        return doc.DocumentElement;
-    }
 
     static Flowsheet Reopen(Flowsheet fs)
     {
-        string file = Path.GetTempFileName();
-        fs.SaveXml(file);
-        var doc = new XmlDocument();
-        doc.Load(file);
-        File.Delete(file);
         Flowsheet fs2 = Host.NewFlowsheet();
-        fs2.LoadXml(doc.DocumentElement);
+        fs2.LoadXml(Host.Saved(fs).DocumentElement);
         return fs2;
     }
 
@@ -176,7 +165,7 @@ public class PIDTests
         Assert.Contains("PIDOpened=1", events);
         Assert.Contains("IconType=2", events);
 
-        XmlElement xml = Xml(fs);
+        XmlElement xml = Host.Copy(fs).DocumentElement;
         Assert.Equal("pid", xml.GetAttribute("version"));
         var e1 = (XmlElement)xml.SelectSingleNode("Equipment[@ID='E1']");
         Assert.Equal("HEATER.BLOCK", e1.SelectSingleNode("IconRef/@name").Value);
@@ -267,7 +256,7 @@ public class PIDTests
         {
             Flowsheet fs = Convert("pid.bkp", noIconChange);
             Flowsheet fs2 = Reopen(fs);
-            AssertSame(Xml(fs), Xml(fs2));
+            AssertSame(Host.Copy(fs).DocumentElement, Host.Copy(fs2).DocumentElement);
             // The ISO exports agree too (the extent's minimum mixes in world units and is left out).
             AssertSame(Iso(fs), Iso(fs2), p => p.EndsWith("@Date") || p.EndsWith("@Time") || p == "/PlantModel/Extent/Min");
         }
@@ -281,11 +270,11 @@ public class PIDTests
         kb.LoadKBaseXml(doc.DocumentElement);
         kb.Draw0();
         InTempDir(dir => kb.ConvertToPID(false));
-        XmlElement xml = Xml(kb);
+        XmlElement xml = Host.Copy(kb).DocumentElement;
         Assert.Equal("X1", xml.SelectSingleNode("InstrumentLoop[@ID='4']/Association/@Tag").Value);
         Flowsheet kb2 = Host.NewFlowsheet();
         kb2.LoadXml(xml);
-        AssertSame(xml, Xml(kb2));
+        AssertSame(xml, Host.Copy(kb2).DocumentElement);
         Assert.Equal("X1", Iso(kb2).SelectSingleNode("InstrumentLoop[@ID='4']/Association/@TagName").Value);
     }
 
@@ -295,12 +284,12 @@ public class PIDTests
         Flowsheet fs = Convert("pid.bkp");
         Assert.Equal("PlantModel", Iso(fs).Name);
         fs = Reopen(fs);
-        XmlElement before = Xml(fs);
+        XmlElement before = Host.Copy(fs).DocumentElement;
 
         var seg = (PipingSegment)fs.SearchBlock("S4", 2);
         InlineComponent valve;
         InsertValve(fs, seg, "Valve.Gate", out valve);
-        XmlElement after = Xml(fs);
+        XmlElement after = Host.Copy(fs).DocumentElement;
         Assert.Equal(new[] { "CenterLine", "PipingComponent", "CenterLine" },
             after.SelectSingleNode("//PipingSegment[@ID='S4']").ChildNodes.Cast<XmlElement>().Where(c => c.Name != "Connection").Select(c => c.Name));
         Assert.Equal("Valve.Gate", after.SelectSingleNode("//PipingSegment[@ID='S4']/PipingComponent/IconRef/@name").Value);
@@ -309,10 +298,10 @@ public class PIDTests
 
         Undo(fs);
         // The counter and the catalogue keep what the valve used.
-        AssertSame(before, Xml(fs), p => p.StartsWith("/Flowsheet/GenericAttributes") || p.StartsWith("/Flowsheet/ShapeCatalog"));
+        AssertSame(before, Host.Copy(fs).DocumentElement, p => p.StartsWith("/Flowsheet/GenericAttributes") || p.StartsWith("/Flowsheet/ShapeCatalog"));
         var modified = new List<string>();
         fs.Redo(ref modified);
-        AssertSame(after, Xml(fs));
+        AssertSame(after, Host.Copy(fs).DocumentElement);
     }
 
     [Fact]
@@ -346,7 +335,7 @@ public class PIDTests
         Assert.Equal(drum.GetID() + "-N1", feed._toid);
         AssertLinesMeetPorts(fs, new[] { main.Name, rest.Name, feed.Name });
 
-        XmlElement xml = Xml(fs);
+        XmlElement xml = Host.Copy(fs).DocumentElement;
         // Terminator lines end on the icon's outline.
         foreach (var end in new[] { Tuple.Create(main, 0, "Terminator.Feed", "MaxX"), Tuple.Create(rest, 1, "Terminator.Product", "MinX") })
         {
@@ -357,7 +346,7 @@ public class PIDTests
             Assert.Equal(tx + double.Parse(range.GetAttribute(end.Item4), CultureInfo.InvariantCulture), lx, 0);
         }
         Flowsheet fs2 = Reopen(fs);
-        XmlElement xml2 = Xml(fs2);
+        XmlElement xml2 = Host.Copy(fs2).DocumentElement;
         // The reopened P&ID is fitted to the view: the same drawing, scaled and shifted.
         AssertSame(xml, xml2, p => p.EndsWith("@x") || p.EndsWith("@y") || p.EndsWith("@Points") || p.EndsWith("Scale@X") || p.EndsWith("Scale@Y"));
         Func<XmlElement, List<double[]>> points = e => e.SelectNodes("//Position | //ConnectionPoints/Node").Cast<XmlElement>()
@@ -385,7 +374,7 @@ public class PIDTests
 
         // Undoing the connection takes the nozzle away and brings the product end back.
         Undo(fs);
-        XmlElement undone = Xml(fs);
+        XmlElement undone = Host.Copy(fs).DocumentElement;
         Assert.Null(undone.SelectSingleNode("Equipment/Nozzle"));
         Assert.Equal("Terminator.Product", undone.SelectSingleNode("//PipingSegment[@ID='" + feed.Name + "']/PipingComponent[last()]/IconRef/@name").Value);
     }
@@ -394,31 +383,31 @@ public class PIDTests
     public void ReducerSplitsASegmentOfTheReopenedPIDAndUndoJoinsIt()
     {
         Flowsheet fs = Reopen(Convert("pid.bkp"));
-        XmlElement before = Xml(fs);
+        XmlElement before = Host.Copy(fs).DocumentElement;
         var s5 = (PipingSegment)fs.SearchBlock("S5", 2);
         InlineComponent reducer;
         InsertValve(fs, s5, "Reducer.Concentric", out reducer);
         Assert.IsType<Reducer>(reducer);
-        XmlElement after = Xml(fs);
+        XmlElement after = Host.Copy(fs).DocumentElement;
         var split = after.SelectSingleNode("//PipingSegment[Connection/@fromid='" + reducer.GetID() + "']/Connection");
         Assert.Equal("S5", split.Attributes["toid"].Value);
         Assert.Equal(reducer.GetID(), after.SelectSingleNode("//PipingSegment[@ID='S5']/Connection/@toid").Value);
 
         Undo(fs);
-        AssertSame(before, Xml(fs), p => p.StartsWith("/Flowsheet/GenericAttributes") || p.StartsWith("/Flowsheet/ShapeCatalog"));
+        AssertSame(before, Host.Copy(fs).DocumentElement, p => p.StartsWith("/Flowsheet/GenericAttributes") || p.StartsWith("/Flowsheet/ShapeCatalog"));
     }
 
     [Fact]
     public void DeletedAndMergedSegmentsComeBackOnUndo()
     {
         Flowsheet fs = Convert("pid.bkp");
-        XmlElement before = Xml(fs);
+        XmlElement before = Host.Copy(fs).DocumentElement;
         PipingSegment s5 = (PipingSegment)fs.SearchBlock("S5", 2);
         fs.AddToHistory(HistoryCode.Add, HistorySubcode.Delete, s5);
         fs.DeleteObject(s5);
         Assert.Null(fs.SearchBlock("S5", 2));
         Undo(fs);
-        AssertSame(before, Xml(fs));
+        AssertSame(before, Host.Copy(fs).DocumentElement);
         var modified = new List<string>();
         fs.Redo(ref modified);
         Assert.Contains("DS S5", modified);
@@ -428,11 +417,11 @@ public class PIDTests
         fs2.PID.CreatePipingSystem("PS1");
         PipingSegment a = fs2.PID.CreatePipingSegment(fs2.AddBlock(100, 300, "Terminator.Feed", "", 0), fs2.AddBlock(400, 300, "Terminator.Product", "", 0), "PS1");
         PipingSegment b = fs2.PID.CreatePipingSegment(fs2.AddBlock(500, 300, "Terminator.Feed", "", 0), fs2.AddBlock(800, 300, "Terminator.Product", "", 0), "PS1");
-        XmlElement apart = Xml(fs2);
+        XmlElement apart = Host.Copy(fs2).DocumentElement;
         a.MergeSegment(fs2, b, 0);
         Assert.Single(fs2.PID.SearchPipingSystem("PS1").PipingSegments);
         Undo(fs2);
-        AssertSame(apart, Xml(fs2));
+        AssertSame(apart, Host.Copy(fs2).DocumentElement);
     }
 
     [Fact]
@@ -447,7 +436,7 @@ public class PIDTests
         InTempDir(dir => fs.ConvertToPID(false));
         Block e1 = fs.SearchBlock("E1", 1);
         string[] pipes = { "S4", "S5" };
-        Func<Flowsheet, int> nozzles = f => Xml(f).SelectNodes("Equipment[@ID='E1']/Nozzle").Count;
+        Func<Flowsheet, int> nozzles = f => Host.Copy(f).DocumentElement.SelectNodes("Equipment[@ID='E1']/Nozzle").Count;
         Assert.Equal(2, nozzles(fs));
         Assert.Equal(2, nozzles(Reopen(fs)));
         Flowsheet reopened = Reopen(fs);
