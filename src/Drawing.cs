@@ -244,9 +244,9 @@ namespace pfslib
 			// The text gets a single space as its content, not empty text.
 			Text text = new Text(index);
 			text.SetLocation(_flowsheet, wx, wy, false);
-			// The text goes into _texts only, not _objects, so GenXaml does not write it.
 			text.ChangeText(" ");
 			_texts.Add(text);
+			_objects.Add(text);
 			if (_flowsheet.KBaseFlowsheet)
 			{
 				text.InsertKBaseXml(_flowsheet.m_kbaseroot);

@@ -160,8 +160,7 @@ namespace pfslib
 
             XmlElement xmlSize = doc.CreateElement("Size");
             AddAttribute(doc, xmlSize, "left", left.ToString(CultureInfo.InvariantCulture.NumberFormat), null);
-            // The "top" attribute is written from bottom, so top and bottom end up equal.
-            AddAttribute(doc, xmlSize, "top", bottom.ToString(CultureInfo.InvariantCulture.NumberFormat), null);
+            AddAttribute(doc, xmlSize, "top", top.ToString(CultureInfo.InvariantCulture.NumberFormat), null);
             AddAttribute(doc, xmlSize, "right", right.ToString(CultureInfo.InvariantCulture.NumberFormat), null);
             AddAttribute(doc, xmlSize, "bottom", bottom.ToString(CultureInfo.InvariantCulture.NumberFormat), null);
             // Size is inserted as the first child. LoadKBaseXml skips Size elements.

@@ -171,13 +171,13 @@ namespace pfslib
                     {
                         // When no saved layout exists for this subflowsheet, null is passed on and
                         // the subflowsheet loads from the database alone.
-                        subfsNode = root.SelectSingleNode("y:Subflowsheets/y:FlowSheet[@name='" + id + "']", nsmgr);
+                        subfsNode = root.SelectSingleNode("y:Subflowsheets/y:Flowsheet[@name='" + id + "']", nsmgr);
                     }
-                    subfs.LoadAPlusPfdFromAdb(subfsNode);
-                    m_subflowsheets.Add(subfs);
                     // The subflowsheet takes the parent's canvas size so that all pages share one
                     // size.
                     subfs.Resize(m_Env.m_width, m_Env.m_height);
+                    subfs.LoadAPlusPfdFromAdb(subfsNode);
+                    m_subflowsheets.Add(subfs);
                 }
             }
 

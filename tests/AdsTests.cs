@@ -398,6 +398,26 @@ public class AdsTests : IDisposable
         Assert.Equal(Drawing(fs, 2), Drawing(fs2, 2));
     }
 
+    /// <summary>A case with a subflowsheet and no drawing records takes its layout from the XML too.</summary>
+    [Fact]
+    public void Job25_SubflowsheetLayoutFromTheXmlBesideTheCase()
+    {
+        Flowsheet fs = Host.OpenBkp("sample.bkp");
+        string path = TempFile("bare.ads");
+        fs.SaveAdsFile(path);
+        fs.SaveXml(TempFile("bare.xml"));
+        // Without the blocks' drawing records the case counts as one without layout.
+        DbBlock(fs.AdbTop, "B1").Record.SetValue("PfsBlock", null);
+        var subBlocks = DbBlock(fs.AdbTop, "H1").SubFlowsheets.ValueAtLocation(0).Blocks;
+        subBlocks.ValueAtLocation(subBlocks.FindID("B3")).Record.SetValue("PfsBlock", null);
+        fs.AdbTop.PurgeCache();
+
+        var fs2 = Host.NewFlowsheet();
+        fs2.OpenAdsFile(path);
+        fs2.Draw0();
+        Assert.Equal(Drawing(fs.Subflowsheet("H1"), 2), Drawing(fs2.Subflowsheet("H1"), 2));
+    }
+
     string BuildCaseFile(string name, bool layout)
     {
         string path = TempFile(name);

@@ -90,6 +90,7 @@ public class KBaseTests
     public void NewDrawingIsSavedAndLoadedBack()
     {
         var fs = NewDrawing();
+        fs.Env.GetViewport(out _, out float top, out _, out _, out _);
         Block pump = Place(fs, 200, 350, "EQP_Pump.BLOCK");
         Block vessel = Place(fs, 700, 350, "EQP_Vessel.BLOCK");
         var main = (Edge)Connect(fs, pump.SearchPort("Outlet1"), vessel.SearchPort("Inlet1"), "KBase.PIP_L_PR");
@@ -98,10 +99,12 @@ public class KBaseTests
         Connect(fs, branch, valve.SearchPort("Inlet1"), "KBase.PIP_L_PR");
         Block tee = main.Split(fs, branch, out _, out _, out _, true);
         fs.Drawing.AddText(fs.Drawing.TextCounter, 300, 100).ChangeText("Hello");
+        Assert.Contains(">Hello<", DrawingXaml(fs));
 
         XmlElement root = Host.Saved(fs).DocumentElement;
         Assert.Equal("Flowsheet", root.Name);
         Assert.Equal("PIDEditorV1", root.SelectSingleNode("View/@implementer").Value);
+        Assert.Equal(top, double.Parse(root.SelectSingleNode("Size/@top").Value, System.Globalization.CultureInfo.InvariantCulture), 3);
         Assert.Equal("Node", Obj(root, pump.GetID()).GetAttribute("type", Xsi));
         XmlElement s1 = Obj(root, main.GetID());
         Assert.Equal("Edge", s1.GetAttribute("type", Xsi));
