@@ -630,6 +630,7 @@ namespace pfslib
             if (bStandAlone)
             {
                 root = "<Page xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\"\r\n";
+                root += "xmlns:yy=\"clr-namespace:PfsCtrl;assembly=PfsCtrl\"\r\n";
             }
             else
             {

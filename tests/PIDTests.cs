@@ -196,6 +196,13 @@ public class PIDTests
             Assert.NotNull(xaml.SelectSingleNode("/w:Canvas/yy:PIDBlock[@ID='E1']", ns));
             Assert.NotNull(xaml.SelectSingleNode("//yy:PipingSegment[@ID='S1']/yy:InlineComponent[@ID='V1']", ns));
             Assert.Equal(5, xaml.SelectNodes("//yy:CenterLine", ns).Count);
+
+            // As a simple page, which declares the prefix of the P&ID's elements too.
+            var page = new MemoryStream();
+            using (var pw = new StreamWriter(page))
+                fs.GenXaml(pw, true, false, null);
+            xaml.Load(new MemoryStream(page.ToArray()));
+            Assert.NotNull(xaml.SelectSingleNode("/w:Page//yy:PIDBlock[@ID='E1']", ns));
         }
 
         // Back to the flowsheet: the inline blocks get their size again.
