@@ -79,13 +79,13 @@ namespace pfslib {
             GenXaml2(env, writer, bStandAlone ? 1 : 0, false, false, true);
         }
         /// <summary>
-        /// A top-level block writes the outer element, either a stand-alone Canvas or a yy:Block.
+        /// A top-level block writes the outer element in XAML, either a stand-alone Canvas or a yy:Block.
         /// Sub-blocks write only their graphics into the parent's element.
         /// </summary>
         public override void GenXaml2(Pfsenv env, StreamWriter writer, int nIndependent, bool bSvg, bool bSimplified = false, bool bLabelScale = true) {
             int x0, y0, x1, y1;
 
-            if (!_subpart) {
+            if (!_subpart && !bSvg) {
                 string id = m_ID;
                 // The ID goes into an XML attribute, so an ampersand must be escaped or the XAML
                 // will not parse.
@@ -97,10 +97,10 @@ namespace pfslib {
             }
             GenXaml3(env, writer, nIndependent, bSvg, false, out x0, out y0, out x1, out y1, true);
             foreach (ABEBlock blk in _subblocks) {
-                blk.GenXaml(env, writer, nIndependent != 0, false, false);
+                blk.GenXaml2(env, writer, nIndependent != 0 ? 1 : 0, bSvg);
             }
 
-            if (!_subpart) {
+            if (!_subpart && !bSvg) {
                 if (nIndependent != 0)
                     writer.WriteLine("</Canvas>");
                 else

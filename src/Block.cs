@@ -2156,7 +2156,7 @@ namespace pfslib
 				// [2.2] Icon이 아닌 block에도 적용함
 				if (this is ABEBlock || this is PIDBlock || m_bKBaseBlock)
 				{
-					if (!m_region.IsEmpty)
+					if (!m_region.IsEmpty && !bSvg)
 					{
 						s = "<Rectangle" +
 							" Width=\"" + m_region.Width.ToString() + "\"" +

@@ -30,7 +30,7 @@ public class ImportTests
         return doc;
     }
 
-    static Flowsheet LoadDrawing(string name)
+    internal static Flowsheet LoadDrawing(string name)
     {
         var fs = new Flowsheet();
         fs.IconLib.LoadIcons(new StreamReader(Host.Data("drawing-icons.xml")));

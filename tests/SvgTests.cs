@@ -75,7 +75,7 @@ public class SvgTests
         foreach (XmlElement e in doc.SelectNodes("//*"))
         {
             Assert.Equal(SvgNs, e.NamespaceURI);
-            Assert.DoesNotContain(".", e.LocalName);
+            Assert.Matches("^[a-z][A-Za-z]*$", e.LocalName);
             if (e.HasAttribute("id"))
                 Assert.True(ids.Add(e.GetAttribute("id")), "id " + e.GetAttribute("id") + " twice");
             foreach (XmlAttribute a in e.Attributes)
@@ -162,6 +162,18 @@ public class SvgTests
         Assert.NotNull(doc.SelectSingleNode("//s:g[@id='subflowsheet:TPL1']/s:g[@id='V-100']", ns));
         Assert.NotNull(doc.SelectSingleNode("//s:g[@id='palette:Mixer']", ns));
         Assert.Null(doc.SelectSingleNode("//s:g[@id='palette:MIXER']", ns));
+    }
+
+    [Fact]
+    public void StaticSvg_OfADrawingXmlDrawsNestedEquipmentInItsBlock()
+    {
+        var fs = ImportTests.LoadDrawing("drawing.xml");
+        fs.ZoomView(4);
+        var doc = Svg(fs, true);
+        var ns = Ns(doc);
+        AssertSelfContained(doc);
+        AssertDrawn(doc.DocumentElement, ns, new[] { "V-101", "P-101", "E-101" }, new[] { "S1", "S2", "S3", "S4", "S5" });
+        Assert.NotNull(doc.SelectSingleNode("//s:g[@id='P-101']/s:g[@id='M-101:icon']", ns));
     }
 
     [Fact]
