@@ -1970,7 +1970,7 @@ namespace pfslib
 			}
 			int angle = GetAngle(ref scalex, ref scaley);
 
-			if (m_bHysysSubflowsheet && !bSvg)
+			if (m_bHysysSubflowsheet && !bSvg && nIndependent != 100)
 			{
 
 				s = "<Rectangle Name=\"" + this.m_SubflowsheetName.Replace('-', '_') + "BLOCK\"" +

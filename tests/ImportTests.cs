@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
 using pfslib;
@@ -153,6 +154,13 @@ public class ImportTests
             .Select(p => ((string)p.Attribute("Points")).Trim()).ToList();
         Assert.NotEmpty(lines);
         Assert.DoesNotContain(lines, p => p.Split(' ').All(pt => pt == "0,0"));
+
+        // The subflowsheet block's icon as Block.Intersect reads it (mode 100): one root Canvas.
+        var icon = new MemoryStream();
+        using (var w = new StreamWriter(icon))
+            typeof(Block).GetMethod("GenXamlIcon", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(fs.SearchBlock("TPL1", 1), new object[] { fs.Env, w, 100, false, 0, 0, 0, 0 });
+        Assert.Equal(wpf + "Canvas", XDocument.Load(new MemoryStream(icon.ToArray())).Root.Name);
     }
 
     [Fact]
