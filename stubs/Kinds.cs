@@ -31,10 +31,6 @@ namespace AspenTech.Adb.Acs
 		{
 		}
 
-		public AcsAPFSplit(IAdbTop top) : base(top)
-		{
-		}
-
 		protected override Type Kind
 		{
 			get { return typeof(AdbApFSplit); }
@@ -47,29 +43,9 @@ namespace AspenTech.Adb.Acs
 		{
 		}
 
-		public AcsAPFlash2(IAdbTop top) : base(top)
-		{
-		}
-
 		protected override Type Kind
 		{
 			get { return typeof(AdbApFlash2); }
-		}
-	}
-
-	public class AcsAPFlash3 : AcsBlock
-	{
-		public AcsAPFlash3()
-		{
-		}
-
-		public AcsAPFlash3(IAdbTop top) : base(top)
-		{
-		}
-
-		protected override Type Kind
-		{
-			get { return typeof(AdbApFlash3); }
 		}
 	}
 
@@ -92,10 +68,6 @@ namespace AspenTech.Adb.Acs
 	public class AcsAPHeatExchanger : AcsBlock
 	{
 		public AcsAPHeatExchanger()
-		{
-		}
-
-		public AcsAPHeatExchanger(IAdbTop top) : base(top)
 		{
 		}
 
@@ -127,39 +99,15 @@ namespace AspenTech.Adb.Acs
 		{
 		}
 
-		public AcsAPValve(IAdbTop top) : base(top)
-		{
-		}
-
 		protected override Type Kind
 		{
 			get { return typeof(AdbApValve); }
 		}
 	}
 
-	public class AcsAPCompr : AcsBlock
-	{
-		public AcsAPCompr()
-		{
-		}
-
-		public AcsAPCompr(IAdbTop top) : base(top)
-		{
-		}
-
-		protected override Type Kind
-		{
-			get { return typeof(AdbApCompr); }
-		}
-	}
-
 	public class AcsAPRadFrac : AcsBlock
 	{
 		public AcsAPRadFrac()
-		{
-		}
-
-		public AcsAPRadFrac(IAdbTop top) : base(top)
 		{
 		}
 
@@ -172,10 +120,6 @@ namespace AspenTech.Adb.Acs
 	public class AcsAPHierarchy : AcsBlock
 	{
 		public AcsAPHierarchy()
-		{
-		}
-
-		public AcsAPHierarchy(IAdbTop top) : base(top)
 		{
 		}
 
@@ -241,10 +185,6 @@ namespace AspenTech.Adb.Acs
 		{
 		}
 
-		public AcsAPHeatStream(IAdbTop top) : base(top)
-		{
-		}
-
 		protected override Type Kind
 		{
 			get { return typeof(AdbApHeatStream); }
@@ -254,10 +194,6 @@ namespace AspenTech.Adb.Acs
 	public class AcsAPWorkStream : AcsStream
 	{
 		public AcsAPWorkStream()
-		{
-		}
-
-		public AcsAPWorkStream(IAdbTop top) : base(top)
 		{
 		}
 

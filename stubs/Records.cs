@@ -343,61 +343,42 @@ namespace AspenTech.Adb.Dictionary
 	[Guid("2141A029-7D41-4596-BE19-BCEC80E6BEBF")]
 	public class AdbApMixer : AdbBlock
 	{
-		static readonly string[] Declared = { "PRES r", "TEMP r", "NPHASE i" };
 	}
 
 	[Guid("27A8EF8A-5053-4987-84EA-333A1CA22675")]
 	public class AdbApFSplit : AdbBlock
 	{
-		static readonly string[] Declared = { "PRES r", "FRAC r", "NOUT i" };
 	}
 
 	[Guid("FB82A446-4AC7-4E7F-9CB1-6709C9C46DEF")]
 	public class AdbApFlash2 : AdbBlock
 	{
-		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "NPHASE i" };
-	}
-
-	[Guid("C5484C30-896A-4E50-A0B8-571B3EB86FE3")]
-	public class AdbApFlash3 : AdbBlock
-	{
-		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "KEYCOMP c" };
 	}
 
 	[Guid("48F0F206-A98D-476B-982E-14CF0C214EAA")]
 	public class AdbApHeater : AdbBlock
 	{
-		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r" };
+		static readonly string[] Declared = { "TEMP r", "PRES r" };
 	}
 
 	[Guid("3BD30C1F-3A70-4CCE-B789-2D94BF5A3657")]
 	public class AdbApHeatExchanger : AdbBlock
 	{
-		static readonly string[] Declared = { "DUTY r", "AREA r", "HOTTEMP r", "COLDTEMP r", "FLOWDIR c" };
 	}
 
 	[Guid("3ED0130E-A022-4729-99BB-09DB9B94709E")]
 	public class AdbApPump : AdbBlock
 	{
-		static readonly string[] Declared = { "PRES r", "POWER r", "EFF r" };
 	}
 
 	[Guid("28E937B3-1499-4A34-8467-B285A92DDCCF")]
 	public class AdbApValve : AdbBlock
 	{
-		static readonly string[] Declared = { "PRES r", "PDROP r", "OPENING r" };
-	}
-
-	[Guid("9E99B1CF-612B-4B2B-9918-C0BDA418AD7F")]
-	public class AdbApCompr : AdbBlock
-	{
-		static readonly string[] Declared = { "PRES r", "POWER r", "EFF r", "TYPE c" };
 	}
 
 	[Guid("F78D9F78-3F0D-4BF9-84EC-8BA1E99183EE")]
 	public class AdbApRadFrac : AdbBlock
 	{
-		static readonly string[] Declared = { "NSTAGE i", "RR r", "QCOND r", "QREB r" };
 	}
 
 	// A block that holds a subflowsheet.
@@ -410,31 +391,26 @@ namespace AspenTech.Adb.Dictionary
 	[Guid("CCCEB614-402A-4266-89C2-7A2333EF3C33")]
 	public class AdbFlash : AdbBlock
 	{
-		static readonly string[] Declared = { "TEMP r", "PRES r", "DUTY r", "VFRAC r", "VOLUME r" };
 	}
 
 	[Guid("CB7C7472-43E0-453C-B0E1-F6B9AA9E9AC1")]
 	public class AdbTank : AdbBlock
 	{
-		static readonly string[] Declared = { "VOLUME r", "LEVEL r", "TEMP r", "PRES r" };
 	}
 
 	// Streams of the first simulator kind.
 	[Guid("E1D62E90-50BB-47B5-8489-855093063B78")]
 	public class AdbApMaterialStream : AdbStream
 	{
-		static readonly string[] Declared = { "MoleFlow r", "VolumeFlow r" };
 	}
 
 	[Guid("7A571492-C02A-4902-BEE9-B25646065649")]
 	public class AdbApHeatStream : AdbStream
 	{
-		static readonly string[] Declared = { "Duty r" };
 	}
 
 	[Guid("09B580ED-8CE5-47E4-9CC2-A115E6582263")]
 	public class AdbApWorkStream : AdbStream
 	{
-		static readonly string[] Declared = { "Power r" };
 	}
 }

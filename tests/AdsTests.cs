@@ -505,9 +505,9 @@ public class AdsTests : IDisposable
             models.Select(m => m.GetAttribute("name")));
         Assert.Equal(typeof(AdbApMixer).GUID.ToString(), models[0].GetAttribute("guid"));
         // Values only (r, c, i): no records or arrays such as PfsBlock or Substreams.
-        Assert.Equal("ID c,TEMP r,PRES r,DUTY r,VFRAC r",
+        Assert.Equal("ID c,TEMP r,PRES r",
             string.Join(",", models[1].SelectNodes("Variable").Cast<XmlElement>().Select(v => v.GetAttribute("id") + " " + v.GetAttribute("type"))));
-        Assert.Equal("ID,Temperature,Pressure,MassFlow,VaporFraction,MoleFlow,VolumeFlow",
+        Assert.Equal("ID,Temperature,Pressure,MassFlow,VaporFraction",
             string.Join(",", models[3].SelectNodes("Variable").Cast<XmlElement>().Select(v => v.GetAttribute("id"))));
         Assert.All(models.SelectMany(m => m.SelectNodes("Variable").Cast<XmlElement>()), v => Assert.True(Guid.TryParse(v.GetAttribute("guid"), out _)));
     }
