@@ -10,10 +10,10 @@ namespace ISOParser
     /// Turns the ISO 10628 PlantModel document written by PID.SaveISOfile back into the
     /// version="pid" XML that PID.LoadXml reads (the form PID.GenXml writes). The ISO form keeps Y
     /// upward from the extent's maximum (PID.ConvCoordY), so each Y except the shape catalogue's is
-    /// flipped back to device units with that maximum. Besides what PID.GenXml writes, the output
-    /// carries what PID.LoadXml reads and the ISO form holds but PID.GenXml leaves out: the object
-    /// counter, connection points, associations, stream ends (Connection, and Inlet/Outlet on the
-    /// blocks they name), center-line label boxes and instrument loops.
+    /// flipped back to device units with that maximum. Like PID.GenXml, the output carries what
+    /// PID.LoadXml reads, among it the object counter, connection points, associations, stream ends
+    /// (Connection, and Inlet/Outlet on the blocks they name), center-line label boxes and
+    /// instrument loops.
     /// </summary>
     public class Parser
     {

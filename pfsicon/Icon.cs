@@ -64,16 +64,6 @@ namespace pfsicon
             internal set { m_displayName = value; }
         }
 
-        internal string ModelName
-        {
-            get { return m_model; }
-        }
-
-        internal string IconName
-        {
-            get { return m_iconname; }
-        }
-
         internal bool Custom
         {
             set { m_bCustom = value; }

@@ -192,8 +192,8 @@ namespace pfsicon
         }
 
         /// <summary>
-        /// Keeps the world-to-device coefficients of a view (x and y scale with their offsets).
-        /// Output whose device rectangle has no size takes its scale from them.
+        /// Keeps the x and y scale of a view's world-to-device coefficients (c1, c3); the offsets
+        /// (c2, c4) are dropped. Output whose device rectangle has no size takes its scale from them.
         /// </summary>
         public void SetViewCoeff(double c1, double c2, double c3, double c4)
         {

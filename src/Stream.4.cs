@@ -536,7 +536,7 @@ namespace pfslib
 							m_flowrate_mass = new double[m_parent.Ncomp];
 						}
 
-						// Missing or empty entries count as fraction 0. Entries beyond m_Ncomp are
+						// Missing or empty entries count as fraction 0. Entries beyond Ncomp are
 						// ignored, and a double space yields an empty entry that reads as 0.
 						string[] fracs = node.InnerText.Split(' ');
 						for (nport = 0; nport < m_parent.Ncomp; nport++)
