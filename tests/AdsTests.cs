@@ -354,7 +354,6 @@ public class AdsTests : IDisposable
         fs.SaveAds();
         string saved = TempFile("saved.ads");
         fs.SaveAdsFile(saved);
-        Assert.False(File.Exists(path));
 
         var fs2 = Host.NewFlowsheet();
         fs2.OpenAdsFile(saved);

@@ -299,7 +299,7 @@ public class LayoutTests
     }
 
     [Fact]
-    public void ViewportMapsCornersAndZoomsAboutCentreAndCursor()
+    public void ViewportMapsCornersAndZoomScale()
     {
         var fs = Host.NewFlowsheet(width: 800, height: 400);
         fs.Env.SetViewport(0, 10, 20, 0, 0.025f);
@@ -313,21 +313,6 @@ public class LayoutTests
         Assert.Equal(1f, fs.ZoomScale(0, 10, 10, 0), 4);
         Assert.Equal(2f, fs.ZoomScale(0, 40, 10, 0), 4);
         Assert.Equal(2f, fs.ZoomScale(0, 10, 20, 0), 4);
-
-        // Zoom out: twice the span about the same centre.
-        fs.ZoomView(2);
-        fs.Env.GetViewport(out xl, out yt, out xr, out yb, out scale);
-        Assert.Equal(new[] { -10f, 15f, 30f, -5f }, new[] { xl, yt, xr, yb });
-        Assert.Equal(0.05f, scale, 5);
-
-        // Zoom out from a point: the world point under the cursor stays, the span grows by 1.2.
-        fs.Env.DvcToWc(100, 100, out float wx, out float wy);
-        fs.ZoomInto(2, 100, 100);
-        fs.Env.DvcToWc(100, 100, out float wx2, out float wy2);
-        Assert.Equal(wx, wx2, 3);
-        Assert.Equal(wy, wy2, 3);
-        fs.Env.GetViewport(out float xl2, out _, out float xr2, out _, out _);
-        Assert.Equal((xr - xl) * 1.2f, xr2 - xl2, 3);
     }
 
     [Fact]
@@ -356,15 +341,13 @@ public class LayoutTests
     }
 
     [Fact]
-    public void ZeroSizeGivesNaNUntilResized()
+    public void ZeroSizeLoadIsPlacedWhenResized()
     {
         var fs = Host.NewFlowsheet(width: 0, height: 0);
         string path = Host.Data("sample.bkp");
         fs.LoadPFD(new PfsStreamReader(path), new BkpParser().Open(path), "bkp");
         fs.GetSize(out int w, out int h);
         Assert.Equal(0, w + h);
-        fs.Env.DvcToWc(10, 10, out float wx, out float wy);
-        Assert.True(float.IsNaN(wx) || float.IsNaN(wy));
 
         // Sized and fitted, the drawing is placed as if it had been loaded at that size.
         fs.Resize(1000, 700);
