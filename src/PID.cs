@@ -454,15 +454,6 @@ namespace pfslib
             AddAttribute(doc, node1, "Value", _newobjectcounter.ToString());
         }
 
-        // A new P&ID (CreatePID) has no catalog yet; the first item placed makes one, since each
-        // item is saved with a reference to its icon there.
-        ShapeCatalog EnsureCatalog()
-        {
-            if (_catalog == null)
-                _catalog = new ShapeCatalog();
-            return _catalog;
-        }
-
         /// <summary>
         /// Creates an inline component when the icon name prefix is Valve, Reducer, Terminator or
         /// Tee, or equipment when the prefix starts with "PPID:". Returns null when the name has no
@@ -508,7 +499,11 @@ namespace pfslib
                     {
                         pfsicon.Icon icon = Flowsheet.IconLib.SelectIcon(arcname, vartype); // get it from the ADDSstd library
                         iconNode = icon.XmlNode;
-                        EnsureCatalog().AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
+                        // A new P&ID (CreatePID) has no catalog yet; one is made, since the item
+                        // is saved with a reference to its icon there.
+                        if (_catalog == null)
+                            _catalog = new ShapeCatalog();
+                        _catalog.AddShapeFromPFD("PipingComponent", icon, Flowsheet.IconLib); // side effect:  adds the icon to the catalog
                     }
                     item.ImportIcon(iconNode, iconname);
                     item.SetupAngle(modifier);
@@ -554,7 +549,9 @@ namespace pfslib
                     item.UpdateCoordinate(Flowsheet);
                     // Placed as a converted flowsheet block is (icon into the catalog, icon
                     // reference, scale, element type), which GenXml and SaveISO write.
-                    item.ConvertFromPFD(item, "Equipment", EnsureCatalog(), Env);
+                    if (_catalog == null)
+                        _catalog = new ShapeCatalog();
+                    item.ConvertFromPFD(item, "Equipment", _catalog, Env);
                     return item;
                 }
             }
