@@ -991,6 +991,8 @@ namespace pfslib
 						// of creating a second sheet.
 						if (name == lastParent) {
 							parentSheet.ExtractBlocks(xmldoc, flowsheetName, true);
+							parentSheet.ConnectPorts();
+							parentSheet.ZoomView(3);
 							continue;
 						}
 						if (ScanBkp(reader, 0, name)) {

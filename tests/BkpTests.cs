@@ -50,4 +50,23 @@ public class BkpTests
         Assert.Equal("V(OUT)", s8.GetAttribute("port"));
         Assert.Equal("1.800", sub.SelectSingleNode("//p:Stream[@name='S7']/p:globaldata/p:pressure", ns).InnerText);
     }
+
+    [Fact]
+    public void SubflowsheetOfTwoSectionsIsJoinedAndFittedWhole()
+    {
+        // COL holds T1 in section TOP and, lowest, B1 in section BOT; L runs from T1 to B1.
+        Flowsheet col = Host.OpenBkp("twosections.bkp").Subflowsheet("COL");
+        XmlDocument doc = col.GetXml();
+        var ns = Ns(doc);
+        Assert.Equal("F(IN)", ((XmlElement)doc.SelectSingleNode("/p:Flowsheet/p:Stream[@name='L']/p:SinkBlock[@name='B1']", ns)).GetAttribute("port"));
+        Assert.Equal("P(OUT)", ((XmlElement)doc.SelectSingleNode("/p:Flowsheet/p:Stream[@name='W']/p:SourceBlock[@name='B1']", ns)).GetAttribute("port"));
+
+        // The view is fitted to both sections, as a new fit gives.
+        float xl, yt, xr, yb, scale;
+        col.Env.GetViewport(out xl, out yt, out xr, out yb, out scale);
+        var loaded = new[] { xl, yt, xr, yb, scale };
+        col.ZoomView(3);
+        col.Env.GetViewport(out xl, out yt, out xr, out yb, out scale);
+        Assert.Equal(new[] { xl, yt, xr, yb, scale }, loaded);
+    }
 }
