@@ -100,7 +100,7 @@ namespace pfslib {
 			// 26) + 1 = 5.
 			int cIndex = (color + 20) % ColorCount + 1;
 			if (allCount < ColorCount)
-				return m_colors[color].Name;
+				return m_colors[cIndex].Name;
 			// With more colours than the palette holds, colours are spread over rows, each row
 			// shaded darker from the base.
 			int rowCount = (allCount / ColorCount) + 1;

@@ -81,9 +81,11 @@ public class ResultsTests
 
         XElement s1 = StreamXaml(page, "S1");
         Assert.Equal(new[] { "25.00", "3.000" }, Texts(s1, "TextBox"));
-        // Mass pie: 90 % water (270 + 54 degrees) then 10 % carbon.
-        Assert.Equal(new[] { "#ff000080", "#ff000080", "#ff008080" },
-            s1.Descendants().Where(e => e.Name.LocalName == "Path" && e.Attribute("Fill") != null && e.Attribute("Fill").Value.StartsWith("#")).Select(e => e.Attribute("Fill").Value));
+        // Mass pie: 90 % water (270 + 54 degrees) then 10 % carbon, in their colours in the list.
+        var pie = s1.Descendants().Where(e => e.Name.LocalName == "Path" && e.Attribute("Fill") != null && e.Attribute("Fill").Value.StartsWith("#")).Select(e => e.Attribute("Fill").Value);
+        Assert.Equal(new[] { "#ff00ff00", "#ff00ff00", "#ffff0000" }, pie);
+        var listed = page.Descendants().Where(e => e.Name.LocalName == "ListBoxItem").Select(i => (string)i.Descendants().First(e => e.Attribute("Background") != null).Attribute("Background")).ToList();
+        Assert.Equal(new[] { listed[0], listed[2] }, pie.Distinct());
         // PSD curve: interval midpoints 10..90 of 90 across 25, fractions 0.10 0.25 0.35 0.20 0.10 of 25 up.
         var psd = s1.Descendants().Single(e => e.Name.LocalName == "Polyline" && (string)e.Attribute("Stroke") == "Green");
         Assert.Equal("2.78,-2.5 8.33,-6.25 13.89,-8.75 19.44,-5 25,-2.5", Round(psd.Attribute("Points").Value));
