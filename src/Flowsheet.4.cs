@@ -799,7 +799,7 @@ namespace pfslib
 
             foreach (Pfsobj b in m_objects)
             {
-                b.GenXaml(m_Env, sw, true, false, false, true);
+                b.GenXaml(m_Env, sw, true, true, false, true);
             }
             sw.WriteLine("</Canvas>");
             if (Components.Count > 0)

@@ -89,6 +89,11 @@ public class ResultsTests
         // PSD curve: interval midpoints 10..90 of 90 across 25, fractions 0.10 0.25 0.35 0.20 0.10 of 25 up.
         var psd = s1.Descendants().Single(e => e.Name.LocalName == "Polyline" && (string)e.Attribute("Stroke") == "Green");
         Assert.Equal("2.78,-2.5 8.33,-6.25 13.89,-8.75 19.44,-5 25,-2.5", Round(psd.Attribute("Points").Value));
+        // H1's control in the page has them too: S6 (130 C, 2.7 bar), its pie and its PSD curve.
+        XElement s6 = StreamXaml(page.Descendants().Single(e => e.Name.LocalName == "UserControl" && (string)e.Attribute("Name") == "H1"), "S6");
+        Assert.Equal(new[] { "130.00", "2.700" }, Texts(s6, "TextBox"));
+        Assert.Equal(3, s6.Descendants().Count(e => e.Name.LocalName == "Path" && ((string)e.Attribute("Fill") ?? "").StartsWith("#")));
+        Assert.Equal("2.78,-7.5 8.33,-8.75 13.89,-5 19.44,-2.5 25,-1.25", Round(s6.Descendants().Single(e => e.Name.LocalName == "Polyline" && (string)e.Attribute("Stroke") == "Green").Attribute("Points").Value));
 
         XElement svg = Parse(sw => fs.GenSvg(sw, true));
         XNamespace n = "http://www.w3.org/2000/svg";
