@@ -283,7 +283,7 @@ namespace pfslib
             }
 
             // Particle size distribution values are written in full, with no trimming of zeros.
-            if(m_bSolid)
+            if(m_bSolid && m_psd != null)
             {
                 var node = doc.CreateElement("psd", ns);
                 String svalue = "";

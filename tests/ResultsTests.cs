@@ -180,6 +180,8 @@ public class ResultsTests
         Assert.Equal(new[] { "S1", "S10" }, psdStreams);
         Assert.Null(StreamXaml(main, "S3").Descendants().FirstOrDefault(e => ((string)e.Attribute("Style") ?? "").Contains("SolidStream")));
         Assert.NotNull(StreamXaml(main, "S2").Descendants().FirstOrDefault(e => ((string)e.Attribute("Style") ?? "").Contains("SolidStream")));
+        // The saved layout keeps the PSD results of S1, S10 and H1's S6; S2 has none to write.
+        Assert.Equal(new[] { "S1", "S10", "S6" }, Host.Copy(fs).GetElementsByTagName("psd").Cast<System.Xml.XmlElement>().Select(e => ((System.Xml.XmlElement)e.ParentNode).GetAttribute("name")));
 
         // The subflowsheet's viewer XAML and static SVG take the intervals and components from
         // the main sheet.
