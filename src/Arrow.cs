@@ -58,7 +58,7 @@ namespace pfslib {
             XmlDocument doc = parent.OwnerDocument;
             XmlNode nd = doc.CreateElement("Object");
             AddAttribute(doc, nd, "index", _index.ToString());
-            AddAttribute(doc, nd, "objID", "Arrow" + _counter.ToString());
+            AddAttribute(doc, nd, "objID", "Arrow" + (++_counter).ToString());
             AddAttribute(doc, nd, "type", "Arrow", "http://www.w3.org/2000/10/XMLSchema-instance");
             nd.InnerXml = _xml;
             m_kbaseroot = nd;
