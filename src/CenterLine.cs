@@ -296,6 +296,8 @@ namespace pfslib
         public override int IsConnected(int side)
         {
             PIDPort port = (side == 0 ? _inport : _outport);
+            if (port == null)
+                return 0;
             if (port.Owner is InlineComponent)
             {
                 InlineComponent icomp = (InlineComponent)port.Owner;
@@ -447,10 +449,9 @@ namespace pfslib
             // text and the route are rebuilt.
             Optimize();
             _points = "";
-            // The route vectors are rebuilt only when the route has fewer entries than there are
-            // points. Otherwise they are updated in place by index, which requires the route to be
-            // at least as long as the point lists.
-            bool countChanged = m_Route[0].Count < _xpos.Count;
+            // The route vectors are rebuilt only when the route length differs from the number of
+            // points. Otherwise they are updated in place by index.
+            bool countChanged = m_Route[0].Count != _xpos.Count;
             if (countChanged)
                 m_Route[0].Clear();
             for (int i = 0; i < _xpos.Count; i++)
@@ -560,8 +561,8 @@ namespace pfslib
             {
                 _xpos.Add(v.m_nX);
                 _ypos.Add(v.m_nY);
-                // Unlike Refresh, this text uses the current culture.
-                _points += v.m_nX.ToString() + "," + v.m_nY.ToString() + " ";
+                // Like Refresh, this text uses the invariant culture.
+                _points += v.m_nX.ToString(CultureInfo.InvariantCulture.NumberFormat) + "," + v.m_nY.ToString(CultureInfo.InvariantCulture.NumberFormat) + " ";
             }
         }
 
@@ -796,7 +797,7 @@ namespace pfslib
                     int n = _xpos.Count;
                     if (Math.Abs(_xpos[n - 2] - _xpos[n - 1]) < 0.00001) // x
                     {
-                        attrib = _ypos[n - 2] > _ypos[n - 1] ? 'u' : 'd';
+                        attrib = _ypos[n - 2] < _ypos[n - 1] ? 'u' : 'd';
                     }
                     else
                     {
