@@ -443,7 +443,10 @@ namespace pfslib
                 flowsheet.DeleteObject(m_segment);
                 m_segment.Sink.Reconnect(0, m_segment, ic.Owner);
             }
-            m_inlinestream.Restore(flowsheet, m_line);
+            if (m_line != null)
+            {
+                m_inlinestream.Restore(flowsheet, m_line);
+            }
             m_inlineseg.Restore(flowsheet, ic.Owner);
             if (ic.Common.ComponentClass == "PipingNetworkBranch")
             {
@@ -1191,6 +1194,10 @@ namespace pfslib
                 else if (obj is Text)
                 {
                     ((HistoryText)_objects[count]).Restore(flowsheet, (Text)obj);
+                }
+                else
+                {
+                    continue;
                 }
                 count += 1;
             }
