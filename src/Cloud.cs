@@ -118,10 +118,9 @@ namespace pfslib
 			XmlDocument doc = parent.OwnerDocument;
 			XmlNode element = doc.CreateElement("Object");
 			AddAttribute(doc, element, "index", _index.ToString());
-			// The id comes from the shared counter at insert time, not from this element's own
-			// index, so two clouds inserted with no new construction in between get the same
-			// objID.
-			AddAttribute(doc, element, "objID", "Cloud" + _counter.ToString());
+			// The id comes from the shared counter, raised at insert time, not from this element's
+			// own index, so each inserted cloud gets a new objID.
+			AddAttribute(doc, element, "objID", "Cloud" + (++_counter).ToString());
 			AddAttribute(doc, element, "type", "Cloud",
 							"http://www.w3.org/2000/10/XMLSchema-instance");
 			// The element's XAML fragment becomes the node content verbatim, so it has to be
@@ -247,16 +246,17 @@ namespace pfslib
 				}
 				writer.WriteLine("/>");
 			}
-			string txt = _text;
+			string txt = System.Security.SecurityElement.Escape(_text ?? "");
 			// Line breaks in the text are written as a literal backslash-n sequence, so multi-line
 			// text stays on one output line.
 			if (txt.Contains("\r\n"))
 				txt = txt.Replace("\r\n", "\\n");
 			if (bStandAlone)
 			{
-				// The label box is centered on the text position, so font size must be set. A
-				// missing FontSize makes the parse in LabelBox throw.
-				LabelBox((int)_textpos.X, (int)_textpos.Y);
+				// The label box is centered on the text position, so font size must be set.
+				// Without a FontSize, as when there is no Text element, the box is left as it is.
+				if (_fontsize != null)
+					LabelBox((int)_textpos.X, (int)_textpos.Y);
 				writer.Write("<TextBlock Canvas.Top=\"" + _labelbox.Top.ToString(CultureInfo.InvariantCulture.NumberFormat) +
 					"\" Canvas.Left=\"" + _labelbox.Left.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ");
 				writer.Write("TextAlignment=\"Center\" ");
