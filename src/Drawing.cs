@@ -155,7 +155,11 @@ namespace pfslib
 				if (element.Index == index)
 					return element;
 				else if (element is DrawingGroup)
-					return (DrawingElement)((DrawingGroup)element).FindMember("group", index);
+				{
+					DrawingElement member = (DrawingElement)((DrawingGroup)element).FindMember("group", index);
+					if (member != null)
+						return member;
+				}
 			}
 			return null;
 		}
