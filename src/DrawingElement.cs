@@ -204,6 +204,11 @@ namespace pfslib {
 						return o;
 					continue;
 				}
+				if (type == "text" && o is DrawingGroup) {
+					Pfsobj t1 = ((DrawingGroup)o).FindMember(type, index);
+					if (t1 != null) return t1;
+					continue;
+				}
 				DrawingElement elem = o as DrawingElement;
 				// A group is also a DrawingElement, so "element" matches groups and recurses into
 				// them too.
