@@ -312,7 +312,7 @@ namespace pfslib
         }
         else if (ID != null)
           newBlk.SetID(ID);
-        else {
+        else if (!(newBlk is Annotation && m_adbtop != null)) {
           // NoModel blocks draw from the "A" sequence, others from "B".
           string name = newBlk.NoModel ? "A" : "B";
           newBlk.SetID(NewBlockName(name));
