@@ -588,7 +588,7 @@ namespace pfslib
                 }
                 else if (m_subcode == HistorySubcode.Delete)
                 {
-                    AddToModified(ref modified, "Dg " + group.Index.ToString());
+                    AddToModified(ref modified, "DE " + group.Index.ToString());
                     flowsheet.Drawing.RemoveElement(group);
                 }
                 else
