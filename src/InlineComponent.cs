@@ -46,10 +46,10 @@ namespace pfslib
         {
             // Fractional offsets are truncated to int for the segment move, so the segment can lag
             // the component by up to one unit per call.
-            base.Move(flowsheet, dx, dy, bStandAlone, false);
+            base.Move(flowsheet, dx, dy, bStandAlone, noStreamMove);
 
             // MoveInlineComponent would move Stream associated with segment
-            if (Owner != null && Type != "PipeConnectorSymbol")
+            if (Owner != null && Type != "PipeConnectorSymbol" && !noStreamMove)
                 Owner.MoveInlineComponent(this, (int)dx, (int)dy, null);
         }
 

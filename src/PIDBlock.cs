@@ -894,8 +894,8 @@ namespace pfslib
         public override void Move(Flowsheet flowsheet, double dx, double dy, bool bStandAlone, bool noStreamMove = false)
         {
             // History is recorded only for a stand-alone move, so group moves record once outside.
-            // noStreamMove is not consulted and streams always follow; offsets to stream ends are
-            // truncated to int.
+            // Streams follow unless noStreamMove is set; offsets to stream ends are truncated to
+            // int.
             if (bStandAlone) flowsheet.AddToHistory(HistoryCode.Move, HistorySubcode.Move, this);
             _x += dx;
             _y += dy;
@@ -904,6 +904,8 @@ namespace pfslib
                 _icon.SetPosition(_x, _y, _iconref == "" ? 0.0 : _angle);
             else if (m_icon != null)
                 GetRegion(flowsheet.Env);
+            if (noStreamMove)
+                return;
             foreach (PIDStream stream in _inletstreams)
                 stream.MoveEnd(false, (int)dx, (int)dy);
             foreach (PIDStream stream in _outletstreams)
