@@ -100,12 +100,12 @@ namespace pfslib
             Reroute(sourceside, dx, dy);
         }
         /// <summary>
-        /// Only the first center line is shifted and rerouted; after that, the route's first entry
-        /// is converted back into the line.
+        /// Only the center line at the moved end is shifted and rerouted; after that, the route's
+        /// first entry is converted back into the line.
         /// </summary>
         public virtual void Reroute(bool sourceside, int dx, int dy)
         {
-            CenterLine line = _centerlines[0];
+            CenterLine line = GetLine(sourceside ? 0 : 1);
             line.ShiftEnd(sourceside, dx, dy);
             line.Reroute(_parent.Flowsheet, -1, true);
             line.ConvertRoute(line.m_Route[0]);
