@@ -45,12 +45,11 @@ namespace pfslib
                 }
                 else
                 {
-                    _diameter = value.Trim() + " mm";
-
-                    // This parses the raw input with the invariant culture, so a comma decimal or
-                    // a value with a unit throws FormatException after _diameter has already been
-                    // assigned.
+                    // This parses the raw input with the invariant culture, so a value with a unit
+                    // throws FormatException before _diameter is assigned; a comma is read as a
+                    // thousands separator.
                     double d = double.Parse(value, CultureInfo.InvariantCulture.NumberFormat);
+                    _diameter = value.Trim() + " mm";
                     if (d > _parent.MaxDiameter)
                     {
                         // A new maximum makes the parent rescale. Otherwise only this segment is
@@ -145,7 +144,7 @@ namespace pfslib
                     {
                         // Index 0 moves the end of the incoming line and index 1 the start of the
                         // outgoing line. Lines whose IDs are in streamlist are left alone.
-                        l[i].ShiftEnd(i == 0 ? true : false, dx, dy);
+                        l[i].ShiftEnd(i == 1 ? true : false, dx, dy);
                         l[i].Reroute(_parent.Flowsheet, -1, true, false);
                         l[i].ConvertRoute(l[i].m_Route[0]);
                     }
