@@ -353,9 +353,9 @@ namespace pfslib
             else if(m_iconPort != null) {
                 m_iconPort.GetLocation(out xx, out yy);
             }
-            // Edges keep their stored m_x, m_y. Other blocks recompute them from the offset or the
-            // icon location, starting from 0,0 when there is neither.
-            if(!(m_block is Edge)) {
+            // Edges, and ports with neither an offset nor an icon location, keep their stored
+            // m_x, m_y. Other blocks recompute them from the offset or the icon location.
+            if(!(m_block is Edge) && (m_bCloned || m_bOffset || m_iconPort != null)) {
                 float bx, by;
                 m_block.ConvCoord(xx, yy, out bx, out by, false, false);
                 m_block.GetWc(ref bx, ref by);
