@@ -159,7 +159,7 @@ namespace pfslib
         /// <param name="node">アイコンデータ</param>
         public void AddShape(string iconname, XmlNode node)
         {
-            m_catalog.AppendChild(node);
+            m_catalognode.AppendChild(node.OwnerDocument == m_catalog ? node : m_catalog.ImportNode(node, true));
         }
 
         public void GenXml(XmlDocument doc, XmlNode rootNode)
