@@ -666,7 +666,7 @@ namespace pfslib
 					if (v2.m_orientation == 1)
 					{
 						v2.m_Y = by;
-						if (v1.m_orientation == 2 && v1.m_cAttrib != 'r' && v1.m_cAttrib != 'r' ||
+						if (v1.m_orientation == 2 && v1.m_cAttrib != 't' && v1.m_cAttrib != 'r' ||
 								(v1.m_cAttrib == 't' || v1.m_cAttrib == 'r') &&
 								(m_pPort[0] != null && m_pPort[0].m_BlockName == null))
 						{
@@ -683,7 +683,7 @@ namespace pfslib
 					else if (v2.m_orientation == 2)
 					{
 						v2.m_X = bx;
-						if (v1.m_orientation == 2 && v1.m_cAttrib != 'r' && v1.m_cAttrib != 'r' ||
+						if (v1.m_orientation == 1 && v1.m_cAttrib != 't' && v1.m_cAttrib != 'r' ||
 							(v1.m_cAttrib == 't' || v1.m_cAttrib == 'r') &&
 							(m_pPort[0] != null && m_pPort[0].m_BlockName == null))
 						{
@@ -783,7 +783,7 @@ namespace pfslib
 			if (m_Route[0].Count > 2)
 			{
 				if (Math.Abs(y - end2.m_Y) < 0.00001 ||
-					Math.Abs(x - end2.m_X) < -4)
+					Math.Abs(x - end2.m_X) < 0.00001)
 				{
 					m_Route[0].RemoveRange(1, m_Route[0].Count - 2);
 				}
