@@ -629,9 +629,9 @@ namespace pfslib
 			int nport = Int32.Parse(node.Attributes["index"].Value);
 			string strPoints = node.Attributes["points"].Value;
 			string strPortAttrib = node.Attributes["portattrib"].Value;
-			// The split is capped at 100 pieces, so only the first 50 coordinate pairs are read as
-			// separate points; an odd trailing value is dropped by the integer division below.
-			string[] strTmp = strPoints.Split(new char[] { ',', ' ' }, 100);
+			// Every coordinate pair is read; an odd trailing value, such as the empty piece after
+			// the trailing space, is dropped by the integer division below.
+			string[] strTmp = strPoints.Split(new char[] { ',', ' ' });
 
 			int nLength = strTmp.Length / 2;
 			int i = 0;
@@ -960,7 +960,7 @@ namespace pfslib
 			}
 
 			// generate the arrow at the stream end
-			if (m_nTerminal <= 1 && m_nStrClass != 3 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
+			if (m_nTerminal <= 1 && m_nStrClass != 3 && m_Route[m_nIndex].Count > 1 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
 			{
 				int nRot = 0;
 				int nCount = m_Route[m_nIndex].Count;
