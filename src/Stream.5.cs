@@ -968,8 +968,8 @@ namespace pfslib
 			// Compares the direction of the main route's segment ending at index count-1 with the
 			// first segment of the first split stream. Requires count >= 1 and a split stream with
 			// at least two route vectors.
-			int lastDir = m_Route[0][count - 1].m_orientation;
-			Vector second = m_splitStreams[0].m_Route[0][1];
+			int lastDir = m_Route[m_nIndex][count - 1].m_orientation;
+			Vector second = m_splitStreams[0].m_Route[m_splitStreams[0].m_nIndex][1];
 			int splitDir = second.m_orientation;
 			return lastDir == splitDir;
 		}
