@@ -423,6 +423,8 @@ Outside:
                 if (vb.m_cAttrib == 'y')
                     vb.m_cAttrib = 'x';
             }
+            va.ToDvc(env);
+            vb.ToDvc(env);
             return ;
 
 
@@ -973,7 +975,7 @@ Outside:
                 pBlock.ChangeGroup(grouptype, groupid, ref moved, triggered);
 
             // With split streams the downstream block is the sink of the last split.
-            if (m_splitStreams == null)
+            if (m_splitStreams == null || m_splitStreams.Count == 0)
                 pBlock = m_pPort[1].Port.Block;
             else
                 pBlock = m_splitStreams[m_splitStreams.Count - 1].m_pPort[1].Port.Block;
