@@ -220,9 +220,9 @@ namespace pfslib
             if (_diamond)
             {
                 Stream strm = (Stream)Owner;
-                // This passes the offset x, y to GetModifier, not the absolute point that
-                // SetLocation passes, and the last argument is false here.
-                _modifier = strm.GetModifier(env, (float)x, (float)y, false);
+                // This passes the absolute point to GetModifier, as SetLocation does, and the
+                // last argument is false here.
+                _modifier = strm.GetModifier(env, (float)(bx + x), (float)(by + y), false);
             }
             // update KBase Xml if it exists
             if (m_kbaseroot != null)
@@ -396,7 +396,7 @@ namespace pfslib
                     }
                     XmlNode oRoot = m_kbaseroot;
                     oRoot.Attributes["x"].Value = ((_x + ox) / _scalefactor).ToString(CultureInfo.InvariantCulture.NumberFormat);
-                    oRoot.Attributes["y"].Value = (_y / _scalefactor).ToString(CultureInfo.InvariantCulture.NumberFormat);
+                    oRoot.Attributes["y"].Value = ((_y + oy) / _scalefactor).ToString(CultureInfo.InvariantCulture.NumberFormat);
                     if (oRoot.Attributes["px"] == null)
                     {
                         AddAttribute(oRoot.OwnerDocument, oRoot, "px", (_bx + _x).ToString(CultureInfo.InvariantCulture.NumberFormat), null);
@@ -462,12 +462,11 @@ namespace pfslib
                     }
                 }
                 // A "#" color written from the integer reference is turned back into an integer.
-                // Substring(3) skips "#" plus the first two hex digits, for example "#0000FF"
-                // parses "00FF" to 255. This relies on the value being in the "#" plus six digits
-                // form.
+                // Only the last six hex digits are parsed, so "#0000FF" and "#FF0000FF" both give
+                // 255: an alpha byte in front is dropped.
                 if (_color[0] == '#')
                 {
-                    int cv = (int)Int32.Parse(_color.Substring(3), NumberStyles.HexNumber);
+                    int cv = (int)Int32.Parse(_color.Substring(_color.Length - 6), NumberStyles.HexNumber);
                     if (oStyle.Attributes["color"] == null)
                     {
                         AddAttribute(doc, oStyle, "color", cv.ToString(), null);
@@ -722,7 +721,10 @@ namespace pfslib
             _bold = bold;
             _italic = italic;
             _underscore = underscore;
-            UpdateKBaseXml("attrib");
+            if (m_kbaseroot != null)
+            {
+                UpdateKBaseXml("attrib");
+            }
         }
         /// <summary>
         /// When resized, the font scales with the width ratio. For example, going from 100 to 150
