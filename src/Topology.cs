@@ -894,9 +894,9 @@ namespace pfslib
 					newMesh[i][m] = 0;
 				}
 			}
-			// Old contents start 32 rows down and 4 bytes (32 columns) in, which matches the
+			// Old contents start 32 rows down and 1 byte (8 columns) in, which matches the
 			// growth of the offsets.
-			int index = (rowsize * (FIELD_INCREMENT >> 1)) + (FIELD_INCREMENT >> 4);
+			int index = (rowsize * (FIELD_INCREMENT >> 1)) + (FIELD_INCREMENT >> 6);
 			int part = 0;
 			while (index >= length)
 			{
