@@ -164,7 +164,7 @@ namespace pfslib
 
                     // "points" is a space-separated list of "x,y" pairs, with a trailing space.
                     // "portattrib" holds only the attributes of the first and last points, as
-                    // "first,last". A null first attribute is written as "0". With a single point
+                    // "first,last". A null attribute is written as "0". With a single point
                     // that point supplies both values, for example "r,r".
                     int np = m_Route[i].Count;
                     for(int j = 0; j < np; j++)
@@ -185,7 +185,10 @@ namespace pfslib
                         }
                         if(j == np - 1)
                         {
-                            svalue2 += vec.m_cPortAttrib;
+                            if(vec.m_cPortAttrib == (char)0)
+                                svalue2 += "0";
+                            else
+                                svalue2 += vec.m_cPortAttrib;
                         }
                     }
                     att3.Value = svalue1;
