@@ -266,4 +266,48 @@ public class KBaseTests
         Assert.Equal("Loop", Obj(root, line.GroupID).GetAttribute("groupType"));
         Assert.Equal(line.GroupID, Obj(root, valve.GetID()).SelectSingleNode("Group[@groupType='Loop']/@groupID").Value);
     }
+
+    [Fact]
+    public void UndoOfATextMoveKeepsItsColour()
+    {
+        Pipeline.Reset();
+        Loop.Reset();
+        var fs = Host.NewFlowsheet();
+        var doc = new XmlDocument();
+        doc.Load(Host.Data("kbase.xml"));
+        XmlElement style = doc.CreateElement("Style");
+        style.SetAttribute("color", "16711680");
+        Obj(doc.DocumentElement, "Text5").AppendChild(style);
+        fs.LoadKBaseXml(doc.DocumentElement);
+        fs.Draw0();
+
+        fs.Drawing.SearchText(5).SetLocation(fs, 1, 3);
+        var modified = new List<string>();
+        fs.Undo(ref modified);
+        Assert.Equal("16711680", style.GetAttribute("color"));
+    }
+
+    [Fact]
+    public void CloudsWithoutTextOrWithAnAmpersandAreDrawn()
+    {
+        var fs = NewDrawing();
+        const string curve = "<PolyCurve Stroke=\"Red\"><point x=\"8\" y=\"2\" /><point x=\"9\" y=\"3\" /><point x=\"10\" y=\"2\" /></PolyCurve>";
+        fs.Drawing.AddComposite(fs.Drawing.NextIndex, "Cloud", "PolyCurve", curve);
+        fs.Drawing.AddComposite(fs.Drawing.NextIndex, "Cloud", "PolyCurve", curve + "<Text x=\"9\" y=\"2.5\" FontSize=\"12\">A &amp; B</Text>");
+        Assert.Contains("A & B", System.Xml.Linq.XElement.Parse(DrawingXaml(fs)).Value);
+        var ms = new MemoryStream();
+        using (var sw = new StreamWriter(ms))
+            fs.GenXamlFile(sw, false, true, false);
+        Assert.Contains("A & B", System.Xml.Linq.XElement.Parse(Encoding.UTF8.GetString(ms.ToArray())).Value);
+    }
+
+    [Fact]
+    public void TextOutsideAKnowledgeBaseTakesNewAttributes()
+    {
+        var fs = Host.NewFlowsheet();
+        Text text = fs.Drawing.AddText(fs.Drawing.TextCounter, 300, 100);
+        text.ChangeText("Note");
+        text.ChangeAttrib("Red", 20, null, true, false, false);
+        Assert.Contains("Foreground=\"Red\"", DrawingXaml(fs));
+    }
 }

@@ -216,6 +216,32 @@ public class LayoutTests
     }
 
     [Fact]
+    public void RouteOfMoreThanFiftyPointsReopens()
+    {
+        // A stream drawn as a staircase of 64 points from B1 down to B2.
+        var fs = Host.NewFlowsheet();
+        Port from = fs.AddBlock(100, 200, "HEATER.BLOCK", null, 0, "B1").SearchPort("P(OUT)");
+        Port to = fs.AddBlock(900, 500, "HEATER.BLOCK", null, 0, "B2").SearchPort("F(IN)");
+        from.GetLocation(out float fx, out float fy, false);
+        to.GetLocation(out float tx, out float ty, false);
+        fs.Env.WcToDvc(fx, fy, out int x0, out int y0);
+        fs.Env.WcToDvc(tx, ty, out int x1, out int y1);
+        var pts = new System.Drawing.Point[64];
+        for (int i = 0; i < 63; i++)
+            pts[i] = new System.Drawing.Point(x0 + (i + 1) / 2 * (x1 - x0) / 32, y0 + i / 2 * (y1 - y0) / 31);
+        pts[63] = new System.Drawing.Point(x1, y1);
+        var s = fs.CreateStream(new[] { from, to }, pts, null, null);
+        fs.ZoomView(3);
+        fs.Draw0();
+
+        XmlDocument saved = Host.Saved(fs);
+        string points = Child(Children(saved.DocumentElement, "Stream")[s.GetID()], "StreamRoute", "0").GetAttribute("points");
+        Assert.Equal(64, points.Trim().Split(' ').Length);
+        XmlElement again = Children(Reopen(saved).GetXml().DocumentElement, "Stream")[s.GetID()];
+        Assert.Equal(points, Child(again, "StreamRoute", "0").GetAttribute("points"));
+    }
+
+    [Fact]
     public void BackupSectionsAndSubflowsheetWalkTheSameAfterReopening()
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
