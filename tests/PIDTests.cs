@@ -476,4 +476,48 @@ public class PIDTests
         Assert.Equal(2, nozzles(fs2));
         AssertLinesMeetPorts(fs2, pipes);
     }
+
+    [Fact]
+    public void ValveMovedOnAPipeIntoATurnedHeaterKeepsItsLinesOnTheirPorts()
+    {
+        // With the heater turned, S4 runs over to it and comes down into its nozzle. A valve put
+        // on the top run moves down: both lines stay on their ports and S4 still comes down.
+        Flowsheet fs = Host.OpenBkp("pid.bkp");
+        fs.SearchBlock("E1", 1).Modify(fs, (int)IconModify.RotateRight);
+        InTempDir(dir => fs.ConvertToPID(false));
+        var s4 = (PipingSegment)fs.SearchBlock("S4", 2);
+        var valve = (InlineComponent)fs.AddBlock(595, 350, "Valve.Gate", "", 0);
+        s4.InsertInlineComponent(valve, false);
+        valve.Move(fs, 0, 20, null);
+        AssertLinesMeetPorts(fs, new[] { "S4" });
+        double[] y = s4.GetLine(1).Points.Trim().Split(' ').Select(p => double.Parse(p.Split(',')[1], CultureInfo.InvariantCulture)).ToArray();
+        Assert.True(y[y.Length - 2] < y[y.Length - 1], s4.GetLine(1).Points);
+    }
+
+    [Fact]
+    public void DeletedFeedTerminatorIsUndoneAndRedone()
+    {
+        Flowsheet fs = Convert("pid.bkp");
+        InlineComponent feed = ((PipingSegment)fs.SearchBlock("S1", 2)).GetEndComponent(0);
+        XmlElement before = Host.Copy(fs).DocumentElement;
+        fs.AddToHistory(HistoryCode.Add, HistorySubcode.Delete, feed);
+        fs.DeleteObject(feed);
+        XmlElement deleted = Host.Copy(fs).DocumentElement;
+        Undo(fs);
+        AssertSame(before, Host.Copy(fs).DocumentElement);
+        var modified = new List<string>();
+        fs.Redo(ref modified);
+        AssertSame(deleted, Host.Copy(fs).DocumentElement);
+    }
+
+    [Fact]
+    public void RefusedDiameterIsNotKeptAndTheSavedPIDReopens()
+    {
+        Flowsheet fs = Convert("pid.bkp");
+        var s4 = (PipingSegment)fs.SearchBlock("S4", 2);
+        s4.Diameter = "80";
+        Assert.Throws<FormatException>(() => s4.Diameter = "100mm");
+        Assert.Equal("80", s4.Diameter);
+        Assert.Equal("80", ((PipingSegment)Reopen(fs).SearchBlock("S4", 2)).Diameter);
+    }
 }
