@@ -299,6 +299,7 @@ public class AdsTests : IDisposable
         Assert.Equal("B2 F(IN)", end.Block.ID + " " + end.PortName);
 
         Block note = fs.AddBlock(300, 200, "Annotation.Note", null, 0);
+        Assert.Equal(1, Sheet(db).Annotations.Length);
         Assert.Equal(0, Sheet(db).Annotations.FindID(note.GetID()));
         fs.SaveAds();
         AcsAnnotation a = Sheet(db).Annotations.ValueAtLocation(0);
