@@ -326,7 +326,7 @@ namespace pfslib
                 // to every call means they hold the result of the last stream tested, not of the
                 // winner.
                 GetLocationOnStream(x2, y2, ref x, ref y, out i);
-                Stream thes = this;
+                Stream target = this;
                 // This foreach assumes m_splitStreams has been created. It is null until
                 // AddSplitStream has run at least once.
                 foreach (Stream stream in m_splitStreams)
@@ -335,21 +335,21 @@ namespace pfslib
                     bool onstream = stream.GetLocationOnStream(x2, y2, ref x, ref y, out i2);
                     if (onstream && i2 < i)
                     {
-                        thes = stream;
+                        target = stream;
                         i = i2;
                     }
                 }
-                if (thes != this)
+                if (target != this)
                 {
                     // relocate
                     m_texts.Remove(text);
-                    thes.Texts.Add(text);
-                    text.Owner = thes;
+                    target.Texts.Add(text);
+                    text.Owner = target;
                     // The text is re-anchored to the new owner's label position. The offset keeps
                     // its world location unchanged, so a text at (120,80) whose new anchor is
                     // (100,70) is stored with the offset (20,10).
-                    x = thes.m_bx[0] + thes.m_labx[0];
-                    y = thes.m_by[0] + thes.m_laby[0];
+                    x = target.m_bx[0] + target.m_labx[0];
+                    y = target.m_by[0] + target.m_laby[0];
                     text.ChangeLocation(env, x, y, wx - x, wy - y);
                 }
             }
@@ -1030,11 +1030,11 @@ namespace pfslib
                 }
                 // An empty section name counts as a match. A port whose block cannot be found
                 // therefore never hides the stream.
-                bool isonsection = sectionFrom == "" || sectionFrom == section;
-                bool isongofecsection = sectionTo == "" || sectionTo == section;
+                bool sourceonsection = sectionFrom == "" || sectionFrom == section;
+                bool sinkonsection = sectionTo == "" || sectionTo == section;
                 // The original index is restored only on this false path. Every true return leaves
                 // m_nIndex changed.
-                if (!isonsection && !isongofecsection)
+                if (!sourceonsection && !sinkonsection)
                 {
                     m_nIndex = origindex;
                     return false;
@@ -1042,11 +1042,11 @@ namespace pfslib
                 // When only the upstream end is in the current section, the downstream part [2] is
                 // drawn. When only the downstream end is in it, the upstream part [1] is drawn.
                 // When both ends are in it, index 0 is kept.
-                if (isonsection && !isongofecsection)
+                if (sourceonsection && !sinkonsection)
                 {
                     m_nIndex = 2;
                 }
-                else if (isongofecsection && !isonsection)
+                else if (sinkonsection && !sourceonsection)
                 {
                     m_nIndex = 1;
                 }
