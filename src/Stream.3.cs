@@ -29,8 +29,8 @@ namespace pfslib
             // The hit test runs in device units, because GetOrientation compares against a fixed
             // 4-unit tolerance.
             env.WcToDvc(x, y, out xx, out yy);
-            char dsp, re;
-            int modi = GetOrientation(ref xx, ref yy, out dsp, out re, 1);
+            char inattr, outattr;
+            int modi = GetOrientation(ref xx, ref yy, out inattr, out outattr, 1);
             // Without searchsuper, or when there are no split streams, the result for this stream
             // alone is final, even when it is 0.
             if (!searchsuper || m_splitStreams == null)
@@ -39,7 +39,7 @@ namespace pfslib
             }
             // Both attributes are only set once a segment was hit. A blank one means this stream
             // missed, so the split streams are tried next.
-            if (dsp != ' ' && re != ' ')
+            if (inattr != ' ' && outattr != ' ')
             {
                 return modi;
             }
@@ -47,8 +47,8 @@ namespace pfslib
             {
                 // xx and yy are passed by ref and may already have been snapped by an earlier hit.
                 // Later tests therefore use the snapped point.
-                modi = stm.GetOrientation(ref xx, ref yy, out dsp, out re, 1);
-                if (dsp != ' ' && re != ' ')
+                modi = stm.GetOrientation(ref xx, ref yy, out inattr, out outattr, 1);
+                if (inattr != ' ' && outattr != ' ')
                 {
                     return modi;
                 }
@@ -1011,22 +1011,22 @@ namespace pfslib
             XmlDocument doc = parent.OwnerDocument;
             // The existing node is reused and re-appended. Its Sources, Destinations and Routing
             // children are added again on each call.
-            XmlNode street = m_kbaseroot;
-            parent.AppendChild(street);
+            XmlNode objectNode = m_kbaseroot;
+            parent.AppendChild(objectNode);
 
-            AddAttribute(doc, street, "terminal", m_nTerminal.ToString());
+            AddAttribute(doc, objectNode, "terminal", m_nTerminal.ToString());
 
             XmlNode node = doc.CreateElement("Sources");
-            street.AppendChild(node);
+            objectNode.AppendChild(node);
             
             node = doc.CreateElement("Destinations");
-            street.AppendChild(node);
+            objectNode.AppendChild(node);
 
             node = doc.CreateElement("Routing");
             XmlNode route = doc.CreateElement("Route");
             AddAttribute(doc, route, "hiddenEnd", "0");
             node.AppendChild(route);
-            street.AppendChild(node);
+            objectNode.AppendChild(node);
             
             // The child elements must exist before these updates fill them.
             UpdateKBaseXml();
