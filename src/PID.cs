@@ -731,15 +731,15 @@ namespace pfslib
         {
             if (!_noIconChange)
             {
-                foreach (var popj in _flowsheet.m_objects)
+                foreach (var obj in _flowsheet.m_objects)
                 {
-                    if (popj is Stream)
+                    if (obj is Stream)
                     {
                         // nothing
                     }
-                    else if (popj is Block)
+                    else if (obj is Block)
                     {
-                        Block block = (Block)popj;
+                        Block block = (Block)obj;
                         if (!String.IsNullOrEmpty(block.m_ModelName))
                         {
                             int ctype = IsPipingComponent(block.m_ModelName);
@@ -764,15 +764,15 @@ namespace pfslib
 
             _catalog = new ShapeCatalog();
 
-            foreach (var popj in _flowsheet.m_objects)
+            foreach (var obj in _flowsheet.m_objects)
             {
-                if (popj is Stream)
+                if (obj is Stream)
                 {
                     // nothing
                 }
-                else if (popj is Block)
+                else if (obj is Block)
                 {
-                    Block block = (Block)popj;
+                    Block block = (Block)obj;
                     if (!String.IsNullOrEmpty(block.m_ModelName))
                     {
                         int ctype = IsPipingComponent(block.m_ModelName);
@@ -812,11 +812,11 @@ namespace pfslib
 
             // Segments and signal lines are built in a second pass so every block they attach to
             // already exists from the first pass.
-            foreach (var popj in _flowsheet.m_objects)
+            foreach (var obj in _flowsheet.m_objects)
             {
-                if (popj is Stream)
+                if (obj is Stream)
                 {
-                    Stream stream = (Stream)popj;
+                    Stream stream = (Stream)obj;
                     if (stream.IsControlStream)
                     {
                         // Control streams with an empty first route produce no signal line.
@@ -834,11 +834,11 @@ namespace pfslib
                         ps.ConvertFromPFD(stream, this);
                     }
                 }
-                else if (popj is Loop)
+                else if (obj is Loop)
                 {
                     InstrumentLoop il = new InstrumentLoop(this);
                     _instrumentloops.Add(il);
-                    il.ConvertFromPFD((Loop)popj, this);
+                    il.ConvertFromPFD((Loop)obj, this);
                 }
             }
 
