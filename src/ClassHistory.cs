@@ -676,17 +676,17 @@ namespace pfslib
             m_route.Restore(flowsheet, stream);
             // Each end is reconnected only when it now points at a different port than the one
             // saved.
-            StrConn culprit = stream.m_pPort[0];
-            if (culprit.Port != m_source)
+            StrConn conn = stream.m_pPort[0];
+            if (conn.Port != m_source)
             {
-                culprit.Disconnect(flowsheet);
-                culprit.Connect(m_source, 0);
+                conn.Disconnect(flowsheet);
+                conn.Connect(m_source, 0);
             }
-            culprit = stream.m_pPort[1];
-            if (culprit.Port != m_sink)
+            conn = stream.m_pPort[1];
+            if (conn.Port != m_sink)
             {
-                culprit.Disconnect(flowsheet);
-                culprit.Connect(m_sink, 0);
+                conn.Disconnect(flowsheet);
+                conn.Connect(m_sink, 0);
             }
         }
     }
