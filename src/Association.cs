@@ -52,7 +52,7 @@ namespace pfslib
             AddAttribute(doc, axis, "Y", 0.ToString());
             AddAttribute(doc, axis, "Z", 1.ToString());
 
-            XmlElement tft = AddElement(doc, "Reference", pos);
+            XmlElement reference = AddElement(doc, "Reference", pos);
             if (refx == null && refy == null) {
                 refx = 1; refy = 0;
                 if (angle == 180) refx = -1;
@@ -62,9 +62,9 @@ namespace pfslib
                     refx = 0; refy = 1;
                 }
             }
-            AddAttribute(doc, tft, "X", ((double)refx).ToString(CultureInfo.InvariantCulture.NumberFormat));
-            AddAttribute(doc, tft, "Y", ((double)refy).ToString(CultureInfo.InvariantCulture.NumberFormat));
-            AddAttribute(doc, tft, "Z", 0.ToString());
+            AddAttribute(doc, reference, "X", ((double)refx).ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(doc, reference, "Y", ((double)refy).ToString(CultureInfo.InvariantCulture.NumberFormat));
+            AddAttribute(doc, reference, "Z", 0.ToString());
         }
 
         protected XmlElement AddElement(XmlDocument doc, string name, XmlNode root, bool attop = false) {
