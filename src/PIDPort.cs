@@ -353,10 +353,10 @@ namespace pfslib
             AddAttribute(doc, loc, "X", rx.ToString(new System.Globalization.NumberFormatInfo()));
             AddAttribute(doc, loc, "Y", ry.ToString(new System.Globalization.NumberFormatInfo()));
             AddAttribute(doc, loc, "Z", "0");
-            XmlElement cdt = AddElement(doc, "Axis", node);
-            AddAttribute(doc, cdt, "X", "0");
-            AddAttribute(doc, cdt, "Y", "0");
-            AddAttribute(doc, cdt, "Z", "1");
+            XmlElement axis = AddElement(doc, "Axis", node);
+            AddAttribute(doc, axis, "X", "0");
+            AddAttribute(doc, axis, "Y", "0");
+            AddAttribute(doc, axis, "Z", "1");
             XmlElement refrect = AddElement(doc, "Reference", node);
             string rect_x = "0";
             string rect_y = "0";
