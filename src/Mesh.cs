@@ -594,32 +594,32 @@ namespace pfslib
 		// 2-stroke search
 		public float SearchLeft(float x, float y, int flag)
 		{
-			// ix holds the row and iy the column despite the names. The search starts LONGD or
+			// iy holds the row and ix the column. The search starts LONGD or
 			// SHORTD cells away and walks at most n cells, stopping before a horizontal mark.
 			int i;
-			int ix = (int)((y-by+DEL)/DELTA);
-			int iy = (int)((x-bx+DEL)/DELTA);
-			if(flag!=0) iy -= LONGD;
-			else iy -= SHORTD;
-			if(!CheckBound(iy, ix)) return x;
-			if(iy<0) iy = 0;
-			int start = iy;
+			int iy = (int)((y-by+DEL)/DELTA);
+			int ix = (int)((x-bx+DEL)/DELTA);
+			if(flag!=0) ix -= LONGD;
+			else ix -= SHORTD;
+			if(!CheckBound(ix, iy)) return x;
+			if(ix<0) ix = 0;
+			int start = ix;
 
 			int b;
-			int blockx = iy / lx2;				// block x
-			b = (ix/dy<<ndivx)+blockx;
-			int l = (iy>>2)%dx;			// range x 
-			int bp = dx*(ix%dy);	// bit x
+			int blockx = ix / lx2;				// block x
+			b = (iy/dy<<ndivx)+blockx;
+			int l = (ix>>2)%dx;			// range x 
+			int bp = dx*(iy%dy);	// bit x
 			if(b<0) b=0;
 			if(b>=nB) b=nB-1;
-			bp += iy-lx2*blockx>>2;
+			bp += ix-lx2*blockx>>2;
 			byte mask = B[b][bp];
 
 			int n;
 			n = (flag!=0) ? NSTEPS2 : NSTEPS;
 			for(i=0 ; i<n ; i++)
 			{
-				if((iy&3)==0)
+				if((ix&3)==0)
 				{
 					if(l--==0)
 					{
@@ -633,13 +633,13 @@ namespace pfslib
 					else
 						mask=B[b][--bp];
 				}
-				if(--iy<0 || (mask&hmask[iy&3])!= 0)
+				if(--ix<0 || (mask&hmask[ix&3])!= 0)
 					break;
 			}
 			// Steps back off the blocking cell; the result is never right of x.
-			if(iy<start) iy++;
+			if(ix<start) ix++;
 
-			float ret = (float)(iy*DELTA+bx);
+			float ret = (float)(ix*DELTA+bx);
 			if(ret>x) ret=x;
 			return ret;
 		}
@@ -647,19 +647,19 @@ namespace pfslib
 		public float SearchRight(float x, float y, int flag)
 		{
 			int i;
-			int xy = (int)((y-by+DEL)/DELTA);
+			int iy = (int)((y-by+DEL)/DELTA);
 			int x1 = (int)((x-bx+DEL)/DELTA);
 			if(flag!=0) x1 += LONGD;
 			else x1 += SHORTD;
-			if(!CheckBound(x1, xy)) return x;
+			if(!CheckBound(x1, iy)) return x;
 			if(x1>lx) x1=lx;
 			int start = x1;
 
 			int b;
 			int blockx = x1 / lx2;				// block x
-			b = (xy/dy<<ndivx)+blockx;
+			b = (iy/dy<<ndivx)+blockx;
 			int l = (x1>>2)%dx;			// range x 
-			int rowstart = dx*(xy%dy);
+			int rowstart = dx*(iy%dy);
 			int bp = rowstart;	// bit x
 			if(b<0) b=0;
 			if(b>=nB) b=nB-1;
@@ -698,31 +698,31 @@ namespace pfslib
 		public float SearchUp(float x, float y, int flag)
 		{
 			int i;
-			int ix = (int)((y-by+DEL)/DELTA);
-			int yy = (int)((x-bx+DEL)/DELTA);
-			if(flag!=0) ix += LONGD;
-			else ix += SHORTD;
-			if(!CheckBound(yy, ix)) return y;
-			if(ix>ly) ix=ly;
-			int start = ix;
+			int iy = (int)((y-by+DEL)/DELTA);
+			int ix = (int)((x-bx+DEL)/DELTA);
+			if(flag!=0) iy += LONGD;
+			else iy += SHORTD;
+			if(!CheckBound(ix, iy)) return y;
+			if(iy>ly) iy=ly;
+			int start = iy;
 
 			int b;
-			int blockx = yy / lx2;				// block x
-			b = (ix/dy<<ndivx)+blockx;
-			int l = ix%dy;			// bit y
-			int xoff = (yy-blockx*lx2)>>2;	// bit x
+			int blockx = ix / lx2;				// block x
+			b = (iy/dy<<ndivx)+blockx;
+			int l = iy%dy;			// bit y
+			int xoff = (ix-blockx*lx2)>>2;	// bit x
 			int bp = xoff;
 			if(b<0) b=0;
 			if(b>=nB) b=nB-1;
 			bp += dx*l;
 			byte mask = B[b][bp];
-			byte vm = vmask[yy&3];
+			byte vm = vmask[ix&3];
 
 			int n;
 			n = (flag!=0) ? NSTEPS2 : NSTEPS;
 			for(i=0 ; i<n ; i++)
 			{
-				if(++ix==ly) break;
+				if(++iy==ly) break;
 				if(++l==dy)
 				{
 					l = 0;
@@ -742,9 +742,9 @@ namespace pfslib
 			}
 			// The result is clamped to at least y; SearchDown below mirrors this, clamped to at
 			// most y.
-			if(ix>start) ix--;
+			if(iy>start) iy--;
 
-			float ret = (float)(ix*DELTA+by);
+			float ret = (float)(iy*DELTA+by);
 			if(ret<y) ret=y;
 			return ret;
 		}
@@ -752,31 +752,31 @@ namespace pfslib
 		public float SearchDown(float x, float y, int flag)
 		{
 			int i;
-			int ix = (int)((y-by+DEL)/DELTA);
-			int yy = (int)((x-bx+DEL)/DELTA);
-			if(flag!=0) ix -= LONGD;
-			else ix -= SHORTD;
-			if(!CheckBound(yy, ix)) return y;
-			if(ix<0) ix=0;
+			int iy = (int)((y-by+DEL)/DELTA);
+			int ix = (int)((x-bx+DEL)/DELTA);
+			if(flag!=0) iy -= LONGD;
+			else iy -= SHORTD;
+			if(!CheckBound(ix, iy)) return y;
+			if(iy<0) iy=0;
 
 			int b;
-			int start = ix;
-			int blockx = yy / lx2;					// block x
-			b = (ix/dy<<ndivx)+blockx;
-			int l = ix%dy;						// range x 
-			int xoff = (yy - blockx*lx2)>>2;			// bit x
+			int start = iy;
+			int blockx = ix / lx2;					// block x
+			b = (iy/dy<<ndivx)+blockx;
+			int l = iy%dy;						// range x 
+			int xoff = (ix - blockx*lx2)>>2;			// bit x
 			int bp = xoff;
 			if(b<0) b=0;
 			if(b>=nB) b=nB-1;
 			bp += dx*l;
 			byte mask = B[b][bp];
-			byte vm = vmask[yy&3];
+			byte vm = vmask[ix&3];
 
 			int n;
 			n = (flag!=0) ? NSTEPS2 : NSTEPS;
 			for(i=0 ; i<n ; i++)
 			{
-				if(--ix<0) break;
+				if(--iy<0) break;
 				if(l--==0)
 				{
 					l = dy-1;
@@ -794,9 +794,9 @@ namespace pfslib
 				}
 				if((mask&vm)!=0) break;
 			}
-			if(ix<start) ix++;
+			if(iy<start) iy++;
 
-			float ret = (float)(ix*DELTA+by);
+			float ret = (float)(iy*DELTA+by);
 			if(ret>y) ret=y;
 			return ret;
 		}
