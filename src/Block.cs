@@ -3854,12 +3854,12 @@ namespace pfslib
 		public virtual int ConnectionCount(int orientation)
 		{
 			int count = 0;
-			Point modifier = new Point();
+			Point direction = new Point();
 			foreach (Port port in m_ports)
 			{
 				foreach (StrConn conn in port.m_connections)
 				{
-					char c = conn.GetDirection(ref modifier);
+					char c = conn.GetDirection(ref direction);
 					if (orientation == 1)
 					{
 						if (c == 'l' || c == 'r')
