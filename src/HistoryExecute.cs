@@ -47,7 +47,7 @@ namespace pfslib {
                     string name2 = code2.Substring(14, i2 - 14);
                     if (name1 == name2) {
                         // The merged value part is ":new" followed by the removed code's tail
-                        // ":old", so array3[1] is the inserted value and array3[2] is the removed
+                        // ":old", so parts[1] is the inserted value and parts[2] is the removed
                         // one.
                         code = "Change;" + code.Substring(14) + code2.Substring(i2);
                         m_codes.RemoveAt(m_codes.Count - 1);
@@ -103,38 +103,38 @@ namespace pfslib {
             }
         }
 
-        void Change(XmlNode root, string str1, string str2, string str3, XmlNamespaceManager nsmgr, bool redo) {
-            string[] array3 = str3.Split(new char[] { ':' });
-            // array3 is name:first:second. Equal values mean nothing to change; a value containing
+        void Change(XmlNode root, string parent, string target, string item, XmlNamespaceManager nsmgr, bool redo) {
+            string[] parts = item.Split(new char[] { ':' });
+            // parts is name:first:second. Equal values mean nothing to change; a value containing
             // ':' would break this split.
-            if (array3[1] == array3[2]) {
+            if (parts[1] == parts[2]) {
                 return;
             }
             XmlNode node;
-            if (str1 == "Flowsheet") {
+            if (parent == "Flowsheet") {
                 node = root;
             } else {
-                node = SearchNode(root, str1, null, nsmgr);
+                node = SearchNode(root, parent, null, nsmgr);
             }
             if (node != null) {
                 string text = null;
-                if (array3[0] == "#text") {
+                if (parts[0] == "#text") {
                     // For a text change, the node is located by the text it currently holds, which
                     // is the value to be replaced.
-                    text = redo ? array3[2] : array3[1];
+                    text = redo ? parts[2] : parts[1];
                 }
-                node = SearchNode(node, str2, text, nsmgr);
+                node = SearchNode(node, target, text, nsmgr);
             }
             if (node != null) {
-                string val1 = redo ? array3[2] : array3[1];
-                string val2 = redo ? array3[1] : array3[2];
-                if (array3[0] == "#text") {
+                string val1 = redo ? parts[2] : parts[1];
+                string val2 = redo ? parts[1] : parts[2];
+                if (parts[0] == "#text") {
                     node.InnerText = val2;
                 } else {
                     // An attribute is only overwritten while it still holds the expected value.
                     // Any other value leaves it unchanged.
-                    if (node.Attributes[array3[0]] != null && node.Attributes[array3[0]].Value == val1) {
-                        node.Attributes[array3[0]].Value = val2;
+                    if (node.Attributes[parts[0]] != null && node.Attributes[parts[0]].Value == val1) {
+                        node.Attributes[parts[0]].Value = val2;
                     }
                 }
             }
@@ -165,25 +165,25 @@ namespace pfslib {
             return root.SelectSingleNode(xpath, nsmgr);
         }
 
-        void Remove(XmlNode root, string nodetype, string str1, string str2, string str3, string str4, XmlNamespaceManager nsmgr) {
-            string[] array = str3.Split(new char[] { ':' });
+        void Remove(XmlNode root, string nodetype, string parent, string target, string item, string xml, XmlNamespaceManager nsmgr) {
+            string[] parts = item.Split(new char[] { ':' });
             XmlNode node;
-            // A "#document" parent means str2 is looked up directly under the root rather than
+            // A "#document" parent means target is looked up directly under the root rather than
             // under a parent element.
-            if (str1 == "#document") {
-                if (str2 == "Flowsheet") {
+            if (parent == "#document") {
+                if (target == "Flowsheet") {
                     node = root;
                 } else {
-                    node = SearchNode(root, str2, null, nsmgr);
+                    node = SearchNode(root, target, null, nsmgr);
                 }
             } else {
-                if (str1 == "Flowsheet") {
+                if (parent == "Flowsheet") {
                     node = root;
                 } else {
-                    node = SearchNode(root, str1, null, nsmgr);
+                    node = SearchNode(root, parent, null, nsmgr);
                 }
                 if (node != null) {
-                    node = SearchNode(node, str2, array[0] == "#text" ? array[1] : null, nsmgr);
+                    node = SearchNode(node, target, parts[0] == "#text" ? parts[1] : null, nsmgr);
                 }
             }
 
@@ -191,11 +191,11 @@ namespace pfslib {
                 if (nodetype == "Text") {
                     node.InnerText = "";
                 } else if (nodetype == "Attrib") {
-                    if (node.Attributes[array[0]] != null) {
-                        node.Attributes.RemoveNamedItem(array[0]);
+                    if (node.Attributes[parts[0]] != null) {
+                        node.Attributes.RemoveNamedItem(parts[0]);
                     }
                 } else {
-                    node = SearchNode(node, str3, null, nsmgr);
+                    node = SearchNode(node, item, null, nsmgr);
                     if (node != null) {
                         node.ParentNode.RemoveChild(node);
                     }
@@ -203,57 +203,57 @@ namespace pfslib {
             }
         }
 
-        void Insert(XmlNode root, string nodetype, string str1, string str2,
-            string str3, string str4, XmlNamespaceManager nsmgr) {
+        void Insert(XmlNode root, string nodetype, string parent, string target,
+            string item, string xml, XmlNamespaceManager nsmgr) {
             if (nodetype == "Node") {
                 XmlNode node;
-                if (str1 == "#document") {
-                    if (str2 == "Flowsheet") {
+                if (parent == "#document") {
+                    if (target == "Flowsheet") {
                         node = root;
                     } else {
-                        node = SearchNode(root, str2, null, nsmgr);
+                        node = SearchNode(root, target, null, nsmgr);
                     }
                 } else {
-                    if (str1 == "Flowsheet") {
+                    if (parent == "Flowsheet") {
                         node = root;
                     } else {
-                        node = SearchNode(root, str1, null, nsmgr);
+                        node = SearchNode(root, parent, null, nsmgr);
                     }
                     if (node != null) {
-                        node = SearchNode(node, str2, null, nsmgr);
+                        node = SearchNode(node, target, null, nsmgr);
                     }
                 }
 
                 if (node != null) {
                     // An existing node that matches is removed first, so inserting twice does not
                     // duplicate it.
-                    XmlNode node1 = SearchNode(node, str3, null, nsmgr);
+                    XmlNode node1 = SearchNode(node, item, null, nsmgr);
                     if (node1 != null) {
                         node1.ParentNode.RemoveChild(node1);
                     }
                     XmlElement elem = root.OwnerDocument.CreateElement("r");
                     // The fragment is wrapped in an element that declares the xsi prefix so it can
                     // be parsed, and its first child is then taken as the node to append.
-                    string s = "<s xmlns:xsi=\"http://www.w3.org/2000/10/XMLSchema-instance\">" + str4 + "</s>";
+                    string s = "<s xmlns:xsi=\"http://www.w3.org/2000/10/XMLSchema-instance\">" + xml + "</s>";
                     elem.InnerXml = s;
                     XmlNode xmlNode = elem.FirstChild.RemoveChild(elem.FirstChild.FirstChild);
                     node.AppendChild(xmlNode);
                 }
             } else {
-                string[] array = str3.Split(new char[] { ':' });
-                XmlNode node = (str1 == "Flowsheet") ? root : SearchNode(root, str1, null, nsmgr);
+                string[] parts = item.Split(new char[] { ':' });
+                XmlNode node = (parent == "Flowsheet") ? root : SearchNode(root, parent, null, nsmgr);
                 if (node != null) {
-                    node = SearchNode(node, str2, null, nsmgr);
+                    node = SearchNode(node, target, null, nsmgr);
                 }
                 if (node != null) {
                     if (nodetype == "Text") {
-                        node.InnerText = array[1];
+                        node.InnerText = parts[1];
                     } else if (nodetype == "Attrib") {
-                        if (node.Attributes[array[0]] == null) {
-                            XmlAttribute attrib = root.OwnerDocument.CreateAttribute(array[0]);
+                        if (node.Attributes[parts[0]] == null) {
+                            XmlAttribute attrib = root.OwnerDocument.CreateAttribute(parts[0]);
                             node.Attributes.Append(attrib);
                         }
-                        node.Attributes[array[0]].Value = array[1];
+                        node.Attributes[parts[0]].Value = parts[1];
                     }
                 }
             }
