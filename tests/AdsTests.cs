@@ -188,7 +188,7 @@ public class AdsTests : IDisposable
         + "S S1 S1->B1 -2,0 -0.4,0\nS S2 B1->B2 0.4,0 2.6,0\nS S3 B2->S3 3.4,0 5,0\nT S1\nT S3";
 
     [Fact]
-    public void Job23_ShowsTheDatabaseFlowsheetAndFollowsItsChanges()
+    public void ShowsTheDatabaseFlowsheetAndFollowsItsChanges()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = new Flowsheet();
@@ -229,7 +229,7 @@ public class AdsTests : IDisposable
     /// fraction changes the component's flow.
     /// </summary>
     [Fact]
-    public void Job23_StreamValueChangesOnlyWhenTheValueDiffers()
+    public void StreamValueChangesOnlyWhenTheValueDiffers()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = new Flowsheet();
@@ -249,7 +249,7 @@ public class AdsTests : IDisposable
     }
 
     [Fact]
-    public void Job24_SaveAdsWritesTheLayoutIntoTheDatabase()
+    public void SaveAdsWritesTheLayoutIntoTheDatabase()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = Host.NewFlowsheet();
@@ -280,7 +280,7 @@ public class AdsTests : IDisposable
 
     /// <summary>Deletes, connections and annotations reach the database when they happen.</summary>
     [Fact]
-    public void Job24_EditsAreWrittenWhenTheyHappen()
+    public void EditsAreWrittenWhenTheyHappen()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = Host.NewFlowsheet();
@@ -316,7 +316,7 @@ public class AdsTests : IDisposable
     /// without that write coming back as a change from the database.
     /// </summary>
     [Fact]
-    public void Job24_SaveAdsJoinsANewBlockWithoutEcho()
+    public void SaveAdsJoinsANewBlockWithoutEcho()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = Host.NewFlowsheet();
@@ -339,7 +339,7 @@ public class AdsTests : IDisposable
     }
 
     [Fact]
-    public void Job25_SaveAdsFileAndOpenAdsFileGiveBackTheDrawing()
+    public void SaveAdsFileAndOpenAdsFileGiveBackTheDrawing()
     {
         string path = TempFile("case.ads");
         BuildCase(path);
@@ -366,7 +366,7 @@ public class AdsTests : IDisposable
 
     /// <summary>A backup file saved to a new database opens again with its subflowsheet.</summary>
     [Fact]
-    public void Job25_BackupFileSavedToANewDatabase()
+    public void BackupFileSavedToANewDatabase()
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         string path = TempFile("sample.ads");
@@ -384,7 +384,7 @@ public class AdsTests : IDisposable
     /// A first-kind case without drawing records takes its layout from the XML file beside it.
     /// </summary>
     [Fact]
-    public void Job25_CaseWithoutLayoutReadsTheXmlBesideIt()
+    public void CaseWithoutLayoutReadsTheXmlBesideIt()
     {
         var fs = Host.NewFlowsheet();
         fs.OpenAdsFile(BuildCaseFile("drawn.ads", true));
@@ -400,7 +400,7 @@ public class AdsTests : IDisposable
 
     /// <summary>A case with a subflowsheet and no drawing records takes its layout from the XML too.</summary>
     [Fact]
-    public void Job25_SubflowsheetLayoutFromTheXmlBesideTheCase()
+    public void SubflowsheetLayoutFromTheXmlBesideTheCase()
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         string path = TempFile("bare.ads");
@@ -431,7 +431,7 @@ public class AdsTests : IDisposable
     /// from the database.
     /// </summary>
     [Fact]
-    public void Job25_SecondKindCase()
+    public void SecondKindCase()
     {
         string path = TempFile("second.ads");
         IAdbTop db = AcsFactory.Manager().CreateDatabase(path);
@@ -491,7 +491,7 @@ public class AdsTests : IDisposable
     /// under another name.
     /// </summary>
     [Fact]
-    public void Job25_PidKindCase()
+    public void PidKindCase()
     {
         string path = TempFile("pid.ads");
         IAdbTop db = AcsFactory.Manager().CreateDatabase(path);
@@ -512,7 +512,7 @@ public class AdsTests : IDisposable
     }
 
     [Fact]
-    public void Job26_ExtractAdsListsEachRecordKindsVariables()
+    public void ExtractAdsListsEachRecordKindsVariables()
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         fs.SaveAdsFile(TempFile("sample.ads"));
@@ -533,7 +533,7 @@ public class AdsTests : IDisposable
     }
 
     [Fact]
-    public void Job27_SmartIconFieldsTakeTheDatabaseValues()
+    public void SmartIconFieldsTakeTheDatabaseValues()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         DbBlock(db, "B2").Record.SetValue("TEMP", 373.14999);
@@ -553,7 +553,7 @@ public class AdsTests : IDisposable
     /// database does not hold, or a block without a database record, leaves the field as it was.
     /// </summary>
     [Fact]
-    public void Job27_ContextLookupFallsBackAndLeavesUnknownFields()
+    public void ContextLookupFallsBackAndLeavesUnknownFields()
     {
         IAdbTop db = BuildCase(TempFile("case.ads"));
         var fs = Host.NewFlowsheet();

@@ -58,7 +58,7 @@ public class ResultsTests
     }
 
     [Fact]
-    public void Job10_ResultsOnTheDrawingInXamlAndSvg()
+    public void ResultsOnTheDrawingInXamlAndSvg()
     {
         Flowsheet fs = Host.OpenBkp("solids.bkp");
         // The host reads the results again from the parser's XML and recalculates.
