@@ -11,7 +11,7 @@ using Xunit;
 using PfsStream = pfslib.Stream;
 
 /// <summary>
-/// Jobs 23 to 27: the host's case database (the stand-in in stubs/). Each test builds a small case
+/// The host's case database (the stand-in in stubs/). Each test builds a small case
 /// through the database's own calls, as the host fills it, in a temp folder removed afterwards.
 /// </summary>
 public class AdsTests : IDisposable

@@ -8,7 +8,7 @@ using Xunit;
 using Stream = pfslib.Stream;
 
 /// <summary>
-/// Editing with undo and redo (jobs 11 to 15) and icon-library edits with undo (job 18), driven
+/// Editing with undo and redo, and icon-library edits with undo, driven
 /// as the host drives them and checked on GetXml.
 /// </summary>
 public class EditTests

@@ -8,7 +8,7 @@ using Xunit;
 using PfsStream = pfslib.Stream;
 
 /// <summary>
-/// Jobs 3 and 5: the second simulator kind's XML flowsheet (tests/data/second-kind.xml) and the
+/// The second simulator kind's XML flowsheet (tests/data/second-kind.xml) and the
 /// drawing XML, flowsheet kind (drawing.xml, with the host's icons for it in drawing-icons.xml)
 /// and P&amp;ID kind (drawing-pid.xml).
 /// </summary>

@@ -7,8 +7,8 @@ using pfslib;
 using Xunit;
 
 /// <summary>
-/// Saving and reopening the layout (job 2), the view rules the zoom test leaves open (job 16),
-/// and sections and subflowsheets (job 17).
+/// Saving and reopening the layout, the view rules the zoom test leaves open,
+/// and sections and subflowsheets.
 /// </summary>
 public class LayoutTests
 {

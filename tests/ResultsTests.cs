@@ -8,7 +8,7 @@ using Xunit;
 using Stream = pfslib.Stream;
 
 /// <summary>
-/// Results on the drawing (job 10), read from data/solids.bkp: a heater B1 (S1 slurry feed at
+/// Results on the drawing, read from data/solids.bkp: a heater B1 (S1 slurry feed at
 /// 25 C, S2 at 120 C) feeding subflowsheet H1, whose flash B2 also takes S7, 400 C steam of
 /// 5014 kg/hr, the hottest and largest stream, seen only inside H1. Stream class MIXCIPSD: S1,
 /// S2 and S10 carry carbon in the CIPSD substream, S1 and S10 (H1.S6) have PSD results.
