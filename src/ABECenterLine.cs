@@ -40,7 +40,7 @@ namespace pfslib {
                     case "Segment":
                         m_segmoid = int.Parse(ch.Attributes["OID"].Value);
                         if (ch.Attributes["NominalBore"] != null) {
-                            ((PipingSegment)(object)_owner).Diameter = ch.Attributes["NominalBore"].Value;
+                            ((PipingSegment)_owner).Diameter = ch.Attributes["NominalBore"].Value;
                         }
                         break;
                     default:

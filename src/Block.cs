@@ -2991,16 +2991,16 @@ namespace pfslib
 				// 5-character KBase label, W is 30 and H is 15, height is about 4.29 and width
 				// about 10.71. That gives X = cx - 15, Y = cy - 8, width (int)15 * 2 = 30 and
 				// height (int)(4.29 * 3.5) = 15.
-				height = m_labelBox[0].Height / (float)3.5;
-				width = m_labelBox[0].Width / (float)2.0 - height;
+				height = m_labelBox[0].Height / 3.5f;
+				width = m_labelBox[0].Width / 2.0f - height;
 			}
 			else
 			{
 				SizeF sf = new SizeF();
 				string displayname = (m_DisplayName != null) ? m_DisplayName : label;
 				sf = g.MeasureString(displayname, env.m_curFont);
-				width = sf.Width / (float)2.0;
-				height = sf.Height / (float)3.0;
+				width = sf.Width / 2.0f;
+				height = sf.Height / 3.0f;
 			}
 			m_labelBox[0].X = cx - (int)(width + height);
 			if (this.m_bKBaseBlock)
@@ -3276,7 +3276,7 @@ namespace pfslib
 				oy = (y - m_by[0]) / m_scale;
 			}
 
-			ConvCoord((float)ox, (float)oy, out x, out y, true, false);
+			ConvCoord(ox, oy, out x, out y, true, false);
 		}
 
 		public override void LoadBkp(PfsStreamReader sr, Flowsheet flowsheet)

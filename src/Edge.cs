@@ -1056,7 +1056,7 @@ namespace pfslib
      }
      // Connectors are drawn only in edit mode on routes longer than 10 device units. Ports still
      // at (0,0) are first moved to the label anchor.
-     if (!bReadOnly && m_streamports.Count > 0 && (double)RouteLength() > 10.0) {
+     if (!bReadOnly && m_streamports.Count > 0 && RouteLength() > 10.0) {
        foreach (Port streamport in m_streamports) {
          streamport.GetLocation(out var bx, out var by);
          if (bx == 0f && by == 0f) {

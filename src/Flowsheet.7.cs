@@ -525,7 +525,7 @@ namespace pfslib
 				if (obj.m_class == oclass)
 				{
 					if (obj.GetID() == name)
-						return (Pfsobj)obj;
+						return obj;
 				}
 			}
 			return null;

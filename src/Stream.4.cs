@@ -934,7 +934,7 @@ namespace pfslib
 					}
 
 					// generate a transparent label box
-					int width = rect.Width + (int)(2.0 * 3);
+					int width = rect.Width + 6;
 					int height = rect.Height + MAXPINNED;
 					str = "<Rectangle Width=\"" + width.ToString() + "\" Height=\"" + height.ToString();
 					str += "\" Fill=\"Transparent\"";

@@ -474,7 +474,7 @@ namespace pfslib
 			for (int i = 0; i < 2; i++)
 			{
 				// Reference comparison, so only the same port object counts as a match.
-				if (m_pPort[i] != null && (object)m_pPort[i].Port == (object)port)
+				if (m_pPort[i] != null && m_pPort[i].Port == port)
 				{
 					return i;
 				}

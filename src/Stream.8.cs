@@ -117,7 +117,7 @@ Outside:
                     pass++;
                     if (state == 4)
                     {
-                        vStep = (float)(y1 > y2 ? -step : step);
+                        vStep = y1 > y2 ? -step : step;
                         // To reach the same end, position must be in the same vertical direction as terminal
                         count = (int)((y2 - y1 + vStep / 2) / vStep);
                         // The search starts at the midpoint of the span and fans out.
@@ -168,7 +168,7 @@ Outside:
                     else
                     {
                         // Horizontal line to vertex
-                        posX = (float)(x1 > x2 ? -step : step);
+                        posX = x1 > x2 ? -step : step;
                         // Same rounding as the vertical case, measured along x with a signed step.
                         count = (int)((x2 - x1 + posX / 2) / posX);
                         half = count >> 1;
@@ -218,9 +218,9 @@ Outside:
                 // With a grid under 0.2 the outside search steps two cells at a time, which halves
                 // the number of mesh checks.
                 if (step < 0.2)
-                    gap = (float)(step * 2);
+                    gap = step * 2;
                 else
-                    gap = (float)step;                
+                    gap = step;                
                 int iF = 0;
                 // First tries rows above both ends, up to the mesh bound; rows below are tried
                 // only if nothing is found above.
@@ -346,16 +346,16 @@ Outside:
                 switch (direction2)
                 {
                     case 'l':
-                        posX = (float)(posX - offset2);
+                        posX = posX - offset2;
                         break;
                     case 'r':
-                        posX = (float)(posX + offset2);
+                        posX = posX + offset2;
                         break;
                     case 'u':
-                        posY = (float)(posY + offset2);
+                        posY = posY + offset2;
                         break;
                     case 'd':
-                        posY = (float)(posY - offset2);
+                        posY = posY - offset2;
                         break;
                 }
                 vb.m_X = posX;
@@ -370,16 +370,16 @@ Outside:
                 switch (direction)
                 {
                     case 'l':
-                        posX = (float)(posX - offset1);
+                        posX = posX - offset1;
                         break;
                     case 'r':
-                        posX = (float)(posX + offset1);
+                        posX = posX + offset1;
                         break;
                     case 'u':
-                        posY = (float)(posY + offset1);
+                        posY = posY + offset1;
                         break;
                     case 'd':
-                        posY = (float)(posY - offset1);
+                        posY = posY - offset1;
                         break;
                 }
                 va.m_X = posX;
@@ -399,7 +399,7 @@ Outside:
             {
                 // Fallback with one bend: a horizontal start goes along x to the sink's x, then
                 // along y.
-                vc = new Vector((float)origX2, (float)origY1, 'x');
+                vc = new Vector(origX2, origY1, 'x');
                 vc.ToDvc(env);
                 vlist.Insert(nPinPoint, vc);
                 // Adjust beginning point is possible
@@ -415,7 +415,7 @@ Outside:
             }
             else
             {
-                vc = new Vector((float)origX1, (float)origY2, 'y');
+                vc = new Vector(origX1, origY2, 'y');
                 vc.ToDvc(env);
                 vlist.Insert(nPinPoint, vc);
                 if ((direction == 'u' && origY2 < origY1) || (direction == 'd' && origY2 > origY1))
@@ -431,11 +431,11 @@ Outside:
         // Two bends: vertical from x1 to pinY, horizontal to x2, then vertical to the end. Both
         // new vertices go right after the start vertex, in order.
         Position:
-            vc = new Vector((float)x1, (float)pinY, 'y');
+            vc = new Vector(x1, pinY, 'y');
             vc.ToDvc(env);
             vlist.Insert(nPinPoint, vc);
             
-            vc = new Vector((float)x2, (float)pinY, 'x');
+            vc = new Vector(x2, pinY, 'x');
             vc.ToDvc(env);
             nPinPoint++;
             vlist.Insert(nPinPoint, vc);
@@ -445,11 +445,11 @@ Outside:
 
         // Mirror of Position: horizontal to pinX, vertical to y2, then horizontal to the end.
         position1:
-            vc = new Vector((float)pinX, (float)y1, 'x');
+            vc = new Vector(pinX, y1, 'x');
             vc.ToDvc(env);
             vlist.Insert(nPinPoint, vc);
             
-            vc = new Vector((float)pinX, (float)y2, 'y');
+            vc = new Vector(pinX, y2, 'y');
 
             vc.ToDvc(env);
             nPinPoint++;

@@ -940,18 +940,18 @@ namespace pfslib
 
         public override void GetLocation(Pfsenv env, out int ix, out int iy)
         {
-            env.WcToDvc((float)m_bx[m_nIndex], (float)m_by[m_nIndex], out ix, out iy);
+            env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out ix, out iy);
         }
 
         public void GetLabelLocation(Pfsenv env, out int ix, out int iy)
         {
-            env.WcToDvc((float)(m_bx[m_nIndex] + m_labx[m_nIndex]), (float)(m_by[m_nIndex] + m_laby[m_nIndex]), out ix, out iy);
+            env.WcToDvc(m_bx[m_nIndex] + m_labx[m_nIndex], m_by[m_nIndex] + m_laby[m_nIndex], out ix, out iy);
             return;
         }
 
         public void GetLabelLocation(Pfsenv env, out double x, out double y, out double width, out double height)
         {
-            env.WcToDvc((double)(m_bx[m_nIndex] + m_labx[m_nIndex]), (double)(m_by[m_nIndex] + m_laby[m_nIndex]), out x, out y);
+            env.WcToDvc(m_bx[m_nIndex] + m_labx[m_nIndex], m_by[m_nIndex] + m_laby[m_nIndex], out x, out y);
             // The size always comes from label box 0, whatever the current index is.
             Rectangle rect = m_labelBox[0];
             width = rect.Width;
@@ -966,11 +966,11 @@ namespace pfslib
             {
                 if(flowsheet.HysysFlowsheet)
                 {
-                    flowsheet.Env.WcToDvc((float)m_bx[m_nIndex], (float)m_by[m_nIndex], out ix, out iy);
+                    flowsheet.Env.WcToDvc(m_bx[m_nIndex], m_by[m_nIndex], out ix, out iy);
                 }
                 else
                 {
-                    flowsheet.Env.WcToDvc((float)(m_bx[m_nIndex] + m_labx[m_nIndex]), (float)(m_by[m_nIndex] + m_laby[m_nIndex]), out ix, out iy);
+                    flowsheet.Env.WcToDvc(m_bx[m_nIndex] + m_labx[m_nIndex], m_by[m_nIndex] + m_laby[m_nIndex], out ix, out iy);
                 }
                 return;
             }

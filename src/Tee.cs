@@ -131,7 +131,7 @@ namespace pfslib
                 out1.NeedReroute = false;
                 // The offsets are cut to int, so moves of less than one unit are dropped.
                 Move(m_parent, (int)dx, (int)dy, strIDs, false);
-                ((Edge)(object)m_owner).RefreshSplits(m_parent.Env);
+                ((Edge)m_owner).RefreshSplits(m_parent.Env);
             }
             m_parent.AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, null, false);
         }

@@ -120,7 +120,7 @@ namespace pfslib
             // With a known scale, the top-left corner stays fixed and the right and bottom edges
             // are recomputed from the pixel size. Because world y points up, the bottom edge is yt
             // minus the window height.
-            if (m_scale != (double)0)
+            if (m_scale != 0)
             {
                 m_xr = m_xl + (m_scale * m_width);
                 m_yb = m_yt - (m_scale * m_height);
@@ -132,9 +132,9 @@ namespace pfslib
                 // are the same for fitting the width. The >> 1 halves the pixel count as an
                 // integer, so an odd size loses half a pixel.
                 float num4 = ((m_maxy - m_miny) + (this.margin * 2f)) * (m_width >> 1) / m_height;
-                float num5 = (num4 * 2f) / ((float)m_width);
+                float num5 = (num4 * 2f) / m_width;
                 float num6 = ((m_maxx - m_minx) + (this.margin * 2f)) * (m_height >> 1) / m_width;
-                float num7 = (num6 * 2f) / ((float)m_height);
+                float num7 = (num6 * 2f) / m_height;
                 // The larger units-per-pixel value is the axis that limits the fit. Example:
                 // extents -3..3, margin 0.2, 800x400 pixels give num5 = 12.8/800 = 0.016 and num7
                 // = 3.2/400 = 0.008. The height then limits the fit: yt = 3.2, yb = -3.2, xl =
@@ -182,7 +182,7 @@ namespace pfslib
         {
             // Pads the mesh by 4 world units on every side. The arguments are passed in the order
             // left, right, top, bottom.
-            mesh.Initialize((double)m_minx - 4.0, (double)m_maxx + 4.0, (double)m_maxy + 4.0, (double)m_miny - 4.0);
+            mesh.Initialize(m_minx - 4.0, m_maxx + 4.0, m_maxy + 4.0, m_miny - 4.0);
         }
 
         internal void ZoomIn()
@@ -357,7 +357,7 @@ namespace pfslib
 
         public void WcToDvc(float x, float y, out int ix, out int iy)
         {
-            double num1 = m_coeff.ToDvcX((double)x);
+            double num1 = m_coeff.ToDvcX(x);
             // A plain cast truncates toward zero, so adding or subtracting 0.5 by sign rounds
             // halves away from zero in both directions.
             if (num1 >= 0.0)
@@ -368,7 +368,7 @@ namespace pfslib
             {
                 ix = (int)(num1 - 0.5);
             }
-            double num2 = m_coeff.ToDvcY((double)y);
+            double num2 = m_coeff.ToDvcY(y);
             if (num2 >= 0.0)
             {
                 iy = (int)(num2 + 0.5);
@@ -388,22 +388,22 @@ namespace pfslib
         public void DvcToWcDelta(int idx, out double dx)
         {
             double num1 = m_coeff.ToWcX(0.0);
-            double num2 = m_coeff.ToWcX((double)idx);
+            double num2 = m_coeff.ToWcX(idx);
             // The absolute value makes the length independent of the sign of the coefficient,
             // which for y is negative.
-            dx = Math.Abs((double)(num1 - num2));
+            dx = Math.Abs(num1 - num2);
         }
 
         public void DvcToWc(int ix, int iy, out float x, out float y)
         {
-            x = (float)m_coeff.ToWcX((double)ix);
-            y = (float)m_coeff.ToWcY((double)iy);
+            x = (float)m_coeff.ToWcX(ix);
+            y = (float)m_coeff.ToWcY(iy);
         }
 
         public void DvcToWc(int ix, int iy, out double x, out double y)
         {
-            x = m_coeff.ToWcX((double)ix);
-            y = m_coeff.ToWcY((double)iy);
+            x = m_coeff.ToWcX(ix);
+            y = m_coeff.ToWcY(iy);
         }
 
         public void DvcToWc(double xx, double yy, out double x, out double y)

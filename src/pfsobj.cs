@@ -329,7 +329,7 @@ namespace pfslib
                     // Flow Fixed or Temperature Fixed
                     if (!nopushpin)
                     {
-                        int state = (bool)m_bPinned ? 1 : 0;
+                        int state = m_bPinned ? 1 : 0;
                         writer.WriteLine("<yy:Handle Type=\"3\" State=\"" + state.ToString() + "\" Index=\"" + ith.ToString() + "\" Visibility=\"Hidden\">");
 
                         writer.WriteLine("<Canvas.RenderTransform>");
@@ -345,7 +345,7 @@ namespace pfslib
                         writer.WriteLine("</TransformGroup>");
                         writer.WriteLine("</Canvas.RenderTransform>");
 
-                        string pinColor = ((bool)m_bPinned)? "Red":"Gray";
+                        string pinColor = m_bPinned? "Red":"Gray";
 
                         // The pin is a 10 pixel stem up and right from the point, with a 7 pixel
                         // head at its end.

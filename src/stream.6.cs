@@ -681,7 +681,7 @@ namespace pfslib
                             // inclusive.
                             if ((ix - x2) * (ix - lastx) <= 0.0D)
                             {
-                                if (Math.Abs(y2 - iy) < (double)DIst)
+                                if (Math.Abs(y2 - iy) < DIst)
                                 {
                                     DIst = Math.Abs(y2 - iy);
                                     if (lastx == x2)
@@ -699,7 +699,7 @@ namespace pfslib
                             {
                                 if ((iy - y2) * (iy - lasty) <= 0.0D)
                                 {
-                                    if (Math.Abs(x2 - ix) < (double)DIst)
+                                    if (Math.Abs(x2 - ix) < DIst)
                                     {
                                         DIst = Math.Abs(x2 - ix);
                                         x = vec.m_X;
