@@ -2996,9 +2996,8 @@ namespace pfslib
 			}
 			else
 			{
-				SizeF sf = new SizeF();
 				string displayname = (m_DisplayName != null) ? m_DisplayName : label;
-				sf = g.MeasureString(displayname, env.m_curFont);
+				SizeF sf = g.MeasureString(displayname, env.m_curFont);
 				width = sf.Width / 2.0f;
 				height = sf.Height / 3.0f;
 			}

@@ -94,15 +94,7 @@ namespace pfslib
            // Labels are placed relative to the first block point plus the label offset.
            float bx = m_bx[0] + m_labx[0];
            float by = m_by[0] + m_laby[0];
-           Text obj = text;
-           Pfsenv env2 = env;
-           Edge obj2 = this;
-           XmlNode rootnode = childNode;
-           float basex = bx;
-           float basey = by;
-           int num3 = num + 1;
-           num = num3;
-           obj.LoadAnnotation(env2, obj2, rootnode, basex, basey, num3);
+           text.LoadAnnotation(env, this, childNode, bx, by, ++num);
          }
        }
        else {
@@ -345,8 +337,7 @@ namespace pfslib
            block.m_ports.Add(port);
          }
          else {
-           char cPortAttrib = vector.m_cPortAttrib;
-           port.SetOffset(vector.m_X, vector.m_Y, cPortAttrib);
+           port.SetOffset(vector.m_X, vector.m_Y, vector.m_cPortAttrib);
          }
          if (port.IconPort == null) {
            // With no icon port, the side comes from the direction of the end segment.
@@ -596,8 +587,7 @@ namespace pfslib
       }
     }
     if (sortlist.Count > 1) {
-      IComparer Comparer = new PortComparer();
-      sortlist.Sort(Comparer);
+      sortlist.Sort(new PortComparer());
     }
     Port port3 = null;
     Block block = null;
@@ -642,11 +632,8 @@ namespace pfslib
     if (m_splitStreams != null) {
       int num = 0;
       foreach (Stream splitStream in m_splitStreams) {
-        XmlNode xmlNode = m_kbaseroot;
-        string xpath = "Marked[@section='";
-        int num2 = num + 1;
-        num = num2;
-        XmlNode xmlNode2 = xmlNode.SelectSingleNode(xpath + num2.ToString() + "']");
+        num++;
+        XmlNode xmlNode2 = m_kbaseroot.SelectSingleNode("Marked[@section='" + num.ToString() + "']");
         if (xmlNode2 != null) {
           splitStream.Marked = xmlNode2.InnerText;
         }
@@ -756,9 +743,7 @@ namespace pfslib
         portinfo.distance = 0.0 - ((bx - lastvalue)*(bx - lastvalue) + (by - lastvalue2)*(by - lastvalue2));
         arraylist.Add(portinfo);
       }
-      ArrayList arraylist2 = arraylist;
-      IComparer Comparer = new PortComparer();
-      arraylist2.Sort(Comparer);
+      arraylist.Sort(new PortComparer());
       for (int j = 0; j < arraylist.Count; j++) {
         Tee tee = ((portinfo)arraylist[j]).tee;
         if (tee != m_tees[j]) {
@@ -1066,8 +1051,7 @@ namespace pfslib
          }
          env.WcToDvc(bx, by, out double newx, out double newy);
          int modifier = GetModifier(env, bx, by);
-         string o = GenXamlConnector(streamport.IconPortName, streamport.PortType, streamport.IOtype, modifier, newx, newy);
-         writer.WriteLine(o);
+         writer.WriteLine(GenXamlConnector(streamport.IconPortName, streamport.PortType, streamport.IOtype, modifier, newx, newy));
        }
      }
      GenXaml3(env, writer, nIndependent, bReadOnly, bLabelScale);
@@ -1122,8 +1106,7 @@ namespace pfslib
      }
      if (m_tees != null) {
        foreach (Tee tee in m_tees) {
-         string text3 = tee.GetID();
-         m_parent.FireEvent("DeleteBlock", text3);
+         m_parent.FireEvent("DeleteBlock", tee.GetID());
        }
      }
      Delete();

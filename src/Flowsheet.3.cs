@@ -374,7 +374,7 @@ namespace pfslib
                 // Removals made at other times are not recorded.
                 if (m_externalExecution || m_groupDelete)
                 {
-                    XmlNode oldGrandpa = (e.OldParent.ParentNode != null ? e.OldParent.ParentNode : null);
+                    XmlNode oldGrandpa = e.OldParent.ParentNode;
                     if (m_execHistory != null)
                     {
                         bool bskip = false;

@@ -191,9 +191,8 @@ namespace pfslib
             // the centre fixed, because SetWindow rebuilds the right and bottom edges from the new
             // scale. Example: 0..10 becomes 2.5..7.5, centre 5.
             m_scale /= 2f;
-            float num1 = 0.25f;
-            m_xl += (m_xr - m_xl) * num1;
-            m_yt -= (m_yt - m_yb) * num1;
+            m_xl += (m_xr - m_xl) * 0.25f;
+            m_yt -= (m_yt - m_yb) * 0.25f;
             this.SetWindow();
         }
 
@@ -202,9 +201,8 @@ namespace pfslib
             // Doubling the scale and moving the top-left corner out by half the span keeps the
             // centre. Example: 0..10 becomes -5..15.
             m_scale *= 2f;
-            float num1 = 0.5f;
-            m_xl -= (m_xr - m_xl) * num1;
-            m_yt += (m_yt - m_yb) * num1;
+            m_xl -= (m_xr - m_xl) * 0.5f;
+            m_yt += (m_yt - m_yb) * 0.5f;
             this.SetWindow();
         }
 
@@ -220,41 +218,31 @@ namespace pfslib
                 m_scale /= 1.2f;
                 // 1/6 is 1 - 1/1.2. Moving the corner this fraction toward the cursor keeps the
                 // point under the cursor at the same pixel after the scale is divided by 1.2.
-                float num1 = 0.16666669f;
-                m_xl += (num4 - m_xl) * num1;
-                m_yt -= (m_yt - num5) * num1;
+                m_xl += (num4 - m_xl) * 0.16666669f;
+                m_yt -= (m_yt - num5) * 0.16666669f;
             }
             else
             {
                 m_scale *= 1.2f;
                 // 0.2 is 1.2 - 1. This is the matching shift away from the cursor when the scale
                 // grows by 1.2.
-                float num2 = 0.20000005f;
-                m_xl -= (num4 - m_xl) * num2;
-                m_yt += (m_yt - num5) * num2;
+                m_xl -= (num4 - m_xl) * 0.20000005f;
+                m_yt += (m_yt - num5) * 0.20000005f;
             }
             this.SetWindow();
         }
 
         internal void ZoomFull()
         {
-            float num1;
-            float num2;
-            float num3;
-            float num4;
             float num5;
             float num6;
             if (((m_maxx - m_minx) >= 1E-30) && ((m_maxy - m_miny) >= 1E-30))
             {
-                num1 = m_maxx;
-                num2 = m_minx;
-                num3 = m_maxy;
-                num4 = m_miny;
                 // Pads the extents by 5% on each side so that edge objects are not flush with the
                 // window border.
-                num5 = (num1 - num2) * 0.05f;
-                num6 = (num3 - num4) * 0.05f;
-                this.ZoomRegion(num2 - num5, num3 + num6, num1 + num5, num4 - num6, true);
+                num5 = (m_maxx - m_minx) * 0.05f;
+                num6 = (m_maxy - m_miny) * 0.05f;
+                this.ZoomRegion(m_minx - num5, m_maxy + num6, m_maxx + num5, m_miny - num6, true);
             }
         }
 
@@ -270,8 +258,7 @@ namespace pfslib
                 // it is fitted by width. The scale changes in proportion to the span that fits.
                 if (((yt - yb) / (xr - xl)) > (num5 = (m_yt - m_yb) / (m_xr - m_xl)))
                 {
-                    float num1 = (m_scale * (yt - yb)) / (m_yt - m_yb);
-                    m_scale = num1;
+                    m_scale = (m_scale * (yt - yb)) / (m_yt - m_yb);
                     m_yt = yt;
                     m_yb = yb;
                     float num2 = ((yt - yb) / num5) * 0.5f;
@@ -280,8 +267,7 @@ namespace pfslib
                 }
                 else
                 {
-                    float num3 = (m_scale * (xr - xl)) / (m_xr - m_xl);
-                    m_scale = num3;
+                    m_scale = (m_scale * (xr - xl)) / (m_xr - m_xl);
                     m_xl = xl;
                     m_xr = xr;
                     float num4 = ((xr - xl) * num5) * 0.5f;

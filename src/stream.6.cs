@@ -413,12 +413,11 @@ namespace pfslib
             }
             else
             {
-                System.Drawing.SizeF stringSize = new System.Drawing.SizeF();
                 // The measured text is the display name when one is set, but the estimate above
                 // uses the ID length.
                 string sname = (m_DisplayName != null) ? m_DisplayName : m_ID;
 
-                stringSize = g.MeasureString(sname, env.m_curFont);
+                System.Drawing.SizeF stringSize = g.MeasureString(sname, env.m_curFont);
                 cl = stringSize.Width /2;
                 to = stringSize.Height /3;
             }
