@@ -75,17 +75,17 @@ namespace pfslib
    internal override void LoadKBaseXml(XmlNode root, Pfsenv env, Flowsheet sheet, double scalefactor)
    {
      base.LoadKBaseXml(root, env, sheet, scalefactor);
-     int num = 0;
+     int annotationIndex = 0;
      foreach (XmlNode childNode in root.ChildNodes) {
        string name = childNode.Name;
        if (!(name == "Model")) {
          if (name == "Ports") {
            foreach (XmlNode item in childNode.SelectNodes("Port")) {
-             string value = item.Attributes["objID"].Value;
-             string value2 = item.Attributes["portType"].Value;
-             int num2 = int.Parse(item.Attributes["direction"].Value);
-             num2 = PortDirection(value, num2);
-             m_ports.Add(new Port(this, value, num2, value2));
+             string objID = item.Attributes["objID"].Value;
+             string portType = item.Attributes["portType"].Value;
+             int direction = int.Parse(item.Attributes["direction"].Value);
+             direction = PortDirection(objID, direction);
+             m_ports.Add(new Port(this, objID, direction, portType));
            }
          }
          else if (name == "Annotation" && !string.IsNullOrEmpty(childNode.InnerText) && m_texts.Count != 2) {
@@ -94,7 +94,7 @@ namespace pfslib
            // Labels are placed relative to the first block point plus the label offset.
            float bx = m_bx[0] + m_labx[0];
            float by = m_by[0] + m_laby[0];
-           text.LoadAnnotation(env, this, childNode, bx, by, ++num);
+           text.LoadAnnotation(env, this, childNode, bx, by, ++annotationIndex);
          }
        }
        else {
@@ -147,22 +147,22 @@ namespace pfslib
          }
        }
      }
-     float num = (xl + xr) / 2f;
-     float num2 = (yt + yb) / 2f;
+     float cx = (xl + xr) / 2f;
+     float cy = (yt + yb) / 2f;
      m_xl = xl;
      m_xr = xr;
      m_yt = yt;
      m_yb = yb;
-     xl -= num;
-     xr -= num;
+     xl -= cx;
+     xr -= cx;
      // A zero-width or zero-height box is widened by 1e-7 each way, so later code never sees a
      // zero extent.
      if (xl == xr) {
        xl -= 1E-07f;
        xr += 1E-07f;
      }
-     yt -= num2;
-     yb -= num2;
+     yt -= cy;
+     yb -= cy;
      if (yt == yb) {
        yb -= 1E-07f;
        yt += 1E-07f;
@@ -218,13 +218,13 @@ namespace pfslib
        return;
      }
      Text text = new Text(this, m_texts.Count + 1, diamond);
-     float num = m_bx[0] + m_labx[0];
-     float num2 = m_by[0] + m_laby[0];
+     float bx = m_bx[0] + m_labx[0];
+     float by = m_by[0] + m_laby[0];
      int modifier = 0;
      if (diamond) {
-       modifier = GetModifier(m_parent.Env, num, num2, false);
+       modifier = GetModifier(m_parent.Env, bx, by, false);
      }
-     text.ChangeBaseLocation(num, num2, modifier);
+     text.ChangeBaseLocation(bx, by, modifier);
      if (diamond) {
        text.ChangeText(GroupID);
      }
@@ -325,9 +325,9 @@ namespace pfslib
          vector.m_cPortAttrib = port.Attrib;
        }
        block.GetPosition(out var modelx, out var modely);
-       bool flag = false;
+       bool connect = false;
        if (streamport && block is Stream) {
-         flag = true;
+         connect = true;
          // A stream port already in use is copied at this end point so several edges can attach to
          // the same stream.
          if (port.Connected) {
@@ -346,30 +346,30 @@ namespace pfslib
          }
        }
        else if (!streamport && !(block is Stream)) {
-         flag = true;
+         connect = true;
          port.GetLocation(out var bx, out var by);
          Vector vector3 = ((i == 0) ? m_Route[0][1] : m_Route[0][m_Route[0].Count - 2]);
          // Ends within half a unit of the port but off by 0.01 to 0.2 in X or Y count as near
          // misses and get snapped; exact hits and wider gaps leave the route alone.
          if (Math.Abs(bx - vector.m_X) < 0.5 && Math.Abs(by - vector.m_Y) < 0.5 && ((Math.Abs(bx - vector.m_X) > 0.01 && Math.Abs(bx - vector.m_X) < 0.2) || (Math.Abs(by - vector.m_Y) > 0.01 && Math.Abs(by - vector.m_Y) < 0.2))) {
-           bool flag2 = false;
+           bool aligned = false;
            if (i == 0 && m_sourceOff == null) {
              // The end segment runs horizontally unless its first two points share an X within
              // 1e-5, in which case the end is aligned vertically.
-             flag2 = ((!(Math.Abs(vector3.m_X - vector.m_X) < 1E-05)) ? AlignEnd(start: true, horizontal: true, bx, by) : AlignEnd(start: true, horizontal: false, bx, by));
-             if (flag2) {
+             aligned = ((!(Math.Abs(vector3.m_X - vector.m_X) < 1E-05)) ? AlignEnd(start: true, horizontal: true, bx, by) : AlignEnd(start: true, horizontal: false, bx, by));
+             if (aligned) {
                UpdateRoute(false);
              }
            }
            else if (i == 1 && m_sinkOff == null) {
-             flag2 = ((!(Math.Abs(vector3.m_X - vector.m_X) < 1E-05)) ? AlignEnd(start: false, horizontal: true, bx, by) : AlignEnd(start: false, horizontal: false, bx, by));
-             if (flag2) {
+             aligned = ((!(Math.Abs(vector3.m_X - vector.m_X) < 1E-05)) ? AlignEnd(start: false, horizontal: true, bx, by) : AlignEnd(start: false, horizontal: false, bx, by));
+             if (aligned) {
                UpdateRoute(false);
              }
            }
          }
        }
-       if (flag) {
+       if (connect) {
          m_pPort[i] = new StrConn(this, i);
          m_pPort[i].Connect(port, -1);
        }
@@ -379,7 +379,7 @@ namespace pfslib
    {
      int count = m_Route[0].Count;
      Vector vector = null;
-     float num = 0f;
+     float oldvalue = 0f;
      if (start) {
        // A two-point route whose other end sits on a non-terminal block is only slid along its
        // axis, so the far end stays where the other block needs it.
@@ -401,20 +401,20 @@ namespace pfslib
          if (horizontal) {
            // The coordinate compared here is the one before it was overwritten, so the whole run
            // keeps moving even though earlier points already sit at the new value.
-           if (vector != null && Math.Abs(num - vector3.m_Y) >= 1E-05) {
+           if (vector != null && Math.Abs(oldvalue - vector3.m_Y) >= 1E-05) {
              break;
            }
-           num = vector3.m_Y;
+           oldvalue = vector3.m_Y;
            if (vector == null) {
              vector3.m_X = x;
            }
            vector3.m_Y = y;
          }
          else {
-           if (vector != null && Math.Abs(num - vector3.m_X) >= 1E-05) {
+           if (vector != null && Math.Abs(oldvalue - vector3.m_X) >= 1E-05) {
              break;
            }
-           num = vector3.m_X;
+           oldvalue = vector3.m_X;
            if (vector == null) {
              vector3.m_Y = y;
            }
@@ -433,7 +433,7 @@ namespace pfslib
          // Stream ports lying between the previous and current point of a shifted run are moved
          // with the segment.
          if (vector != null && m_ports.Count > 0) {
-           AlignStreamPort(vector3, vector, horizontal, num);
+           AlignStreamPort(vector3, vector, horizontal, oldvalue);
          }
          vector = vector3;
        }
@@ -450,29 +450,29 @@ namespace pfslib
          return true;
        }
        // Mirror of the start case: walks backwards from the last point.
-       for (int num2 = count - 1; num2 >= 0; num2--) {
-         Vector vector5 = m_Route[0][num2];
+       for (int i = count - 1; i >= 0; i--) {
+         Vector vector5 = m_Route[0][i];
          if (horizontal) {
-           if (vector != null && Math.Abs(num - vector5.m_Y) >= 1E-05) {
+           if (vector != null && Math.Abs(oldvalue - vector5.m_Y) >= 1E-05) {
              break;
            }
-           num = vector5.m_Y;
+           oldvalue = vector5.m_Y;
            if (vector == null) {
              vector5.m_X = x;
            }
            vector5.m_Y = y;
          }
          else {
-           if (vector != null && Math.Abs(num - vector5.m_X) >= 1E-05) {
+           if (vector != null && Math.Abs(oldvalue - vector5.m_X) >= 1E-05) {
              break;
            }
-           num = vector5.m_X;
+           oldvalue = vector5.m_X;
            if (vector == null) {
              vector5.m_Y = y;
            }
            vector5.m_X = x;
          }
-         if (num2 == 0 && m_pPort[0] != null && m_pPort[0].Port.Block.m_nTerminal > 0) {
+         if (i == 0 && m_pPort[0] != null && m_pPort[0].Port.Block.m_nTerminal > 0) {
            if (horizontal) {
              m_pPort[0].Port.Block.m_by[0] = y;
            }
@@ -481,7 +481,7 @@ namespace pfslib
            }
          }
          if (vector != null && m_ports.Count > 0) {
-           AlignStreamPort(vector5, vector, horizontal, num);
+           AlignStreamPort(vector5, vector, horizontal, oldvalue);
          }
          vector = vector5;
        }
@@ -505,12 +505,12 @@ namespace pfslib
          // IOtype 0 or 1 gives the connected stream's end as 1 - IOtype; IOtype -1 asks the
          // connected stream which of its ends holds the port, and any answer other than 0 or 1
          // leaves that stream untouched.
-         int num = 1 - item.IOtype;
+         int side = 1 - item.IOtype;
          if (item.IOtype == -1) {
-           num = item.ConnectedStream.GetPortSide(item);
+           side = item.ConnectedStream.GetPortSide(item);
          }
-         if (num == 0 || num == 1) {
-           item.ConnectedStream.GetEndVector(num).m_Y = v.m_Y;
+         if (side == 0 || side == 1) {
+           item.ConnectedStream.GetEndVector(side).m_Y = v.m_Y;
            item.ConnectedStream.UpdateRoute(true);
          }
        }
@@ -519,12 +519,12 @@ namespace pfslib
          if (!item.Connected) {
            continue;
          }
-         int num2 = 1 - item.IOtype;
+         int side = 1 - item.IOtype;
          if (item.IOtype == -1) {
-           num2 = item.ConnectedStream.GetPortSide(item);
+           side = item.ConnectedStream.GetPortSide(item);
          }
-         if (num2 == 0 || num2 == 1) {
-           item.ConnectedStream.GetEndVector(num2).m_X = v.m_X;
+         if (side == 0 || side == 1) {
+           item.ConnectedStream.GetEndVector(side).m_X = v.m_X;
            item.ConnectedStream.UpdateRoute(true);
          }
        }
@@ -599,15 +599,15 @@ namespace pfslib
     // split branch, so block, inattr and outattr are set before any reuse.
     for (int j = 0; j < sortlist.Count; j++) {
       Port port2 = ((portinfo)sortlist[j]).port;
-      bool flag = false;
+      bool sameSpot = false;
       if (j > 0) {
         port2.GetLocation(out var bx, out var by, true);
         port3.GetLocation(out var bx2, out var by2, true);
         if (Math.Abs(bx - bx2) < 0.01 && Math.Abs(by - by2) < 0.01) {
-          flag = true;
+          sameSpot = true;
         }
       }
-      if (flag) {
+      if (sameSpot) {
         ConnectToTee(flowsheet, port2, block, inattr, outattr);
         if (j == sortlist.Count - 1) {
           if (RerouteRequired()) {
@@ -630,12 +630,12 @@ namespace pfslib
     // Split sections are numbered from 1 to match the section attribute of the stored Marked
     // nodes.
     if (m_splitStreams != null) {
-      int num = 0;
+      int section = 0;
       foreach (Stream splitStream in m_splitStreams) {
-        num++;
-        XmlNode xmlNode2 = m_kbaseroot.SelectSingleNode("Marked[@section='" + num.ToString() + "']");
-        if (xmlNode2 != null) {
-          splitStream.Marked = xmlNode2.InnerText;
+        section++;
+        XmlNode markedNode = m_kbaseroot.SelectSingleNode("Marked[@section='" + section.ToString() + "']");
+        if (markedNode != null) {
+          splitStream.Marked = markedNode.InnerText;
         }
         if (splitStream.RerouteRequired()) {
           splitStream.Reroute(flowsheet, -1, true, false);
@@ -725,7 +725,7 @@ namespace pfslib
 
   public void RefreshSplits(Pfsenv env)
   {
-    bool flag = false;
+    bool reordered = false;
     Stream edge;
     // Tees are re-sorted by distance from the route start. The distance is negated, so the same
     // comparer gives the reverse of the order used in SplitStream. History is recorded once, only
@@ -747,9 +747,9 @@ namespace pfslib
       for (int j = 0; j < arraylist.Count; j++) {
         Tee tee = ((portinfo)arraylist[j]).tee;
         if (tee != m_tees[j]) {
-          if (!flag) {
+          if (!reordered) {
             m_parent.AddToHistory(HistoryCode.Change, HistorySubcode.ChangeSplitStreams, this);
-            flag = true;
+            reordered = true;
           }
           m_tees[j] = tee;
         }
@@ -781,8 +781,8 @@ namespace pfslib
         edge.m_Route[0].Add(vector2);
       }
     }
-    int num = 0;
-    Tee tee2 = m_tees[num];
+    int teeIndex = 0;
+    Tee tee2 = m_tees[teeIndex];
     Stream edge2 = this;
     Stream edge3 = null;
     count = edge.m_Route[0].Count;
@@ -799,7 +799,7 @@ namespace pfslib
             Vector endVector = edge2.GetEndVector(1);
             // Ends are moved only when the order changed or an end is more than 0.01 off. With no
             // reorder, the first adjustment ends the scan.
-            if (flag || Math.Abs(endVector.m_X - tee2.m_bx[0]) > 0.01) {
+            if (reordered || Math.Abs(endVector.m_X - tee2.m_bx[0]) > 0.01) {
               tee2.m_by[0] = vector4.m_Y;
               endVector.m_X = tee2.m_bx[0];
               endVector.m_Y = tee2.m_by[0];
@@ -807,7 +807,7 @@ namespace pfslib
               tee2.ResetPort(edge2.m_pPort[1], port);
               endVector.m_cPortAttrib = port;
               endVector.ToDvc(m_parent.Env);
-              edge3 = m_splitStreams[num];
+              edge3 = m_splitStreams[teeIndex];
               Vector endVector2 = edge3.GetEndVector(0);
               endVector2.m_X = tee2.m_bx[0];
               endVector2.m_Y = tee2.m_by[0];
@@ -815,15 +815,15 @@ namespace pfslib
               tee2.ResetPort(edge3.m_pPort[0], port);
               endVector2.m_cPortAttrib = port;
               endVector2.ToDvc(m_parent.Env);
-              if (!flag) {
+              if (!reordered) {
                 break;
               }
             }
-            if (num >= m_tees.Count - 1) {
+            if (teeIndex >= m_tees.Count - 1) {
               break;
             }
-            edge2 = m_splitStreams[num];
-            tee2 = m_tees[++num];
+            edge2 = m_splitStreams[teeIndex];
+            tee2 = m_tees[++teeIndex];
             // The same segment is tested again against the next tee, since several tees can sit on
             // one segment.
             m--;
@@ -832,7 +832,7 @@ namespace pfslib
         }
         else if (Math.Abs(tee2.m_bx[0] - vector4.m_X) < 0.05 && (tee2.m_by[0] - vector4.m_Y)*(tee2.m_by[0] - vector3.m_Y) < 0.0) {
           Vector endVector3 = edge2.GetEndVector(1);
-          if (flag || Math.Abs(endVector3.m_Y - tee2.m_by[0]) > 0.01) {
+          if (reordered || Math.Abs(endVector3.m_Y - tee2.m_by[0]) > 0.01) {
             tee2.m_bx[0] = vector4.m_X;
             endVector3.m_X = tee2.m_bx[0];
             endVector3.m_Y = tee2.m_by[0];
@@ -840,7 +840,7 @@ namespace pfslib
             tee2.ResetPort(edge2.m_pPort[1], port2);
             endVector3.m_cPortAttrib = port2;
             endVector3.ToDvc(m_parent.Env);
-            edge3 = m_splitStreams[num];
+            edge3 = m_splitStreams[teeIndex];
             Vector endVector4 = edge3.GetEndVector(0);
             endVector4.m_X = tee2.m_bx[0];
             endVector4.m_Y = tee2.m_by[0];
@@ -848,15 +848,15 @@ namespace pfslib
             tee2.ResetPort(edge3.m_pPort[0], port2);
             endVector4.m_cPortAttrib = port2;
             endVector4.ToDvc(m_parent.Env);
-            if (!flag) {
+            if (!reordered) {
               break;
             }
           }
-          if (num >= m_tees.Count - 1) {
+          if (teeIndex >= m_tees.Count - 1) {
             break;
           }
-          edge2 = m_splitStreams[num];
-          tee2 = m_tees[++num];
+          edge2 = m_splitStreams[teeIndex];
+          tee2 = m_tees[++teeIndex];
           m--;
           continue;
         }
@@ -915,9 +915,9 @@ namespace pfslib
   private void ConnectStream(Flowsheet flowsheet, Stream stream, Port endport, Block block)
   {
     if (endport != null) {
-      int num = 1 - endport.IOtype;
-      Vector endVector = stream.GetEndVector(num);
-      Vector outVector = stream.GetSecondEndVector(num);
+      int side = 1 - endport.IOtype;
+      Vector endVector = stream.GetEndVector(side);
+      Vector outVector = stream.GetSecondEndVector(side);
       // If the stream leaves the port against the port's side, the block modifier is remapped
       // through ConvCode. Subtracting 48 turns the digit character into its number.
       if ((endport.Attrib == 'r' && outVector.m_X < endVector.m_X) || (endport.Attrib == 'l' && outVector.m_X > endVector.m_X)) {
@@ -926,7 +926,7 @@ namespace pfslib
       else if ((endport.Attrib == 'u' && outVector.m_Y < endVector.m_Y) || (endport.Attrib == 'd' && outVector.m_Y > endVector.m_Y)) {
         block.Modifier = Block.ConvCode[3][block.Modifier] - 48;
       }
-      stream.Reconnect(num, block, endport);
+      stream.Reconnect(side, block, endport);
     }
     if (stream.RerouteRequired()) {
       stream.Reroute(flowsheet, -1, true, false);
@@ -1012,12 +1012,12 @@ namespace pfslib
      string text = "";
      text += GetPoints();
      writer.WriteLine("<Polyline Stroke=\"Transparent\" StrokeThickness=\"5\" Points=\"" + text + "\" />");
-     double num = 1.0;
+     double thickness = 1.0;
      if (m_ModelName == "INS_LT_Proc") {
-       num = 0.5;
+       thickness = 0.5;
      }
      // Invariant culture keeps the decimal point in the markup when the system locale uses commas.
-     writer.Write("<Polyline Stroke=\"Black\" StrokeThickness=\"" + num.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ");
+     writer.Write("<Polyline Stroke=\"Black\" StrokeThickness=\"" + thickness.ToString(CultureInfo.InvariantCulture.NumberFormat) + "\" ");
      if (m_ModelName == "INS_LT_Elec") {
        writer.Write("StrokeDashArray=\"8 5\" ");
      }
@@ -1058,28 +1058,28 @@ namespace pfslib
    }
    private int RouteLength()
    {
-     int num = 0;
+     int length = 0;
      int count = m_Route[0].Count;
-     int num2 = m_Route[0][0].m_nX;
-     int num3 = m_Route[0][0].m_nY;
+     int lastx = m_Route[0][0].m_nX;
+     int lasty = m_Route[0][0].m_nY;
      for (int i = 1; i < count; i++) {
        int nX = m_Route[0][i].m_nX;
        int nY = m_Route[0][i].m_nY;
        // Manhattan length in integer device coordinates, matching the orthogonal routes.
-       num += Math.Abs(nX - num2) + Math.Abs(nY - num3);
-       num2 = nX;
-       num3 = nY;
+       length += Math.Abs(nX - lastx) + Math.Abs(nY - lasty);
+       lastx = nX;
+       lasty = nY;
      }
-     return num;
+     return length;
    }
    private string GetMarkers(int type)
    {
      string text = "";
      int lastvalue = 0;
      int lastvalue2 = 0;
-     int num = 0;
+     int count = 0;
      foreach (Vector item in m_Route[m_nIndex]) {
-       if (++num > 1) {
+       if (++count > 1) {
          text += item.GenMarkers(type, lastvalue, lastvalue2);
        }
        lastvalue = item.m_nX;
