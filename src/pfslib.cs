@@ -127,33 +127,33 @@ namespace pfslib
             }
             else
             {
-                // num4 is the half-width in world units when the height (extents plus margins)
-                // fills the window, and num5 is the units per pixel that this gives. num6 and num7
+                // halfWidth is the half-width in world units when the height (extents plus margins)
+                // fills the window, and scaleByHeight is the units per pixel that this gives. halfHeight and scaleByWidth
                 // are the same for fitting the width. The >> 1 halves the pixel count as an
                 // integer, so an odd size loses half a pixel.
-                float num4 = ((m_maxy - m_miny) + (this.margin * 2f)) * (m_width >> 1) / m_height;
-                float num5 = (num4 * 2f) / m_width;
-                float num6 = ((m_maxx - m_minx) + (this.margin * 2f)) * (m_height >> 1) / m_width;
-                float num7 = (num6 * 2f) / m_height;
+                float halfWidth = ((m_maxy - m_miny) + (this.margin * 2f)) * (m_width >> 1) / m_height;
+                float scaleByHeight = (halfWidth * 2f) / m_width;
+                float halfHeight = ((m_maxx - m_minx) + (this.margin * 2f)) * (m_height >> 1) / m_width;
+                float scaleByWidth = (halfHeight * 2f) / m_height;
                 // The larger units-per-pixel value is the axis that limits the fit. Example:
-                // extents -3..3, margin 0.2, 800x400 pixels give num5 = 12.8/800 = 0.016 and num7
+                // extents -3..3, margin 0.2, 800x400 pixels give scaleByHeight = 12.8/800 = 0.016 and scaleByWidth
                 // = 3.2/400 = 0.008. The height then limits the fit: yt = 3.2, yb = -3.2, xl =
                 // -6.4, xr = 6.4, scale 0.016.
-                if (num5 > num7)
+                if (scaleByHeight > scaleByWidth)
                 {
                     m_yt = m_maxy + this.margin;
                     m_yb = m_miny - this.margin;
-                    m_xl = (m_minx - num4) + ((m_maxx - m_minx) * 0.5f);
-                    m_xr = (m_xl + num4) + num4;
-                    m_scale = num5;
+                    m_xl = (m_minx - halfWidth) + ((m_maxx - m_minx) * 0.5f);
+                    m_xr = (m_xl + halfWidth) + halfWidth;
+                    m_scale = scaleByHeight;
                 }
                 else
                 {
                     m_xl = m_minx - this.margin;
                     m_xr = m_maxx + this.margin;
-                    m_yb = (m_miny - num6) + ((m_maxy - m_miny) * 0.5f);
-                    m_yt = (m_yb + num6) + num6;
-                    m_scale = num7;
+                    m_yb = (m_miny - halfHeight) + ((m_maxy - m_miny) * 0.5f);
+                    m_yt = (m_yb + halfHeight) + halfHeight;
+                    m_scale = scaleByWidth;
                 }
             }
             CalcCoefficient();
@@ -208,71 +208,71 @@ namespace pfslib
 
         internal void ZoomInto(int type, int ix, int iy)
         {
-            float num4;
-            float num5;
+            float wx;
+            float wy;
             // The cursor is converted to world coordinates before the scale changes, so the old
             // mapping is used.
-            this.DvcToWc(ix, iy, out num4, out num5);
+            this.DvcToWc(ix, iy, out wx, out wy);
             if (type == 1)
             {
                 m_scale /= 1.2f;
                 // 1/6 is 1 - 1/1.2. Moving the corner this fraction toward the cursor keeps the
                 // point under the cursor at the same pixel after the scale is divided by 1.2.
-                m_xl += (num4 - m_xl) * 0.16666669f;
-                m_yt -= (m_yt - num5) * 0.16666669f;
+                m_xl += (wx - m_xl) * 0.16666669f;
+                m_yt -= (m_yt - wy) * 0.16666669f;
             }
             else
             {
                 m_scale *= 1.2f;
                 // 0.2 is 1.2 - 1. This is the matching shift away from the cursor when the scale
                 // grows by 1.2.
-                m_xl -= (num4 - m_xl) * 0.20000005f;
-                m_yt += (m_yt - num5) * 0.20000005f;
+                m_xl -= (wx - m_xl) * 0.20000005f;
+                m_yt += (m_yt - wy) * 0.20000005f;
             }
             this.SetWindow();
         }
 
         internal void ZoomFull()
         {
-            float num5;
-            float num6;
+            float padx;
+            float pady;
             if (((m_maxx - m_minx) >= 1E-30) && ((m_maxy - m_miny) >= 1E-30))
             {
                 // Pads the extents by 5% on each side so that edge objects are not flush with the
                 // window border.
-                num5 = (m_maxx - m_minx) * 0.05f;
-                num6 = (m_maxy - m_miny) * 0.05f;
-                this.ZoomRegion(m_minx - num5, m_maxy + num6, m_maxx + num5, m_miny - num6, true);
+                padx = (m_maxx - m_minx) * 0.05f;
+                pady = (m_maxy - m_miny) * 0.05f;
+                this.ZoomRegion(m_minx - padx, m_maxy + pady, m_maxx + padx, m_miny - pady, true);
             }
         }
 
         internal void ZoomRegion(float xl, float yt, float xr, float yb, bool bZoomFull)
         {
-            float num5;
+            float ratio;
             // A region narrower than 1e-30 is ignored. The current window must already have a
             // nonzero size, because its span is a divisor below.
             if ((xr - xl) >= 1E-30)
             {
-                // num5 is the current window's height/width ratio. A region that is relatively
+                // ratio is the current window's height/width ratio. A region that is relatively
                 // taller than the window is fitted by height and centred horizontally; otherwise
                 // it is fitted by width. The scale changes in proportion to the span that fits.
-                if (((yt - yb) / (xr - xl)) > (num5 = (m_yt - m_yb) / (m_xr - m_xl)))
+                if (((yt - yb) / (xr - xl)) > (ratio = (m_yt - m_yb) / (m_xr - m_xl)))
                 {
                     m_scale = (m_scale * (yt - yb)) / (m_yt - m_yb);
                     m_yt = yt;
                     m_yb = yb;
-                    float num2 = ((yt - yb) / num5) * 0.5f;
-                    m_xl = ((xl + xr) * 0.5f) - num2;
-                    m_xr = ((xl + xr) * 0.5f) + num2;
+                    float halfWidth = ((yt - yb) / ratio) * 0.5f;
+                    m_xl = ((xl + xr) * 0.5f) - halfWidth;
+                    m_xr = ((xl + xr) * 0.5f) + halfWidth;
                 }
                 else
                 {
                     m_scale = (m_scale * (xr - xl)) / (m_xr - m_xl);
                     m_xl = xl;
                     m_xr = xr;
-                    float num4 = ((xr - xl) * num5) * 0.5f;
-                    m_yt = ((yt + yb) * 0.5f) + num4;
-                    m_yb = ((yt + yb) * 0.5f) - num4;
+                    float halfHeight = ((xr - xl) * ratio) * 0.5f;
+                    m_yt = ((yt + yb) * 0.5f) + halfHeight;
+                    m_yb = ((yt + yb) * 0.5f) - halfHeight;
                 }
                 this.SetWindow();
             }
@@ -280,18 +280,18 @@ namespace pfslib
 
         internal float ZoomScale(float xl, float yt, float xr, float yb)
         {
-            float num4;
+            float factor;
             // Returns how much larger or smaller the region is than the current window, measured
             // along the axis that limits the fit.
             if (((yt - yb) / (xr - xl)) > ((m_yt - m_yb) / (m_xr - m_xl)))
             {
-                num4 = (yt - yb) / (m_yt - m_yb);
+                factor = (yt - yb) / (m_yt - m_yb);
             }
             else
             {
-                num4 = (xr - xl) / (m_xr - m_xl);
+                factor = (xr - xl) / (m_xr - m_xl);
             }
-            return num4;
+            return factor;
         }
 
         public bool IsLabelVisible()
@@ -316,52 +316,52 @@ namespace pfslib
 
         public void WcToDvcDelta(float dx, out int idx)
         {
-            int num1;
-            int num2;
+            int i0;
+            int i1;
             // Both ends are rounded separately, the same way WcToDvc rounds positions, so a length
             // in pixels matches the drawn endpoints. The result is always non-negative.
-            double num3 = m_coeff.ToDvcX(0.0);
-            if (num3 >= 0.0)
+            double d0 = m_coeff.ToDvcX(0.0);
+            if (d0 >= 0.0)
             {
-                num1 = (int)(num3 + 0.5);
+                i0 = (int)(d0 + 0.5);
             }
             else
             {
-                num1 = (int)(num3 - 0.5);
+                i0 = (int)(d0 - 0.5);
             }
-            double num4 = m_coeff.ToDvcX(dx);
-            if (num4 >= 0.0)
+            double d1 = m_coeff.ToDvcX(dx);
+            if (d1 >= 0.0)
             {
-                num2 = (int)(num4 + 0.5);
+                i1 = (int)(d1 + 0.5);
             }
             else
             {
-                num2 = (int)(num4 - 0.5);
+                i1 = (int)(d1 - 0.5);
             }
-            idx = (num2 > num1) ? (num2 - num1) : (num1 - num2);
+            idx = (i1 > i0) ? (i1 - i0) : (i0 - i1);
         }
 
         public void WcToDvc(float x, float y, out int ix, out int iy)
         {
-            double num1 = m_coeff.ToDvcX(x);
+            double dx = m_coeff.ToDvcX(x);
             // A plain cast truncates toward zero, so adding or subtracting 0.5 by sign rounds
             // halves away from zero in both directions.
-            if (num1 >= 0.0)
+            if (dx >= 0.0)
             {
-                ix = (int)(num1 + 0.5);
+                ix = (int)(dx + 0.5);
             }
             else
             {
-                ix = (int)(num1 - 0.5);
+                ix = (int)(dx - 0.5);
             }
-            double num2 = m_coeff.ToDvcY(y);
-            if (num2 >= 0.0)
+            double dy = m_coeff.ToDvcY(y);
+            if (dy >= 0.0)
             {
-                iy = (int)(num2 + 0.5);
+                iy = (int)(dy + 0.5);
             }
             else
             {
-                iy = (int)(num2 - 0.5);
+                iy = (int)(dy - 0.5);
             }
         }
 
@@ -373,11 +373,11 @@ namespace pfslib
 
         public void DvcToWcDelta(int idx, out double dx)
         {
-            double num1 = m_coeff.ToWcX(0.0);
-            double num2 = m_coeff.ToWcX(idx);
+            double x0 = m_coeff.ToWcX(0.0);
+            double x1 = m_coeff.ToWcX(idx);
             // The absolute value makes the length independent of the sign of the coefficient,
             // which for y is negative.
-            dx = Math.Abs(num1 - num2);
+            dx = Math.Abs(x0 - x1);
         }
 
         public void DvcToWc(int ix, int iy, out float x, out float y)
@@ -428,25 +428,25 @@ namespace pfslib
         /// </summary>
         public void CheckBound(Rectangle rect, ref float xl, ref float yt, ref float xr, ref float yb)
         {
-            float num1;
-            float num2;
-            DvcToWc(rect.Left, rect.Top, out num1, out num2);
-            if (num1 < xl)
+            float x;
+            float y;
+            DvcToWc(rect.Left, rect.Top, out x, out y);
+            if (x < xl)
             {
-                xl = num1;
+                xl = x;
             }
-            if (num2 > yt)
+            if (y > yt)
             {
-                yt = num2;
+                yt = y;
             }
-            DvcToWc(rect.Right, rect.Bottom, out num1, out num2);
-            if (num1 > xr)
+            DvcToWc(rect.Right, rect.Bottom, out x, out y);
+            if (x > xr)
             {
-                xr = num1;
+                xr = x;
             }
-            if (num2 < yb)
+            if (y < yb)
             {
-                yb = num2;
+                yb = y;
             }
         }
 
