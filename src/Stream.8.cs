@@ -221,7 +221,7 @@ Outside:
                     gap = step * 2;
                 else
                     gap = step;                
-                int iF = 0;
+                int found = 0;
                 // First tries rows above both ends, up to the mesh bound; rows below are tried
                 // only if nothing is found above.
                 posY = y1 > y2 ? y1 : y2;
@@ -235,7 +235,7 @@ Outside:
                     {
                         if (turns + lineTurns < minC)
                         {
-                         iF = 1;
+                         found = 1;
                             minC = turns + lineTurns;
                             pinY = posY;
                         }
@@ -244,7 +244,7 @@ Outside:
                     }
                     posY = posY + gap;
                 }
-                if (iF == 0)
+                if (found == 0)
                 {
                     posY = y1 < y2 ? y1 : y2;
                     posY -= gap;
@@ -257,7 +257,7 @@ Outside:
                         {
                             if (turns + lineTurns < minC)
                             {
-                                iF = 1;
+                                found = 1;
                                 minC = turns + lineTurns;
                                 pinY = posY;
                             }
@@ -269,7 +269,7 @@ Outside:
                 }
                 
                 // Found one
-                if (iF != 0)
+                if (found != 0)
                 {
                     if (minC == 2) goto Position;
                     bMoved = 1;
@@ -280,7 +280,7 @@ Outside:
                 // Default deformation the least
                 posX = x1 > x2 ? x1 : x2;
                 posX = posX + gap;
-                iF = 0;
+                found = 0;
                 while (posX < maxX)
                 {
                     lineTurns = mesh.CheckHLine(y1, x1, posX);
@@ -290,7 +290,7 @@ Outside:
                     {
                         if (turns + lineTurns < minC)
                         {
-                            iF = 1;
+                            found = 1;
                             minC = turns + lineTurns;
                             pinX = posX;
                         }
@@ -299,7 +299,7 @@ Outside:
                     }
                     posX = posX + gap;
                 }
-                if (iF == 0)
+                if (found == 0)
                 {
                     posX = x1 < x2 ? x1 : x2;
                     posX -= gap;
@@ -312,7 +312,7 @@ Outside:
                         {
                             if (turns + lineTurns < minC)
                             {
-                                iF = 1;
+                                found = 1;
                                 minC = turns + lineTurns;
                                 pinX = posX;
                             }
@@ -323,7 +323,7 @@ Outside:
                     }
                 }
                 // Found one
-                if (iF != 0)
+                if (found != 0)
                 {
                     if (minC == 2) goto position1;
                     bMoved = 2;
@@ -630,7 +630,7 @@ Outside:
             else
              pPort.SetLocation(ox, oy, direction);
   
-            int cno, nView;
+            int ix, iy;
             // A port shared by more than one connection, or an Edge, is cloned first so that the
             // move does not drag the other connections along.
             if (pPort.Port.m_connections.Count > 1 || this is Edge)
@@ -639,7 +639,7 @@ Outside:
   
             }
             pPort.Port.SetOffset((float)x, (float)y, direction);
-            pPort.Port.GetLocation(flowsheet.Env, out cno, out nView);
+            pPort.Port.GetLocation(flowsheet.Env, out ix, out iy);
             pPort.Port.GetLocation(out ox2, out oy2, false);
             // Passes 1 - side, so the route end for the other index is the one moved to the new
             // port spot.

@@ -395,12 +395,12 @@ namespace pfslib
 
         private void LabelBox(System.Drawing.Graphics g, int index, Pfsenv env, int cx, int cy)
         {
-            float cl, to;
+            float width, height;
             if (m_ID == null) return;
-            // Without a Graphics object the size is estimated. Width is 8 pixels per character
-            // plus 4, and height is 15. For a 5-character ID, width is 44 and to is 15/3.5 ≈ 4.29,
-            // so cl ≈ 17.7. The box then becomes X = cx-21, width 42 and height 15, centred on
-            // (cx, cy).
+            // Without a Graphics object the box size is estimated: 8 pixels per character plus 4
+            // wide, 15 high. For a 5-character ID the box is 44 by 15, so height is 15/3.5 ≈ 4.29
+            // and width is 22 - 4.29 ≈ 17.7. The box then becomes X = cx-21, 42 wide and 15 high,
+            // centred on (cx, cy).
             if (g == null)
             {
                 if (m_labelBox[index].Width == 0)
@@ -408,8 +408,8 @@ namespace pfslib
                     m_labelBox[index].Width = m_ID.Length * 8 + 4;
                     m_labelBox[index].Height = 15;
                 }
-                to = m_labelBox[index].Height / 3.5f;
-                cl = m_labelBox[index].Width / 2f - to;
+                height = m_labelBox[index].Height / 3.5f;
+                width = m_labelBox[index].Width / 2f - height;
             }
             else
             {
@@ -418,14 +418,14 @@ namespace pfslib
                 string sname = (m_DisplayName != null) ? m_DisplayName : m_ID;
 
                 System.Drawing.SizeF stringSize = g.MeasureString(sname, env.m_curFont);
-                cl = stringSize.Width /2;
-                to = stringSize.Height /3;
+                width = stringSize.Width /2;
+                height = stringSize.Height /3;
             }
 
-            m_labelBox[index].X = cx - (int)(cl + to);
-            m_labelBox[index].Y = cy - (int)(to * 1.8f);
-            m_labelBox[index].Width = (int)(cl + to) * 2;
-            m_labelBox[index].Height = (int)(to * 3.6f);
+            m_labelBox[index].X = cx - (int)(width + height);
+            m_labelBox[index].Y = cy - (int)(height * 1.8f);
+            m_labelBox[index].Width = (int)(width + height) * 2;
+            m_labelBox[index].Height = (int)(height * 3.6f);
         }
 
         /// <summary>
@@ -652,7 +652,7 @@ namespace pfslib
         public bool GetLocationOnStream(int ix, int iy, ref float fx, ref float fy, out int distance)
         {
             const int MAX_DISTANCE_FROM_STREAM = 10000;
-            var DIst = MAX_DISTANCE_FROM_STREAM;
+            var minDist = MAX_DISTANCE_FROM_STREAM;
 
             float x = 0.0f;
             float y = 0.0f;
@@ -680,9 +680,9 @@ namespace pfslib
                             // inclusive.
                             if ((ix - x2) * (ix - lastx) <= 0.0D)
                             {
-                                if (Math.Abs(y2 - iy) < DIst)
+                                if (Math.Abs(y2 - iy) < minDist)
                                 {
-                                    DIst = Math.Abs(y2 - iy);
+                                    minDist = Math.Abs(y2 - iy);
                                     if (lastx == x2)
                                         x = vec.m_X;
                                     else
@@ -698,9 +698,9 @@ namespace pfslib
                             {
                                 if ((iy - y2) * (iy - lasty) <= 0.0D)
                                 {
-                                    if (Math.Abs(x2 - ix) < DIst)
+                                    if (Math.Abs(x2 - ix) < minDist)
                                     {
-                                        DIst = Math.Abs(x2 - ix);
+                                        minDist = Math.Abs(x2 - ix);
                                         x = vec.m_X;
                                         if (lasty == y2)
                                             y = vec.m_Y;
@@ -718,14 +718,14 @@ namespace pfslib
                 lasty2 = vec.m_Y;
                 lastvec = vec;
             }
-            if (DIst < MAX_DISTANCE_FROM_STREAM)
+            if (minDist < MAX_DISTANCE_FROM_STREAM)
             {
                 fx = x;
                 fy = y;
-                distance = DIst;
+                distance = minDist;
                 return true;
             }
-            distance = DIst;
+            distance = minDist;
             return false;
         }
 
