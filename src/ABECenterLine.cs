@@ -57,7 +57,7 @@ namespace pfslib {
             if (m_startOid > 0) {
                 // A block that is not found is skipped silently, which leaves that end
                 // unconnected.
-                PIDBlock sBlk = (PIDBlock)pid.SearchBlock(m_startOid.ToString(), 1);
+                PIDBlock sBlk = (PIDBlock)pid.SearchBlock(m_startOid.ToString(), Pfsobj.BLOCK);
                 if (sBlk != null) {
                     Vector vt = m_Route[0][0];
                     PIDPort p = sBlk.AddABEPort(1, _owner, m_startPort, vt.m_X, vt.m_Y, vt.m_cPortAttrib);
@@ -66,7 +66,7 @@ namespace pfslib {
                 }
             }
             if (m_endOid > 0) {
-                PIDBlock eBlk = (PIDBlock)pid.SearchBlock(m_endOid.ToString(), 1);
+                PIDBlock eBlk = (PIDBlock)pid.SearchBlock(m_endOid.ToString(), Pfsobj.BLOCK);
                 if (eBlk != null) {
                     Vector vt = m_Route[0][m_Route[0].Count-1];
                     PIDPort p = eBlk.AddABEPort(0, _owner, m_endPort, vt.m_X, vt.m_Y, vt.m_cPortAttrib);

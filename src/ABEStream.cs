@@ -60,7 +60,7 @@ namespace pfslib {
         public void ConnectABEPorts(Flowsheet flowsheet) {
             if (m_startOid > 0) {
                 // The cast throws if the OID resolves to an object that is not an ABEBlock.
-                ABEBlock sBlk = (ABEBlock)(object)flowsheet.SearchObject(m_startOid, 1);
+                ABEBlock sBlk = (ABEBlock)(object)flowsheet.SearchObject(m_startOid, Pfsobj.BLOCK);
                 if (sBlk != null) {
                     Vector vt = m_Route[0][0];
                     Port p = sBlk.AddABEPort(1, m_startPort, vt.m_X, vt.m_Y, vt.m_cPortAttrib);
@@ -70,7 +70,7 @@ namespace pfslib {
                 }
             }
             if (m_endOid > 0) {
-                ABEBlock eBlk = (ABEBlock)(object)flowsheet.SearchObject(m_endOid, 1);
+                ABEBlock eBlk = (ABEBlock)(object)flowsheet.SearchObject(m_endOid, Pfsobj.BLOCK);
                 if (eBlk != null) {
                     Vector vt = m_Route[0][m_Route[0].Count-1];
                     Port p = eBlk.AddABEPort(0, m_endPort, vt.m_X, vt.m_Y, vt.m_cPortAttrib);

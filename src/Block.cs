@@ -74,7 +74,7 @@ namespace pfslib
 
 		public Block(bool bHysys = false, Flowsheet parent = null, bool bKBase = false)
 		{
-			m_class = 1;
+			m_class = Pfsobj.BLOCK;
 			m_bx = new float[3];
 			m_by = new float[3];
 			m_labx = new float[3];

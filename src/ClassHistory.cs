@@ -231,7 +231,7 @@ namespace pfslib
                         {
                             // The branch segment is looked up by name rather than by reference, so
                             // the live object is the one that is restored.
-                            PipingSegment ps = (PipingSegment)flowsheet.SearchBlock(m_branchname, 2);
+                            PipingSegment ps = (PipingSegment)flowsheet.SearchBlock(m_branchname, Pfsobj.STREAM);
                             m_segments[2].Restore(flowsheet, ps);
                             AddToModified(ref modified, "S " + m_segments[2].m_name);
                         }
@@ -240,7 +240,7 @@ namespace pfslib
                 foreach (HistoryStream hstream in m_centerlines)
                 {
                     // A centerline that can no longer be found by name is skipped silently.
-                    CenterLine centerline = (CenterLine)flowsheet.SearchBlock(hstream.m_name, 2);
+                    CenterLine centerline = (CenterLine)flowsheet.SearchBlock(hstream.m_name, Pfsobj.STREAM);
                     if (centerline != null)
                     {
                         AddToModified(ref modified, "S " + centerline.Owner.Name);
@@ -270,7 +270,7 @@ namespace pfslib
                 { //multiport block
                     foreach (HistoryRoute hs in m_routeList)
                     {
-                        Stream stream = (Stream)flowsheet.SearchBlock(hs.m_streamName, 2);
+                        Stream stream = (Stream)flowsheet.SearchBlock(hs.m_streamName, Pfsobj.STREAM);
                         if (stream != null)
                         {
                             AddToModified(ref modified, "S " + stream.GetID());
@@ -282,7 +282,7 @@ namespace pfslib
                 { //break stream/connect block
                     foreach (HistoryConnection hc in m_connList)
                     {
-                        Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, 2);
+                        Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, Pfsobj.STREAM);
                         if (stream != null)
                         {
                             AddToModified(ref modified, "S " + stream.GetID());
@@ -329,7 +329,7 @@ namespace pfslib
         public Stream GetStream(Flowsheet flowsheet)
         {
             HistoryConnection hc = m_connList[0];
-            return (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, 2);
+            return (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, Pfsobj.STREAM);
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace pfslib
             }
             foreach (HistoryConnection hc in m_connList)
             {
-                Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, 2);
+                Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, Pfsobj.STREAM);
                 if (stream != null)
                 {
                     AddToModified(ref modified, "S " + stream.GetID());
@@ -374,7 +374,7 @@ namespace pfslib
             }
             foreach (HistoryConnection hc in m_connList)
             {
-                Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, 2);
+                Stream stream = (Stream)flowsheet.SearchBlock(hc.m_route.m_streamName, Pfsobj.STREAM);
                 if (stream != null && stream != excluded)
                 {
                     AddToModified(ref modified, "DS " + stream.GetID());
@@ -400,7 +400,7 @@ namespace pfslib
             foreach (HistoryConnection hc in m_connList)
             {
                 // These streams are looked up among deleted objects, which mirrors RemoveStreams.
-                Stream stream = (Stream)flowsheet.SearchDeleted(hc.m_route.m_streamName, 2);
+                Stream stream = (Stream)flowsheet.SearchDeleted(hc.m_route.m_streamName, Pfsobj.STREAM);
                 if (stream != null && stream != excluded)
                 {
                     RestoreObject(flowsheet, ref modified, stream);
@@ -426,7 +426,7 @@ namespace pfslib
             if (ic.Common.ComponentClass == "PipingNetworkBranch")
             {
                 m_branchseg = new HistoryPipingSegment();
-                PipingSegment seg = (PipingSegment)flowsheet.SearchBlock(m_branchname, 2);
+                PipingSegment seg = (PipingSegment)flowsheet.SearchBlock(m_branchname, Pfsobj.STREAM);
                 m_branchseg.Save(seg);
                 m_branchstream = new HistoryStream();
                 m_branchstream.Save(m_line2);
@@ -451,7 +451,7 @@ namespace pfslib
             if (ic.Common.ComponentClass == "PipingNetworkBranch")
             {
                 m_branchstream.Restore(flowsheet, m_line2);
-                PipingSegment seg = (PipingSegment)flowsheet.SearchBlock(m_branchname, 2);
+                PipingSegment seg = (PipingSegment)flowsheet.SearchBlock(m_branchname, Pfsobj.STREAM);
                 m_branchseg.Restore(flowsheet, seg);
                 AddToModified(ref modified, "S " + m_branchname);
             }
@@ -801,7 +801,7 @@ namespace pfslib
             if (m_fromid != segment._fromid)
             {
                 segment._fromid = m_fromid;
-                PIDBlock fromComponent = (PIDBlock)flowsheet.SearchBlock(m_fromid, 1); //1 means pidblock or inlinecomponent
+                PIDBlock fromComponent = (PIDBlock)flowsheet.SearchBlock(m_fromid, Pfsobj.BLOCK); //1 means pidblock or inlinecomponent
                 if (fromComponent != null)
                 {
                     segment.Source = fromComponent;
@@ -810,7 +810,7 @@ namespace pfslib
             if (m_toid != segment._toid)
             {
                 segment._toid = m_toid;
-                PIDBlock toComponent = (PIDBlock)flowsheet.SearchBlock(m_toid, 1); //1 means pidblock or inlinecomponent
+                PIDBlock toComponent = (PIDBlock)flowsheet.SearchBlock(m_toid, Pfsobj.BLOCK); //1 means pidblock or inlinecomponent
                 if (toComponent != null)
                 {
                     segment.Sink = toComponent;

@@ -314,9 +314,9 @@ namespace pfslib
        // Stored port references have the form "block.port". Blocks are looked up in category 1,
        // then 2. The similar-port fallback searches with the opposite direction, 1 - i.
        string[] array = text.Split(new char[1] { '.' });
-       Block block = flowsheet.SearchBlock(array[0], 1);
+       Block block = flowsheet.SearchBlock(array[0], Pfsobj.BLOCK);
        if (block == null) {
-         block = flowsheet.SearchBlock(array[0], 2);
+         block = flowsheet.SearchBlock(array[0], Pfsobj.STREAM);
        }
        if (block == null) {
          continue;

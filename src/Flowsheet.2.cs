@@ -86,7 +86,7 @@ namespace pfslib
                 string name = node0.Attributes["Name"].Value;
                 // The 2 selects stream objects in SearchBlock. Results for streams that are not on
                 // this flowsheet are skipped.
-                Stream stream = (Stream)SearchBlock(name, 2);
+                Stream stream = (Stream)SearchBlock(name, Pfsobj.STREAM);
                 if (stream != null)
                 {
                     bool hasSolid = false;
@@ -380,7 +380,7 @@ namespace pfslib
                 foreach (XmlNode node0 in nodelist)
                 {
                     string name = node0.Attributes["Name"].Value;
-                    Stream stream = (Stream)SearchBlock(name, 2);
+                    Stream stream = (Stream)SearchBlock(name, Pfsobj.STREAM);
                     if (stream != null)
                     {
                         // Phase 4 marks a stream that only has input data. The one-element flow
@@ -860,7 +860,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Stream)obj).ConnectPorts((Flowsheet)this);
             }
         }
@@ -871,19 +871,19 @@ namespace pfslib
             {
                 // Two passes over all edges, first with the flag set and then without, so that
                 // every edge has finished the first stage before any starts the second.
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).ConnectKBasePorts(this, true);
             }
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).ConnectKBasePorts(this, false);
             }
             // Edges still missing an end get a terminal added. The loop runs backwards because
             // AddTerminal may add to m_objects.
             for (int i = m_objects.Count-1; i >= 0; --i)
             {
-                if (m_objects[i].m_class == 2)
+                if (m_objects[i].m_class == Pfsobj.STREAM)
                 {
                     Edge edge = (Edge)m_objects[i];
                     if (edge.m_nTerminal == 0)
@@ -904,7 +904,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((ABEStream)obj).ConnectABEPorts((Flowsheet)this);
             }
         }
@@ -917,7 +917,7 @@ namespace pfslib
             for (int i = m_objects.Count-1; i >= 0; --i)
             {
                 Pfsobj obj = m_objects[i];
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                 {
                     Edge stream = obj as Edge;
                     if (stream.Ports.Count > 0)
@@ -941,7 +941,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).RecalcStreamPorts(this.Env);
             }
         }

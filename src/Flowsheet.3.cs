@@ -298,7 +298,7 @@ namespace pfslib
             {
                 // Class 2 is the value that SearchObject uses for edges elsewhere in this file.
                 // Those objects are cast to Block here.
-                if (obj.m_class == BaseObj.OBJCLASS_BLOCK || obj.m_class == 2)
+                if (obj.m_class == BaseObj.OBJCLASS_BLOCK || obj.m_class == Pfsobj.STREAM)
                 {
                     ((Block)obj).IntoGroup(this, false);
                 }
@@ -586,7 +586,7 @@ namespace pfslib
                         if (type == "Edge")
                         {
                             string groupname = newParent.Attributes["groupType"].Value;
-                            Edge edge = SearchObject(objID, 2) as Edge;
+                            Edge edge = SearchObject(objID, Pfsobj.STREAM) as Edge;
                             // The edge is moved only if the group really differs. This stops the
                             // loop where the model's own XML write would bring it back here.
                             if (nodeName == "groupID" && edge.GroupID != e.NewValue)

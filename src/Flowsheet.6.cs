@@ -479,7 +479,7 @@ namespace pfslib
       do
       {
         seqkey = prefix + (++m_blockSequence).ToString();
-      } while (SearchBlock(seqkey, 1) != null || SearchDeleted(seqkey, 1) != null); // redo while the ID has been already used or deleted.
+      } while (SearchBlock(seqkey, Pfsobj.BLOCK) != null || SearchDeleted(seqkey, Pfsobj.BLOCK) != null); // redo while the ID has been already used or deleted.
       return seqkey;
     }
     public string NewStreamName()
@@ -488,7 +488,7 @@ namespace pfslib
       do
       {
         seqkey = "S" + (++m_streamSequence).ToString();
-      } while (SearchBlock(seqkey, 2) != null || SearchDeleted(seqkey, 2) != null); // redo while the ID has been already used or deleted.
+      } while (SearchBlock(seqkey, Pfsobj.STREAM) != null || SearchDeleted(seqkey, Pfsobj.STREAM) != null); // redo while the ID has been already used or deleted.
       return seqkey;
     }
 

@@ -338,7 +338,7 @@ namespace pfslib
 							Block block;
 							// An object already known by name is reloaded in place instead of
 							// being added twice.
-							if((block = SearchBlock(name, 1)) == null)
+							if((block = SearchBlock(name, Pfsobj.BLOCK)) == null)
 							{
 								block = new Block(false, this, false);
 								block.SetID(name);
@@ -356,7 +356,7 @@ namespace pfslib
 						{
 							string name = GetString(line, ref outpos);
 							Stream st = null;
-							if((st = (Stream)SearchBlock(name, 2)) == null)
+							if((st = (Stream)SearchBlock(name, Pfsobj.STREAM)) == null)
 							{
 								bool bsp = false;
 								// Names with a dot after the second character may belong to a
@@ -624,7 +624,7 @@ namespace pfslib
 		{
 			foreach (Pfsobj obj in this.m_objects)
 			{
-				if (obj.m_class == 1)
+				if (obj.m_class == Pfsobj.BLOCK)
 				{
 					Block block = (Block)obj;
 					string secname = block.m_SectionName;
@@ -655,7 +655,7 @@ namespace pfslib
 			m_Env.MeshInitialize(m_Mesh);
 			foreach (Pfsobj obj in this.m_objects)
 			{
-				if (obj.m_class == 2)
+				if (obj.m_class == Pfsobj.STREAM)
 				{
 					Stream st = obj as Stream;
 					// When rerouting all, no stream is mapped, so every stream routes on a mesh of
@@ -672,7 +672,7 @@ namespace pfslib
 			}
 			foreach (Pfsobj obj in this.m_objects)
 			{
-				if (obj.m_class == 2)
+				if (obj.m_class == Pfsobj.STREAM)
 				{
 					Stream st = obj as Stream;
 					if (bAll || st.NeedReroute)
@@ -714,7 +714,7 @@ namespace pfslib
 		/// <param name="obj"></param>
 		private void RecalcObject(Pfsobj obj)
 		{
-			if(obj.m_class == 1)
+			if(obj.m_class == Pfsobj.BLOCK)
 			{
 				Block block = (Block)obj;
 				if(block.IsVisible(m_Env))
@@ -722,7 +722,7 @@ namespace pfslib
 					block.UpdateRegion(this);
 				}
 			}
-			else if (obj.m_class == 2)
+			else if (obj.m_class == Pfsobj.STREAM)
 			{
 				Stream stream = obj as Stream;
 				// A zero shift with NaN targets makes the stream recompute its geometry without

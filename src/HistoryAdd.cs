@@ -266,7 +266,7 @@ namespace pfslib
                             if (inline is Reducer)
                             {
                                 String id = inline.OutletStreams[0].Name;
-                                PIDStream outStream = (PIDStream)flowsheet.SearchBlock(id, 2);
+                                PIDStream outStream = (PIDStream)flowsheet.SearchBlock(id, Pfsobj.STREAM);
                                 outStream.Sink.Reconnect(0, outStream, inline.Owner);
                                 AddToModified(ref modified, "DS " + id);
                             }
@@ -489,7 +489,7 @@ namespace pfslib
                                 String id = inline.OutletStreams[0].Name;
                                 // On redo the reducer's outlet stream is looked up among deleted
                                 // objects, because undo removed it from the sheet.
-                                PIDStream outStream = (PIDStream)flowsheet.SearchDeleted(id, 2);
+                                PIDStream outStream = (PIDStream)flowsheet.SearchDeleted(id, Pfsobj.STREAM);
                                 outStream.Sink.Reconnect(0, inline.Owner, outStream);
                                 AddToModified(ref modified, "AS " + id);
                             }

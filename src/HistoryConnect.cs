@@ -304,7 +304,7 @@ namespace pfslib {
 						int n = 1;
 						InlineComponent regulatorEnd = stm.GetEndComponent(n);
 						string str = regulatorEnd.OutletStreams[0].Name;
-						PIDStream connectingPipe = (PIDStream)flowsheet.SearchBlock(str, 2);
+						PIDStream connectingPipe = (PIDStream)flowsheet.SearchBlock(str, Pfsobj.STREAM);
 						connectingPipe.Sink.Reconnect(0, connectingPipe, regulatorEnd.Owner);
 						AddToModified(ref modified, "DS " + str);
 
@@ -468,7 +468,7 @@ namespace pfslib {
                             string str = regulatorEnd.OutletStreams[0].Name;
                             // The pipe is looked up among deleted objects, not live blocks,
                             // because the matching Undo removed it.
-                            PIDStream connectingPipe = (PIDStream)flowsheet.SearchDeleted(str, 2);
+                            PIDStream connectingPipe = (PIDStream)flowsheet.SearchDeleted(str, Pfsobj.STREAM);
                             connectingPipe.Sink.Reconnect(0, regulatorEnd.Owner, connectingPipe);
                             AddToModified(ref modified, "AS " + str);
                         } else {

@@ -1168,7 +1168,7 @@ namespace pfslib
 
         public void Reconnect(string name, int side, PIDStream oldstream, PIDStream newstream)
         {
-            PIDBlock item = (PIDBlock)SearchBlock(name, 1);
+            PIDBlock item = (PIDBlock)SearchBlock(name, Pfsobj.BLOCK);
             if (item != null)
             {
                 item.Reconnect(side, oldstream, newstream);
@@ -1213,7 +1213,7 @@ namespace pfslib
         {
             // oclass: Block - 1, Stream - 2, Loop - 3  used in this.Flowsheet.PostDeleteEvent() but not used
 
-            if (oclass == 1)
+            if (oclass == Pfsobj.BLOCK)
             {
                 foreach (Equipment eq in _equipments)
                 {
@@ -1232,7 +1232,7 @@ namespace pfslib
                     }
                 }
             }
-            else if (oclass == 2)
+            else if (oclass == Pfsobj.STREAM)
             {
                 // Pending segments are searched before those already placed in systems.
                 foreach (PipingSegment seg in _pipingsegments)

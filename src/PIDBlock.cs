@@ -663,7 +663,7 @@ namespace pfslib
             _inletstreams.Clear();
             foreach (string id in _inlets)
             {
-                PIDStream stream = (PIDStream)pid.SearchBlock(id, 2);
+                PIDStream stream = (PIDStream)pid.SearchBlock(id, Pfsobj.STREAM);
                 if (stream != null)
                 {
                     stream.Sink = this;
@@ -675,7 +675,7 @@ namespace pfslib
             _outletstreams.Clear();
             foreach (string id in _outlets)
             {
-                PIDStream stream = (PIDStream)pid.SearchBlock(id, 2);
+                PIDStream stream = (PIDStream)pid.SearchBlock(id, Pfsobj.STREAM);
                 if (stream != null)
                 {
                     stream.Source = this;

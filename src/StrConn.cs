@@ -199,7 +199,7 @@ namespace pfslib
             Block block = null;
             if (m_port == null)
             {
-                block = flowsheet.SearchBlock(m_BlockName, 1);
+                block = flowsheet.SearchBlock(m_BlockName, Pfsobj.BLOCK);
             }
             else
             {
@@ -299,7 +299,7 @@ namespace pfslib
         public bool Connect(Flowsheet flowsheet, Vector v, Vector vprev, Vector vnext)
         {
             bool bReroute = false;
-            Block block = flowsheet.SearchBlock(m_BlockName, 1);
+            Block block = flowsheet.SearchBlock(m_BlockName, Pfsobj.BLOCK);
             if (block != null)
             {
                 float fX = v.m_X;
@@ -554,7 +554,7 @@ namespace pfslib
 
         public void Reconnect(Flowsheet flowsheet, string portname)
         {
-            Block block = flowsheet.SearchBlock(m_BlockName, 1);
+            Block block = flowsheet.SearchBlock(m_BlockName, Pfsobj.BLOCK);
             if( block == null )
             {
                 return;

@@ -277,7 +277,7 @@ namespace pfslib
 			if (SourceBlock != null)
 			{
 				top = 1;
-				Block block = m_parent.SearchBlock(SourceBlock, 1);//<!> for Subsystem sankey diagram
+				Block block = m_parent.SearchBlock(SourceBlock, Pfsobj.BLOCK);//<!> for Subsystem sankey diagram
 				env.WcToDvc(block.m_bx[0], block.m_by[0], out x, out y);
 				xarray.Add(x);
 				yarray.Add(y);
@@ -322,7 +322,7 @@ namespace pfslib
 			}
 			if (SinkBlock != null)
 			{
-				Block block = m_parent.SearchBlock(SinkBlock, 1);//<!> for Subsystem sankey diagram
+				Block block = m_parent.SearchBlock(SinkBlock, Pfsobj.BLOCK);//<!> for Subsystem sankey diagram
 				env.WcToDvc(block.m_bx[0], block.m_by[0], out x, out y);
 				xarray.Add(x);
 				yarray.Add(y);

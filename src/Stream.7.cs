@@ -85,7 +85,7 @@ namespace pfslib
 				}
 
 				StrConn strconn = m_pPort[side];
-				Block blk = flowsheet.SearchBlock(s, 1);
+				Block blk = flowsheet.SearchBlock(s, Pfsobj.BLOCK);
 				if (blk != null)
 				{
 					if (side == 0) m_sourceport = p; else m_sinkport = p;

@@ -93,7 +93,7 @@ namespace pfslib
         public Stream(bool bHysys = false, Flowsheet parent = null) : base()
         {
 
-            m_class = 2;
+            m_class = Pfsobj.STREAM;
 
             m_fEnd = TERMINAL_DELTA;
 
@@ -622,7 +622,7 @@ namespace pfslib
 
         void Connect(Flowsheet flowsheet, string blockid, string portname, int side)
         {
-            Block blk = flowsheet.SearchBlock(blockid, 1);
+            Block blk = flowsheet.SearchBlock(blockid, Pfsobj.BLOCK);
             if (blk != null)
             {
                 Port port = null;
@@ -1008,13 +1008,13 @@ namespace pfslib
                 string sectionFrom="";
                 if(m_nTerminal != 1&&m_pPort[0] != null)
                 {
-                    Block block = env.m_flowsheet.SearchBlock(m_pPort[0].m_BlockName, 1);
+                    Block block = env.m_flowsheet.SearchBlock(m_pPort[0].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionFrom = block.m_SectionName;
                 }
                 string sectionTo = "";
                 if(m_nTerminal != 2&&m_pPort[1] != null)
                 {
-                    Block block = env.m_flowsheet.SearchBlock(m_pPort[1].m_BlockName, 1);
+                    Block block = env.m_flowsheet.SearchBlock(m_pPort[1].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionTo = block.m_SectionName;
                 }
                 // With a terminal on one side, the missing section is copied from the connected
@@ -1068,7 +1068,7 @@ namespace pfslib
             string _result = "";
             if (m_pPort[side] != null)
             {
-                Block block = env.m_flowsheet.SearchBlock(m_pPort[side].m_BlockName, 1);
+                Block block = env.m_flowsheet.SearchBlock(m_pPort[side].m_BlockName, Pfsobj.BLOCK);
                 if (block != null) _result = block.m_SectionName;
             }
             return _result;

@@ -675,7 +675,7 @@ namespace pfslib
             foreach (Pfsobj obj in m_objects)
             {
                 // Objects with m_class 2 are cast to Stream; any other object here is ignored.
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                 {
                     Stream str = (Stream)obj;
                     // Unplaced streams are not drawn, so they do not add a legend entry.
