@@ -167,7 +167,7 @@ public class AdsTests : IDisposable
         var lines = new List<string>();
         foreach (XmlElement e in root.SelectNodes("p:Block", ns))
         {
-            Block b = fs.SearchBlock(e.GetAttribute("name"), 1);
+            Block b = fs.SearchBlock(e.GetAttribute("name"), Pfsobj.BLOCK);
             if (b.m_nTerminal != 0)
                 lines.Add("T " + b.GetID());
             else
@@ -175,7 +175,7 @@ public class AdsTests : IDisposable
         }
         foreach (XmlElement e in root.SelectNodes("p:Stream", ns))
         {
-            var s = (PfsStream)fs.SearchBlock(e.GetAttribute("name"), 2);
+            var s = (PfsStream)fs.SearchBlock(e.GetAttribute("name"), Pfsobj.STREAM);
             lines.Add("S " + s.GetID() + " " + s.m_pPort[0]?.Port?.Block.GetID() + "->" + s.m_pPort[1]?.Port?.Block.GetID() + " "
                 + string.Join(" ", s.m_Route[0].Select(v => R(v.m_X, digits) + "," + R(v.m_Y, digits))));
         }
@@ -213,8 +213,8 @@ public class AdsTests : IDisposable
         Assert.Equal(new[] { "CreateBlock B3", "CreateStream S4", "UpdateStream S4", "DeleteTerminal S4f",
             "UpdateStreamProperty S2", "UpdateStreamValue S2", "DeleteStream S3",
             "DisconnectSink S1", "DisconnectSource S2", "DeleteBlock B1" }, events);
-        Assert.Equal("PUMP.ICON1", fs.SearchBlock("B3", 1).m_ModelName + "." + fs.SearchBlock("B3", 1).m_IconName);
-        Assert.Equal("B3", ((PfsStream)fs.SearchBlock("S4", 2)).m_pPort[0].Port.Block.GetID());
+        Assert.Equal("PUMP.ICON1", fs.SearchBlock("B3", Pfsobj.BLOCK).m_ModelName + "." + fs.SearchBlock("B3", Pfsobj.BLOCK).m_IconName);
+        Assert.Equal("B3", ((PfsStream)fs.SearchBlock("S4", Pfsobj.STREAM)).m_pPort[0].Port.Block.GetID());
 
         var doc = new XmlDocument();
         doc.Load(log);
@@ -245,7 +245,7 @@ public class AdsTests : IDisposable
         sub.MassFractions.SetValueAt(comps.ValueAtLocation(1), 0.4);
         Assert.Equal(new[] { "UpdateStreamValue S2" }, events);
         fs.CurrentComponent = 2;
-        Assert.Equal("S2 (4.000 )", ((PfsStream)fs.SearchBlock("S2", 2)).ToolTipText(fs.Env, 0));
+        Assert.Equal("S2 (4.000 )", ((PfsStream)fs.SearchBlock("S2", Pfsobj.STREAM)).ToolTipText(fs.Env, 0));
     }
 
     [Fact]
@@ -255,7 +255,7 @@ public class AdsTests : IDisposable
         var fs = Host.NewFlowsheet();
         fs.LoadAPlusFlowsheetFromAds(db);
         fs.Draw0();
-        Block b2 = fs.SearchBlock("B2", 1);
+        Block b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
         b2.Move(fs, 0.0, 1.0, true);
         b2.Modify(fs, 0);
         b2.SetScale(fs, 1.5);
@@ -266,7 +266,7 @@ public class AdsTests : IDisposable
         Assert.Equal(new[] { 3.0, 1.0, 0.5, 1.0 }, new[] { pfs.Position.X, pfs.Position.Y, pfs.LabelPosition.X, pfs.LabelPosition.Y }.Select(v => Math.Round(v, 3)));
         Assert.Equal(4, pfs.Icon.Modifier);
         Assert.Equal(1.5, pfs.Icon.ScaleX, 3);
-        var s2 = (PfsStream)fs.SearchBlock("S2", 2);
+        var s2 = (PfsStream)fs.SearchBlock("S2", Pfsobj.STREAM);
         var points = DbStream(db, "S2").PfsStream.Route.Points;
         Assert.Equal(s2.m_Route[0].Select(v => R(v.m_X) + "," + R(v.m_Y)),
             Enumerable.Range(0, points.Length).Select(i => R(points.ValueAtLocation(i).X) + "," + R(points.ValueAtLocation(i).Y)));
@@ -275,7 +275,7 @@ public class AdsTests : IDisposable
         var fs2 = Host.NewFlowsheet();
         fs2.LoadAPlusFlowsheetFromAds(db);
         Assert.Equal(Drawing(fs), Drawing(fs2));
-        Assert.Equal(1.5f, fs2.SearchBlock("B2", 1).Scale);
+        Assert.Equal(1.5f, fs2.SearchBlock("B2", Pfsobj.BLOCK).Scale);
     }
 
     /// <summary>Deletes, connections and annotations reach the database when they happen.</summary>
@@ -287,11 +287,11 @@ public class AdsTests : IDisposable
         fs.LoadAPlusFlowsheetFromAds(db);
         fs.Draw0();
 
-        fs.DeleteObject(fs.SearchBlock("S3", 2));
+        fs.DeleteObject(fs.SearchBlock("S3", Pfsobj.STREAM));
         Assert.Equal(-1, Sheet(db).Streams.FindID("S3"));
 
-        var s2 = (PfsStream)fs.SearchBlock("S2", 2);
-        Block b2 = fs.SearchBlock("B2", 1);
+        var s2 = (PfsStream)fs.SearchBlock("S2", Pfsobj.STREAM);
+        Block b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
         s2.m_pPort[1].Disconnect(fs);
         Assert.Null(DbStream(db, "S2").Destination.Record);
         s2.Reconnect(1, b2, b2.SearchPort("F(IN)"));
@@ -305,7 +305,7 @@ public class AdsTests : IDisposable
         Assert.Equal(note.GetID(), a.ID);
         Assert.Equal(note.m_bx[0], a.PfsBlock.Position.X, 3);
 
-        fs.DeleteObject(fs.SearchBlock("B1", 1));
+        fs.DeleteObject(fs.SearchBlock("B1", Pfsobj.BLOCK));
         Assert.Equal(-1, Sheet(db).Blocks.FindID("B1"));
         Assert.Null(DbStream(db, "S1").Destination.Record);
     }
@@ -323,8 +323,8 @@ public class AdsTests : IDisposable
         fs.Draw0();
         fs.Env.WcToDvc(-3.0f, 1.0f, out int x, out int y);
         Block pump = fs.AddBlock(x, y, "PUMP.ICON1", null, 0);
-        var s1 = (PfsStream)fs.SearchBlock("S1", 2);
-        fs.DeleteObject(fs.SearchBlock("S1", 1));
+        var s1 = (PfsStream)fs.SearchBlock("S1", Pfsobj.STREAM);
+        fs.DeleteObject(fs.SearchBlock("S1", Pfsobj.BLOCK));
         s1.Reconnect(0, pump, pump.SearchPort("P(OUT)"));
         s1.Reroute(fs, -1, true, false);
         string route = string.Join(" ", s1.m_Route[0].Select(v => R(v.m_X) + "," + R(v.m_Y)));
@@ -350,7 +350,7 @@ public class AdsTests : IDisposable
         IAdbTop db = fs.AdbTop;
         Sheet(db).AddBlock(new AcsAPPump(db), "B3");
         DbStream(db, "S2").Substreams.ValueAtLocation(0).MassFlow = 20;
-        fs.SearchBlock("B2", 1).Move(fs, 0.0, 1.0, true);
+        fs.SearchBlock("B2", Pfsobj.BLOCK).Move(fs, 0.0, 1.0, true);
         fs.SaveAds();
         string saved = TempFile("saved.ads");
         fs.SaveAdsFile(saved);
@@ -360,7 +360,7 @@ public class AdsTests : IDisposable
         fs2.Draw0();
         Assert.Equal(Drawing(fs), Drawing(fs2));
         Assert.Contains("B B3 PUMP.ICON1", Drawing(fs2));
-        Assert.Equal("S2 (Total 20.00 )", ((PfsStream)fs2.SearchBlock("S2", 2)).ToolTipText(fs2.Env, 0));
+        Assert.Equal("S2 (Total 20.00 )", ((PfsStream)fs2.SearchBlock("S2", Pfsobj.STREAM)).ToolTipText(fs2.Env, 0));
     }
 
     /// <summary>A backup file saved to a new database opens again with its subflowsheet.</summary>
@@ -470,7 +470,7 @@ public class AdsTests : IDisposable
         const string drawing = "B V-100 FlashTank.Separator 2,4 0\n"
             + "S 1 1->V-100 0.4,4 1.75,4\nS 2 V-100->2 2,4.5 2,4.8 3,4.8\nS 3 V-100->3 2,3.5 2,3.2 3,3.2\nT 1\nT 2\nT 3";
         Assert.Equal(drawing, Drawing(fs));
-        Assert.Equal("1 (Total 1000 kg/h)", ((PfsStream)fs.SearchBlock("1", 2)).ToolTipText(fs.Env, 0));
+        Assert.Equal("1 (Total 1000 kg/h)", ((PfsStream)fs.SearchBlock("1", Pfsobj.STREAM)).ToolTipText(fs.Env, 0));
 
         string saved = TempFile("second2.ads");
         fs.SaveAds();
@@ -482,7 +482,7 @@ public class AdsTests : IDisposable
         fs2.OpenAdsFile(saved);
         fs2.Draw0();
         Assert.Equal(drawing, Drawing(fs2));
-        Assert.Equal("3 (Total 600.00 kg/h)", ((PfsStream)fs2.SearchBlock("3", 2)).ToolTipText(fs2.Env, 0));
+        Assert.Equal("3 (Total 600.00 kg/h)", ((PfsStream)fs2.SearchBlock("3", Pfsobj.STREAM)).ToolTipText(fs2.Env, 0));
     }
 
     /// <summary>
@@ -559,7 +559,7 @@ public class AdsTests : IDisposable
         fs.LoadAPlusFlowsheetFromAds(db);
         var doc = new XmlDocument();
         doc.LoadXml("<Context><Field adsmap='STREAM.VaporFraction'/><Field adsmap='STREAM.Temperature'/><Field adsmap='STREAM.NONE'>x</Field></Context>");
-        fs.SearchBlock("S2", 2).MapAdsContext(doc.DocumentElement);
+        fs.SearchBlock("S2", Pfsobj.STREAM).MapAdsContext(doc.DocumentElement);
         Assert.Equal(new[] { "0", "310", "x" }, doc.DocumentElement.SelectNodes("*").Cast<XmlNode>().Select(n => n.InnerText));
 
         Block smart = fs.AddBlock(100, 100, "HEATER.SMART", null, 0);

@@ -75,7 +75,7 @@ public class EditTests
         foreach (var b in doc.DocumentElement.ChildNodes.OfType<XmlElement>().Where(e => e.LocalName == "Block" && Child(e, "terminal") == null))
         {
             var icon = fs.IconLib.SelectIcon(b.GetAttribute("modelname"), b.GetAttribute("iconname"));
-            var block = fs.SearchBlock(b.GetAttribute("name"), 1);
+            var block = fs.SearchBlock(b.GetAttribute("name"), Pfsobj.BLOCK);
             icon.getField(out float xl, out float xr, out float yt, out float yb);
             block.GetPosition(out double bx, out double by);
             float x1 = xl, y1 = yt, x2 = xr, y2 = yb;
@@ -131,9 +131,9 @@ public class EditTests
         {
             Pfsobj obj = null;
             if (m.StartsWith("DB "))
-                obj = fs.SearchBlock(m.Substring(3), 1);
+                obj = fs.SearchBlock(m.Substring(3), Pfsobj.BLOCK);
             else if (m.StartsWith("DS "))
-                obj = fs.SearchBlock(m.Substring(3), 2);
+                obj = fs.SearchBlock(m.Substring(3), Pfsobj.STREAM);
             if (obj != null)
                 fs.DeleteObject(obj);
         }
@@ -198,7 +198,7 @@ public class EditTests
     {
         var fs = Host.OpenBkp("sample.bkp");
         var before = Host.Copy(fs);
-        fs.SearchBlock("B1", 1).Move(fs, 0, 30, null);
+        fs.SearchBlock("B1", Pfsobj.BLOCK).Move(fs, 0, 30, null);
         var after = Host.Copy(fs);
         // S2 and S1 meet B1's ranged inlet at different heights; S2 keeps its own place on it.
         int[] s2a = Route(Item(before, "Stream", "S2")).Last(), s2b = Route(Item(after, "Stream", "S2")).Last();
@@ -231,7 +231,7 @@ public class EditTests
 
         // Modify codes: right, left, flip x, flip y, 180 degrees; the streams stay on the ports.
         fs = Host.OpenBkp("sample.bkp");
-        var b2 = fs.SearchBlock("B2", 1);
+        var b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
         var mods = new List<int>();
         for (int code = 0; code <= 4; code++)
         {
@@ -249,8 +249,8 @@ public class EditTests
     public void ScaleAndMoveLabelsAndSegments()
     {
         var fs = Host.OpenBkp("sample.bkp");
-        var b2 = fs.SearchBlock("B2", 1);
-        var s3 = (Stream)fs.SearchBlock("S3", 2);
+        var b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
+        var s3 = (Stream)fs.SearchBlock("S3", Pfsobj.STREAM);
         b2.SetScale(fs, 1.5);
         var doc = Host.Copy(fs);
         Assert.Equal("1.5", Child(Item(doc, "Block", "B2"), "IconSize").GetAttribute("scale"));
@@ -275,7 +275,7 @@ public class EditTests
         Assert.Equal(new[] { sx, sy }, new[] { ax, ay });
 
         // S5 runs right, up and right: its vertical middle segment moves sideways only.
-        var s5 = (Stream)fs.SearchBlock("S5", 2);
+        var s5 = (Stream)fs.SearchBlock("S5", Pfsobj.STREAM);
         var r0 = Route(Item(Host.Copy(fs), "Stream", "S5"));
         var vectors = new List<Vector> { s5.GetVector(2), s5.GetVector(1) };
         var moved = new List<string>();
@@ -293,15 +293,15 @@ public class EditTests
     {
         var fs = Host.OpenBkp("sample.bkp");
         string loaded = Canon(fs);
-        var s3 = (Stream)fs.SearchBlock("S3", 2);
+        var s3 = (Stream)fs.SearchBlock("S3", Pfsobj.STREAM);
         s3.Delete();
         fs.DeleteObject(s3);
-        Assert.Null(fs.SearchBlock("S3", 2));
+        Assert.Null(fs.SearchBlock("S3", Pfsobj.STREAM));
         Assert.Null(Item(Host.Copy(fs), "Stream", "S3"));
         // A deleted name is not given again.
         Assert.NotEqual("S3", fs.NewStreamName());
         fs.RestoreObject(s3);
-        Assert.Same(s3, fs.SearchBlock("S3", 2));
+        Assert.Same(s3, fs.SearchBlock("S3", Pfsobj.STREAM));
         Assert.Equal(loaded, Canon(fs));
     }
 
@@ -312,8 +312,8 @@ public class EditTests
         var events = new List<string>();
         fs.FlowsheetEvent += (o, e) => events.Add(e.Event + " " + e.Value);
         string loaded = Canon(fs);
-        var b2 = fs.SearchBlock("B2", 1);
-        var s4 = (Stream)fs.SearchBlock("S4", 2);
+        var b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
+        var s4 = (Stream)fs.SearchBlock("S4", Pfsobj.STREAM);
 
         // Place, connect, move, rotate, delete: one history step each.
         var pump = fs.AddBlock(500, 550, "PUMP.ICON1", null, 0);
@@ -368,8 +368,8 @@ public class EditTests
     public void EachStepUndoesToTheStateBefore()
     {
         var fs = Host.OpenBkp("sample.bkp");
-        var b2 = fs.SearchBlock("B2", 1);
-        var s5 = (Stream)fs.SearchBlock("S5", 2);
+        var b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
+        var s5 = (Stream)fs.SearchBlock("S5", Pfsobj.STREAM);
         var steps = new List<Action>
         {
             () => b2.Move(fs, 0, 25, null),
@@ -409,8 +409,8 @@ public class EditTests
         // Groups inside a group (Move and Modify open their own) make one step, named at the end.
         string loaded = Canon(fs);
         fs.AddToHistory(HistoryCode.Group, HistorySubcode.GroupBegin, null, "Two");
-        fs.SearchBlock("B1", 1).Move(fs, 0, 30, null);
-        fs.SearchBlock("B2", 1).Modify(fs, (int)IconModify.Rotate180);
+        fs.SearchBlock("B1", Pfsobj.BLOCK).Move(fs, 0, 30, null);
+        fs.SearchBlock("B2", Pfsobj.BLOCK).Modify(fs, (int)IconModify.Rotate180);
         fs.AddToHistory(HistoryCode.Group, HistorySubcode.GroupEnd, null, "Move and turn");
         fs.HistorySize(out size, out redo);
         Assert.Equal(1, size);
@@ -421,7 +421,7 @@ public class EditTests
 
         // A new step clears what could be redone.
         events.Clear();
-        fs.SearchBlock("B2", 1).SetScale(fs, 2);
+        fs.SearchBlock("B2", Pfsobj.BLOCK).SetScale(fs, 2);
         fs.HistorySize(out size, out redo);
         Assert.Equal(new[] { 1, 0 }, new[] { size, redo });
         Assert.Equal("History RedoClear", events[0]);

@@ -65,7 +65,7 @@ public class ImportTests
 
     static void AssertJoined(Flowsheet fs, string stream, string source, string sink)
     {
-        var s = fs.SearchBlock(stream, 2) as PfsStream;
+        var s = fs.SearchBlock(stream, Pfsobj.STREAM) as PfsStream;
         Assert.NotNull(s);
         AssertEnd(s, 0, source);
         AssertEnd(s, 1, sink);
@@ -74,7 +74,7 @@ public class ImportTests
     /// <summary>The stream's route in world units, "x,y x,y ...".</summary>
     static string Route(Flowsheet fs, string stream)
     {
-        var s = (PfsStream)fs.SearchBlock(stream, 2);
+        var s = (PfsStream)fs.SearchBlock(stream, Pfsobj.STREAM);
         return string.Join(" ", s.m_Route[0].Select(v => System.Math.Round(v.m_X, 3).ToString(System.Globalization.CultureInfo.InvariantCulture)
             + "," + System.Math.Round(v.m_Y, 3).ToString(System.Globalization.CultureInfo.InvariantCulture)));
     }
@@ -110,9 +110,9 @@ public class ImportTests
         AssertJoined(fs, "Q-100", "Q-100", "P-100");
         AssertJoined(fs, "4", "P-100", "TPL1");
         AssertJoined(fs, "5", "TPL1", "5");
-        Assert.Equal(1, fs.SearchBlock("1", 1).m_nTerminal);
-        Assert.Equal(2, fs.SearchBlock("5", 1).m_nTerminal);
-        Block mixer = fs.SearchBlock("MIX-100", 1);
+        Assert.Equal(1, fs.SearchBlock("1", Pfsobj.BLOCK).m_nTerminal);
+        Assert.Equal(2, fs.SearchBlock("5", Pfsobj.BLOCK).m_nTerminal);
+        Block mixer = fs.SearchBlock("MIX-100", Pfsobj.BLOCK);
         Assert.Equal("Mixer", mixer.m_ModelName);
         Assert.Equal(1.6f, mixer.m_bx[0], 3);
         Assert.Equal(3.4f, mixer.m_by[0], 3);
@@ -159,7 +159,7 @@ public class ImportTests
         var icon = new MemoryStream();
         using (var w = new StreamWriter(icon))
             typeof(Block).GetMethod("GenXamlIcon", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(fs.SearchBlock("TPL1", 1), new object[] { fs.Env, w, 100, false, 0, 0, 0, 0 });
+                .Invoke(fs.SearchBlock("TPL1", Pfsobj.BLOCK), new object[] { fs.Env, w, 100, false, 0, 0, 0, 0 });
         Assert.Equal(wpf + "Canvas", XDocument.Load(new MemoryStream(icon.ToArray())).Root.Name);
     }
 
@@ -198,7 +198,7 @@ public class ImportTests
 
         // Positions in inches become millimetres; the pump's symbol is drawn at scale 2, and its
         // ports still sit where the streams end.
-        Block drum = fs.SearchBlock("V-101", 1);
+        Block drum = fs.SearchBlock("V-101", Pfsobj.BLOCK);
         Assert.Equal(101.6f, drum.m_bx[0], 3);
         Assert.Equal(76.2f, drum.m_by[0], 3);
         Assert.Equal("Equipment:Vessel", drum.m_ModelName);

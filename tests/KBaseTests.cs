@@ -124,7 +124,7 @@ public class KBaseTests
         fs2.LoadKBaseXml(root);
         fs2.Draw0();
         Assert.Equal(saved, Host.Saved(fs2).DocumentElement.OuterXml);
-        Block tee2 = fs2.SearchBlock(tee.GetID(), 1);
+        Block tee2 = fs2.SearchBlock(tee.GetID(), Pfsobj.BLOCK);
         Assert.IsType<Tee>(tee2);
         Assert.Equal(tee.m_bx[0], tee2.m_bx[0], 3);
         Assert.Equal(tee.m_by[0], tee2.m_by[0], 3);
@@ -148,7 +148,7 @@ public class KBaseTests
         Assert.Equal("PIDEditorV1", doc.DocumentElement.SelectSingleNode("View/@implementer").Value);
         Assert.Equal(2.0, fs.Env.ScaleFactor);
         Assert.Equal("L-100", ((Pipeline)fs.SearchObject("1", 8)).Description);
-        Assert.Equal("4", fs.SearchBlock("X1", 1).GroupID);
+        Assert.Equal("4", fs.SearchBlock("X1", Pfsobj.BLOCK).GroupID);
 
         // The branch on S1's port split S1 at a new tee; both halves and the branch are in the
         // pipeline, the valve in its loop.
@@ -186,7 +186,7 @@ public class KBaseTests
         fs.Undo(ref modified);
         // The host deletes what the undo reports deleted.
         Assert.Equal(new[] { "DB " + b.GetID() }, modified);
-        fs.DeleteObject(fs.SearchBlock(b.GetID(), 1));
+        fs.DeleteObject(fs.SearchBlock(b.GetID(), Pfsobj.BLOCK));
         Assert.Null(Obj(doc.DocumentElement, b.GetID()));
         Assert.DoesNotContain("ID=\"" + b.GetID() + "\"", Xaml(fs));
 
@@ -244,7 +244,7 @@ public class KBaseTests
         root.AppendChild(loop);
         Assert.IsType<Loop>(fs.SearchObject("5", 9));
         ((XmlElement)Obj(root, "X1").SelectSingleNode("Group")).SetAttribute("groupID", "5");
-        Assert.Equal("5", fs.SearchBlock("X1", 1).GroupID);
+        Assert.Equal("5", fs.SearchBlock("X1", Pfsobj.BLOCK).GroupID);
         Assert.Contains("GroupTransfer Loop;4;5:X1;", events);
 
         // Outside an external command nothing is recorded for undo.

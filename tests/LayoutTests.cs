@@ -123,7 +123,7 @@ public class LayoutTests
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         // A turned, scaled block with its label moved, as the user leaves it.
-        Block b2 = fs.SearchBlock("B2", 1);
+        Block b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
         b2.Modify(fs, 0);
         b2.SetScale(fs, 1.5);
         b2.GetPosition(out double x, out double y);
@@ -150,7 +150,7 @@ public class LayoutTests
     {
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         // B1 gets its own copy of its icon, with one port more than the library's.
-        Block b1 = fs.SearchBlock("B1", 1);
+        Block b1 = fs.SearchBlock("B1", Pfsobj.BLOCK);
         var icon = (XmlElement)b1.Icon.XmlNode.CloneNode(true);
         var port = (XmlElement)icon.ChildNodes.OfType<XmlElement>().First(e => e.LocalName == "Port").CloneNode(true);
         port.SetAttribute("name", "EXTRA");
@@ -161,8 +161,8 @@ public class LayoutTests
 
         var doc = new XmlDocument();
         XmlNode n1 = fs.GenXml(b1, doc);
-        XmlNode n2 = fs.GenXml(fs.SearchBlock("B2", 1), doc);
-        XmlNode n3 = fs.GenXml((pfslib.Stream)fs.SearchObject("S3", 2), doc);
+        XmlNode n2 = fs.GenXml(fs.SearchBlock("B2", Pfsobj.BLOCK), doc);
+        XmlNode n3 = fs.GenXml((pfslib.Stream)fs.SearchObject("S3", Pfsobj.STREAM), doc);
 
         // Device coordinates are read through the viewport, so the target shows the same view.
         var fs2 = Host.NewFlowsheet();
@@ -207,8 +207,8 @@ public class LayoutTests
         Assert.Equal("H1", fs.NextFlowsheet(true, "H1"));
         Assert.Equal("H1", h1.OwnerName);
         Assert.Equal("FLASH", h1.SectionName(0));
-        Assert.NotNull(h1.SearchBlock("B3", 1));
-        Assert.Null(fs.SearchBlock("B3", 1));
+        Assert.NotNull(h1.SearchBlock("B3", Pfsobj.BLOCK));
+        Assert.Null(fs.SearchBlock("B3", Pfsobj.BLOCK));
         var names = new List<string>();
         fs.GetFlowsheetNames(ref names);
         Assert.Equal("H1", names.Last());
@@ -258,21 +258,21 @@ public class LayoutTests
 
         fs.Env.ViewAllSections = false;
         fs.ViewSection("PREP");
-        Assert.True(fs.SearchBlock("B1", 1).IsVisible(fs.Env));
-        Assert.False(fs.SearchBlock("H1", 1).IsVisible(fs.Env));
-        Assert.True(fs.SearchObject("S1", 2).IsVisible(fs.Env));
-        Assert.False(fs.SearchObject("S5", 2).IsVisible(fs.Env));
+        Assert.True(fs.SearchBlock("B1", Pfsobj.BLOCK).IsVisible(fs.Env));
+        Assert.False(fs.SearchBlock("H1", Pfsobj.BLOCK).IsVisible(fs.Env));
+        Assert.True(fs.SearchObject("S1", Pfsobj.STREAM).IsVisible(fs.Env));
+        Assert.False(fs.SearchObject("S5", Pfsobj.STREAM).IsVisible(fs.Env));
         // The fit takes in the shown section only.
         fs.ZoomView(3);
         fs.Env.GetViewport(out float pl, out _, out float pr, out _, out _);
         Assert.True(pr - pl < (xr - xl) * 0.8, pl + ".." + pr);
 
         fs.ViewSection("SEP");
-        Assert.False(fs.SearchBlock("B1", 1).IsVisible(fs.Env));
-        Assert.True(fs.SearchBlock("H1", 1).IsVisible(fs.Env));
+        Assert.False(fs.SearchBlock("B1", Pfsobj.BLOCK).IsVisible(fs.Env));
+        Assert.True(fs.SearchBlock("H1", Pfsobj.BLOCK).IsVisible(fs.Env));
 
         fs.Env.ViewAllSections = true;
-        Assert.True(fs.SearchBlock("B1", 1).IsVisible(fs.Env));
+        Assert.True(fs.SearchBlock("B1", Pfsobj.BLOCK).IsVisible(fs.Env));
     }
 
     [Fact]

@@ -104,7 +104,7 @@ public class PIDTests
         fs.GetSize(out width, out height);
         foreach (string name in segments)
         {
-            var seg = (PipingSegment)fs.SearchBlock(name, 2);
+            var seg = (PipingSegment)fs.SearchBlock(name, Pfsobj.STREAM);
             foreach (CenterLine line in seg.CenterLines)
             {
                 foreach (string p in line.Points.Trim().Split(' '))
@@ -147,14 +147,14 @@ public class PIDTests
         var modified = new List<string>();
         fs.Undo(ref modified);
         foreach (string m in modified.Where(m => m.StartsWith("DS ")))
-            fs.DeleteObject(fs.SearchBlock(m.Substring(3), 2));
+            fs.DeleteObject(fs.SearchBlock(m.Substring(3), Pfsobj.STREAM));
     }
 
     [Fact]
     public void ConvertToPIDMakesEquipmentNozzlesSegmentsAndInlineComponents()
     {
         Flowsheet fs = Host.OpenBkp("pid.bkp");
-        float valveScale = fs.SearchBlock("V1", 1).Scale;
+        float valveScale = fs.SearchBlock("V1", Pfsobj.BLOCK).Scale;
         var events = new List<string>();
         fs.FlowsheetEvent += (s, e) => events.Add(e.Event + "=" + e.Value);
         InTempDir(dir =>
@@ -208,7 +208,7 @@ public class PIDTests
         // Back to the flowsheet: the inline blocks get their size again.
         fs.DeletePID();
         Assert.Null(fs.PID);
-        Assert.Equal(valveScale, fs.SearchBlock("V1", 1).Scale, 4);
+        Assert.Equal(valveScale, fs.SearchBlock("V1", Pfsobj.BLOCK).Scale, 4);
 
         Flowsheet empty = Host.NewFlowsheet();
         empty.CreatePID();
@@ -238,7 +238,7 @@ public class PIDTests
         Assert.Equal("E1-F(IN)", s4.Attributes["ToID"].Value);
         // Y is written upwards from the extent's top.
         double x, y;
-        ((PIDBlock)fs.PID.SearchBlock("E1", 1)).GetPosition(out x, out y);
+        ((PIDBlock)fs.PID.SearchBlock("E1", Pfsobj.BLOCK)).GetPosition(out x, out y);
         double maxy = double.Parse(iso.SelectSingleNode("Extent/Max/@Y").Value, CultureInfo.InvariantCulture);
         Assert.Equal(maxy - y, double.Parse(e1.SelectSingleNode("Position/Location/@Y").Value, CultureInfo.InvariantCulture), 6);
 
@@ -293,7 +293,7 @@ public class PIDTests
         fs = Reopen(fs);
         XmlElement before = Host.Copy(fs).DocumentElement;
 
-        var seg = (PipingSegment)fs.SearchBlock("S4", 2);
+        var seg = (PipingSegment)fs.SearchBlock("S4", Pfsobj.STREAM);
         InlineComponent valve;
         InsertValve(fs, seg, "Valve.Gate", out valve);
         XmlElement after = Host.Copy(fs).DocumentElement;
@@ -391,7 +391,7 @@ public class PIDTests
     {
         Flowsheet fs = Reopen(Convert("pid.bkp"));
         XmlElement before = Host.Copy(fs).DocumentElement;
-        var s5 = (PipingSegment)fs.SearchBlock("S5", 2);
+        var s5 = (PipingSegment)fs.SearchBlock("S5", Pfsobj.STREAM);
         InlineComponent reducer;
         InsertValve(fs, s5, "Reducer.Concentric", out reducer);
         Assert.IsType<Reducer>(reducer);
@@ -409,10 +409,10 @@ public class PIDTests
     {
         Flowsheet fs = Convert("pid.bkp");
         XmlElement before = Host.Copy(fs).DocumentElement;
-        PipingSegment s5 = (PipingSegment)fs.SearchBlock("S5", 2);
+        PipingSegment s5 = (PipingSegment)fs.SearchBlock("S5", Pfsobj.STREAM);
         fs.AddToHistory(HistoryCode.Add, HistorySubcode.Delete, s5);
         fs.DeleteObject(s5);
-        Assert.Null(fs.SearchBlock("S5", 2));
+        Assert.Null(fs.SearchBlock("S5", Pfsobj.STREAM));
         Undo(fs);
         AssertSame(before, Host.Copy(fs).DocumentElement);
         var modified = new List<string>();
@@ -438,10 +438,10 @@ public class PIDTests
         // heater moved, turned back, moved back by undo in the P&ID: the pipes stay on its two
         // nozzles and leave them outwards.
         Flowsheet fs = Host.OpenBkp("pid.bkp");
-        fs.SearchBlock("E1", 1).Modify(fs, (int)IconModify.RotateRight);
-        fs.SearchBlock("V1", 1).Modify(fs, (int)IconModify.FlipX);
+        fs.SearchBlock("E1", Pfsobj.BLOCK).Modify(fs, (int)IconModify.RotateRight);
+        fs.SearchBlock("V1", Pfsobj.BLOCK).Modify(fs, (int)IconModify.FlipX);
         InTempDir(dir => fs.ConvertToPID(false));
-        Block e1 = fs.SearchBlock("E1", 1);
+        Block e1 = fs.SearchBlock("E1", Pfsobj.BLOCK);
         string[] pipes = { "S4", "S5" };
         Func<Flowsheet, int> nozzles = f => Host.Copy(f).DocumentElement.SelectNodes("Equipment[@ID='E1']/Nozzle").Count;
         Assert.Equal(2, nozzles(fs));
@@ -456,7 +456,7 @@ public class PIDTests
         foreach (string name in pipes)
         {
             // The end at the heater runs up or down into its nozzle.
-            CenterLine line = ((PipingSegment)fs.SearchBlock(name, 2)).GetLine(0);
+            CenterLine line = ((PipingSegment)fs.SearchBlock(name, Pfsobj.STREAM)).GetLine(0);
             int end = name == "S4" ? 1 : 0;
             double x0, y0;
             line.GetEnd(end, out x0, out y0);
@@ -483,9 +483,9 @@ public class PIDTests
         // With the heater turned, S4 runs over to it and comes down into its nozzle. A valve put
         // on the top run moves down: both lines stay on their ports and S4 still comes down.
         Flowsheet fs = Host.OpenBkp("pid.bkp");
-        fs.SearchBlock("E1", 1).Modify(fs, (int)IconModify.RotateRight);
+        fs.SearchBlock("E1", Pfsobj.BLOCK).Modify(fs, (int)IconModify.RotateRight);
         InTempDir(dir => fs.ConvertToPID(false));
-        var s4 = (PipingSegment)fs.SearchBlock("S4", 2);
+        var s4 = (PipingSegment)fs.SearchBlock("S4", Pfsobj.STREAM);
         var valve = (InlineComponent)fs.AddBlock(595, 350, "Valve.Gate", "", 0);
         s4.InsertInlineComponent(valve, false);
         valve.Move(fs, 0, 20, null);
@@ -498,7 +498,7 @@ public class PIDTests
     public void DeletedFeedTerminatorIsUndoneAndRedone()
     {
         Flowsheet fs = Convert("pid.bkp");
-        InlineComponent feed = ((PipingSegment)fs.SearchBlock("S1", 2)).GetEndComponent(0);
+        InlineComponent feed = ((PipingSegment)fs.SearchBlock("S1", Pfsobj.STREAM)).GetEndComponent(0);
         XmlElement before = Host.Copy(fs).DocumentElement;
         fs.AddToHistory(HistoryCode.Add, HistorySubcode.Delete, feed);
         fs.DeleteObject(feed);
@@ -514,10 +514,10 @@ public class PIDTests
     public void RefusedDiameterIsNotKeptAndTheSavedPIDReopens()
     {
         Flowsheet fs = Convert("pid.bkp");
-        var s4 = (PipingSegment)fs.SearchBlock("S4", 2);
+        var s4 = (PipingSegment)fs.SearchBlock("S4", Pfsobj.STREAM);
         s4.Diameter = "80";
         Assert.Throws<FormatException>(() => s4.Diameter = "100mm");
         Assert.Equal("80", s4.Diameter);
-        Assert.Equal("80", ((PipingSegment)Reopen(fs).SearchBlock("S4", 2)).Diameter);
+        Assert.Equal("80", ((PipingSegment)Reopen(fs).SearchBlock("S4", Pfsobj.STREAM)).Diameter);
     }
 }

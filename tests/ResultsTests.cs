@@ -30,7 +30,7 @@ public class ResultsTests
 
     static Stream S(Flowsheet fs, string name)
     {
-        return (Stream)fs.SearchBlock(name, 2);
+        return (Stream)fs.SearchBlock(name, Pfsobj.STREAM);
     }
 
     /// <summary>The element of a stream in the stand-alone page or viewer XAML, by its tooltip.</summary>

@@ -116,19 +116,19 @@ public class XamlTests
         var canvases = scope.Descendants().Where(d => d.Name.LocalName == "Canvas").ToList();
         foreach (var name in blocks)
         {
-            var b = fs.SearchBlock(name, 1);
+            var b = fs.SearchBlock(name, Pfsobj.BLOCK);
             var e = canvases.Single(c => ((string)c.Attribute("ToolTip") ?? "").StartsWith(name + "("));
             Assert.Equal(BlockDvc(fs, b), Translate(e));
             Near(LabelDvc(fs, b), Translate(Label(e)));
         }
         foreach (var name in terminals)
         {
-            var at = BlockDvc(fs, fs.SearchBlock(name, 1));
+            var at = BlockDvc(fs, fs.SearchBlock(name, Pfsobj.BLOCK));
             Assert.Single(canvases, c => (string)c.Attribute("Style") == "{StaticResource Block}" && Translate(c) == at);
         }
         foreach (var name in streams)
         {
-            var s = (Stream)fs.SearchBlock(name, 2);
+            var s = (Stream)fs.SearchBlock(name, Pfsobj.STREAM);
             var e = canvases.Single(c => ((string)c.Attribute("ToolTip") ?? "").StartsWith(name + " ("));
             var line = e.Descendants().First(d => d.Name.LocalName == "Polyline" && d.Attribute("StrokeThickness") != null);
             Assert.Equal(Points(fs, s), (string)line.Attribute("Points"));
@@ -150,17 +150,17 @@ public class XamlTests
             .GroupBy(e => e.Name.LocalName + ":" + (string)e.Attribute("ID")).ToDictionary(g => g.Key, g => g.ToList());
         foreach (var name in MainBlocks)
         {
-            var b = fs.SearchBlock(name, 1);
+            var b = fs.SearchBlock(name, Pfsobj.BLOCK);
             var e = ids[(name == "H1" ? "SubflowsheetBlock:" : "Block:") + name].Single();
             Assert.Equal(BlockDvc(fs, b), Translate(e));
             var label = e.Elements(YY + "Label").Single();
             Near(LabelDvc(fs, b), Translate(label));
         }
         foreach (var name in Terminals)
-            Assert.Equal(BlockDvc(fs, fs.SearchBlock(name, 1)), Translate(ids["Terminal:" + name].Single()));
+            Assert.Equal(BlockDvc(fs, fs.SearchBlock(name, Pfsobj.BLOCK)), Translate(ids["Terminal:" + name].Single()));
         foreach (var name in MainStreams)
         {
-            var s = (Stream)fs.SearchBlock(name, 2);
+            var s = (Stream)fs.SearchBlock(name, Pfsobj.STREAM);
             var e = ids["Stream:" + name].Single();
             var line = e.Elements().First(d => d.Name.LocalName == "Polyline" && d.Attribute("StrokeThickness") != null);
             Assert.Equal(Points(fs, s), (string)line.Attribute("Points"));
@@ -208,7 +208,7 @@ public class XamlTests
         foreach (var key in new[] { "Composition", "MassComposition" })
         {
             var charts = main.Descendants().Single(e => (string)e.Attribute(X + "Key") == key).Descendants("Chart");
-            Assert.Equal(MainStreams.Select(n => LabelDvc(fs, fs.SearchBlock(n, 2))),
+            Assert.Equal(MainStreams.Select(n => LabelDvc(fs, fs.SearchBlock(n, Pfsobj.STREAM))),
                 charts.Select(c => ((int)c.Attribute("X"), (int)c.Attribute("Y"))));
         }
         Assert.Contains("ZoomScale", names);
@@ -244,8 +244,8 @@ public class XamlTests
 
         // S3 runs from B1's centre to B2's centre; the largest flow is 20 wide, others in proportion.
         var s3 = viewer.Elements(YY + "Stream").Single(e => (string)e.Attribute("ID") == "S3").Elements().Last();
-        var (x1, y1) = BlockDvc(fs, fs.SearchBlock("B1", 1));
-        var (x2, y2) = BlockDvc(fs, fs.SearchBlock("B2", 1));
+        var (x1, y1) = BlockDvc(fs, fs.SearchBlock("B1", Pfsobj.BLOCK));
+        var (x2, y2) = BlockDvc(fs, fs.SearchBlock("B2", Pfsobj.BLOCK));
         Assert.Equal("M " + x1 + "," + y1 + " L " + x2 + "," + y2 + " ", (string)s3.Attribute("Data"));
         Assert.Equal(20.0, (double)s3.Attribute("StrokeThickness"), 6);
         var s1 = viewer.Elements(YY + "Stream").Single(e => (string)e.Attribute("ID") == "S1").Elements().Last();
@@ -253,8 +253,8 @@ public class XamlTests
 
         // One label per unit block, mixers left out, at the block's device position.
         var labels = viewer.Elements(YY + "Label").ToDictionary(e => e.Element(viewer.Name.Namespace + "TextBlock").Value, Translate);
-        Assert.Equal(BlockDvc(fs, fs.SearchBlock("B2", 1)), labels["HEATER"]);
-        Assert.Equal(BlockDvc(fs, fs.SearchBlock("H1", 1)), labels["HIERARCHY"]);
+        Assert.Equal(BlockDvc(fs, fs.SearchBlock("B2", Pfsobj.BLOCK)), labels["HEATER"]);
+        Assert.Equal(BlockDvc(fs, fs.SearchBlock("H1", Pfsobj.BLOCK)), labels["HIERARCHY"]);
         Assert.False(labels.ContainsKey("MIXER"));
 
         var page = Gen(sw => fs.GenSankeyXaml(sw, true));
