@@ -17,7 +17,7 @@ namespace pfslib
         }
         public Pipeline(string ID, Flowsheet flowsheet) : base(ID, flowsheet)
         {
-            m_class = 8;
+            m_class = OBJCLASS_PIPELINE;
             if (ID != "") {
                 // A non-empty ID must be an integer, or Parse throws. The counter is raised to the
                 // highest loaded id, so loading "5" then creating a new pipeline gives "6".
