@@ -45,7 +45,7 @@ namespace pfslib
         public override void Commit(BaseObj obj, HistorySubcode subcode)
         {
             base.Commit(obj, subcode);
-            if (m_class == 1)
+            if (m_class == HistoryClass.Block)
             {
                 Block block = (Block)obj;
                 // The first HistoryBlock argument is 2 for Add and 1 for any other subcode; Append
@@ -55,7 +55,7 @@ namespace pfslib
                 m_supplement = supplement;
                 return;
             }
-            if (m_class == 2)
+            if (m_class == HistoryClass.Stream)
             {
                 if (obj is PipingSegment)
                 {
@@ -73,7 +73,7 @@ namespace pfslib
                 }
                 return;
             }
-            if (m_class == 7)
+            if (m_class == HistoryClass.DrawingGroup)
             {
                 DrawingGroup group = (DrawingGroup)obj;
                 HistoryGroupElement supplement = new HistoryGroupElement();
@@ -155,7 +155,7 @@ namespace pfslib
         /// </summary>
         public override void Undo(Flowsheet flowsheet, ref List<String> modified)
         {
-            if (m_class == 1)
+            if (m_class == HistoryClass.Block)
             {
                 Block block = (Block)m_obj;
                 HistoryBlock supplement = (HistoryBlock)m_supplement;
@@ -224,7 +224,7 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 2)
+            if (m_class == HistoryClass.Stream)
             {
                 if (m_subcode == HistorySubcode.Add)
                 {
@@ -294,17 +294,17 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 4 || m_class == 5)
+            if (m_class == HistoryClass.DrawingElement || m_class == HistoryClass.Text)
             {
                 if (m_subcode == HistorySubcode.Add)
                 {
-                    if (m_class == 4)
+                    if (m_class == HistoryClass.DrawingElement)
                     {
                         DrawingElement drawing = (DrawingElement)m_obj;
                         AddToModified(ref modified, "DE " + drawing.Index);
                         flowsheet.Drawing.RemoveElement(drawing);
                     }
-                    else if (m_class == 5)
+                    else if (m_class == HistoryClass.Text)
                     {
                         Text text = (Text)m_obj;
                         AddToModified(ref modified, "DT " + text.Index);
@@ -320,13 +320,13 @@ namespace pfslib
                 }
                 else if (m_subcode == HistorySubcode.Delete)
                 {
-                    if (m_class == 4)
+                    if (m_class == HistoryClass.DrawingElement)
                     {
                         DrawingElement drawing = (DrawingElement)m_obj;
                         AddToModified(ref modified, "AE " + drawing.Index);
                         flowsheet.Drawing.RestoreElement(drawing);
                     }
-                    else if (m_class == 5)
+                    else if (m_class == HistoryClass.Text)
                     {
                         Text text = (Text)m_obj;
                         if (text.Owner != null)
@@ -369,7 +369,7 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 7)
+            if (m_class == HistoryClass.DrawingGroup)
             {
                 DrawingGroup group = (DrawingGroup)m_obj;
                 if (m_subcode == HistorySubcode.Group)
@@ -394,7 +394,7 @@ namespace pfslib
         /// </summary>
         public override void Redo(Flowsheet flowsheet, ref List<String> modified)
         {
-            if (m_class == 1)
+            if (m_class == HistoryClass.Block)
             {
                 Block block = (Block)m_obj;
                 HistoryBlock supplement = (HistoryBlock)m_supplement;
@@ -446,7 +446,7 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 2)
+            if (m_class == HistoryClass.Stream)
             {
                 if (m_subcode == HistorySubcode.Add)
                 {
@@ -506,17 +506,17 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 4 || m_class == 5)
+            if (m_class == HistoryClass.DrawingElement || m_class == HistoryClass.Text)
             {
                 if (m_subcode == HistorySubcode.Add)
                 {
-                    if (m_class == 4)
+                    if (m_class == HistoryClass.DrawingElement)
                     {
                         DrawingElement drawing = (DrawingElement)m_obj;
                         AddToModified(ref modified, "AE " + drawing.Index);
                         flowsheet.Drawing.RestoreElement(drawing);
                     }
-                    else if (m_class == 5)
+                    else if (m_class == HistoryClass.Text)
                     {
                         Text text = (Text)m_obj;
                         AddToModified(ref modified, "AT " + text.Index);
@@ -532,13 +532,13 @@ namespace pfslib
                 }
                 else if (m_subcode == HistorySubcode.Delete)
                 {
-                    if (m_class == 4)
+                    if (m_class == HistoryClass.DrawingElement)
                     {
                         DrawingElement drawing = (DrawingElement)m_obj;
                         AddToModified(ref modified, "DE " + drawing.Index);
                         flowsheet.Drawing.RemoveElement(drawing);
                     }
-                    else if (m_class == 5)
+                    else if (m_class == HistoryClass.Text)
                     {
                         Text text = (Text)m_obj;
                         if (text.Owner != null)
@@ -579,7 +579,7 @@ namespace pfslib
                 return;
             }
 
-            if (m_class == 7)
+            if (m_class == HistoryClass.DrawingGroup)
             {
                 DrawingGroup group = (DrawingGroup)m_obj;
                 if (m_subcode == HistorySubcode.Group)

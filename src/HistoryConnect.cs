@@ -62,7 +62,7 @@ namespace pfslib {
         /// </summary>
         public override void Commit(BaseObj obj, HistorySubcode subcode) {
             base.Commit(obj, subcode);
-            if (m_class == 2) { // if this is a stream
+            if (m_class == HistoryClass.Stream) { // if this is a stream
                 if (obj is PipingSegment) { // if this is a piping segment
                     PipingSegment segment = (PipingSegment) obj;
                     HistoryPipingSegment hsegment = new HistoryPipingSegment();
@@ -94,7 +94,7 @@ namespace pfslib {
                         m_obj1 = segment;
                     }
                 }
-            } else if (m_class == 3) { // if this is a connection
+            } else if (m_class == HistoryClass.Connection) { // if this is a connection
                 StrConn conn = (StrConn) obj;
                 HistoryConnection hconn = new HistoryConnection();
                 hconn.Save(conn);
@@ -196,7 +196,7 @@ namespace pfslib {
         /// record be replayed in the opposite direction on the next Redo or Undo.
         /// </summary>
         public override void Undo(Flowsheet flowsheet, ref List<string> modified) {
-            if (m_class == 2) { // if this is a stream
+            if (m_class == HistoryClass.Stream) { // if this is a stream
                 Stream stream1 = null;
                 Stream stream2 = null;
                 HistoryStream hstream = null;
@@ -344,7 +344,7 @@ namespace pfslib {
                 if (stream2 is Edge) {
                     stream2.UpdateKBaseXml(null);
                 }
-            } else if (m_class == 3) { // if this is a connection
+            } else if (m_class == HistoryClass.Connection) { // if this is a connection
                 if (m_subcode == HistorySubcode.Connect) {
                     DisconnectPort(flowsheet, ref modified);
                 } else if (m_subcode == HistorySubcode.Disconnect) {
@@ -354,7 +354,7 @@ namespace pfslib {
         }
 
         public override void Redo(Flowsheet flowsheet, ref List<string> modified) {
-            if (m_class == 2) { // if this is a stream
+            if (m_class == HistoryClass.Stream) { // if this is a stream
                 Stream stream1 = null;
                 Stream stream2 = null;
                 HistoryStream hstream = null;
@@ -491,7 +491,7 @@ namespace pfslib {
                         }
                     }
                 }
-            } else if (m_class == 3) { // if this is a connection
+            } else if (m_class == HistoryClass.Connection) { // if this is a connection
                 if (m_subcode == HistorySubcode.Connect) {
                     ConnectPort(flowsheet, ref modified);
                 } else if (m_subcode == HistorySubcode.Disconnect) {

@@ -26,17 +26,17 @@ namespace pfslib {
             // Order matters: Stream is tested before Block, and DrawingGroup before
             // DrawingElement, so a subtype gets its own class instead of its base type's.
             if (obj is Stream) {
-                m_class = 2;
+                m_class = HistoryClass.Stream;
             } else if (obj is Block) {
-                m_class = 1;
+                m_class = HistoryClass.Block;
             } else if (obj is StrConn) {
-                m_class = 3;
+                m_class = HistoryClass.Connection;
             } else if (obj is DrawingGroup) {
-                m_class = 7;
+                m_class = HistoryClass.DrawingGroup;
             } else if (obj is DrawingElement) {
-                m_class = 4;
+                m_class = HistoryClass.DrawingElement;
             } else if (obj is Text) {
-                m_class = 5;
+                m_class = HistoryClass.Text;
             } else if (obj is GroupObj) {
                 m_class = 6;
             } else {
@@ -55,7 +55,7 @@ namespace pfslib {
         public virtual void Commit(BaseObj obj, HistorySubcode subcode) {
             // Stream also goes through the Block cast here, so every stream is treated as a Block.
             // The name prefers the display name and falls back to the ID.
-            if (m_class == 1 || m_class == 2) { // if this is a Stream or KBBlock 
+            if (m_class == HistoryClass.Block || m_class == HistoryClass.Stream) { // if this is a Stream or KBBlock 
                 m_obj = obj;
                 Block blk = (Block)obj;
                 if (!string.IsNullOrEmpty(blk.m_DisplayName)) {
@@ -63,7 +63,7 @@ namespace pfslib {
                 } else {
                     m_description = blk.GetID();
                 }
-            } else if (m_class == 3) { // if this is a Connection 
+            } else if (m_class == HistoryClass.Connection) { // if this is a Connection 
                 m_obj = obj;
                 StrConn conn = (StrConn)obj;
                 m_description = conn.Stream.GetID();
@@ -72,9 +72,9 @@ namespace pfslib {
                 } else {
                     m_description += " (Out)";
                 }
-            } else if (m_class == 4 || m_class == 5 || m_class == 7) { // if this is Symbol, Text or GroupObj
+            } else if (m_class == HistoryClass.DrawingElement || m_class == HistoryClass.Text || m_class == HistoryClass.DrawingGroup) { // if this is Symbol, Text or GroupObj
                 m_obj = obj;
-                if (m_class == 4 || m_class == 7) {
+                if (m_class == HistoryClass.DrawingElement || m_class == HistoryClass.DrawingGroup) {
                     m_description = ((DrawingElement)obj).Type;
                 } else {
                     m_description = "Text";
