@@ -129,13 +129,13 @@ namespace pfslib
 							m_y1 = offy - m_y1;
 							m_y2 = offy - m_y2;
 							break;
-						case 12:	// DISP_POLYGON
+						case DISP_POLYGON:
 							val_vertices = m_mode;
 							m_nVertices = m_mode;
 							m_vx = new float[m_nVertices];
 							m_vy = new float[m_nVertices];
 							break;
-						case 13:	// DISP_TEXT
+						case DISP_TEXT:
 							m_textposx = m_x - offx;
 							m_textposy = offy - m_y;
 
@@ -178,7 +178,7 @@ namespace pfslib
 							// new record.
 							buff = sr.ReadLine(); // alignment
 							break;
-						case 15:	// DISP_PIPE
+						case DISP_PIPE:
 							m_x1 = m_x1 - offx;
 							m_x2 = m_x2 - offx;
 							m_y1 = offy - m_y1;
