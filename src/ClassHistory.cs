@@ -532,15 +532,15 @@ namespace pfslib
                 }
                 // m_nTerminal 1 means the source end, 2 the sink end and 3 both. In the both case
                 // m_terminal is the source and m_terminal2 is the sink.
-                if (stream.m_nTerminal == 1 && stream.m_pPort[0] != null)
+                if (stream.m_nTerminal == (int)StreamTerminal.IN && stream.m_pPort[0] != null)
                 {
                     m_terminal = stream.m_pPort[0].Port.Block;
                 }
-                else if (stream.m_nTerminal == 2 && stream.m_pPort[1] != null)
+                else if (stream.m_nTerminal == (int)StreamTerminal.OUT && stream.m_pPort[1] != null)
                 {
                     m_terminal = stream.m_pPort[1].Port.Block;
                 }
-                else if (stream.m_nTerminal == 3)
+                else if (stream.m_nTerminal == (int)StreamTerminal.BOTH)
                 {
                     if (stream.m_pPort[0] != null)
                     {

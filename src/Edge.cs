@@ -111,7 +111,7 @@ namespace pfslib
      }
      // Terminal type 1 with no source, type 2 with no sink, or type 3 is registered as a sheet
      // terminal.
-     if ((m_nTerminal == 1 && m_sourceport == null) || (m_nTerminal == 2 && m_sinkport == null) || m_nTerminal == 3) {
+     if ((m_nTerminal == (int)StreamTerminal.IN && m_sourceport == null) || (m_nTerminal == (int)StreamTerminal.OUT && m_sinkport == null) || m_nTerminal == (int)StreamTerminal.BOTH) {
        sheet.AddTerminal(this);
      }
    }

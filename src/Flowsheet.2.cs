@@ -793,11 +793,11 @@ namespace pfslib
             // m_nTerminal records which ends touch terminal blocks: 1 for the source, 2 for the
             // destination, 3 for both.
             if (ports[0].Block.m_nTerminal != 0 && ports[1].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 3;
+                stream.m_nTerminal = (int)StreamTerminal.BOTH;
             else if (ports[0].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 1;
+                stream.m_nTerminal = (int)StreamTerminal.IN;
             else if (ports[1].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 2;
+                stream.m_nTerminal = (int)StreamTerminal.OUT;
             AddStream(stream);
 
             if (m_kbaseroot != null)
@@ -850,7 +850,7 @@ namespace pfslib
             float px, py;
             GetNewBlockPosition(out px, out py);
             stream.SetPosition(px, py);
-            stream.m_nTerminal = 3;
+            stream.m_nTerminal = (int)StreamTerminal.BOTH;
             stream.DefaultRoute(0);
             AddTerminal(stream, null, false);
             return stream;
@@ -892,7 +892,7 @@ namespace pfslib
                         {
                             // A missing source end gives 1 and a missing destination end gives 2,
                             // as in CreateStream. When both are missing, the result is 1.
-                            edge.m_nTerminal = (edge.m_pPort[0] == null) ? 1 : 2;
+                            edge.m_nTerminal = (edge.m_pPort[0] == null) ? (int)StreamTerminal.IN : (int)StreamTerminal.OUT;
                             AddTerminal(edge, null, false);
                         }
                     }

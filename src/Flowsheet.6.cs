@@ -510,7 +510,7 @@ namespace pfslib
 
           // When one stream owns two terminals, or is an Edge, the suffixes "f" and "p" keep the
           // two block IDs distinct from each other and from the stream.
-          if (stream.m_nTerminal == 3 || stream is Edge)
+          if (stream.m_nTerminal == (int)StreamTerminal.BOTH || stream is Edge)
           {
             string n = i == 1 ? "f" : "p";
             newblk.SetID(newblk.GetID() + n);
@@ -519,7 +519,7 @@ namespace pfslib
           }
           // With one terminal, 2 - m_nTerminal gives 1 for a feed and 0 for a product, selecting
           // the section at that end.
-          if (!m_bHysysFlowsheet && stream.m_nTerminal != 3)
+          if (!m_bHysysFlowsheet && stream.m_nTerminal != (int)StreamTerminal.BOTH)
             newblk.m_SectionName = stream.TerminalSection(Env, 2 - stream.m_nTerminal);
 
           if (bHysys)
@@ -554,7 +554,7 @@ namespace pfslib
 
           // Terminals are placed at the open end of the first route segment, stepped 0.2 away from
           // the stream along the direction of its last leg.
-          if (!bHysys || stream.m_nTerminal == 3)
+          if (!bHysys || stream.m_nTerminal == (int)StreamTerminal.BOTH)
           {
             Vector v0 = null, v1 = null;
 

@@ -781,7 +781,7 @@ namespace pfslib
 					if (block is Stream && block.m_bUnplaced)
 					{
 						Stream stream = (Stream)block;
-						if (stream.m_nTerminal == 1 || stream.m_nTerminal == 2)
+						if (stream.m_nTerminal == (int)StreamTerminal.IN || stream.m_nTerminal == (int)StreamTerminal.OUT)
 						{
 							stream.MoveTerminal(this);
 						}

@@ -37,9 +37,9 @@ namespace pfslib
 			int nTerminal = m_nTerminal;
 			// When the last split piece ends at a terminal sink, the whole stream is written as
 			// terminal 2, because that piece owns the real sink end.
-			if (m_splitStreams != null && m_splitStreams.Count > 0 && m_splitStreams[m_splitStreams.Count - 1].m_nTerminal == 2)
+			if (m_splitStreams != null && m_splitStreams.Count > 0 && m_splitStreams[m_splitStreams.Count - 1].m_nTerminal == (int)StreamTerminal.OUT)
 			{
-				nTerminal = 2;
+				nTerminal = (int)StreamTerminal.OUT;
 			}
 
 			if (m_kbaseroot.Attributes["terminal"] == null)

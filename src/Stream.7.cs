@@ -236,7 +236,7 @@ namespace pfslib
 							{
 								// Tee markers only create or position port connections for the
 								// first location, and not when m_nTerminal is 3.
-								if ((i == 0) && (m_nTerminal != 3))
+								if ((i == 0) && (m_nTerminal != (int)StreamTerminal.BOTH))
 								{
 									if (m_pPort[j] == null)
 									{
@@ -247,7 +247,7 @@ namespace pfslib
 							}
 							else if (Coord2 == 'D') // For Tee
 							{
-								if ((i == 0) && (m_nTerminal != 3))
+								if ((i == 0) && (m_nTerminal != (int)StreamTerminal.BOTH))
 								{
 									if (m_pPort[j] == null)
 									{
@@ -265,7 +265,7 @@ namespace pfslib
 							// the 'r' point of the subpath on the stream's non-terminal side.
 							if (nBackupVersion == 0 && i == 0 && Coord1 == 'r')
 							{
-								if ((m_nTerminal == 1 && j == 1) || (m_nTerminal != 1 && j == 0))
+								if ((m_nTerminal == (int)StreamTerminal.IN && j == 1) || (m_nTerminal != (int)StreamTerminal.IN && j == 0))
 								{
 									m_bx[0] = x;
 									m_by[0] = y;
@@ -376,7 +376,7 @@ namespace pfslib
 		public void MoveTerminal(Flowsheet flowsheet)
 		{
 			// Only terminal codes 1 and 2 have a terminal block to move.
-			if (m_nTerminal != 1 && m_nTerminal != 2)
+			if (m_nTerminal != (int)StreamTerminal.IN && m_nTerminal != (int)StreamTerminal.OUT)
 			{
 				return;
 			}
@@ -396,7 +396,7 @@ namespace pfslib
 			// terminal 1 and to the right for terminal 2.
 			if (direction.Y != 0 && direction.X == 0)
 			{
-				if (m_nTerminal == 1)
+				if (m_nTerminal == (int)StreamTerminal.IN)
 				{
 					terminal.m_bx[0] -= offset;
 				}

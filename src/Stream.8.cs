@@ -547,7 +547,7 @@ Outside:
             Block pBlock = null;
             // Terminal 1 moves the source block by (dx, dy); terminal 2 moves the sink block by
             // the opposite amount. Any other value moves nothing and returns null.
-            if (m_nTerminal == 1)
+            if (m_nTerminal == (int)StreamTerminal.IN)
             {
                 pBlock = m_pPort[0].Port.Block;
                 if (!blockMoveOnly)
@@ -556,7 +556,7 @@ Outside:
                 }
                 pBlock.Move(flowsheet, dx, dy, false, blockMoveOnly);
             }
-            else if (m_nTerminal == 2)
+            else if (m_nTerminal == (int)StreamTerminal.OUT)
             {
                 pBlock = m_pPort[1].Port.Block;
                 if (!blockMoveOnly)

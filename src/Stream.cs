@@ -157,7 +157,7 @@ namespace pfslib
             {
                 // Bit 1 of m_nTerminal marks a terminal at the source end. While it is set, there
                 // is no source block, even if a port record exists.
-                if (m_pPort[0]==null||(m_nTerminal & 1) != 0)
+                if (m_pPort[0]==null||(m_nTerminal & (int)StreamTerminal.IN) != 0)
                 {
                     return null;
                 }
@@ -170,7 +170,7 @@ namespace pfslib
             get
             {
                 // Bit 2 of m_nTerminal marks a terminal at the sink end, in the same way.
-                if (m_pPort[1] == null || (m_nTerminal & 2) != 0)
+                if (m_pPort[1] == null || (m_nTerminal & (int)StreamTerminal.OUT) != 0)
                 {
                     return null;
                 }
@@ -645,14 +645,14 @@ namespace pfslib
                 // and "p" terminal IDs are always deleted.
                 if(side==0)
                 {
-                    if (m_nTerminal == 1)
+                    if (m_nTerminal == (int)StreamTerminal.IN)
                     {
                         flowsheet.FireEvent("DeleteTerminal", m_ID);
                     }
                     flowsheet.FireEvent("DeleteTerminal", m_ID+"f");
                 }
                 else {
-                    if (m_nTerminal == 2)
+                    if (m_nTerminal == (int)StreamTerminal.OUT)
                     {
                         flowsheet.FireEvent("DeleteTerminal", m_ID);
                     }
@@ -998,7 +998,7 @@ namespace pfslib
             m_nIndex = 0;
             // A terminal value of 3 bypasses the section filter, as does the view-all-sections
             // mode.
-            if (!env.m_bViewAllSections && m_nTerminal != 3)
+            if (!env.m_bViewAllSections && m_nTerminal != (int)StreamTerminal.BOTH)
             {
                 if (m_pPort[0] == null && m_pPort[1] == null)
                 {
@@ -1006,24 +1006,24 @@ namespace pfslib
                 }
                 string section = env.m_CurSection;
                 string sectionFrom="";
-                if(m_nTerminal != 1&&m_pPort[0] != null)
+                if(m_nTerminal != (int)StreamTerminal.IN&&m_pPort[0] != null)
                 {
                     Block block = env.m_flowsheet.SearchBlock(m_pPort[0].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionFrom = block.m_SectionName;
                 }
                 string sectionTo = "";
-                if(m_nTerminal != 2&&m_pPort[1] != null)
+                if(m_nTerminal != (int)StreamTerminal.OUT&&m_pPort[1] != null)
                 {
                     Block block = env.m_flowsheet.SearchBlock(m_pPort[1].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionTo = block.m_SectionName;
                 }
                 // With a terminal on one side, the missing section is copied from the connected
                 // side, so the stream is shown or hidden according to that side alone.
-                if(m_nTerminal==1)
+                if(m_nTerminal==(int)StreamTerminal.IN)
                 {
                     sectionFrom = sectionTo;
                 }
-                else if(m_nTerminal==2)
+                else if(m_nTerminal==(int)StreamTerminal.OUT)
                 {
                     sectionTo = sectionFrom;
 

@@ -75,9 +75,9 @@ namespace pfslib
 							Stream stream = (Stream)block;
 							if (stream.m_pPort[0] == null && stream.m_pPort[1] == null)
 							{
-								stream.m_nTerminal = 3;
+								stream.m_nTerminal = (int)StreamTerminal.BOTH;
 							}
-							if (stream.m_nTerminal != 3)
+							if (stream.m_nTerminal != (int)StreamTerminal.BOTH)
 							{
 								_streams++;
 								if (stream.m_nTerminal != 0)
@@ -101,7 +101,7 @@ namespace pfslib
 					if (obj is Stream)
 					{
 						Stream stream = (Stream)obj;
-						if (!stream.m_bInvisible && stream.m_nTerminal != 3)
+						if (!stream.m_bInvisible && stream.m_nTerminal != (int)StreamTerminal.BOTH)
 						{
 							StrInfo info = new StrInfo(stream);
 							_strlist.Add(info);
@@ -113,7 +113,7 @@ namespace pfslib
 					if (obj is Stream)
 					{
 						Stream stream = (Stream)obj;
-						if (!stream.m_bInvisible && (stream.m_nTerminal == 1 || stream.m_nTerminal == 2))
+						if (!stream.m_bInvisible && (stream.m_nTerminal == (int)StreamTerminal.IN || stream.m_nTerminal == (int)StreamTerminal.OUT))
 						{
 							foreach (StrInfo info in _strlist)
 							{
@@ -121,7 +121,7 @@ namespace pfslib
 								{
 									UnitPos pos = new UnitPos(null, stream);
 									_uposlist.Add(pos);
-									if (stream.m_nTerminal == 1)
+									if (stream.m_nTerminal == (int)StreamTerminal.IN)
 									{
 										pos._outstrlist.Add(info);
 										info._sounit = pos;
@@ -240,7 +240,7 @@ namespace pfslib
 				{
 					Vector vector;
 
-					if (pos.Stream.m_nTerminal == 1)
+					if (pos.Stream.m_nTerminal == (int)StreamTerminal.IN)
 					{
 						vector = pos.Stream.GetVector(0);
 					}
@@ -322,7 +322,7 @@ namespace pfslib
 					{
 						Vector vector;
 
-						if (pos.Stream.m_nTerminal == 1)
+						if (pos.Stream.m_nTerminal == (int)StreamTerminal.IN)
 						{
 							vector = pos.Stream.GetVector(0);
 						}

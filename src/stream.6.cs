@@ -516,7 +516,7 @@ namespace pfslib
             else
             {
                 Vector vec;
-                if (m_nTerminal == 1) vec = m_Route[index][0];
+                if (m_nTerminal == (int)StreamTerminal.IN) vec = m_Route[index][0];
                 else vec = m_Route[index][m_Route[index].Count - 1];
                 m_bx[index] = vec.m_X;
                 m_by[index] = vec.m_Y;
