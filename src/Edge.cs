@@ -285,7 +285,7 @@ namespace pfslib
      m_ModelName = objtype;
      // Every model except PIP_L_PR is class 3, which also disables the speed attribute in GenXaml.
      if (m_ModelName != "PIP_L_PR") {
-       m_nStrClass = 3;
+       m_nStrClass = (int)StreamClass.INFORMATION;
      }
      if (m_ModelName == "PIP_L_PR" || m_ModelName == "INS_LT_Proc") {
        Port item = new Port(this, "Branch", 1, m_ModelName);
@@ -999,7 +999,7 @@ namespace pfslib
      }
      else {
        writer.WriteLine("<yy:Stream ID=\"" + this.m_ID + "\" ");
-       if (this.m_property == 0 && this.m_flowspeed > 0 && this.m_nStrClass != 3) {
+       if (this.m_property == 0 && this.m_flowspeed > 0 && this.m_nStrClass != (int)StreamClass.INFORMATION) {
          // Speed is written one higher than the stored flow speed.
          string text = (this.m_flowspeed + 1).ToString();
          writer.WriteLine(" Speed=\"" + text + "\"");

@@ -178,7 +178,7 @@ namespace pfslib
             }
             else if (m_ModelName == "") // control signal
             {
-                m_nStrClass = 3;
+                m_nStrClass = (int)StreamClass.INFORMATION;
             }
             string rotation = "";
             string labpos1 = "";
@@ -380,7 +380,7 @@ namespace pfslib
             }
             else if (m_ModelName == "") // control signal
             {
-                m_nStrClass = 3;
+                m_nStrClass = (int)StreamClass.INFORMATION;
             }
             LoadPropertyFromAdb();
             AcsConnection conn = m_acsStream.Source;
@@ -688,7 +688,7 @@ namespace pfslib
         {
             m_ModelName = "ControlSignal";
             m_bNoLabel = true;
-            m_nStrClass = 3;
+            m_nStrClass = (int)StreamClass.INFORMATION;
             string type = "";
             string name = "";
             // The name must come before the Nozzle element, or an empty port name is stored.

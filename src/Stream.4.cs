@@ -726,7 +726,7 @@ namespace pfslib
 
 				// Style precedence: control signal first, then an animated flowing stream, then a
 				// no-flow material stream, else the default style.
-				if (m_nStrClass == 3)
+				if (m_nStrClass == (int)StreamClass.INFORMATION)
 				{
 					str = "<Polyline Style=\"{DynamicResource ControlSignal}\" ";
 				}
@@ -784,7 +784,7 @@ namespace pfslib
 					}
 					else
 					{
-						if (m_nStrClass == 3)
+						if (m_nStrClass == (int)StreamClass.INFORMATION)
 						{
 							str += "\" >";
 						}
@@ -797,7 +797,7 @@ namespace pfslib
 						}
 					}
 				}
-				else if (m_nStrClass != 0 && m_nStrClass != 3)
+				else if (m_nStrClass != 0 && m_nStrClass != (int)StreamClass.INFORMATION)
 				{
 					// Class 1 streams are orange and other non-material, non-control classes are
 					// silver.
@@ -960,7 +960,7 @@ namespace pfslib
 			}
 
 			// generate the arrow at the stream end
-			if (m_nTerminal <= 1 && m_nStrClass != 3 && m_Route[m_nIndex].Count > 1 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
+			if (m_nTerminal <= 1 && m_nStrClass != (int)StreamClass.INFORMATION && m_Route[m_nIndex].Count > 1 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
 			{
 				int nRot = 0;
 				int nCount = m_Route[m_nIndex].Count;

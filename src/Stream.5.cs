@@ -210,7 +210,7 @@ namespace pfslib
 
 				// Speed is written only for the flow property with a positive speed and a stream
 				// class other than 3; it is offset by 1 like attribute 3.
-				if (m_property == 0 && m_flowspeed > 0 && m_nStrClass != 3)
+				if (m_property == 0 && m_flowspeed > 0 && m_nStrClass != (int)StreamClass.INFORMATION)
 				{
 					string speed = (m_flowspeed + 1).ToString();
 					writer.WriteLine(" Speed=\"" + speed + "\"");

@@ -196,7 +196,7 @@ namespace pfslib
             // data.
             if (name == "Heat") m_nStrClass = 1;
             else if (name == "Work") m_nStrClass = 2;
-            else if (name == "Signal") m_nStrClass = 3;
+            else if (name == "Signal") m_nStrClass = (int)StreamClass.INFORMATION;
             else m_nStrClass = 0;
         }
 

@@ -863,7 +863,7 @@ namespace pfslib
             yt = -1.0E+30f;
             yb = 1.0E+30f;
 
-            if (m_Route[m_nIndex].Count == 0 || (m_bHysysBlock && m_nStrClass != 3))
+            if (m_Route[m_nIndex].Count == 0 || (m_bHysysBlock && m_nStrClass != (int)StreamClass.INFORMATION))
             {
                 if (!m_bHysysBlock) 
                 {
