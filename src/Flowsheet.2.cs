@@ -107,11 +107,11 @@ namespace pfslib
                     // Phase codes are 1 vapour, 2 liquid, 3 mixed; 4 is used for input-only
                     // streams. Any other text leaves the previous phase in place.
                     if (str == "VAPOR")
-                        stream.m_phase = 1;
+                        stream.m_phase = (int)ScanState.PhaseType.VAPOR;
                     else if (str == "LIQUID")
-                        stream.m_phase = 2;
+                        stream.m_phase = (int)ScanState.PhaseType.LIQUID;
                     else if (str == "MIXED")
-                        stream.m_phase = 3;
+                        stream.m_phase = (int)ScanState.PhaseType.MIXED;
                     if (hasSolid)
                     {
                         // For MCINCPSD, the solid fraction is read from the NCPSD substream.

@@ -759,15 +759,15 @@ namespace pfslib
 					{
 						string colorstr;
 
-						if (m_phase == 1)
+						if (m_phase == (int)ScanState.PhaseType.VAPOR)
 						{
 							colorstr = "Red";
 						}
-						else if (m_phase == 2)
+						else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 						{
 							colorstr = "Blue";
 						}
-						else if (m_phase == 3)
+						else if (m_phase == (int)ScanState.PhaseType.MIXED)
 						{
 							colorstr = "Green";
 						}
@@ -993,15 +993,15 @@ namespace pfslib
 				{
 					colorstr = "Orange";
 				}
-				else if (m_phase == 1)
+				else if (m_phase == (int)ScanState.PhaseType.VAPOR)
 				{
 					colorstr = "Red";
 				}
-				else if (m_phase == 2)
+				else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 				{
 					colorstr = "Blue";
 				}
-				else if (m_phase == 3)
+				else if (m_phase == (int)ScanState.PhaseType.MIXED)
 				{
 					colorstr = "Green";
 				}

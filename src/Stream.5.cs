@@ -370,15 +370,15 @@ namespace pfslib
 			writer.WriteLine(s);
 
 			string clr;
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				clr = "#b13667";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				clr = "#3667b1";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				clr = "#36b136";
 			}
@@ -515,15 +515,15 @@ namespace pfslib
 			string clr = "#000000";
 			// Phase colours take precedence over stream class colours; class colours apply only
 			// when the phase is not 1 through 4.
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				clr = "#880000";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				clr = "#000088";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				clr = "#008800";
 			}
@@ -1059,11 +1059,11 @@ namespace pfslib
 			{
 				return "Black";
 			}
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				return "Red";
 			}
-			if (m_phase == 2)
+			if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				return "Blue";
 			}
@@ -1101,15 +1101,15 @@ namespace pfslib
 			writer.WriteLine("<LinearGradientBrush " + s + ">");
 			writer.WriteLine("<LinearGradientBrush.GradientStops>");
 			str = "<GradientStop Color=\"";
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				str += "#880000";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				str += "#000088";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				str += "#008800";
 			}
@@ -1132,15 +1132,15 @@ namespace pfslib
 			writer.WriteLine(str);
 
 			str = "<GradientStop Color=\"";
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				str += "#FF8888";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				str += "#8888FF";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				str += "#88FF88";
 			}

@@ -795,15 +795,15 @@ namespace pfslib
                         // fraction, including one only slightly off, counts as mixed (3).
                         if(m_vaporfraction== 0.0)
                         {
-                            m_phase = 2;
+                            m_phase = (int)ScanState.PhaseType.LIQUID;
                         }
                         else if(m_vaporfraction == 1.0)
                         {
-                            m_phase = 1;
+                            m_phase = (int)ScanState.PhaseType.VAPOR;
                         }
                         else
                         {
-                            m_phase = 3;
+                            m_phase = (int)ScanState.PhaseType.MIXED;
                         }
                         break;
                     case "MassFractions":
