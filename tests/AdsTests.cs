@@ -257,7 +257,7 @@ public class AdsTests : IDisposable
         fs.Draw0();
         Block b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
         b2.Move(fs, 0.0, 1.0, true);
-        b2.Modify(fs, 0);
+        b2.Modify(fs, (int)IconModify.RotateRight);
         b2.SetScale(fs, 1.5);
         b2.MoveLabel(fs, 3.5f, 2f, 0);
         fs.SaveAds();

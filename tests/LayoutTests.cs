@@ -124,7 +124,7 @@ public class LayoutTests
         Flowsheet fs = Host.OpenBkp("sample.bkp");
         // A turned, scaled block with its label moved, as the user leaves it.
         Block b2 = fs.SearchBlock("B2", Pfsobj.BLOCK);
-        b2.Modify(fs, 0);
+        b2.Modify(fs, (int)IconModify.RotateRight);
         b2.SetScale(fs, 1.5);
         b2.GetPosition(out double x, out double y);
         b2.MoveLabel(fs, (float)x + 0.5f, (float)y - 1f, 0);
