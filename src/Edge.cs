@@ -103,7 +103,7 @@ namespace pfslib
      }
      // Terminal type 1 with no source, type 2 with no sink, or type 3 is registered as a sheet
      // terminal.
-     if ((m_nTerminal == 1 && m_sourceport == null) || (m_nTerminal == 2 && m_sinkport == null) || m_nTerminal == 3) {
+     if ((m_nTerminal == (int)StreamTerminal.IN && m_sourceport == null) || (m_nTerminal == (int)StreamTerminal.OUT && m_sinkport == null) || m_nTerminal == (int)StreamTerminal.BOTH) {
        sheet.AddTerminal(this);
      }
    }
@@ -277,7 +277,7 @@ namespace pfslib
      m_ModelName = objtype;
      // Every model except PIP_L_PR is class 3, which also disables the speed attribute in GenXaml.
      if (m_ModelName != "PIP_L_PR") {
-       m_nStrClass = 3;
+       m_nStrClass = (int)StreamClass.INFORMATION;
      }
      if (m_ModelName == "PIP_L_PR" || m_ModelName == "INS_LT_Proc") {
        Port item = new Port(this, "Branch", 1, m_ModelName);
@@ -306,9 +306,9 @@ namespace pfslib
        // Stored port references have the form "block.port". Blocks are looked up in category 1,
        // then 2. The similar-port fallback searches with the opposite direction, 1 - i.
        string[] array = text.Split(new char[1] { '.' });
-       Block block = flowsheet.SearchBlock(array[0], 1);
+       Block block = flowsheet.SearchBlock(array[0], Pfsobj.BLOCK);
        if (block == null) {
-         block = flowsheet.SearchBlock(array[0], 2);
+         block = flowsheet.SearchBlock(array[0], Pfsobj.STREAM);
        }
        if (block == null) {
          continue;
@@ -984,7 +984,7 @@ namespace pfslib
      }
      else {
        writer.WriteLine("<yy:Stream ID=\"" + this.m_ID + "\" ");
-       if (this.m_property == 0 && this.m_flowspeed > 0 && this.m_nStrClass != 3) {
+       if (this.m_property == 0 && this.m_flowspeed > 0 && this.m_nStrClass != (int)StreamClass.INFORMATION) {
          // Speed is written one higher than the stored flow speed.
          string text = (this.m_flowspeed + 1).ToString();
          writer.WriteLine(" Speed=\"" + text + "\"");

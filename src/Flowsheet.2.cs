@@ -86,7 +86,7 @@ namespace pfslib
                 string name = node0.Attributes["Name"].Value;
                 // The 2 selects stream objects in SearchBlock. Results for streams that are not on
                 // this flowsheet are skipped.
-                Stream stream = (Stream)SearchBlock(name, 2);
+                Stream stream = (Stream)SearchBlock(name, Pfsobj.STREAM);
                 if (stream != null)
                 {
                     bool hasSolid = false;
@@ -107,11 +107,11 @@ namespace pfslib
                     // Phase codes are 1 vapour, 2 liquid, 3 mixed; 4 is used for input-only
                     // streams. Any other text leaves the previous phase in place.
                     if (str == "VAPOR")
-                        stream.m_phase = 1;
+                        stream.m_phase = (int)ScanState.PhaseType.VAPOR;
                     else if (str == "LIQUID")
-                        stream.m_phase = 2;
+                        stream.m_phase = (int)ScanState.PhaseType.LIQUID;
                     else if (str == "MIXED")
-                        stream.m_phase = 3;
+                        stream.m_phase = (int)ScanState.PhaseType.MIXED;
                     if (hasSolid)
                     {
                         // For MCINCPSD, the solid fraction is read from the NCPSD substream.
@@ -380,7 +380,7 @@ namespace pfslib
                 foreach (XmlNode node0 in nodelist)
                 {
                     string name = node0.Attributes["Name"].Value;
-                    Stream stream = (Stream)SearchBlock(name, 2);
+                    Stream stream = (Stream)SearchBlock(name, Pfsobj.STREAM);
                     if (stream != null)
                     {
                         // Phase 4 marks a stream that only has input data. The one-element flow
@@ -793,11 +793,11 @@ namespace pfslib
             // m_nTerminal records which ends touch terminal blocks: 1 for the source, 2 for the
             // destination, 3 for both.
             if (ports[0].Block.m_nTerminal != 0 && ports[1].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 3;
+                stream.m_nTerminal = (int)StreamTerminal.BOTH;
             else if (ports[0].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 1;
+                stream.m_nTerminal = (int)StreamTerminal.IN;
             else if (ports[1].Block.m_nTerminal != 0)
-                stream.m_nTerminal = 2;
+                stream.m_nTerminal = (int)StreamTerminal.OUT;
             AddStream(stream);
 
             if (m_kbaseroot != null)
@@ -850,7 +850,7 @@ namespace pfslib
             float px, py;
             GetNewBlockPosition(out px, out py);
             stream.SetPosition(px, py);
-            stream.m_nTerminal = 3;
+            stream.m_nTerminal = (int)StreamTerminal.BOTH;
             stream.DefaultRoute(0);
             AddTerminal(stream, null, false);
             return stream;
@@ -860,7 +860,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Stream)obj).ConnectPorts((Flowsheet)this);
             }
         }
@@ -871,19 +871,19 @@ namespace pfslib
             {
                 // Two passes over all edges, first with the flag set and then without, so that
                 // every edge has finished the first stage before any starts the second.
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).ConnectKBasePorts(this, true);
             }
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).ConnectKBasePorts(this, false);
             }
             // Edges still missing an end get a terminal added. The loop runs backwards because
             // AddTerminal may add to m_objects.
             for (int i = m_objects.Count-1; i >= 0; --i)
             {
-                if (m_objects[i].m_class == 2)
+                if (m_objects[i].m_class == Pfsobj.STREAM)
                 {
                     Edge edge = (Edge)m_objects[i];
                     if (edge.m_nTerminal == 0)
@@ -892,7 +892,7 @@ namespace pfslib
                         {
                             // A missing source end gives 1 and a missing destination end gives 2,
                             // as in CreateStream. When both are missing, the result is 1.
-                            edge.m_nTerminal = (edge.m_pPort[0] == null) ? 1 : 2;
+                            edge.m_nTerminal = (edge.m_pPort[0] == null) ? (int)StreamTerminal.IN : (int)StreamTerminal.OUT;
                             AddTerminal(edge, null, false);
                         }
                     }
@@ -904,7 +904,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((ABEStream)obj).ConnectABEPorts((Flowsheet)this);
             }
         }
@@ -917,7 +917,7 @@ namespace pfslib
             for (int i = m_objects.Count-1; i >= 0; --i)
             {
                 Pfsobj obj = m_objects[i];
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                 {
                     Edge stream = obj as Edge;
                     if (stream.Ports.Count > 0)
@@ -941,7 +941,7 @@ namespace pfslib
         {
             foreach (Pfsobj obj in m_objects)
             {
-                if (obj.m_class == 2)
+                if (obj.m_class == Pfsobj.STREAM)
                     ((Edge)obj).RecalcStreamPorts(this.Env);
             }
         }

@@ -37,9 +37,9 @@ namespace pfslib
 			int nTerminal = m_nTerminal;
 			// When the last split piece ends at a terminal sink, the whole stream is written as
 			// terminal 2, because that piece owns the real sink end.
-			if (m_splitStreams != null && m_splitStreams.Count > 0 && m_splitStreams[m_splitStreams.Count - 1].m_nTerminal == 2)
+			if (m_splitStreams != null && m_splitStreams.Count > 0 && m_splitStreams[m_splitStreams.Count - 1].m_nTerminal == (int)StreamTerminal.OUT)
 			{
-				nTerminal = 2;
+				nTerminal = (int)StreamTerminal.OUT;
 			}
 
 			if (m_kbaseroot.Attributes["terminal"] == null)
@@ -726,7 +726,7 @@ namespace pfslib
 
 				// Style precedence: control signal first, then an animated flowing stream, then a
 				// no-flow material stream, else the default style.
-				if (m_nStrClass == 3)
+				if (m_nStrClass == (int)StreamClass.INFORMATION)
 				{
 					str = "<Polyline Style=\"{DynamicResource ControlSignal}\" ";
 				}
@@ -759,15 +759,15 @@ namespace pfslib
 					{
 						string colorstr;
 
-						if (m_phase == 1)
+						if (m_phase == (int)ScanState.PhaseType.VAPOR)
 						{
 							colorstr = "Red";
 						}
-						else if (m_phase == 2)
+						else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 						{
 							colorstr = "Blue";
 						}
-						else if (m_phase == 3)
+						else if (m_phase == (int)ScanState.PhaseType.MIXED)
 						{
 							colorstr = "Green";
 						}
@@ -784,7 +784,7 @@ namespace pfslib
 					}
 					else
 					{
-						if (m_nStrClass == 3)
+						if (m_nStrClass == (int)StreamClass.INFORMATION)
 						{
 							str += "\" >";
 						}
@@ -797,7 +797,7 @@ namespace pfslib
 						}
 					}
 				}
-				else if (m_nStrClass != 0 && m_nStrClass != 3)
+				else if (m_nStrClass != 0 && m_nStrClass != (int)StreamClass.INFORMATION)
 				{
 					// Class 1 streams are orange and other non-material, non-control classes are
 					// silver.
@@ -960,7 +960,7 @@ namespace pfslib
 			}
 
 			// generate the arrow at the stream end
-			if (m_nTerminal <= 1 && m_nStrClass != 3 && m_Route[m_nIndex].Count > 1 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
+			if (m_nTerminal <= 1 && m_nStrClass != (int)StreamClass.INFORMATION && m_Route[m_nIndex].Count > 1 && !IsSameGroup(1, true)) // main stream not terminate, energy stream or control stream no arrows
 			{
 				int nRot = 0;
 				int nCount = m_Route[m_nIndex].Count;
@@ -993,15 +993,15 @@ namespace pfslib
 				{
 					colorstr = "Orange";
 				}
-				else if (m_phase == 1)
+				else if (m_phase == (int)ScanState.PhaseType.VAPOR)
 				{
 					colorstr = "Red";
 				}
-				else if (m_phase == 2)
+				else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 				{
 					colorstr = "Blue";
 				}
-				else if (m_phase == 3)
+				else if (m_phase == (int)ScanState.PhaseType.MIXED)
 				{
 					colorstr = "Green";
 				}

@@ -210,7 +210,7 @@ namespace pfslib
 
 				// Speed is written only for the flow property with a positive speed and a stream
 				// class other than 3; it is offset by 1 like attribute 3.
-				if (m_property == 0 && m_flowspeed > 0 && m_nStrClass != 3)
+				if (m_property == 0 && m_flowspeed > 0 && m_nStrClass != (int)StreamClass.INFORMATION)
 				{
 					string speed = (m_flowspeed + 1).ToString();
 					writer.WriteLine(" Speed=\"" + speed + "\"");
@@ -277,7 +277,7 @@ namespace pfslib
 			if (SourceBlock != null)
 			{
 				top = 1;
-				Block block = m_parent.SearchBlock(SourceBlock, 1);//<!> for Subsystem sankey diagram
+				Block block = m_parent.SearchBlock(SourceBlock, Pfsobj.BLOCK);//<!> for Subsystem sankey diagram
 				env.WcToDvc(block.m_bx[0], block.m_by[0], out x, out y);
 				xarray.Add(x);
 				yarray.Add(y);
@@ -322,7 +322,7 @@ namespace pfslib
 			}
 			if (SinkBlock != null)
 			{
-				Block block = m_parent.SearchBlock(SinkBlock, 1);//<!> for Subsystem sankey diagram
+				Block block = m_parent.SearchBlock(SinkBlock, Pfsobj.BLOCK);//<!> for Subsystem sankey diagram
 				env.WcToDvc(block.m_bx[0], block.m_by[0], out x, out y);
 				xarray.Add(x);
 				yarray.Add(y);
@@ -370,15 +370,15 @@ namespace pfslib
 			writer.WriteLine(s);
 
 			string clr;
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				clr = "#b13667";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				clr = "#3667b1";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				clr = "#36b136";
 			}
@@ -515,15 +515,15 @@ namespace pfslib
 			string clr = "#000000";
 			// Phase colours take precedence over stream class colours; class colours apply only
 			// when the phase is not 1 through 4.
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				clr = "#880000";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				clr = "#000088";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				clr = "#008800";
 			}
@@ -1059,11 +1059,11 @@ namespace pfslib
 			{
 				return "Black";
 			}
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				return "Red";
 			}
-			if (m_phase == 2)
+			if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				return "Blue";
 			}
@@ -1101,15 +1101,15 @@ namespace pfslib
 			writer.WriteLine("<LinearGradientBrush " + s + ">");
 			writer.WriteLine("<LinearGradientBrush.GradientStops>");
 			str = "<GradientStop Color=\"";
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				str += "#880000";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				str += "#000088";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				str += "#008800";
 			}
@@ -1132,15 +1132,15 @@ namespace pfslib
 			writer.WriteLine(str);
 
 			str = "<GradientStop Color=\"";
-			if (m_phase == 1)
+			if (m_phase == (int)ScanState.PhaseType.VAPOR)
 			{
 				str += "#FF8888";
 			}
-			else if (m_phase == 2)
+			else if (m_phase == (int)ScanState.PhaseType.LIQUID)
 			{
 				str += "#8888FF";
 			}
-			else if (m_phase == 3)
+			else if (m_phase == (int)ScanState.PhaseType.MIXED)
 			{
 				str += "#88FF88";
 			}

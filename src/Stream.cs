@@ -93,7 +93,7 @@ namespace pfslib
         public Stream(bool bHysys = false, Flowsheet parent = null) : base()
         {
 
-            m_class = 2;
+            m_class = Pfsobj.STREAM;
 
             m_fEnd = TERMINAL_DELTA;
 
@@ -157,7 +157,7 @@ namespace pfslib
             {
                 // Bit 1 of m_nTerminal marks a terminal at the source end. While it is set, there
                 // is no source block, even if a port record exists.
-                if (m_pPort[0]==null||(m_nTerminal & 1) != 0)
+                if (m_pPort[0]==null||(m_nTerminal & (int)StreamTerminal.IN) != 0)
                 {
                     return null;
                 }
@@ -170,7 +170,7 @@ namespace pfslib
             get
             {
                 // Bit 2 of m_nTerminal marks a terminal at the sink end, in the same way.
-                if (m_pPort[1] == null || (m_nTerminal & 2) != 0)
+                if (m_pPort[1] == null || (m_nTerminal & (int)StreamTerminal.OUT) != 0)
                 {
                     return null;
                 }
@@ -196,7 +196,7 @@ namespace pfslib
             // data.
             if (name == "Heat") m_nStrClass = 1;
             else if (name == "Work") m_nStrClass = 2;
-            else if (name == "Signal") m_nStrClass = 3;
+            else if (name == "Signal") m_nStrClass = (int)StreamClass.INFORMATION;
             else m_nStrClass = 0;
         }
 
@@ -622,7 +622,7 @@ namespace pfslib
 
         void Connect(Flowsheet flowsheet, string blockid, string portname, int side)
         {
-            Block blk = flowsheet.SearchBlock(blockid, 1);
+            Block blk = flowsheet.SearchBlock(blockid, Pfsobj.BLOCK);
             if (blk != null)
             {
                 Port port = null;
@@ -645,14 +645,14 @@ namespace pfslib
                 // and "p" terminal IDs are always deleted.
                 if(side==0)
                 {
-                    if (m_nTerminal == 1)
+                    if (m_nTerminal == (int)StreamTerminal.IN)
                     {
                         flowsheet.FireEvent("DeleteTerminal", m_ID);
                     }
                     flowsheet.FireEvent("DeleteTerminal", m_ID+"f");
                 }
                 else {
-                    if (m_nTerminal == 2)
+                    if (m_nTerminal == (int)StreamTerminal.OUT)
                     {
                         flowsheet.FireEvent("DeleteTerminal", m_ID);
                     }
@@ -795,15 +795,15 @@ namespace pfslib
                         // fraction, including one only slightly off, counts as mixed (3).
                         if(m_vaporfraction== 0.0)
                         {
-                            m_phase = 2;
+                            m_phase = (int)ScanState.PhaseType.LIQUID;
                         }
                         else if(m_vaporfraction == 1.0)
                         {
-                            m_phase = 1;
+                            m_phase = (int)ScanState.PhaseType.VAPOR;
                         }
                         else
                         {
-                            m_phase = 3;
+                            m_phase = (int)ScanState.PhaseType.MIXED;
                         }
                         break;
                     case "MassFractions":
@@ -998,7 +998,7 @@ namespace pfslib
             m_nIndex = 0;
             // A terminal value of 3 bypasses the section filter, as does the view-all-sections
             // mode.
-            if (!env.m_bViewAllSections && m_nTerminal != 3)
+            if (!env.m_bViewAllSections && m_nTerminal != (int)StreamTerminal.BOTH)
             {
                 if (m_pPort[0] == null && m_pPort[1] == null)
                 {
@@ -1006,24 +1006,24 @@ namespace pfslib
                 }
                 string section = env.m_CurSection;
                 string sectionFrom="";
-                if(m_nTerminal != 1&&m_pPort[0] != null)
+                if(m_nTerminal != (int)StreamTerminal.IN&&m_pPort[0] != null)
                 {
-                    Block block = env.m_flowsheet.SearchBlock(m_pPort[0].m_BlockName, 1);
+                    Block block = env.m_flowsheet.SearchBlock(m_pPort[0].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionFrom = block.m_SectionName;
                 }
                 string sectionTo = "";
-                if(m_nTerminal != 2&&m_pPort[1] != null)
+                if(m_nTerminal != (int)StreamTerminal.OUT&&m_pPort[1] != null)
                 {
-                    Block block = env.m_flowsheet.SearchBlock(m_pPort[1].m_BlockName, 1);
+                    Block block = env.m_flowsheet.SearchBlock(m_pPort[1].m_BlockName, Pfsobj.BLOCK);
                     if (block != null) sectionTo = block.m_SectionName;
                 }
                 // With a terminal on one side, the missing section is copied from the connected
                 // side, so the stream is shown or hidden according to that side alone.
-                if(m_nTerminal==1)
+                if(m_nTerminal==(int)StreamTerminal.IN)
                 {
                     sectionFrom = sectionTo;
                 }
-                else if(m_nTerminal==2)
+                else if(m_nTerminal==(int)StreamTerminal.OUT)
                 {
                     sectionTo = sectionFrom;
 
@@ -1068,7 +1068,7 @@ namespace pfslib
             string _result = "";
             if (m_pPort[side] != null)
             {
-                Block block = env.m_flowsheet.SearchBlock(m_pPort[side].m_BlockName, 1);
+                Block block = env.m_flowsheet.SearchBlock(m_pPort[side].m_BlockName, Pfsobj.BLOCK);
                 if (block != null) _result = block.m_SectionName;
             }
             return _result;

@@ -515,7 +515,7 @@ namespace pfslib
             else
             {
                 Vector vec;
-                if (m_nTerminal == 1) vec = m_Route[index][0];
+                if (m_nTerminal == (int)StreamTerminal.IN) vec = m_Route[index][0];
                 else vec = m_Route[index][m_Route[index].Count - 1];
                 m_bx[index] = vec.m_X;
                 m_by[index] = vec.m_Y;
@@ -862,7 +862,7 @@ namespace pfslib
             yt = -1.0E+30f;
             yb = 1.0E+30f;
 
-            if (m_Route[m_nIndex].Count == 0 || (m_bHysysBlock && m_nStrClass != 3))
+            if (m_Route[m_nIndex].Count == 0 || (m_bHysysBlock && m_nStrClass != (int)StreamClass.INFORMATION))
             {
                 if (!m_bHysysBlock) 
                 {
