@@ -801,7 +801,7 @@ namespace pfslib
             if (m_fromid != segment._fromid)
             {
                 segment._fromid = m_fromid;
-                PIDBlock fromComponent = (PIDBlock)flowsheet.SearchBlock(m_fromid, Pfsobj.BLOCK); //1 means pidblock or inlinecomponent
+                PIDBlock fromComponent = (PIDBlock)flowsheet.SearchBlock(m_fromid, Pfsobj.BLOCK); //a pidblock or inlinecomponent
                 if (fromComponent != null)
                 {
                     segment.Source = fromComponent;
@@ -810,7 +810,7 @@ namespace pfslib
             if (m_toid != segment._toid)
             {
                 segment._toid = m_toid;
-                PIDBlock toComponent = (PIDBlock)flowsheet.SearchBlock(m_toid, Pfsobj.BLOCK); //1 means pidblock or inlinecomponent
+                PIDBlock toComponent = (PIDBlock)flowsheet.SearchBlock(m_toid, Pfsobj.BLOCK); //a pidblock or inlinecomponent
                 if (toComponent != null)
                 {
                     segment.Sink = toComponent;

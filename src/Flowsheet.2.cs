@@ -84,8 +84,8 @@ namespace pfslib
             foreach (XmlNode node0 in nodelist)
             {
                 string name = node0.Attributes["Name"].Value;
-                // The 2 selects stream objects in SearchBlock. Results for streams that are not on
-                // this flowsheet are skipped.
+                // Pfsobj.STREAM selects stream objects in SearchBlock. Results for streams that are not
+                // on this flowsheet are skipped.
                 Stream stream = (Stream)SearchBlock(name, Pfsobj.STREAM);
                 if (stream != null)
                 {

@@ -127,18 +127,18 @@ namespace pfslib
             }
             else
             {
-                // halfWidth is the half-width in world units when the height (extents plus margins)
-                // fills the window, and scaleByHeight is the units per pixel that this gives. halfHeight and scaleByWidth
-                // are the same for fitting the width. The >> 1 halves the pixel count as an
-                // integer, so an odd size loses half a pixel.
+                // halfWidth is the half-width in world units when the height (extents plus
+                // margins) fills the window, and scaleByHeight is the units per pixel that this
+                // gives. halfHeight and scaleByWidth are the same for fitting the width. The >> 1
+                // halves the pixel count as an integer, so an odd size loses half a pixel.
                 float halfWidth = ((m_maxy - m_miny) + (this.margin * 2f)) * (m_width >> 1) / m_height;
                 float scaleByHeight = (halfWidth * 2f) / m_width;
                 float halfHeight = ((m_maxx - m_minx) + (this.margin * 2f)) * (m_height >> 1) / m_width;
                 float scaleByWidth = (halfHeight * 2f) / m_height;
                 // The larger units-per-pixel value is the axis that limits the fit. Example:
-                // extents -3..3, margin 0.2, 800x400 pixels give scaleByHeight = 12.8/800 = 0.016 and scaleByWidth
-                // = 3.2/400 = 0.008. The height then limits the fit: yt = 3.2, yb = -3.2, xl =
-                // -6.4, xr = 6.4, scale 0.016.
+                // extents -3..3, margin 0.2, 800x400 pixels give scaleByHeight = 12.8/800 = 0.016
+                // and scaleByWidth = 3.2/400 = 0.008. The height then limits the fit: yt = 3.2,
+                // yb = -3.2, xl = -6.4, xr = 6.4, scale 0.016.
                 if (scaleByHeight > scaleByWidth)
                 {
                     m_yt = m_maxy + this.margin;
