@@ -702,7 +702,7 @@ namespace pfslib
 				Block block = (Block)obj;
 				if(block.GroupID != null)
 				{
-					((GroupObj)SearchObject(block.GroupID, (block.GroupType == "Pipeline")?8:9)).AddMember(block);
+					((GroupObj)SearchObject(block.GroupID, (block.GroupType == "Pipeline")?OBJCLASS_PIPELINE:OBJCLASS_LOOP)).AddMember(block);
 				}
 			}
 			RecalcObject(obj);

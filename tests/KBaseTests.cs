@@ -147,7 +147,7 @@ public class KBaseTests
         var fs = LoadSample(out XmlDocument doc);
         Assert.Equal("PIDEditorV1", doc.DocumentElement.SelectSingleNode("View/@implementer").Value);
         Assert.Equal(2.0, fs.Env.ScaleFactor);
-        Assert.Equal("L-100", ((Pipeline)fs.SearchObject("1", 8)).Description);
+        Assert.Equal("L-100", ((Pipeline)fs.SearchObject("1", Pfsobj.OBJCLASS_PIPELINE)).Description);
         Assert.Equal("4", fs.SearchBlock("X1", Pfsobj.BLOCK).GroupID);
 
         // The branch on S1's port split S1 at a new tee; both halves and the branch are in the
@@ -201,7 +201,7 @@ public class KBaseTests
     {
         var fs = LoadSample(out XmlDocument doc);
         XmlElement root = doc.DocumentElement;
-        var pipeline = (Pipeline)fs.SearchObject("1", 8);
+        var pipeline = (Pipeline)fs.SearchObject("1", Pfsobj.OBJCLASS_PIPELINE);
         fs.HistorySize(out int before, out _);
 
         // The extension edits the document, then fires its verb.
@@ -242,7 +242,7 @@ public class KBaseTests
         loop.SetAttribute("type", Xsi, "GroupType");
         loop.SetAttribute("groupType", "Loop");
         root.AppendChild(loop);
-        Assert.IsType<Loop>(fs.SearchObject("5", 9));
+        Assert.IsType<Loop>(fs.SearchObject("5", Pfsobj.OBJCLASS_LOOP));
         ((XmlElement)Obj(root, "X1").SelectSingleNode("Group")).SetAttribute("groupID", "5");
         Assert.Equal("5", fs.SearchBlock("X1", Pfsobj.BLOCK).GroupID);
         Assert.Contains("GroupTransfer Loop;4;5:X1;", events);
