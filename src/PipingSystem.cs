@@ -113,6 +113,9 @@ namespace pfslib {
             foreach(PipingSegment ps in _pipingsegments) {
                 ps.GenXml(doc, root);
             }
+            if(_propertybreak != null) {
+                _propertybreak.GenXml(doc, AddElement(doc, "PropertyBreak", root));
+            }
             rootNode.AppendChild(root);
         }
 

@@ -119,6 +119,10 @@ namespace pfslib
                 _component.GenXml(doc, componentNode);
                 node.AppendChild(componentNode);
             }
+            if (_association != null)
+            {
+                _association.GenXml(doc, node);
+            }
             rootNode.AppendChild(node);
         }
 

@@ -520,4 +520,28 @@ public class PIDTests
         Assert.Equal("80", s4.Diameter);
         Assert.Equal("80", ((PipingSegment)Reopen(fs).SearchBlock("S4", Pfsobj.STREAM)).Diameter);
     }
+
+    [Fact]
+    public void PropertyBreakAndSignalLineAssociationAreSavedAndReopened()
+    {
+        XmlDocument doc = Host.Copy(Convert("pid.bkp"));
+        XmlElement root = doc.DocumentElement;
+        var system = (XmlElement)root.SelectSingleNode("PipingSystem");
+        system.InnerXml += "<PropertyBreak ID=\"PB1\" Tag=\"PB1\" ComponentClass=\"PropertyBreak\"><Position x=\"10\" y=\"20\" angle=\"0\" /><Scale x=\"1\" y=\"1\" /></PropertyBreak>";
+        var line = doc.CreateElement("SignalLine");
+        line.InnerXml = "<Association Type=\"is a part of\" Tag=\"L1\" />";
+        line.SetAttribute("ID", "SL1");
+        line.SetAttribute("ComponentClass", "SignalLine");
+        root.AppendChild(line);
+
+        Flowsheet fs = Host.NewFlowsheet();
+        fs.LoadXml(root);
+        Flowsheet fs2 = Reopen(fs);
+        XmlElement saved = Host.Copy(fs2).DocumentElement;
+        Assert.Equal("10", saved.SelectSingleNode("PipingSystem/PropertyBreak[@ID='PB1']/Position/@x").Value);
+        Assert.Equal("L1", saved.SelectSingleNode("SignalLine[@ID='SL1']/Association/@Tag").Value);
+        XmlElement iso = Iso(fs2);
+        Assert.NotNull(iso.SelectSingleNode("PipingNetworkSystem/PropertyBreak[@ID='PB1']"));
+        Assert.Equal("L1", iso.SelectSingleNode("SignalLine[@ID='SL1']/Association/@TagName").Value);
+    }
 }
