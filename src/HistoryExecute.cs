@@ -69,11 +69,11 @@ namespace pfslib {
             // Runs in reverse with the operations inverted, so each edit is undone against the
             // state the later edits left behind.
             for (int i = commands.Count - 1; i >= 0; i--) {
-                string[] array = commands[i].Split(new char[] { ';' });
+                string[] array = commands[i].Split(new char[] { ';' }, 6);
                 if (array[0] == "Remove") {
                     if (array.Length >= 5) {
-                        // Node codes need a sixth field holding the node's XML; codes with exactly
-                        // five parts must be Text or Attrib.
+                        // Node codes need a sixth field holding the node's XML, whole even where
+                        // it holds ';'; codes with exactly five parts must be Text or Attrib.
                         Insert(root, array[1], array[2], array[3], array[4], array[1] == "Node" ? array[5] : null, nsmgr);
                     }
                 } else if (array[0] == "Insert") {
@@ -88,7 +88,7 @@ namespace pfslib {
 
         void ApplyRedo(XmlNode root, XmlNamespaceManager nsmgr, ref List<string> commands) {
             foreach (string cmd in commands) {
-                string[] array = cmd.Split(new char[] { ';' });
+                string[] array = cmd.Split(new char[] { ';' }, 6);
                 if (array[0] == "Remove") {
                     if (array.Length >= 5) {
                         Remove(root, array[1], array[2], array[3], array[4], array[1] == "Node" ? array[5] : null, nsmgr);
