@@ -682,7 +682,8 @@ namespace pfslib
         /// </summary>
         private void ChangeGroup(Block block, string newgroup, string grouptype, bool triggered)
         {
-            string oldgroup = block.GroupID;
+            // A block mainly in a pipeline keeps its loop apart, so a loop move reports that loop.
+            string oldgroup = (grouptype == "Loop" && block.Loop != null) ? block.Loop.ID : block.GroupID;
             List<string> revIDs = new List<string>();
 
             block.ChangeGroup(grouptype, newgroup, ref revIDs, triggered);

@@ -73,13 +73,14 @@ public class KBaseTests
     }
 
     /// <summary>Loads tests/data/kbase.xml as the host does; the document stays the host's.</summary>
-    static Flowsheet LoadSample(out XmlDocument doc)
+    static Flowsheet LoadSample(out XmlDocument doc, System.Action<XmlElement> edit = null)
     {
         Pipeline.Reset();
         Loop.Reset();
         var fs = Host.NewFlowsheet();
         doc = new XmlDocument();
         doc.Load(Host.Data("kbase.xml"));
+        edit?.Invoke(doc.DocumentElement);
         fs.LoadKBaseXml(doc.DocumentElement);
         fs.Draw0();
         Xaml(fs);
@@ -208,6 +209,9 @@ public class KBaseTests
         fs.ExecExternalCommand(pipeline, "Number Piping Line");
         root.SelectSingleNode("Object[@objID='1']/PrivateData").InnerText = "L-200";
         Obj(root, "P1").SetAttribute("displayName", "P-1");
+        XmlElement note = doc.CreateElement("Note");
+        note.InnerText = "A & B";
+        root.AppendChild(note);
         XmlElement verb = doc.CreateElement("Verb");
         verb.SetAttribute("state", "enabled");
         root.AppendChild(verb);
@@ -222,8 +226,10 @@ public class KBaseTests
         Assert.Equal("L-100", pipeline.Description);
         Assert.False(Obj(root, "P1").HasAttribute("displayName"));
         Assert.Null(root.SelectSingleNode("Verb"));
+        Assert.Null(root.SelectSingleNode("Note"));
 
         fs.Redo(ref modified);
+        Assert.Equal("A & B", root.SelectSingleNode("Note").InnerText);
         Assert.Equal("L-200", pipeline.Description);
         Assert.Equal("P-1", Obj(root, "P1").GetAttribute("displayName"));
     }
@@ -250,6 +256,25 @@ public class KBaseTests
         // Outside an external command nothing is recorded for undo.
         fs.HistorySize(out int undo, out _);
         Assert.Equal(0, undo);
+    }
+
+    [Fact]
+    public void LoopMoveOfAPipelineBlockReportsItsOldLoop()
+    {
+        // X1 is in pipeline 1 as well as in loop 4.
+        var fs = LoadSample(out XmlDocument doc, sample => Obj(sample, "X1").InnerXml += "<Group groupID=\"1\" groupType=\"Pipeline\" />");
+        XmlElement root = doc.DocumentElement;
+        var events = new List<string>();
+        fs.FlowsheetEvent += (o, e) => events.Add(e.Event + " " + e.Value);
+
+        XmlElement loop = doc.CreateElement("Object");
+        loop.SetAttribute("objID", "5");
+        loop.SetAttribute("type", Xsi, "GroupType");
+        loop.SetAttribute("groupType", "Loop");
+        root.AppendChild(loop);
+        ((XmlElement)Obj(root, "X1").SelectSingleNode("Group[@groupType='Loop']")).SetAttribute("groupID", "5");
+        Assert.Equal("5", fs.SearchBlock("X1", Pfsobj.BLOCK).Loop.ID);
+        Assert.Contains("GroupTransfer Loop;4;5:X1;", events);
     }
 
     [Fact]
